@@ -1,4 +1,5 @@
 using System.Reflection;
+using Semver;
 using TORLEVEX.Engine.Updates;
 
 namespace TORLEVEX.Desktop;
@@ -25,6 +26,6 @@ public static class AppVersion
         }
 
         // Without an assembly version this reports 1.0.0.
-        return SemVersion.From(assembly.GetName().Version ?? new Version(1, 0, 0));
+        return SemVersion.FromVersion(assembly.GetName().Version ?? new Version(1, 0, 0));
     }
 }

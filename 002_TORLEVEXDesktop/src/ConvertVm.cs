@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Windows.Input;
 using TORLEVEX.Core.Format.Conversion;
 using TORLEVEX.Core.Localization;

@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.IO;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Input;
@@ -7,7 +8,6 @@ using TORLEVEX.Core.Catalog;
 using TORLEVEX.Core.Editing;
 using TORLEVEX.Core.Localization;
 using TORLEVEX.Engine;
-using TORLEVEX.Engine.Analysis;
 using TORLEVEX.Engine.Licensing;
 using Microsoft.Win32;
 
@@ -81,14 +81,14 @@ public sealed class CopyVm : PageVm
         SoundsCommand = new Cmd(p => ShowSounds(p as SlotTile ?? _info),
             p => (p as SlotTile ?? _info)?.Item is { } item && SoundsAvailable(item));
         PlayCommand = new Cmd(p => PlayAsync(PickOne(p)), p => Here && PickOne(p)?.Item?.Category ==
-                                                               SetCategory.Programs);
+                                                               SetCategory.Style);
         CopyItemsCommand = new Cmd(p => CopyItems(p as SlotTile),
             _ => Here && _focus is { } f && f.Selected.Any());
         PasteCommand = new Cmd(p => PasteAsync(p as SlotTile), _ => Here && !Busy && _clip != null);
         RenameCommand = new Cmd(p => RenameAsync(PickOne(p)), p => Here && !Busy && PickOne(p) is { IsEmpty: false });
         DeleteCommand = new Cmd(p => DeleteAsync(p as SlotTile, false), p => Here && !Busy && Targets(p as SlotTile).Count > 0);
         DeleteWithSoundsCommand = new Cmd(p => DeleteAsync(p as SlotTile, true),
-            p => Here && !Busy && Targets(p as SlotTile).Count > 0 && Category.Category != SetCategory.Sounds);
+            p => Here && !Busy && Targets(p as SlotTile).Count > 0 && Category.Category != SetCategory.Sound);
         PropertiesCommand = new Cmd(p => ShowPropertiesAsync(PickOne(p)), p => Here && PickOne(p)?.Item != null);
         SaveSetCommand = new Cmd(_ => SaveSetAsync(), _ => CanSave);
         FixSoundsCommand = new Cmd(_ => RemapWindow.Open(Main), _ => Main.Active != null);
@@ -169,7 +169,7 @@ public sealed class CopyVm : PageVm
         }
     }
 
-    public string PropertiesHeader => Loc.X(_category.Category == SetCategory.Programs ? "Style properties…" : "Properties…");
+    public string PropertiesHeader => Loc.X(_category.Category == SetCategory.Style ? "Style properties…" : "Properties…");
 
     public bool BringSounds { get => _bringSounds; set => Set(ref _bringSounds, value); }
 
@@ -219,7 +219,7 @@ public sealed class CopyVm : PageVm
             ? CopyService.Compatibility(s.Set, t.Set, category) : null;
 
         // for sounds, tell the target the sound places of the two sets
-        A.SetPlaces(category == SetCategory.Sounds && A.SetVm != null && B.SetVm != null
+        A.SetPlaces(category == SetCategory.Sound && A.SetVm != null && B.SetVm != null
             ? NewSetService.SoundPlaces(A.SetVm.Set, B.SetVm.Set) : Array.Empty<string>());
 
         // when the target has no bank of this kind, say up front whether + New bank can make one
@@ -326,10 +326,10 @@ public sealed class CopyVm : PageVm
 
     /// <summary>The button that opens the sound sheet; for styles and pads it lists the sound
     /// names, whose reading depends on the set's kind.</summary>
-    public string SoundsLabel => Loc.X(_info?.Item?.Category == SetCategory.Sounds ? "Where it is used" : "Sounds it uses");
+    public string SoundsLabel => Loc.X(_info?.Item?.Category == SetCategory.Sound ? "Where it is used" : "Sounds it uses");
 
     public string SoundsTip => _info?.Item is null || SoundsAvailable(_info.Item)
-        ? Loc.X(_info?.Item?.Category == SetCategory.Sounds ? "The styles and pads of this set that play this sound." : "The user sounds this entry plays, and which of them the set does not have.")
+        ? Loc.X(_info?.Item?.Category == SetCategory.Sound ? "The styles and pads of this set that play this sound." : "The user sounds this entry plays, and which of them the set does not have.")
         : Loc.X("Not read for this kind of entry (the sounds of keyboard sets, and Pa5X sound users of other sets, are not read by this program).");
 
     /// <summary>Called by a panel whenever its cursor moves. The sheet speaks about one panel at a
@@ -357,9 +357,9 @@ public sealed class CopyVm : PageVm
         // Styles are named by their kind ("Style"), not by the reader's internal "Programs".
         var kind = Loc.X(item.Category switch
         {
-            SetCategory.Programs => "Style",
-            SetCategory.Combis => "Keyboard set",
-            SetCategory.Drums => "Pad",
+            SetCategory.Style => "Style",
+            SetCategory.Performance => "Keyboard set",
+            SetCategory.Pad => "Pad",
             _ => "Sound",
         });
         var parts = new List<string?>
@@ -392,7 +392,7 @@ public sealed class CopyVm : PageVm
 
     private static bool SoundsAvailable(SetItem item) => item.Category switch
     {
-        SetCategory.Programs or SetCategory.Drums or SetCategory.Sounds => true,
+        SetCategory.Style or SetCategory.Pad or SetCategory.Sound => true,
         _ => false,
     };
 
@@ -416,7 +416,7 @@ public sealed class CopyVm : PageVm
         // Null when the tile has no entry or its panel no set, so the caller opens nothing.
         if (tile?.Item is not { } item || tile.Owner.SetVm is not { } set) return null;
         var rows = new List<PropertyRow>();
-        if (item.Category == SetCategory.Sounds)
+        if (item.Category == SetCategory.Sound)
         {
             // The direction the user picked: which STYLES and PADS this sound plays in. When the
             // set was not read for that, the sheet says so plainly instead of listing nothing.
@@ -628,7 +628,7 @@ public sealed class CopyVm : PageVm
     {
         // Slots[n] pairs with Names[n]. A slot that is now empty, or holds another name, means the
         // clip no longer matches.
-        var names = set.Set.Items(clip.Category, clip.BankRel, showAll: false).ToDictionary(i => i.Slot, i => i.Name);
+        var names = set.Set.Items(clip.Category, clip.BankRel, withHealth: false).ToDictionary(i => i.Slot, i => i.Name);
         for (int n = 0; n < clip.Slots.Count; n++)
             if (!names.TryGetValue(clip.Slots[n], out var name) || name != clip.Names[n]) return false;
         return true;
@@ -727,7 +727,7 @@ public sealed class CopyVm : PageVm
     /// <summary>The first slot where <paramref name="count"/> free slots follow one another.</summary>
     private static int FreeRun(OpenedSet set, SetCategory category, BankRow bank, int count)
     {
-        var used = set.Items(category, bank.Rel, showAll: false).Select(i => i.Slot).ToHashSet();
+        var used = set.Items(category, bank.Rel, withHealth: false).Select(i => i.Slot).ToHashSet();
         // Tries every start from 0 to Capacity - count. With capacity 10, count 3 and used
         // {0,1,4}, starts 0 to 4 each hit a used slot, and start 5 (slots 5, 6, 7) is returned.
         // Returns -1 when no run fits, which includes a count larger than the capacity.
@@ -743,7 +743,7 @@ public sealed class CopyVm : PageVm
         if (Main.Unattended) return true;
         // Grouping first keeps ToDictionary from throwing when the target already holds one name
         // twice; the first of them is the one shown. Names are matched exactly, case included.
-        var have = target.Items(category, null, showAll: false).GroupBy(i => i.Name).ToDictionary(g => g.Key, g => g.First());
+        var have = target.Items(category, null, withHealth: false).GroupBy(i => i.Name).ToDictionary(g => g.Key, g => g.First());
         var dup = names.Distinct().Where(have.ContainsKey).ToList();
         if (dup.Count == 0) return true;
         // At most six names are listed, then an ellipsis; slots are shown counted from 1.
@@ -874,7 +874,7 @@ public sealed class CopyVm : PageVm
 
     private async Task PlayAsync(SlotTile? tile)
     {
-        if (tile?.Item is not { Category: SetCategory.Programs } item) return;
+        if (tile?.Item is not { Category: SetCategory.Style } item) return;
         if (tile.Owner.SetVm is not { } owner) return;
         await MiniPlayerWindow.PlayAsync(Main, owner.Set, item);
     }
@@ -889,7 +889,7 @@ public sealed class CopyVm : PageVm
         if (tile?.Item is not { } item || tile.Owner.SetVm is not { } owner) return;
         await RunAsync(async () =>
         {
-            if (item.Category != SetCategory.Programs)
+            if (item.Category != SetCategory.Style)
             {
                 new PropertiesWindow(item.Name, ItemProperties.Read(owner.Set, item)) { Owner = Application.Current.MainWindow }.ShowDialog();
                 return;
@@ -1123,7 +1123,7 @@ public sealed class CopyVm : PageVm
         UnsavedRoots.Remove(target.Set.Root); // the working copy is saved
         _savedNote = Loc.X("Saved:") + " " + result.SavedRoot;
         Raise(nameof(OutputText));
-        Result = new(Main, "The SET is saved", done: true, result.SavedRoot,
+        Result = new(Main, "The SET is saved", success: true, result.SavedRoot,
             result.ReportPath ?? "", [], result.Files);
         Info(Loc.F("Saved to {0}: {1} files copied and checked", result.SavedRoot, result.Files)
              + (result.ReportPath != null ? Loc.X(", report written next to it.") : "."));
@@ -1261,7 +1261,7 @@ public sealed class CopyVm : PageVm
                 });
             }
         }
-        catch (Exception e) when (e is IOException or InvalidOperationException or UnauthorizedAccessException)
+        catch (Exception e) when (e is IOException or InvalidOperationException or UnauthorizedAccessException or InvalidDataException)
         {
             Fail(Loc.F("Nothing is changed: taking back the changes failed ({0})", e.Message));
             return;

@@ -18,10 +18,10 @@ public sealed record CategoryChoice(SetCategory Category, string Name)
     /// <summary>Compact label for the strip of category tabs.</summary>
     public string Tab => Category switch
     {
-        SetCategory.Styles => Loc.X("STYLE"),
-        SetCategory.Keyboards => Loc.X("KBD SET"),
-        SetCategory.Pads => Loc.X("PAD"),
-        SetCategory.Sounds => Loc.X("SOUND"),
+        SetCategory.Style => Loc.X("STYLE"),
+        SetCategory.Performance => Loc.X("KBD SET"),
+        SetCategory.Pad => Loc.X("PAD"),
+        SetCategory.Sound => Loc.X("SOUND"),
         _ => Title.ToUpperInvariant(),
     };
 }
@@ -63,10 +63,10 @@ public sealed class ItemPicker : Observable
 
     public IReadOnlyList<CategoryChoice> Categories { get; } =
     [
-        new CategoryChoice(SetCategory.Styles, "Styles"),
-        new CategoryChoice(SetCategory.Keyboards, "Keyboard sets"),
-        new CategoryChoice(SetCategory.Pads, "Pads"),
-        new CategoryChoice(SetCategory.Sounds, "Sounds"),
+        new CategoryChoice(SetCategory.Style, "Styles"),
+        new CategoryChoice(SetCategory.Performance, "Keyboard sets"),
+        new CategoryChoice(SetCategory.Pad, "Pads"),
+        new CategoryChoice(SetCategory.Sound, "Sounds"),
     ];
 
     public ObservableCollection<ItemVm> Items { get; } = [];
@@ -210,9 +210,9 @@ public sealed class ItemPicker : Observable
         // Without a set the summary is empty. Any category not listed is reported as sounds.
         Summary = _set is null ? "" : _category.Category switch
         {
-            SetCategory.Styles => Loc.F("{0} of {1} styles", shown, Items.Count),
-            SetCategory.Keyboards => Loc.F("{0} of {1} keyboard sets", shown, Items.Count),
-            SetCategory.Pads => Loc.F("{0} of {1} pads", shown, Items.Count),
+            SetCategory.Style => Loc.F("{0} of {1} styles", shown, Items.Count),
+            SetCategory.Performance => Loc.F("{0} of {1} keyboard sets", shown, Items.Count),
+            SetCategory.Pad => Loc.F("{0} of {1} pads", shown, Items.Count),
             _ => Loc.F("{0} of {1} sounds", shown, Items.Count),
         };
     }

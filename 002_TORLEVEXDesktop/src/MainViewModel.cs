@@ -44,6 +44,8 @@ public sealed class MainViewModel : Observable
             new NavItem("Copy", Copy, null),
             new NavItem("Convert Pa4X → Pa5X", Convert, null),
             new NavItem("Report", Report, null),
+            new NavItem("Memory", Memory),
+            new NavItem("Fix sounds", Remap),
         };
         _currentNav = Nav[0];
         _currentNav.IsCurrent = true;

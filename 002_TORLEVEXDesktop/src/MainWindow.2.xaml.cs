@@ -86,7 +86,7 @@ public partial class MainWindow : Window
 
     private void OnToggleTheme(object sender, RoutedEventArgs e)
     {
-        AppTheme.Apply(!AppTheme.IsDark, saveIt: true);
+        AppTheme.Apply(!AppTheme.IsDark, remember: true);
         ShowThemeButton();
     }
 

@@ -31,4 +31,35 @@ public static class PictureLoader
             return null;   // another program holds the clipboard
         }
     }
+
+    /// <summary>
+    /// The picture as it is when it fits <paramref name="maxBytes"/>, else re-encoded as JPEG at the
+    /// first width and quality that fits; null when none does or the bytes are no picture.
+    /// </summary>
+    public static byte[]? Fit(byte[] picture, int maxBytes)
+    {
+        if (picture.Length <= maxBytes) return picture;
+        try
+        {
+            BitmapSource source = BitmapFrame.Create(new MemoryStream(picture), BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+            // Widths above the picture's own are skipped: making it larger never makes it smaller.
+            foreach (var width in Widths.Where(w => w <= source.PixelWidth).DefaultIfEmpty(source.PixelWidth))
+            {
+                var scale = (double)width / source.PixelWidth;
+                var scaled = new TransformedBitmap(source, new System.Windows.Media.ScaleTransform(scale, scale));
+                foreach (var quality in Qualities)
+                {
+                    var encoder = new JpegBitmapEncoder { QualityLevel = quality };
+                    encoder.Frames.Add(BitmapFrame.Create(scaled));
+                    using var ms = new MemoryStream();
+                    encoder.Save(ms);
+                    if (ms.Length <= maxBytes) return ms.ToArray();
+                }
+            }
+        }
+        catch (Exception e) when (e is NotSupportedException or FileFormatException or ArgumentException)
+        {
+        }
+        return null;
+    }
 }

@@ -121,9 +121,9 @@ public sealed class RemapVm : PageVm
     }
 
     private RemapScopes Scopes =>
-        (Styles ? RemapScopes.Styles : 0)
-        | (KeyboardSets ? RemapScopes.KeyboardSets : 0)
-        | (Pads ? RemapScopes.Pads : 0);
+        (Styles ? RemapScopes.Style : 0)
+        | (KeyboardSets ? RemapScopes.Performance : 0)
+        | (Pads ? RemapScopes.Pad : 0);
 
     public bool Styles
     {
@@ -173,7 +173,7 @@ public sealed class RemapVm : PageVm
                 Func<SoundRef, (string Name, HealthStatus Health, string Detail)> describe = SoundUsageReport.Describer(set.Root);
                 // Usage is counted across all three places regardless of the ticks, most-used
                 // sound first.
-                List<UsageRow> list = RemapService.Usage(set, RemapScopes.Styles | RemapScopes.KeyboardSets | RemapScopes.Pads)
+                List<UsageRow> list = RemapService.Usage(set, RemapScopes.Style | RemapScopes.Performance | RemapScopes.Pad)
                     .OrderByDescending(kv => kv.Value)
                     .Select(kv => new UsageRow(kv.Key.ToString(), describe(kv.Key).Name, kv.Value))
                     .ToList();

@@ -141,7 +141,7 @@ namespace TORLEVEX.Desktop
         public string EmptyNote => _set is null ? Loc.X(IsTarget ? "No set here yet: Load SET… or New set…" : "Load a second set to take things from it (Load SET…).") : Banks.Count == 0
             ? (IsSolmerexLayout && NewSetService.HasFolderBanks(_category)
                 ? Loc.F("This set has no {0} bank yet. {1}", KindWord(_category), IsTarget ? Loc.X("+ New bank makes one (in a set this program made).") : "")
-                : (IsSolmerexLayout && _category == SetCategory.Sounds
+                : (IsSolmerexLayout && _category == SetCategory.Sound
                     ? Loc.X("This set has no sound bank yet: drag a sound from the source onto one of its banks (load a Pa5X set as source).")
                     : Loc.F("This set has no {0} bank file: there is no box to show (the program does not create bank files in a .SET).", KindWord(_category))))
             : "";
@@ -149,9 +149,9 @@ namespace TORLEVEX.Desktop
 
         public static string KindWord(SetCategory category) => Loc.X(category switch
         {
-            SetCategory.Styles => "style",
-            SetCategory.Combinations => "keyboard set",
-            SetCategory.Pads => "pad",
+            SetCategory.Style => "style",
+            SetCategory.Performance => "keyboard set",
+            SetCategory.Pad => "pad",
             _ => "sound"
         });
 
@@ -186,7 +186,7 @@ namespace TORLEVEX.Desktop
 
         // --- память сэмплов --------------------------------------------------
         public IReadOnlyList<KeyboardModelProfile> RamModels { get; } = KeyboardModelRegistry.AllProfiles
-            .Where(p => p.RamMbFor() is > 0).ToList();
+            .Where(p => p.RamMbFor(null) is > 0).ToList();
 
         KeyboardModelProfile? _ramModel;
         bool _ramKnown;
@@ -626,8 +626,8 @@ namespace TORLEVEX.Desktop
 
         static readonly IReadOnlyList<CategoryChoice> AllCategories = new CategoryChoice[]
         {
-            new(SetCategory.Styles, "Styles"), new(SetCategory.Combinations, "Keyboard sets"),
-            new(SetCategory.Pads, "Pads"), new(SetCategory.Sounds, "Sounds")
+            new(SetCategory.Style, "Styles"), new(SetCategory.Performance, "Keyboard sets"),
+            new(SetCategory.Pad, "Pads"), new(SetCategory.Sound, "Sounds")
         };
 
         void LoadBanks()
@@ -643,10 +643,10 @@ namespace TORLEVEX.Desktop
                 }
                 // Sound places without a bank file yet are shown as placeholder rows with 128
                 // slots and 0 used.
-                if (solmerex && _category == SetCategory.Sounds)
+                if (solmerex && _category == SetCategory.Sound)
                     foreach (string place in _places.Where(p => Banks.All(b => !string.Equals(b.Rel, p, StringComparison.OrdinalIgnoreCase))))
-                        Banks.Add(new BankRow(Path.GetFileName(place), place, 128, 0, SolmerexShortName(Path.GetFileName(place), _category), IsPlace: true));
-                if (solmerex && _category == SetCategory.Sounds)
+                        Banks.Add(new BankRow(Path.GetFileName(place), place, 128, 0, SolmerexShortName(Path.GetFileName(place), _category), isPlace: true));
+                if (solmerex && _category == SetCategory.Sound)
                 {
                     // Sorting comes after the placeholders are added so they take their place by
                     // title among real banks.
@@ -681,7 +681,7 @@ namespace TORLEVEX.Desktop
 
         static string SolmerexShortName(string file, SetCategory category)
         {
-            if (category != SetCategory.Sounds) return file;
+            if (category != SetCategory.Sound) return file;
             string stem = Path.GetFileNameWithoutExtension(file);
             // "USERDK02" gives "DK 2" and "USER05" gives "USER 5". Other categories keep the full
             // file name with its extension.

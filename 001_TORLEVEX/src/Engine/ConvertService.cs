@@ -97,7 +97,7 @@ public static class ConvertService
         try
         {
             return SolmerexToPa4x.Convert(inspection.ResolvedRoot, outputFolder, new SolmerexToPa4xOptions(
-                DriveCapacity: 1610612736, CopyReferencedLibraryFiles: copyLibrary));
+                MaxPcmBytes: 1610612736, CopyLibrary: copyLibrary));
         }
         catch
         {

@@ -1,6 +1,3 @@
-using TORLEVEX.Core.AppModel;
-using TORLEVEX.Core.FormatConversion;
-
 namespace TORLEVEX.Engine;
 
 /// <summary>How a detected keyboard model compares with the one the user specified.</summary>

@@ -1,4 +1,3 @@
-using TORLEVEX.Core.Bank;
 using TORLEVEX.Core.Catalog;
 using TORLEVEX.Core.Editing;
 

@@ -1,7 +1,5 @@
 using TORLEVEX.Core.Catalog;
 using TORLEVEX.Core.Editing;
-using TORLEVEX.Core.Paths;
-using TORLEVEX.Core.Sets;
 namespace TORLEVEX.Engine;
 
 /// <summary>Edit actions over a SET, each with its own plan.</summary>

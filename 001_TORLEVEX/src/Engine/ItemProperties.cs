@@ -1,5 +1,4 @@
 using TORLEVEX.Core.Catalog;
-using TORLEVEX.Core.Sets;
 namespace TORLEVEX.Engine;
 
 public sealed record PropertyRow(string Section, string Label, string Value);

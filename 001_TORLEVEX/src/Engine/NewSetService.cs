@@ -75,6 +75,11 @@ public static class NewSetService {
     public static string CreatePa5x(string folder, string name) {
         // Without a licence this throws before any check or folder is made.
         TORLEVEX.Engine.Licensing.LicenceGate.EnsureLicensed();
+        return CreatePa5xLicensed(folder, name);
+    }
+
+    // The creation itself, run right after CreatePa5x's licence check.
+    internal static string CreatePa5xLicensed(string folder, string name) {
         // NameProblem runs first so its message wins. FolderProblem checks the name again but only
         // to skip its target check.
         string? problem = NameProblem(name) ?? FolderProblem(folder, name);
@@ -140,6 +145,11 @@ public static class NewSetService {
     /// <summary>Adds an empty folder bank to the set; returns its path relative to the set.</summary>
     public static string AddBank(OpenedSet set, SetCategory category, Func<string, bool> isOwnOutput) {
         TORLEVEX.Engine.Licensing.LicenceGate.EnsureLicensed();
+        return AddBankLicensed(set, category, isOwnOutput);
+    }
+
+    // The new bank itself, made right after AddBank's licence check.
+    internal static string AddBankLicensed(OpenedSet set, SetCategory category, Func<string, bool> isOwnOutput) {
         ArgumentNullException.ThrowIfNull(isOwnOutput);
         string? refusal = AddBankRefusal(set, category, isOwnOutput);
         if (refusal != null) throw new InvalidOperationException(refusal);
@@ -196,7 +206,7 @@ public sealed record SetItem(
 public sealed class OpenedSet {
     private readonly Lazy<SetHealth> _health;
 
-    private OpenedSet(SetCatalog catalog) {
+    internal OpenedSet(SetCatalog catalog) {
         Catalog = catalog;
         Summary = TORLEVEX.Core.Explorer.SetSummary.FromCatalog(catalog);
         Model = TORLEVEX.Core.KeyboardModel.KeyboardModelDetector.DetectFromSetFolder(catalog.RootPath);

@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using TORLEVEX.Core.Catalog;
+using TORLEVEX.Core.Format.Korf;
 using TORLEVEX.Core.KeyboardModel;
 
 namespace TORLEVEX.Engine;
@@ -102,9 +103,9 @@ public static class SetRecognizer
                 RecognitionBasis.FromStructure, "PA5X: a SOLMEREX folder layout, please check");
         }
 
-        // Any format other than Legacy points at the newer generation, and Legacy at the older
+        // Any format other than Fixed24 points at the newer generation, and Fixed24 at the older
         // one.
-        if (style.Format != CatalogFormat.Legacy)
+        if (style.Format != KorfIndexFormat.Fixed24)
         {
             return new SetRecognition(KeyboardModelRegistry.FindProfile("PA4X"),
                 RecognitionBasis.FromStructure, "Newer Pa layout (Pa4X / Pa700 / Pa900 / Pa1000): first guess PA4X, choose yours");

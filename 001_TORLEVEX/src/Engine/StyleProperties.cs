@@ -99,7 +99,7 @@ public sealed class StyleProperties {
     /// supported variation when that one is not among them.</summary>
     public int DefaultVariation(int element) {
         var variations = ChordVariations(element);
-        var byRecord = _seq.SelectPlaylist(element, forFill: false);
+        var byRecord = _seq.SelectPlaylist(element, minor: false);
         // When no playlist carries a slot, the list is empty and this returns 0.
         return variations.Contains(byRecord) ? byRecord : variations.FirstOrDefault();
     }
@@ -187,7 +187,7 @@ public sealed class StyleProperties {
         // Each slot needs the table entry at 2 + 2·slot, so a table of length 6 allows slots 0 and
         // 1 only.
         for (var slot = 0; slot < list.SlotCount && 2 + 2 * slot < list.Table.Length; slot++) {
-            var track = list.Slot(slot).track;
+            var track = list.Slot(slot).Track;
             // Slot patterns are stored 1-based. A 0, or a slot past the list, gives -1, which
             // means no pattern.
             var p = first + slot < _seq.SlotPatterns.Count ? _seq.SlotPatterns[first + slot] - 1 : -1;
@@ -241,7 +241,7 @@ internal static class StyleFile {
             var doc = Core.Format.Korf.KorfDocument.Load(bank.FilePath);
             // A slot with no style data raises InvalidOperationException, which is rewrapped
             // below.
-            var item = doc.Items.First(i => i.Kind == KorfSlot.StyleDataTrack && i.Slot == style.Slot);
+            var item = doc.Items.First(i => i.Kind == KorfKind.Style && i.Slot == style.Slot);
             // Checked before parsing. This StylePlayException is outside the filter below, so it
             // reaches the caller with its own message.
             if (Core.Format.Sound.KorgPcmDecoder.IsEncrypted(item))
@@ -250,7 +250,7 @@ internal static class StyleFile {
 
             var parsed = StyleSequence.Parse(item.Decode());
             int? tempo = null;
-            var settings = doc.Items.FirstOrDefault(i => i.Kind == KorfSlot.StyleSetup && i.Slot == style.Slot);
+            var settings = doc.Items.FirstOrDefault(i => i.Kind == KorfKind.StyleHeader && i.Slot == style.Slot);
             if (settings != null) {
                 try {
                     var native = NativeStyleSettings.Read(settings.BlockType, settings.Decode());
@@ -267,3 +267,19 @@ internal static class StyleFile {
         }
     }
 }
+
+/// <summary>One element (section) of a style as the properties view lists it.</summary>
+public sealed record StylePropsElement(int Index, string Name, bool Playable);
+
+/// <summary>One band of sections (Intro, Variation, Fill, Ending).</summary>
+public sealed record StylePropsGroup(string Key, IReadOnlyList<StylePropsElement> Items);
+
+/// <summary>One of a variation's eight tracks: its sound, levels, chord and whether it plays.</summary>
+public sealed record StylePropsTrack(int Track, string Name, string Type, int Msb, int Lsb, int Program,
+    int Volume, int Expression, string SoundName, string? Key, bool Played) {
+    /// <summary>The bank the sound is played from (see <see cref="StyleProperties.BankLabel"/>).</summary>
+    public string Bank => StyleProperties.BankLabel(Msb, Lsb);
+}
+
+/// <summary>A variation's time signature and length in bars; <c>Estimated</c> when the bar was guessed.</summary>
+public sealed record StylePropsMeter(string Signature, int Bars, bool Estimated);

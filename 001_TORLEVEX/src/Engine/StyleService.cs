@@ -21,9 +21,9 @@ public static class StyleWriteService {
         try {
             var path = Path.Combine(set.Root, style.BankRel);
             if (!File.Exists(path)) return null;
-            var item = KorfDocument.Load(path).Items.FirstOrDefault(i => i.Kind == KorfSlot.StyleSetup && i.Slot == style.Slot);
+            var item = KorfDocument.Load(path).Items.FirstOrDefault(i => i.Kind == KorfKind.StyleHeader && i.Slot == style.Slot);
             if (item is null) return null;
-            var rows = MixWrite.Read(nativeStyle: true, item.Decode());
+            var rows = MixWrite.Read(style: true, item.Decode());
             // The record counts only when it has exactly eight rows and no row has a negative
             // second value. Otherwise the defaults apply.
             return rows.Length == 8 && rows.All(r => r.Item2 >= 0)
@@ -38,7 +38,7 @@ public static class StyleWriteService {
         // The licence is checked before anything is written.
         LicenceGate.EnsureLicensed();
         return WriteGuard.Run(
-            o => MixWrite.Apply(set.Root, style.BankRel, style.Slot, nativeStyle: true, volumes, o),
+            o => MixWrite.Apply(set.Root, style.BankRel, style.Slot, style: true, volumes, o),
             outputParent, null, new[] { set.Root });
     }
 

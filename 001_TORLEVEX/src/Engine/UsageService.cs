@@ -68,7 +68,7 @@ public static class UsageService
                 .Where(t => t.Length > 0).Distinct().Take(4));
             // Programs are stored from zero and shown from one.
             uses.Add(new SoundUse(group.Key.Item1, group.Key.Item2 + 1,
-                name ?? "(not in this set)", Missing: name is null, Caution: false, At: placesIn));
+                name ?? "(not in this set)", Missing: name is null, Unsure: false, UsedIn: placesIn));
         }
         return new ItemUsage(true, uses, null);
     }

@@ -28,7 +28,7 @@ public sealed class AudioEngine : IDisposable
         _out = new WaveOut(device, Synth.Render);
         // A negative device means the Windows default. An index missing from the list gives an
         // empty name.
-        DeviceName = device >= 0 ? WaveOut.Devices().FirstOrDefault(d => d.Device == device).Name ?? "" : Loc.T("Windows varsayılanı");
+        DeviceName = device >= 0 ? WaveOut.Devices().FirstOrDefault(d => d.Id == device).Name ?? "" : Loc.T("Windows varsayılanı");
         AppLog.Info("audio", $"device {device} '{DeviceName}'" + (Error == null ? "" : " error: " + Error));
     }
 

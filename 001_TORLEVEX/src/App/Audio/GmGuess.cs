@@ -42,7 +42,7 @@ public static class GmGuess
     /// and prestored flag.
     /// </summary>
     public static int DrumKit(
-        int msb, int lsb, int program, string? model,
+        int msb, int lsb, int program, string? model = null,
         int? orientalKit = null, bool? setCarriesSound = null)
         => StyleSoundMap.Kit(model, msb, lsb, program, orientalKit, setCarriesSound).Program;
 

@@ -23,6 +23,14 @@ public static class MidiFileExport
     {
         drumKit ??= (msb, lsb, prog) => GmGuess.DrumKit(msb, lsb, prog);
         LicenceGate.EnsureLicensed();
+        return WriteLicensed(path, seq, elements, tempo, root, minor, gmProgram, title, drumKit);
+    }
+
+    /// <summary>The body of <see cref="Write"/>, run once the licence check has passed.</summary>
+    internal static Result WriteLicensed(
+        string path, StyleSequence seq, IReadOnlyList<int> elements, int tempo, int root,
+        bool minor, Func<int, int, int, int, int> gmProgram, string title, Func<int, int, int, int> drumKit)
+    {
         const int Ppq = 384;
         var tracks = new List<List<(int Tick, byte[] Data)>>();
         for (int i = 0; i < 9; i++) tracks.Add([]);

@@ -5,10 +5,7 @@ using System.Linq;
 using System.Threading;
 using TORLEVEX.Core.Playback;
 using TORLEVEX.Core.Format.Sound;
-using TORLEVEX.Core.Resolution;
-using TORLEVEX.Core.Service;
 using TORLEVEX.App.Sampling;
-using TORLEVEX.App.Synthesis;
 
 namespace TORLEVEX.App.Audio;
 
@@ -202,7 +199,7 @@ public sealed partial class SampleSynth
     /// </summary>
     private double AppliedMaster { get => _master / UnityMaster; }
     public int ActiveVoices { get; private set; }
-    public void SetPart(int part, bool drum, int msb, int lsb, int program, int volume, Func<int> gmProgram)
+    public void SetPart(int part, bool drum, int msb, int lsb, int program, int volume, Func<int>? gmProgram = null)
     {
         lock (_partLock)
         {
@@ -220,7 +217,8 @@ public sealed partial class SampleSynth
             current.Msb = msb;
             current.Lsb = lsb;
             current.Program = program;
-            current.Gm = gmProgram;
+            // Without a caller's guess the GM stand-in is the sound's own mapping.
+            current.Gm = gmProgram ?? (() => GmGuess.ForSound(part, msb, lsb, program, ""));
             current.HasSound = true;
             // 100 maps to about 0.787, the same as the default.
             current.Volume = Math.Clamp(volume, 0, 127) / 127.0;

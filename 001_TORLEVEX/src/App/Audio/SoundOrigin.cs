@@ -1,7 +1,4 @@
 using TORLEVEX.Core.Catalog;
-using TORLEVEX.Core.Data;
-using TORLEVEX.Core.Fs;
-using TORLEVEX.Core.Paths;
 
 namespace TORLEVEX.App.Audio;
 
@@ -17,5 +14,7 @@ public enum SoundOrigin
     /// waveforms are themselves unmistakable stand-ins; intro fade/continuation
     /// details remain outside the certified asset.</summary>
     RomSourcePilot,
-    NativeOscillatorPreview
+    NativeOscillatorPreview,
+    /// <summary>A pilot source still under test: it plays, but is not yet verified.</summary>
+    Experimental
 }

@@ -93,7 +93,7 @@ public sealed class SoundResolver : IDisposable
     private readonly Dictionary<string, KorfDocument?> _pcg = new(StringComparer.OrdinalIgnoreCase);
     private readonly object _lock = new();
 
-    public SoundResolver(string setRoot, DlsBank? dls, Pa700Captures? captures = null,
+    public SoundResolver(string setRoot, DlsBank? dls = null, Pa700Captures? captures = null,
         string captureModel = "", bool allowGmFallback = false, Sf2Bank? soundFont = null)
     {
         _setRoot = setRoot;
@@ -131,7 +131,7 @@ public sealed class SoundResolver : IDisposable
                     s.Pcm.Loops ? s.Pcm.LoopStart : -1,
                     s.Pcm.Loops ? s.Pcm.LoopEnd - s.Pcm.LoopStart + 1 : 0,
                     s.Gain, (drum || s.Drum) && !s.Pcm.Loops,
-                    TrackOnly: true, Right: s.Pcm.Right)).ToList();
+                    FromSet: true, Right: s.Pcm.Right)).ToList();
         }
         // The factory-drum, PCG and native caches are plain dictionaries, so resolution is
         // serialized here. UserProgram takes this same lock again, which Monitor allows.
@@ -209,7 +209,7 @@ public sealed class SoundResolver : IDisposable
                 _pcg[file] = doc;
             }
             // The first Program item with this slot wins. Other item kinds are ignored.
-            return doc?.Items.FirstOrDefault(i => i.Kind == ItemKind.Program && i.Slot == prog);
+            return doc?.Items.FirstOrDefault(i => i.Kind == KorfKind.Sound && i.Slot == prog);
         }
     }
 
@@ -252,7 +252,7 @@ public sealed class SoundResolver : IDisposable
                 // A user PCM kit row plays its own sample with the kit's pan.
                 case SamplePreview.KitKey.Sample:
                     return [new VoiceSource(leftv.Left, leftv.Rate, 0, -1, 0, 1, true,
-                        TrackOnly: true, Right: leftv.Right, Pan: _preview.DrumPan(item, key, velocity))];
+                        FromSet: true, Right: leftv.Right, Pan: _preview.DrumPan(item, key, velocity))];
                 // A factory ROM row has no user PCM: the GM stand-in is used, on
                 // the mapped key when the model's drum map covers it.
                 case SamplePreview.KitKey.Factory:
@@ -293,7 +293,7 @@ public sealed class SoundResolver : IDisposable
         // Layers sum at equal power.
         var gain = layers.Count > 1 ? 1 / Math.Sqrt(layers.Count) : 1;
         return layers.Select(s => new VoiceSource(s.Pcm, s.Rate, key - s.RootKey,
-            s.LoopStart, s.LoopLength, gain, false, TrackOnly: true, Right: s.Right, Layer: s.Layer)).ToList();
+            s.LoopStart, s.LoopLength, gain, false, FromSet: true, Right: s.Right, Layer: s.Layer)).ToList();
     }
 
     /// <summary>Names of the user layers that would sound on this melodic program
@@ -363,8 +363,8 @@ public sealed class SoundResolver : IDisposable
         double extra = (key - w.UnityNote) * v.ScaleTuning / 100.0 - w.FineTune / 100.0;
         return new VoiceSource(w.Pcm, w.Rate, extra,
             w.LoopStart, w.LoopLength, gain, drum && !loop, Right: v.Right,
-            ReleaseMs: v.ReleaseMs, SoundFontLoop: loop,
-            Pan: v.Pan, ExclusiveClass: drum ? v.ExclusiveClass : 0);
+            ReleaseMs: v.ReleaseMs, WrapLoopBoundary: loop,
+            Pan: v.Pan, ExclusiveGroup: drum ? v.ExclusiveClass : 0);
     }
 
     /// <summary>What this address would actually sound like, and why. Uses the

@@ -334,7 +334,7 @@ public sealed class StylePlayerEngine(IStyleOutput output) : IDisposable
                 double ms = sw.Elapsed.TotalMilliseconds;
                 double prev = pos;
                 // Tempo is read on every pass, so tap-tempo changes take effect mid-element.
-                pos += (ms - lastMs) * Tempo * StyleSequence.TicksPerQuarter / 60000.0;
+                pos += (ms - lastMs) * Tempo * StyleSequence.Ppq / 60000.0;
                 lastMs = ms;
                 bool switchingVariations;
                 lock (_lock) switchingVariations = _queued >= 0 && _queued != current;

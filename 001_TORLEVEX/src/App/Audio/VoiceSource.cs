@@ -37,7 +37,7 @@ public sealed record VoiceSource(
     int LoopLength,
     double Gain,
     bool OneShot,
-    bool FromSet,
+    bool FromSet = false,
     short[] Right = null,
     bool CapturedDynamics = false,
     int CapturedReleaseStart = -1,

@@ -164,7 +164,7 @@ public sealed class CapturedLibrary
             // is applied.
             voice = new VoiceSource(mono.Mono, region.Format.SampleRate, region.Preset.OneShot ? 0 : key - region.Root, loop,
                 loop >= 0 ? checked((int)(region.LoopEnd - region.LoopStart)) - fade : 0, Math.Pow(10, CapturedPlaybackLevels.GainDb(_root, _planHash, region.Preset.Id) / 20.0) * VelocityGain.At(region.GainCurve, velocity), region.Preset.OneShot, true, mono.Right,
-                RightChannel: true, ReleaseFrame: region.ReleaseFrame >= region.StartFrame && region.ReleaseFrame < region.EndFrame ? checked((int)(region.ReleaseFrame - region.StartFrame)) : -1);
+                CapturedDynamics: true, CapturedReleaseStart: region.ReleaseFrame >= region.StartFrame && region.ReleaseFrame < region.EndFrame ? checked((int)(region.ReleaseFrame - region.StartFrame)) : -1);
             // Playback loops from after the blended fade, and the loop length above already
             // excludes the fade frames.
             if (loop >= 0) voice = voice with { LoopStart = loop + fade };

@@ -1,4 +1,3 @@
-using TORLEVEX.Core.Raw;
 using TORLEVEX.Core.Sampling;
 using WaveFormat = NAudio.Wave.WaveFormat;
 

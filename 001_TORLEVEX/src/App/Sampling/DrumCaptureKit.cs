@@ -20,7 +20,7 @@ public sealed class DrumCaptureKit
     public required string ManifestHash { get; init; }
     public required string BankFile { get; init; }
     public required DrumSelector[] Selectors { get; init; }
-    public string SetName => Component == DrumCaptureComponent.Source ? "DRUMSOURCE1658.SET" : "DRUMAMB1658.SET";
+    public string SetName => Component == DrumCaptureComponent.Dry ? "DRUMSOURCE1658.SET" : "DRUMAMB1658.SET";
 
     public static DrumCaptureKit Open(string folder, string model, DrumCaptureComponent component)
     {
@@ -31,7 +31,7 @@ public sealed class DrumCaptureKit
         var root = document.RootElement;
         if (root.GetProperty("model").GetString() != model)
             throw new InvalidDataException("Drum selector belongs to another PA model.");
-        var expected = component == DrumCaptureComponent.Source ? "pa700-drum-rom" : "pa700-drum-rom-ambience";
+        var expected = component == DrumCaptureComponent.Dry ? "pa700-drum-rom" : "pa700-drum-rom-ambience";
         var rows = root.GetProperty("selectors").EnumerateArray().ToArray();
         // Every row must name the same component and velocity 127, so one manifest cannot mix
         // source and ambience selectors.
@@ -45,7 +45,7 @@ public sealed class DrumCaptureKit
             throw new InvalidDataException("Drum ID/key mapping is incomplete or changed.");
         string bank = Path.Combine(folder, "DRUM-CANDIDATE.SET", "SOUND", "USERDK01.PCG");
         string hash = CaptureSessionStore.Checksum(bank);
-        string verified = component == DrumCaptureComponent.Source
+        string verified = component == DrumCaptureComponent.Dry
             ? "946A26B7445B2AAD2DAB1A1256891A47872687C4C74B827682FA1B38F3958F7F"
             : "CE1AE47CC572CA84E17A11BC92ED3076AC1B72BDF888A91233E9F093F2584951";
         // The bank must match both the manifest's hash and the fixed hash for this component, so

@@ -30,7 +30,7 @@ public sealed class Pa700MixedSourcePilot
     public static Pa700MixedSourcePilot? OpenConfigured(string root,RomSourcePilotLibrary? rom)
     {
         if (rom is null)return null;
-        string path=Path.Combine(AppSettings.DataRoot(),"mixed-source-pilot.json");
+        string path=Path.Combine(AppSettings.DataRoot(Environment.SpecialFolder.LocalApplicationData),"mixed-source-pilot.json");
         if (!File.Exists(path))return null;
         try
         {

@@ -62,7 +62,7 @@ public sealed record RomBatchQueue(int Version, string Batch, RomLibrarySize Siz
             : Contains("noise pad") || label is "noise1" or "noise2"
             ? RomCaptureFamily.PadOrganSimpleSynth
             : Contains("noise", "breath")
-            ? RomCaptureFamily.NoiseBreathTransient
+            ? RomCaptureFamily.NoiseEffect
             : Contains("e.piano", "e. piano", "electric piano", "epiano", "e.grand",
             "electric grand", "rhodes", "wurli", "wurly", "dx piano", "fm piano",
             "piano m1", "m1 piano", "digital piano", "clav")
@@ -137,7 +137,7 @@ public sealed record RomBatchQueue(int Version, string Batch, RomLibrarySize Siz
                     revisions[i] = RomRevisionStore.Prepare(kit, batch,
                         int.Parse(request.Plan.Presets[0].Id[22..]), profile.Family,
                         profile.FirstRoot, profile.LastRoot, profile.MaximumGapHalfSteps,
-                        size != RomLibrarySize.Normal, baseLibrary, archives);
+                        size != RomLibrarySize.Eco, baseLibrary, archives);
                     progress?.Invoke(i + 1, revisions.Length, request.Plan.Presets[0].Name);
                 }
             }
@@ -170,7 +170,7 @@ public sealed record RomBatchQueue(int Version, string Batch, RomLibrarySize Siz
             int root = int.Parse(preset.Id[22..], System.Globalization.CultureInfo.InvariantCulture);
             revisionPaths.Add(RomRevisionStore.Prepare(kit, batch, root, profile.Family,
                 profile.FirstRoot, profile.LastRoot, profile.MaximumGapHalfSteps,
-                size != RomLibrarySize.Normal, baseSnapshot, archivesToReuse));
+                size != RomLibrarySize.Eco, baseSnapshot, archivesToReuse));
             // The checkpoint is rewritten after every preset, so a pause or crash loses at most
             // the preset in progress.
             CaptureSessionStore.AtomicJson(checkpoint,
@@ -224,7 +224,7 @@ public sealed record RomBatchQueue(int Version, string Batch, RomLibrarySize Siz
                 request.Family != profile.Family || request.Roots[0] != profile.FirstRoot ||
                 request.Roots[^1] != profile.LastRoot ||
                 request.Roots.Zip(request.Roots.Skip(1)).Any(gap => gap.Second - gap.First > profile.MaximumGapHalfSteps) ||
-                request.ExplicitQualityUpgrade != (size != RomLibrarySize.Normal))
+                request.ExplicitQualityUpgrade != (size != RomLibrarySize.Eco))
                 throw new InvalidDataException("Saved queue contains a different ROM or size plan.");
         }
         return queue;

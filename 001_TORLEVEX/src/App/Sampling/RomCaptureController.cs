@@ -192,7 +192,7 @@ public sealed class RomCaptureController
             var folder=Directory.GetParent(Path.GetDirectoryName(source.Receipt)!)!.FullName;
             var receipt=CaptureReceiptReader.ReadVerified(folder,Path.GetFileName(source.Receipt));
             var sourcePlan=CaptureSessionStore.ReadPlan(folder).Source;
-            var prefix=request.Component==DrumComponent.Dry?"drum-rom-dry-":"drum-rom-ambience-";
+            var prefix=request.Component==DrumCaptureComponent.Dry?"drum-rom-dry-":"drum-rom-ambience-";
             // Drum ids are Program*128+Note within 0..1657. For example, program 3 note 36 gives
             // 420. Clipped, release-capped or channel-missing sources are rejected.
             if(source.Id is<0 or>1657||sourcePlan.Model!=request.Model||!sourcePlan.CatalogVersion.StartsWith(prefix,StringComparison.Ordinal)||receipt.Take.Preset.Program*128+receipt.Take.Note!=source.Id||receipt.Sha256!=source.Sha256||CaptureSessionStore.ResolveFile(folder,receipt.File)!=Path.GetFullPath(source.Wav)||receipt.Analysis.ClippedSamples>0||receipt.Analysis.ReleaseCapped||receipt.Analysis.MissingChannel)
@@ -200,7 +200,7 @@ public sealed class RomCaptureController
         }
         var masters=Path.Combine(archive,"masters");
         var plan=CaptureSessionStore.ReadPlan(masters);
-        var prefixCheck=request.Component==DrumComponent.Dry?"drum-rom-dry-":"drum-rom-ambience-";
+        var prefixCheck=request.Component==DrumCaptureComponent.Dry?"drum-rom-dry-":"drum-rom-ambience-";
         // The plan must record the audio device with the ";inputs=1/2" suffix appended.
         if(plan.Source.Model!=request.Model||!plan.Source.CatalogVersion.StartsWith(prefixCheck,StringComparison.Ordinal)||plan.MidiDevice!=request.MidiName||plan.AudioDevice!=request.AudioIdentity+";inputs=1/2"||plan.Settings.MidiChannel!=request.MidiChannel)
             throw new InvalidDataException("Drum capture component or setup differs.");
@@ -224,7 +224,7 @@ public sealed class RomCaptureController
         CaptureSessionStore.AtomicJson(candidate,new
         {
             request.Model,
-            Kind=request.Component==DrumComponent.Dry?"drum-rom-dry":"drum-rom-ambience",GainApproved=false,
+            Kind=request.Component==DrumCaptureComponent.Dry?"drum-rom-dry":"drum-rom-ambience",GainApproved=false,
             Warning="Captured; review source identity and recording-level calibration before publishing. Existing playback index unchanged.",
             Sources=reused.Values.OrderBy(s=>s.Id).Select(s=>new{s.Id,s.Receipt,s.Wav,s.Sha256,s.HasDetectedSignal,s.Bytes,s.SessionGainDb})
         });

@@ -92,7 +92,7 @@ public sealed class RomSourcePilotLibrary
         Pa700ProgramProfile profile = default!;
         // Thanks to short-circuiting, profile is only read after TryRead has succeeded.
         bool template = data.Length == 511 && Pa700ProgramProfile.TryRead(program.BlockType,
-            data, captured: false, out profile) &&
+            data, drum: false, out profile) &&
             profile.Oscillators.Count == 1 && profile.Oscillators[0].HighBank == 0 &&
             (sbyte)data[381] is 0 or 7;
         if (!template || !TemplateHash(data).Equals(_document.TemplateSha256,

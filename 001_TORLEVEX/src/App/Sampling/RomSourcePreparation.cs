@@ -19,7 +19,7 @@ public static class RomSustainPreparation
         if (source.RomId < 0 || take.Note is < 0 or > 127)
             throw new ArgumentException("Invalid original source identity.");
         RomCaptureFamily family = RomBatchQueue.Profile(source.Name, RomLibrarySize.Eco).Family;
-        if (family is not (RomCaptureFamily.SustainedTonal or RomCaptureFamily.SustainedEnsemble
+        if (family is not (RomCaptureFamily.PadOrganSimpleSynth or RomCaptureFamily.StringsFluteBrassChoir
             or RomCaptureFamily.EvolvingPad))
             return new RomSustainProposal(source.RomId, take.Note, take.Sha256, null,
                 "Decay/noise/effect source: no automatic sustain loop.");

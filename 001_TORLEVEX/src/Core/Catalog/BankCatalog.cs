@@ -26,7 +26,7 @@ public sealed record SampleInfo(
     /// <summary>Bit depth implied by the encoding (16 PCM, 8 when compressed).</summary>
     public int Bits => Type switch
     {
-        SampleType.PcmNormal => 16,
+        SampleType.Normal => 16,
         SampleType.Compressed => 8,
         _ => 0,
     };

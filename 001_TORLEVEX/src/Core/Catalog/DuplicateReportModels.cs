@@ -11,7 +11,7 @@ namespace TORLEVEX.Core.Catalog
         string BankFile,
         int Slot,
         string Name,
-        string? ContentHash);
+        string? ContentHash = null);
 
     public sealed record DuplicateEntryGroup(
         SetCategory Category,

@@ -77,13 +77,13 @@ public sealed record SampleViewInfo(
         // no loop rather than guessed.
         var loopOk = header && s.LoopStart >= 0 && s.LoopEnd > s.LoopStart
                            && s.LoopEnd < s.Frames;
-        // Unknown without a header, None when the bounds do not fit. With 1000 frames, a loop of
-        // 0..999 is Whole and 0..500 is Sub.
+        // Unknown without a header, OutOfRange when the bounds do not fit. With 1000 frames, a loop of
+        // 0..999 is WholeSample and 0..500 is Inside.
         var kind = !header ? SampleLoopKind.Unknown
-                 : !loopOk ? SampleLoopKind.None
+                 : !loopOk ? SampleLoopKind.OutOfRange
                  : (s.LoopStart == 0 && s.LoopEnd == s.Frames - 1)
-                     ? SampleLoopKind.Whole
-                     : SampleLoopKind.Sub;
+                     ? SampleLoopKind.WholeSample
+                     : SampleLoopKind.Inside;
 
         // Rate and StoredBytes do not depend on the header flag. Casting RootKey to uint turns a
         // negative value into a huge one, so a single comparison rejects both negatives and keys

@@ -286,7 +286,7 @@ public sealed class SetCatalog
             format = index.Format;
             // Records with blank names are dropped.
             var records = index.Records.Where(r => !string.IsNullOrWhiteSpace(r.Name));
-            if (category == SetCategory.Pcm)
+            if (category == SetCategory.Style)
                 // only kind-2 records are listed
                 records = records.Where(r => r.Kind == 2);
 

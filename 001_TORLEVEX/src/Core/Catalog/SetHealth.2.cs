@@ -40,7 +40,7 @@ public sealed class SetHealth
     public UserBankMap BankMap { get; }
     public bool HasKmp { get; }
 
-    public bool IsPa800SoundLayout => BankMap.Layout is SoundBankLayout.Pa600Pa700 or SoundBankLayout.Pa600Pa700Sts;
+    public bool IsPa800SoundLayout => BankMap.Layout == SoundBankLayout.Pa800;
 
     public static SetHealth Build(SetCatalog catalog)
     {

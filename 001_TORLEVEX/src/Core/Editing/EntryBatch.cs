@@ -144,87 +144,93 @@ public static class EntryBatch
             return Fail(["OutputParent is required for NewFolder output."]);
         try
         {
-            // Sibling listings decided bank numbers and formats for new files, so an added or
-            // removed sibling invalidates the plan.
-            foreach ((string directory, string[] files) in plan.SiblingFiles)
-                if (!FilesIn(plan.Root, directory, plan.Category).SequenceEqual(files, StringComparer.OrdinalIgnoreCase))
-                    throw new InvalidDataException($"Bank siblings changed since planning: {directory}. Re-plan before applying.");
-            foreach ((string file, byte[]? before) in plan.Snapshots)
-            {
-                string path = Path.Combine(plan.Root, file);
-                // A null snapshot means the file was absent at planning and must still be absent;
-                // a folder at the path also counts as a change.
-                bool missing = Directory.Exists(path) || (before is null ? File.Exists(path) : !File.Exists(path) || !SameBytes(before, SetEditSession.ReadShared(path)));
-                if (missing) throw new InvalidDataException($"Bank changed since planning: {file}. Re-plan before applying.");
-            }
-
-            SetEditSession session = new(plan.Root);
-            Dictionary<string, KorfDocument> documents = new(StringComparer.OrdinalIgnoreCase);
-            foreach ((string file, BankState state) in plan.Banks)
-            {
-                KorfDocument document = session.OpenOrCreate(file, () => KorfDocument.CreateEmpty(state.Document.Format));
-                byte[]? before = plan.Snapshots[file];
-                // The opened document is reserialized and compared with the planning snapshot,
-                // which relies on Save reproducing the bytes it parsed.
-                if (before is not null && !SameBytes(before, document.Save())) throw new InvalidDataException($"Bank changed while opening: {file}. Re-plan before applying.");
-                if (plan.Snapshots[file] is null && document.Items.Count != 0) throw new InvalidDataException($"Target appeared while opening: {file}. Re-plan before applying.");
-                documents.Add(file, document);
-            }
-            // Items are captured from every source before any removal, so displaced entries keep
-            // their content after their slot is overwritten.
-            var transfer = plan.Operations.Select(o => (
-                From: o.From,
-                To: o.To,
-                Items: documents[o.From.BankFile].At(o.From.Slot).ToArray())).ToArray();
-            if (transfer.Any(o => o.Items.Length == 0)) throw new InvalidDataException("Source entry changed since planning.");
-
-            // All sources are removed before anything is placed, so a displaced entry's slot is
-            // already empty when its replacement arrives; placing in operation order would collide
-            // on swaps.
-            if (plan.Mode != EntryBatchMode.Copy)
-                foreach (var source in transfer)
-                {
-                    SetLayoutRules.RemoveSlot(documents[source.From.BankFile], source.From.Slot);
-                    foreach (KorfItem item in source.Items) session.Touch(source.From.BankFile, item.Kind, item.Slot);
-                }
-            foreach (var operation in transfer)
-            {
-                if (operation.To is null) continue;
-                KorfDocument targetDocument = documents[operation.To.BankFile];
-                // After the removals every target slot must be empty. Copy removes nothing, so
-                // this also catches a slot filled since planning.
-                if (targetDocument.IsSlotUsed(operation.To.Slot)) throw new InvalidDataException($"Ambiguous target collision: {Display(operation.To)}. Nothing was written.");
-                BankState target = plan.Banks[operation.To.BankFile];
-                KorfItem[] items = operation.Items.Select(i => i.WithBankSlot(target.Bank, (byte)operation.To.Slot)).ToArray();
-                if (plan.Category == SetCategory.Style)
-                {
-                    KorfItem style = items.Single(i => i.Kind == 2);
-                    KorfItem tempo = items.Single(i => i.Kind == 7);
-                    // In a grouped bank the style goes after the last style and its tempo goes at
-                    // the end, which keeps the grouped order.
-                    if (target.Grouped)
-                    {
-                        int lastStyle = targetDocument.Items.FindLastIndex(i => i.Kind == 2);
-                        targetDocument.Items.Insert(lastStyle + 1, style);
-                        targetDocument.Items.Add(tempo);
-                    }
-                    else SetLayoutRules.PutStyle(targetDocument, style, tempo);
-                }
-                else foreach (KorfItem item in items) SetLayoutRules.PutSingle(targetDocument, item);
-                foreach (KorfItem item in items) session.Touch(operation.To.BankFile, item.Kind, item.Slot);
-            }
-            // Only files this batch changed are removed when empty; an untouched empty bank stays.
-            foreach ((string file, KorfDocument document) in documents)
-                if (document.Items.Count == 0 && session.ChangedFiles.Contains(file, StringComparer.OrdinalIgnoreCase))
-                    session.RemoveFile(file);
-            foreach (string warning in plan.Warnings) session.Note("WARNING: " + warning);
-            foreach (string note in plan.Notes) session.Note(note);
-            return session.Commit(output);
+            return Stage(plan).Commit(output);
         }
         catch (Exception ex) when (IsInputError(ex) || ex is InvalidOperationException)
         {
             return Fail([ex.Message]);
         }
+    }
+
+    // The session Apply commits, with the batch staged; what it throws Apply reports as a failure.
+    internal static SetEditSession Stage(EntryBatchPlan plan)
+    {
+        // Sibling listings decided bank numbers and formats for new files, so an added or
+        // removed sibling invalidates the plan.
+        foreach ((string directory, string[] files) in plan.SiblingFiles)
+            if (!FilesIn(plan.Root, directory, plan.Category).SequenceEqual(files, StringComparer.OrdinalIgnoreCase))
+                throw new InvalidDataException($"Bank siblings changed since planning: {directory}. Re-plan before applying.");
+        foreach ((string file, byte[]? before) in plan.Snapshots)
+        {
+            string path = Path.Combine(plan.Root, file);
+            // A null snapshot means the file was absent at planning and must still be absent;
+            // a folder at the path also counts as a change.
+            bool missing = Directory.Exists(path) || (before is null ? File.Exists(path) : !File.Exists(path) || !SameBytes(before, SetEditSession.ReadShared(path)));
+            if (missing) throw new InvalidDataException($"Bank changed since planning: {file}. Re-plan before applying.");
+        }
+
+        SetEditSession session = new(plan.Root);
+        Dictionary<string, KorfDocument> documents = new(StringComparer.OrdinalIgnoreCase);
+        foreach ((string file, BankState state) in plan.Banks)
+        {
+            KorfDocument document = session.OpenOrCreate(file, () => KorfDocument.CreateEmpty(state.Document.Format));
+            byte[]? before = plan.Snapshots[file];
+            // The opened document is reserialized and compared with the planning snapshot,
+            // which relies on Save reproducing the bytes it parsed.
+            if (before is not null && !SameBytes(before, document.Save())) throw new InvalidDataException($"Bank changed while opening: {file}. Re-plan before applying.");
+            if (plan.Snapshots[file] is null && document.Items.Count != 0) throw new InvalidDataException($"Target appeared while opening: {file}. Re-plan before applying.");
+            documents.Add(file, document);
+        }
+        // Items are captured from every source before any removal, so displaced entries keep
+        // their content after their slot is overwritten.
+        var transfer = plan.Operations.Select(o => (
+            From: o.Source,
+            To: o.Target,
+            Items: documents[o.Source.BankFile].At(o.Source.Slot).ToArray())).ToArray();
+        if (transfer.Any(o => o.Items.Length == 0)) throw new InvalidDataException("Source entry changed since planning.");
+
+        // All sources are removed before anything is placed, so a displaced entry's slot is
+        // already empty when its replacement arrives; placing in operation order would collide
+        // on swaps.
+        if (plan.Mode != EntryBatchMode.Copy)
+            foreach (var source in transfer)
+            {
+                SetLayoutRules.RemoveSlot(documents[source.From.BankFile], source.From.Slot);
+                foreach (KorfItem item in source.Items) session.Touch(source.From.BankFile, item.Kind, item.Slot);
+            }
+        foreach (var operation in transfer)
+        {
+            if (operation.To is null) continue;
+            KorfDocument targetDocument = documents[operation.To.BankFile];
+            // After the removals every target slot must be empty. Copy removes nothing, so
+            // this also catches a slot filled since planning.
+            if (targetDocument.IsSlotUsed(operation.To.Slot)) throw new InvalidDataException($"Ambiguous target collision: {Display(operation.To)}. Nothing was written.");
+            BankState target = plan.Banks[operation.To.BankFile];
+            KorfItem[] items = operation.Items.Select(i => i.WithBankSlot(target.Bank, (byte)operation.To.Slot)).ToArray();
+            if (plan.Category == SetCategory.Style)
+            {
+                KorfItem style = items.Single(i => i.Kind == 2);
+                KorfItem tempo = items.Single(i => i.Kind == 7);
+                // In a grouped bank the style goes after the last style and its tempo goes at
+                // the end, which keeps the grouped order.
+                if (target.Grouped)
+                {
+                    int lastStyle = targetDocument.Items.FindLastIndex(i => i.Kind == 2);
+                    targetDocument.Items.Insert(lastStyle + 1, style);
+                    targetDocument.Items.Add(tempo);
+                }
+                else SetLayoutRules.PutStyle(targetDocument, style, tempo);
+            }
+            else foreach (KorfItem item in items) SetLayoutRules.PutSingle(targetDocument, item);
+            foreach (KorfItem item in items) session.Touch(operation.To.BankFile, item.Kind, item.Slot);
+        }
+        // Only files this batch changed are removed when empty; an untouched empty bank stays.
+        foreach ((string file, KorfDocument document) in documents)
+            if (document.Items.Count == 0 && session.ChangedFiles.Contains(file, StringComparer.OrdinalIgnoreCase))
+                session.RemoveFile(file);
+        foreach (string warning in plan.Warnings) session.Note("WARNING: " + warning);
+        foreach (string note in plan.Notes) session.Note(note);
+        return session;
     }
 
     private static string NormalizeBank(EntryBatchPlan plan, string bank)
@@ -237,9 +243,9 @@ public static class EntryBatch
         if (!SetEditSession.IsInside(full, plan.Root)) throw new InvalidDataException("Bank must be inside the same SET root.");
         string relative = Path.GetRelativePath(plan.Root, full);
         var layout = SetCatalog.Layout[plan.Category];
-        if (!Path.GetExtension(relative).Equals(layout.Extension, StringComparison.OrdinalIgnoreCase) ||
-            !layout.Directories.Contains(Path.GetDirectoryName(relative), StringComparer.OrdinalIgnoreCase))
-            throw new InvalidDataException($"{bank}: category requires {layout.Extension} bank files in {string.Join("/", layout.Directories)}.");
+        if (!Path.GetExtension(relative).Equals(layout.Ext, StringComparison.OrdinalIgnoreCase) ||
+            !layout.Folders.Contains(Path.GetDirectoryName(relative), StringComparer.OrdinalIgnoreCase))
+            throw new InvalidDataException($"{bank}: category requires {layout.Ext} bank files in {string.Join("/", layout.Folders)}.");
         if (Directory.Exists(full)) throw new InvalidDataException($"{relative}: folder banks are not supported; KORF files only.");
         return relative;
     }
@@ -378,7 +384,7 @@ public static class EntryBatch
         if (!Directory.Exists(path)) return [];
         // Listings are sorted without regard to case so that Apply can compare them element by
         // element.
-        return Directory.GetFiles(path, "*" + SetCatalog.Layout[category].Extension, Fs.Ci)
+        return Directory.GetFiles(path, "*" + SetCatalog.Layout[category].Ext, Fs.Ci)
             .Select(f => Path.GetRelativePath(root, f))
             .OrderBy(f => f, StringComparer.OrdinalIgnoreCase).ToArray();
     }

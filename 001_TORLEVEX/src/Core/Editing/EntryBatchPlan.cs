@@ -1,6 +1,6 @@
 namespace TORLEVEX.Core.Editing;
 
-public sealed record EntryBatchChange( EntryAddress Source, EntryAddress Target, string Name, string SwapsWith );
+public sealed record EntryBatchChange( EntryAddress Source, EntryAddress? Target, string Name, string? SwapsWith );
 
 /// <summary>
 /// Mengemas seluruh rencana batch: daftar perubahan, eror, peringatan, dan
@@ -42,7 +42,7 @@ public sealed class EntryBatchPlan
     /// Urutan operasi pada set, (source, target), sesuai urutan pemanggilan
     /// sehingga Apply dapat mensimulasi swap dan memperkirakan SwapsWith.
     /// </summary>
-    internal List<(EntryAddress Source, EntryAddress Target)> Operations { get; } = new();
+    internal List<(EntryAddress Source, EntryAddress? Target)> Operations { get; } = new();
 
     /// <summary>Map pakPathKecilCase → byte PAK sebelum diubah.</summary>
     internal Dictionary<string, byte[]> Snapshots { get; } = new( StringComparer.OrdinalIgnoreCase );

@@ -50,7 +50,12 @@ public static class EntryEdit
     }
 
     public static SetEditResult Rename(string root, string bankRel, int slot, string newName, OutputOptions output)
+        => StageRename(root, bankRel, slot, newName, out var session) ?? session!.Commit(output);
+
+    // The session Rename commits, with the new name staged; the refusal instead when there is none.
+    internal static SetEditResult? StageRename(string root, string bankRel, int slot, string newName, out SetEditSession? session)
     {
+        session = null;
         // The bank is a SOLMEREX folder when the path is a directory. Otherwise it is opened as a KORF
         // file.
         var solmerex = Directory.Exists(Path.Combine(root, bankRel));
@@ -62,13 +67,13 @@ public static class EntryEdit
             return Fail(reason);
         }
 
-        var session = new SetEditSession(root);
+        session = new SetEditSession(root);
         return solmerex
-            ? RenameSolmerex(session, root, bankRel, slot, newName, output)
-            : RenameKorf(session, bankRel, slot, newName, output);
+            ? RenameSolmerex(session, root, bankRel, slot, newName)
+            : RenameKorf(session, bankRel, slot, newName);
     }
 
-    private static SetEditResult RenameKorf(SetEditSession session, string bankRel, int slot, string newName, OutputOptions output)
+    private static SetEditResult? RenameKorf(SetEditSession session, string bankRel, int slot, string newName)
     {
         var doc = session.Open(bankRel) ?? throw new FileNotFoundException(bankRel);
         var indices = doc.Items
@@ -102,7 +107,7 @@ public static class EntryEdit
         }
 
         session.Note(Loc.T("Yeniden adlandırıldı: {0} #{1} '{2}' → '{3}'", bankRel, slot + 1, oldName, newName));
-        return session.Commit(output);
+        return null;
     }
 
     // Blok içindeki ad yalnızca eski adla gerçekten aynıysa değiştirilir: aynı konumda
@@ -142,7 +147,7 @@ public static class EntryEdit
     }
 
     // Dosya adındaki numara ve ayırıcı olduğu gibi korunur; yalnız ad kısmı değişir.
-    private static SetEditResult RenameSolmerex(SetEditSession session, string root, string bankRel, int slot, string newName, OutputOptions output)
+    private static SetEditResult? RenameSolmerex(SetEditSession session, string root, string bankRel, int slot, string newName)
     {
         // If two files share a number, the first one enumerated is used.
         var entry = SolmerexEntries(root, bankRel).FirstOrDefault(e => e.Slot == slot);
@@ -161,7 +166,7 @@ public static class EntryEdit
         session.RemoveRawFile(entry.Rel);
         session.PutRawFileFrom(newRel, Path.Combine(root, entry.Rel));
         session.Note(Loc.T("Yeniden adlandırıldı: {0} → {1}", entry.Rel, newRel));
-        return session.Commit(output);
+        return null;
     }
 
     public static SetEditResult Move(SetCategory category, string root, string bankRel, int from, int to, OutputOptions output)
@@ -365,7 +370,7 @@ public static class EntryEdit
             var style = items.FirstOrDefault(i => i.Kind == KorfKind.Style);
             if (header is not null && style is not null && items.Count == 2)
             {
-                SetLayoutRules.PutStyle(doc, header, style);
+                SetLayoutRules.PutStyle(doc, style, header);
             }
             else
             {

@@ -76,7 +76,7 @@ public static class EntryTransfer
         // Unlike SoundTransfer, sameBank here also requires the same bank file name.
         var sameBank = string.Equals(sourceRoot, targetRoot, StringComparison.OrdinalIgnoreCase)
                        && string.Equals(sourceBank, targetBank, StringComparison.OrdinalIgnoreCase);
-        var occupied = target?.Items.Select(i => i.Slot).ToHashSet() ?? new HashSet<int>();
+        var occupied = target?.Items.Select(i => (int)i.Slot).ToHashSet() ?? new HashSet<int>();
         var reserved = new HashSet<int>();
         var next = startSlot;
 
@@ -105,7 +105,10 @@ public static class EntryTransfer
         return plan;
     }
 
-    public static SetEditResult Apply(SoundTransferPlan plan, OutputOptions output)
+    public static SetEditResult Apply(SoundTransferPlan plan, OutputOptions output) => Stage(plan).Commit(output);
+
+    // The target session Apply commits, with the plan's entries put in.
+    internal static SetEditSession Stage(SoundTransferPlan plan)
     {
         if (!plan.CanApply) throw new InvalidOperationException(string.Join("; ", plan.Errors));
 
@@ -121,7 +124,7 @@ public static class EntryTransfer
             session.Note($"'{it.Name}': {plan.SourceBank} #{it.SourceSlot + 1} → {plan.TargetBank} #{it.TargetSlot + 1}"
                          + (it.Overwrites is not null ? Loc.T(" (üzerine yazıldı: '{0}')", it.Overwrites) : ""));
         }
-        return session.Commit(output);
+        return session;
     }
 }
 
@@ -142,7 +145,7 @@ public static class EntryDelete
             var removed = bank.Items.Where(i => i.Slot == slot).ToList();
             if (removed.Count == 0) continue;
             // The note prefers the name of a Set entry when several kinds share the slot.
-            var name = removed.FirstOrDefault(i => i.Kind == SetItemKind.Set)?.Name ?? removed[0].Name;
+            var name = removed.FirstOrDefault(i => i.Kind == KorfKind.Style)?.Name ?? removed[0].Name;
             SetLayoutRules.RemoveSlot(bank, slot);
             foreach (var it in removed) session.Touch(bankFile, it.Kind, it.Slot);
             session.Note($"Silindi: {bankFile} #{slot + 1} '{name}'");

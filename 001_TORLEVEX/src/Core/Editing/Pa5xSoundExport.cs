@@ -1,6 +1,3 @@
-using TORLEVEX.Core.Banks.Kgrp;
-using TORLEVEX.Core.Banks.Pa5x;
-
 namespace TORLEVEX.Core.Editing;
 
 public sealed record Pa5xSoundItem(int SourceSlot, string Name, int TargetSlot, string Overwrites, int Multisamples, int DrumSamples, int NewSamples);

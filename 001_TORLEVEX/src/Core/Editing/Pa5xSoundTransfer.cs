@@ -214,7 +214,7 @@ public static class Pa5xSoundTransfer
         if (issues.Count > 0)
         {
             // Only a newly created output folder is removed. A failure to delete it is ignored.
-            if (output.Mode == OutputMode.CreateNew) { try { Directory.Delete(result.OutputRoot, true); } catch (IOException) { } }
+            if (output.Mode == OutputMode.NewFolder) { try { Directory.Delete(result.OutputRoot, true); } catch (IOException) { } }
             return new SetEditResult { Success = false, OutputRoot = "", Issues = issues, Log = result.Log };
         }
         return result;

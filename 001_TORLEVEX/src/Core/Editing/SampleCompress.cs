@@ -30,6 +30,104 @@ public static class SampleCompress
     public static bool IsVerifiedLayout(byte subType1, byte subType2)
         => subType1 == 5 && subType2 == 0;
     /// <summary>
+    /// Measures a SET's samples without changing anything: the primary sample rows of MULTISMP\RAM.KMP, the
+    /// rows that no zone and no drum sample refers to, the compressed ones, and the SET's PCM total, which is
+    /// filled even when the table cannot be read.
+    /// </summary>
+    /// <remarks>
+    /// A row's audio is its PCM block (bank file, slot). A table in an unverified layout, or rows that share
+    /// one block, still give figures, with the reason in <see cref="SampleCompressPlan.Refused"/>.
+    /// </remarks>
+    public static SampleCompressPlan Analyze(string root)
+    {
+        long pcmBytes = Directory.Exists(root)
+            ? Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories)
+                .Where(f => string.Equals(Path.GetExtension(f), ".PCM", StringComparison.OrdinalIgnoreCase))
+                .Sum(f => new FileInfo(f).Length)
+            : 0;
+        string kmp = Path.Combine(root, KmpRel);
+        if (!File.Exists(kmp))
+            return Refuse(root, Loc.T("SET'te RAM.KMP yok")) with { PcmBytes = pcmBytes };
+        Layout layout;
+        string why;
+        try { layout = ReadLayout(KorfDocument.Load(kmp), out why); }
+        catch (Exception e) when (e is InvalidDataException or IOException or ArgumentException or IndexOutOfRangeException)
+        {
+            (layout, why) = (null, e.Message);
+        }
+        if (layout is null)
+            return Refuse(root, Loc.T("RAM.KMP okunamadı: ") + why) with { PcmBytes = pcmBytes };
+
+        KmpMultisampleTable t = layout.Table;
+        var used = new HashSet<int>(t.Zones.Where(z => z.HasSample).Select(z => z.SampleIndex));
+        foreach (KmpDrumSample d in t.DrumSamples)
+        {
+            used.Add(d.PrimaryIndex);
+            used.Add(d.RightPrimaryIndex);
+        }
+        var banks = new Dictionary<string, KorfDocument>(StringComparer.OrdinalIgnoreCase);
+        var owners = new Dictionary<(string File, byte Slot), int>();
+        var unused = new List<KmpPrimarySample>();
+        var counted = new HashSet<(string, byte)>();
+        long unusedBytes = 0, compressedBytes = 0;
+        int compressed = 0;
+        foreach (KmpPrimarySample p in t.PrimarySamples)
+        {
+            KorfItem item = p.HasPcm ? PcmBlock(root, p, banks) : null;
+            bool isUnused = !used.Contains(p.Index);
+            if (isUnused)
+                unused.Add(p);
+            if (item is null)
+                continue;
+            var key = (p.PcmFileName, p.PcmSlot);
+            owners[key] = owners.GetValueOrDefault(key) + 1;
+            long bytes = item.Payload.Length;
+            // A block several rows share is counted once.
+            if (isUnused && counted.Add(key))
+                unusedBytes += bytes;
+            if (!KorgPcmDecoder.IsEncrypted(item) && IsCompressedPcm(item))
+            {
+                compressed++;
+                compressedBytes += bytes;
+            }
+        }
+        bool shared = owners.Values.Any(n => n > 1);
+        return new SampleCompressPlan
+        {
+            Root = root,
+            Refused = !layout.Verified || layout.S1 != RowLength ? UnverifiedLayoutReason(layout)
+                : shared ? SharedAudioReason : null,
+            Samples = t.PrimarySamples.Count,
+            CompressedSamples = compressed,
+            CompressedBytes = compressedBytes,
+            PcmBytes = pcmBytes,
+            Unused = unused,
+            UnusedBytes = unusedBytes,
+            UnusedIsUpperBound = shared,
+            UnverifiedLayout = !layout.Verified || layout.S1 != RowLength,
+        };
+    }
+
+    /// <summary>The PCM block a primary sample row plays, or null when its bank file or slot is absent.</summary>
+    private static KorfItem PcmBlock(string root, KmpPrimarySample p, Dictionary<string, KorfDocument> banks)
+    {
+        if (!banks.TryGetValue(p.PcmFileName, out KorfDocument bank))
+        {
+            string file = Path.Combine(root, "PCM", p.PcmFileName);
+            try { bank = File.Exists(file) ? KorfDocument.Load(file) : null; }
+            catch (InvalidDataException) { bank = null; }
+            banks[p.PcmFileName] = bank;
+        }
+        return bank?.Items.FirstOrDefault(i => i.Slot == p.PcmSlot);
+    }
+
+    private static bool IsCompressedPcm(KorfItem item)
+    {
+        try { return KorgPcmDecoder.IsCompressed(item.Decode()); }
+        catch (InvalidDataException) { return false; }
+    }
+
+    /// <summary>
     /// Reads the single multisample table of a KMP and checks that its layout matches its size.
     /// </summary>
     /// <remarks>

@@ -141,6 +141,12 @@ public sealed class SetEditSession
     public SetEditResult Commit(OutputOptions options)
     {
         TORLEVEX.Engine.Licensing.LicenceGate.EnsureLicensed();
+        return CommitLicensed(options);
+    }
+
+    // The write itself, run right after Commit's licence check.
+    internal SetEditResult CommitLicensed(OutputOptions options)
+    {
         if (!HasChanges) return Fail("", Loc.T("Değişiklik yok."));
 
         var outRoot = "";
@@ -160,7 +166,7 @@ public sealed class SetEditSession
 
         try
         {
-            if (options.Mode == OutputMode.NewSet)
+            if (options.Mode == OutputMode.NewFolder)
             {
                 var outParent = Path.GetFullPath(options.OutputParent ?? throw new ArgumentException("OutputParent is required"));
                 // The output keeps the source folder's .SOLMEREX suffix; anything else becomes .SET.
@@ -526,7 +532,7 @@ public sealed class SetEditSession
         sb.AppendLine(Loc.T("Tarih: ") + $"{DateTime.Now:yyyy-MM-dd HH:mm:ss}");
         sb.AppendLine(Loc.T("Kaynak (salt okunur): ") + BaseRoot);
         sb.AppendLine(Loc.T("Çıktı: {0}", outRoot));
-        sb.AppendLine(Loc.T("Mod: ") + (options.Mode == OutputMode.NewSet
+        sb.AppendLine(Loc.T("Mod: ") + (options.Mode == OutputMode.NewFolder
             ? (options.CopyUnchangedFiles ? Loc.T("yeni tam SET") : Loc.T("yeni kısmi SET (sadece değişen dosyalar)"))
             : Loc.T("aynı çıktı klasörü güncellendi")));
         sb.AppendLine();
@@ -548,7 +554,7 @@ public sealed class SetEditSession
         sb.AppendLine();
         sb.AppendLine(Loc.T("Doğrulama: tüm değişen dosyalar diskten yeniden okundu – KORF kabı, index, sıkıştırılmış bloklar,"));
         sb.AppendLine(Loc.T("stil çiftleri (02+07) ve dokunulmayan kayıtların bayt bayt aynılığı kontrol edildi: SORUN YOK."));
-        if (options.Mode == OutputMode.NewSet && options.CopyUnchangedFiles)
+        if (options.Mode == OutputMode.NewFolder && options.CopyUnchangedFiles)
             sb.AppendLine(Loc.T("Değişmeyen dosyalar kaynakla SHA-256 düzeyinde aynı."));
         sb.AppendLine();
         sb.AppendLine(Loc.T("Klavyeye yüklemeden önce klavyedeki mevcut SET'in yedeğini alın."));

@@ -1,5 +1,4 @@
 using TORLEVEX.Core.Format.Korf;
-using TORLEVEX.Core.Format.Midi;
 using TORLEVEX.Core.Format.Sound;
 using TORLEVEX.Core.Format.Style;
 using TORLEVEX.Core.Localization;
@@ -30,7 +29,7 @@ public static class SetLayoutRules
     public static int StyleCapacity(KorfDocument? doc, KorfIndexFormat format)
     {
         // every format other than LK gets 48 slots, whatever the document holds.
-        if (format != KorfIndexFormat.LK) return 48;
+        if (format != KorfIndexFormat.Fixed24) return 48;
         // on LK, one item in slot 32 or higher lifts the capacity from 32 to 40; a null document
         // stays at 32.
         return doc != null && doc.Items.Any(i => i.Slot >= 32)

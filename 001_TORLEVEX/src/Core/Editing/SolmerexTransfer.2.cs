@@ -179,7 +179,7 @@ public static class SolmerexTransfer
             // Same needs a source name, so a sound missing on both sides never counts as matching.
             plan.Sounds.Add(new SolmerexSoundCheck(bank, program, src, dst,
                 Same: src is not null && string.Equals(src, dst, StringComparison.Ordinal),
-                Users: [.. users]));
+                UsedBy: [.. users]));
         }
 
         // Sounds the source itself lacks are not counted, since bringing cannot help them.

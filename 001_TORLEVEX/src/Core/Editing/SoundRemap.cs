@@ -335,6 +335,12 @@ public static class SoundRemap
     /// ardından yazılanı doğrular; doğrulama başarısızsa yazılan klasör silinir.
     /// </summary>
     public static SetEditResult Apply(SoundRemapPlan plan, OutputOptions output)
+        => Apply(plan, output, (session, o) => session.Commit(o));
+
+    // The same, with the commit handed in: SetEditSession.Commit (behind its licence check), or the
+    // write that runs right after that check.
+    internal static SetEditResult Apply(SoundRemapPlan plan, OutputOptions output,
+        Func<SetEditSession, OutputOptions, SetEditResult> commit)
     {
         if (!plan.CanApply)
             throw new InvalidOperationException(string.Join("; ", plan.Errors.DefaultIfEmpty("nothing to change")));
@@ -389,7 +395,7 @@ public static class SoundRemap
                 file.GroupBy(c => (c.From, c.To)).Select(g => $"{g.Key.From} → {g.Key.To} ({g.Count()})")));
         }
 
-        SetEditResult result = session.Commit(output);
+        SetEditResult result = commit(session, output);
         // A failed commit is returned as it is, and no verification is attempted.
         if (!result.Success) return result;
 

@@ -69,7 +69,7 @@ public static class SoundTransfer
         // Within the same SET no RAM warnings are needed; a sound staying on its own slot in the same bank is skipped.
         var sameBank = string.Equals(sourceRoot, targetRoot, StringComparison.OrdinalIgnoreCase);
 
-        var occupied = target is null ? new HashSet<int>() : target.Items.Select(i => i.Slot).ToHashSet();
+        var occupied = target is null ? new HashSet<int>() : target.Items.Select(i => (int)i.Slot).ToHashSet();
         var reserved = new HashSet<int>();
         // Slots are 0-based here and shown +1 in messages. Each placement starts just after the
         // previous one: with start 5 and slots 5 and 6 taken, the first sound goes to 7 and the

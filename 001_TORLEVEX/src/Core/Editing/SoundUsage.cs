@@ -144,11 +144,11 @@ public static class SoundUsageReport
 			KorfItem? prog = Pcg(file)?.Items.FirstOrDefault(i => i.Slot == r.Program);
 			// Program is zero-based here; program 0 is shown as "#1".
 			if (prog == null) return ("", HealthStatus.Missing, Loc.T("{0} #{1} boş", sf, r.Program + 1));
-			// On Pa800 a foreign format is an Error, elsewhere a Warning; Pa800 also reports Ok
+			// On Pa800 a foreign format is Missing, elsewhere Unknown; Pa800 also reports Ok
 			// only for this one block type.
 			bool pa = map.Layout == SoundBankLayout.Pa800;
 			return PcgProgramFormats.IsForeign(prog.BlockType)
-				? (prog.Name, pa ? HealthStatus.Error : HealthStatus.Warning, (pa ? Loc.T("uyumsuz") : Loc.T("başka")) + " format " + prog.BlockTypeHex)
+				? (prog.Name, pa ? HealthStatus.Missing : HealthStatus.Unknown, (pa ? Loc.T("uyumsuz") : Loc.T("başka")) + " format " + prog.BlockTypeHex)
 				: pa && prog.BlockType != 0x10010038u
 					? (prog.Name, HealthStatus.Unknown, Loc.T("farklı tip {0}", prog.BlockTypeHex))
 					: (prog.Name, HealthStatus.Ok, $"{sf} #{r.Program + 1}");

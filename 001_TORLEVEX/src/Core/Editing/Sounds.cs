@@ -1,5 +1,4 @@
 using TORLEVEX.Core.Format.Korf;
-using TORLEVEX.Core.Format.Midi;
 using TORLEVEX.Core.Format.Sound;
 using TORLEVEX.Core.Format.Style;
 using TORLEVEX.Core.Localization;

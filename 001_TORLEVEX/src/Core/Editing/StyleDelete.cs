@@ -130,9 +130,9 @@ public static partial class StyleDelete
         Dictionary<(int Bank, int Slot), long> sizes = [];
         // Byte 115 of a sample row is its PCM bank, zero-based, and byte 116 its index in that
         // bank. Bank 0 maps to RAM01.PCM.
-        foreach (int bank in dropRows.Select(r => kmp.Samples[r][115]).Distinct())
+        foreach (int ramBank in dropRows.Select(r => kmp.Samples[r][115]).Distinct())
         {
-            string file = Path.Combine(plan.Root, "PCM", $"RAM{bank + 1:D2}.PCM");
+            string file = Path.Combine(plan.Root, "PCM", $"RAM{ramBank + 1:D2}.PCM");
             if (!File.Exists(file)) continue;
             foreach ((int pcmBank, int idx, ulong _, long size) in Pa5xSoundTransfer.PcmIndex(file)) sizes[(pcmBank, idx)] = size;
         }
@@ -225,6 +225,23 @@ public static partial class StyleDelete
     /// <summary>Planı uygular ve sonucu yazar.</summary>
     public static SetEditResult Apply(StyleDeletePlan plan, OutputOptions output)
     {
+        SetEditResult result = Stage(plan).Commit(output);
+        // Verification runs only for folder banks that had sounds to delete.
+        if (!result.Success || !plan.IsSolmerex || !plan.WithSounds || plan.Sounds.Count == 0) return result;
+        // Kural 7: çıktının kendi kendine tutarlılığı. Bankada kalan hiçbir
+        // program kendi çıktısında olmayan bir sample'a bağlı kalmamalı.
+        List<string> orphans = VerifySolmerex(plan, result.OutputRoot);
+        if (orphans.Count == 0) return result;
+        // Kural 3: iş parçalı kaydetmez, işi geri alır.
+        if (output.Mode == OutputMode.NewFolder) { try { Directory.Delete(result.OutputRoot, true); } catch (IOException) { } }
+        // When verification finds problems, failure is returned with the issues, and the session
+        // log is kept.
+        return new SetEditResult { Success = false, Issues = orphans, Log = result.Log };
+    }
+
+    // The session Apply commits, with the plan's deletions staged.
+    internal static SetEditSession Stage(StyleDeletePlan plan)
+    {
         // A plan with errors cannot be applied, and the error messages are joined into the
         // exception.
         if (!plan.CanApply) throw new InvalidOperationException(string.Join("; ", plan.Errors));
@@ -270,18 +287,7 @@ public static partial class StyleDelete
                     if (f.Items.Count == 0) session.RemoveFile(g.Key);
                 }
         }
-        SetEditResult result = session.Commit(output);
-        // Verification runs only for folder banks that had sounds to delete.
-        if (!result.Success || !plan.IsSolmerex || !plan.WithSounds || plan.Sounds.Count == 0) return result;
-        // Kural 7: çıktının kendi kendine tutarlılığı. Bankada kalan hiçbir
-        // program kendi çıktısında olmayan bir sample'a bağlı kalmamalı.
-        List<string> orphans = VerifySolmerex(plan, result.OutputRoot);
-        if (orphans.Count == 0) return result;
-        // Kural 3: iş parçalı kaydetmez, işi geri alır.
-        if (output.Mode == OutputMode.InPlace) { try { Directory.Delete(result.OutputRoot, true); } catch (IOException) { } }
-        // When verification finds problems, failure is returned with the issues, and the session
-        // log is kept.
-        return new SetEditResult { Success = false, Issues = orphans, Log = result.Log };
+        return session;
     }
 
     /// <summary>

@@ -70,11 +70,11 @@ public static class StyleTransfer
                 : Loc.T("{0} yeni oluşturulacak (bank numarası 0x{1:X2}, kaynak SET'teki aynı bankdan).", targetBank, targetBank0));
 
         // For a new bank this set is empty, and the block-type warning below is skipped.
-        var knownTypes = existing?.Items.Where(i => i.Kind == KorfItem.KindSetting)
+        var knownTypes = existing?.Items.Where(i => i.Kind == KorfKind.StyleHeader)
                                         .Select(i => i.BlockType).ToHashSet() ?? new HashSet<uint>();
         int capacity = SetLayoutRules.StyleCapacity(existing, format);
         // Holds the slots of every item in the bank, styles and settings alike.
-        var used = existing?.Items.Select(i => i.Slot).ToHashSet() ?? new HashSet<int>();
+        var used = existing?.Items.Select(i => (int)i.Slot).ToHashSet() ?? new HashSet<int>();
         var taken = new HashSet<int>();
         int cursor = startSlot;
 
@@ -107,8 +107,8 @@ public static class StyleTransfer
         {
             // A style copies only with both its style block and its settings block. Slots are
             // shown 1-based in messages.
-            var s = src.Items.FirstOrDefault(i => i.Slot == slot && i.Kind == KorfItem.KindStyle);
-            var st = src.Items.FirstOrDefault(i => i.Slot == slot && i.Kind == KorfItem.KindSetting);
+            var s = src.Items.FirstOrDefault(i => i.Slot == slot && i.Kind == KorfKind.Style);
+            var st = src.Items.FirstOrDefault(i => i.Slot == slot && i.Kind == KorfKind.StyleHeader);
             if (s is null || st is null)
             {
                 plan.Errors.Add(Loc.T("Kaynak slot {0} boş veya eksik.", slot + 1));
@@ -147,7 +147,7 @@ public static class StyleTransfer
             {
                 SourceSlot = slot, Name = s.Name, TargetSlot = target,
                 Overwrites = used.Contains(target)
-                    ? existing!.Items.FirstOrDefault(i => i.Slot == target && i.Kind == KorfItem.KindStyle)?.Name ?? "?" : null,
+                    ? existing!.Items.FirstOrDefault(i => i.Slot == target && i.Kind == KorfKind.Style)?.Name ?? "?" : null,
             };
             if (knownTypes.Count > 0 && !knownTypes.Contains(st.BlockType))
                 item.Warnings.Add(Loc.T("ayar bloğu tipi {0} hedef banktakilerden farklı (başka model/OS olabilir)", st.BlockTypeHex));
@@ -180,7 +180,10 @@ public static class StyleTransfer
     }
 
     /// <summary>Writes a planned copy into a session. Throws if the plan still has errors.</summary>
-    public static SetEditResult Apply(StyleTransferPlan plan, OutputOptions output)
+    public static SetEditResult Apply(StyleTransferPlan plan, OutputOptions output) => Stage(plan).Commit(output);
+
+    // The target session Apply commits, with the plan's styles and sounds put in.
+    internal static SetEditSession Stage(StyleTransferPlan plan)
     {
         if (!plan.CanApply)
             throw new InvalidOperationException("plan cannot be applied: " + string.Join("; ", plan.Errors));
@@ -194,8 +197,8 @@ public static class StyleTransfer
         {
             // First, not FirstOrDefault: the plan holds only slots where both blocks existed. If
             // the file changed since planning, this throws.
-            var s = src.Items.First(i => i.Slot == item.SourceSlot && i.Kind == KorfItem.KindStyle);
-            var st = src.Items.First(i => i.Slot == item.SourceSlot && i.Kind == KorfItem.KindSetting);
+            var s = src.Items.First(i => i.Slot == item.SourceSlot && i.Kind == KorfKind.Style);
+            var st = src.Items.First(i => i.Slot == item.SourceSlot && i.Kind == KorfKind.StyleHeader);
             if (item.NeedsReencode)    // rewrite every user-bank sound reference to where it will live in the target
             {
                 // A redirect keeps MSB/LSB and changes only the program number.
@@ -226,8 +229,8 @@ public static class StyleTransfer
             // The cast to byte holds because TargetSlot was checked to be below capacity.
             SetLayoutRules.PutStyle(dst, s.WithBankSlot(plan.TargetBankByte, (byte)item.TargetSlot),
                                          st.WithBankSlot(plan.TargetBankByte, (byte)item.TargetSlot));
-            session.Touch(plan.TargetBank, KorfItem.KindStyle, (byte)item.TargetSlot);
-            session.Touch(plan.TargetBank, KorfItem.KindSetting, (byte)item.TargetSlot);
+            session.Touch(plan.TargetBank, KorfKind.Style, (byte)item.TargetSlot);
+            session.Touch(plan.TargetBank, KorfKind.StyleHeader, (byte)item.TargetSlot);
             string ses = string.Join(", ", item.Sounds.Where(x => x.Redirects).Select(x => $"{x.Track} {x.Source} → {x.Source.Msb}/{x.Source.Lsb}/{x.TargetProgram}"));
             session.Note($"Stil '{item.Name}': {plan.SourceBank} #{item.SourceSlot + 1} → {plan.TargetBank} #{item.TargetSlot + 1}"
                          + (item.Overwrites is not null ? Loc.T(" (üzerine yazıldı: '{0}')", item.Overwrites) : "")
@@ -258,7 +261,7 @@ public static class StyleTransfer
                 session.Note($"Ses '{c.Name}': " + places + (c.Warnings.Count > 0 ? " — " + string.Join("; ", c.Warnings) : ""));
             }
         }
-        return session.Commit(output);
+        return session;
     }
 
     // ---- helpers ----
@@ -373,7 +376,7 @@ public static class StyleTransfer
                     if (identical is not null) done2 = (SoundDecision.UseIdenticalSlot, identical.Slot, sitem.Name, Array.Empty<string>());
                     else
                     {
-                        var used = ddoc?.Items.Select(i => i.Slot).ToHashSet() ?? [];
+                        var used = ddoc?.Items.Select(i => (int)i.Slot).ToHashSet() ?? [];
                         // Programs run from 0 to 127. Example: slots 0 to 4 in use and 5 reserved
                         // gives 6, and -1 means the bank is full.
                         int once = Enumerable.Range(0, 128).FirstOrDefault(s => !used.Contains(s) && !reserved.Contains(s), -1);

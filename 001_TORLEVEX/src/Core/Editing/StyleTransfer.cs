@@ -17,12 +17,12 @@ public sealed record SoundStep(
     /// Only the program number is compared: a redirect to the source's own program is not a
     /// redirect, whatever its bank bytes.
     /// </summary>
-    public bool Redirects => Decision is SoundDecision.CopyAndRedirect or SoundDecision.Redirect
+    public bool Redirects => Decision is SoundDecision.CopyNewSlot or SoundDecision.UseIdenticalSlot
         && TargetProgram != Source.Program;
     /// <summary>
-    /// CopyAndRedirect counts both as a copy and, when the program changes, as a redirect.
+    /// CopyNewSlot counts both as a copy and, when the program changes, as a redirect.
     /// </summary>
-    public bool Copies => Decision is SoundDecision.Copy or SoundDecision.CopyAndRedirect;
+    public bool Copies => Decision is SoundDecision.CopySameSlot or SoundDecision.CopyNewSlot;
 }
 
 /// <summary>One style to transfer: its source and target slot and its sounds.</summary>
@@ -43,7 +43,11 @@ public sealed class StylePlanItem
 public sealed record StyleTransferOptions(
     bool CopySounds = true,
     bool Overwrite = false,
-    bool CreateMissingSoundBanks = false);
+    bool CreateMissingSoundBanks = false)
+{
+    /// <summary>Copy the sounds, keep what the target holds, make no missing sound bank.</summary>
+    public static StyleTransferOptions Default { get; } = new();
+}
 
 /// <summary>A sound copied from one slot of a bank file to another. <c>TargetPcgFile</c> is
 /// null when the target is the same file.</summary>

@@ -163,7 +163,7 @@ public static class VolumeLevel
         {
             return Fail(plan.Refused ?? "Nothing to change.");
         }
-        if (output.Mode != OutputMode.NewWritableCopy)
+        if (output.Mode != OutputMode.NewFolder)
         {
             return Fail("Levelling always writes a new SET.");
         }

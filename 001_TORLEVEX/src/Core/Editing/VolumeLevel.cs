@@ -21,7 +21,7 @@ public sealed class VolumeLevelPlan
     public string Root { get; init; } = "";
 
     /// <summary>The loudness every sound is taken to.</summary>
-    public required double TargetDb { get; init; }
+    public double TargetDb { get; init; }
 
     /// <summary>Every sound considered, changed or not, each one's facts and decision.</summary>
     public IReadOnlyList<LevelItem> Items { get; init; } = Array.Empty<LevelItem>();

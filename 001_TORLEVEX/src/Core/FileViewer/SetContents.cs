@@ -64,7 +64,7 @@ public static class SetContents
                         : null;
                 files.Add(new SetBankFile(
                     heading, relative, bank.FilePath,
-                    bank.IsFolderBank ? SetBankKind.FolderBank : SetBankKind.SingleFile,
+                    bank.IsFolderBank ? SetBankKind.FolderBank : SetBankKind.KorfBank,
                     bank.Exists ? SizeOf(bank) : null,
                     bank.Entries.Count, problem, bank));
             }

@@ -559,7 +559,7 @@ public sealed class StyStructureInspector
                 continue;
             if (row.Result == CheckResult.Fail)
                 anyFail = true;
-            else if (row.Result == CheckResult.Inconclusive || row.Result == CheckResult.NotChecked)
+            else if (row.Result == CheckResult.Unknown || row.Result == CheckResult.NotChecked)
                 anyInconclusive = true;
         }
 

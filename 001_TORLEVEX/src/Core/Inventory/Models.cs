@@ -28,7 +28,7 @@ public record SetInventoryResult(
     IReadOnlyList<InventoryDirectoryEntry> Directories,
     IReadOnlyList<InventoryNotice> Notices,
     InventorySummary Summary,
-    DuplicateSummary Duplicates)
+    DuplicateSummary? Duplicates)
 {
     /// <summary>Explicit warning string stating the exclusively read-only inventory scope limitations.</summary>
     public const string ScopeNote = "Read-Only SET Inventory & Duplicate Analysis: Discovers nested files, observed extensions, and optional SHA-256 duplicate content. Does not modify any files or verify KORG internal semantics or model compatibility.";

@@ -82,7 +82,7 @@ public sealed class SetInventoryService
             }
             catch (Exception ex)
             {
-                notices.Add(new InventoryNotice(currentDir.FullName, $"Inaccessible files in folder: {ex.Message}"));
+                notices.Add(new InventoryNotice(currentDir.FullName, $"Inaccessible files in folder: {ex.Message}", IsSkippedJunction: false));
                 currentFiles = Array.Empty<FileInfo>();
             }
 
@@ -109,7 +109,7 @@ public sealed class SetInventoryService
                     InventoryFileEntry entry = new InventoryFileEntry(
                         RelativePath: relPath,
                         FullPath: fi.FullName,
-                        Name: fi.Name,
+                        FileName: fi.Name,
                         Extension: ext,
                         SizeBytes: fi.Length,
                         LastWriteTime: fi.LastWriteTime,
@@ -122,7 +122,7 @@ public sealed class SetInventoryService
                 }
                 catch (Exception ex)
                 {
-                    notices.Add(new InventoryNotice(fi.FullName, $"Could not record file entry: {ex.Message}"));
+                    notices.Add(new InventoryNotice(fi.FullName, $"Could not record file entry: {ex.Message}", IsSkippedJunction: false));
                 }
             }
 
@@ -141,7 +141,7 @@ public sealed class SetInventoryService
             }
             catch (Exception ex)
             {
-                notices.Add(new InventoryNotice(currentDir.FullName, $"Inaccessible subfolders: {ex.Message}"));
+                notices.Add(new InventoryNotice(currentDir.FullName, $"Inaccessible subfolders: {ex.Message}", IsSkippedJunction: false));
                 subdirs = Array.Empty<DirectoryInfo>();
             }
 
@@ -164,7 +164,7 @@ public sealed class SetInventoryService
             InventoryDirectoryEntry dirEntry = new InventoryDirectoryEntry(
                 RelativePath: folderRelPath,
                 FullPath: currentDir.FullName,
-                Name: currentDir.Name,
+                DirectoryName: currentDir.Name,
                 FileCount: localFileCount,
                 TotalBytes: localTotalBytes,
                 IsEmpty: localFileCount == 0 && subdirs.Length == 0);
@@ -193,12 +193,12 @@ public sealed class SetInventoryService
         TimeSpan duration = DateTime.Now - startTime;
 
         return new SetInventoryResult(
-            RootDirectoryPath: rootDir.FullName,
-            RootDirectoryName: rootDir.Name,
-            ScannedUtc: startTime,
-            ScanDuration: duration,
+            RootPath: rootDir.FullName,
+            RootName: rootDir.Name,
+            ScannedAt: startTime,
+            Elapsed: duration,
             IsCompleted: isCompleted,
-            CancelOrErrorMessage: cancelOrErrorMessage,
+            CancellationOrErrorMessage: cancelOrErrorMessage,
             Files: files.AsReadOnly(),
             Directories: directories.AsReadOnly(),
             Notices: notices.AsReadOnly(),
@@ -309,10 +309,10 @@ public sealed class SetInventoryService
         long totalReclaimable = confirmedGroups.Sum(g => g.TheoreticalReclaimableBytes);
 
         return new DuplicateSummary(
-            DuplicateGroups: confirmedGroups.ToList().AsReadOnly(),
-            TotalDuplicateFilesCount: totalDups,
+            Groups: confirmedGroups.ToList().AsReadOnly(),
+            TotalDuplicateFiles: totalDups,
             TotalTheoreticalReclaimableBytes: totalReclaimable,
-            TotalHashFailures: failedHashes);
+            UnstableOrSkippedFiles: failedHashes);
     }
 
     /// <summary>
@@ -414,10 +414,10 @@ public sealed class SetInventoryService
             TotalDirectories: totalDirs,
             EmptyDirectoriesCount: emptyDirs,
             NonEmptyDirectoriesCount: nonEmptyDirs,
-            ByResourceType: byResType,
-            ByExtension: byExt,
-            ByTopLevelFolder: byTopFolder,
-            UnknownFilesCount: unknownFiles,
-            NoticesCount: noticesCount);
+            ResourceTypeDistribution: byResType,
+            ExtensionDistribution: byExt,
+            DirectoryDistribution: byTopFolder,
+            UnrecognizedFilesCount: unknownFiles,
+            InaccessibleOrSkippedLocationsCount: noticesCount);
     }
 }

@@ -89,5 +89,5 @@ public sealed record KeyboardModelDetectionResult(
     /// short-circuiting.
     /// </summary>
     public bool HasReliableModel =>
-        Status == KeyboardModelDetectionStatus.Detected && Profile is not null;
+        Status == KeyboardModelDetectionStatus.ReliablyDetected && Profile is not null;
 }

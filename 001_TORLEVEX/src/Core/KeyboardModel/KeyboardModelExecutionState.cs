@@ -1,14 +1,5 @@
 namespace TORLEVEX.Core.KeyboardModel;
 
-public enum ModelOperationKind
-{
-    ModelSelection,
-    DirectLoad,
-    TransferOrMerge,
-    FormatConversion,
-    DocumentedImportConversion
-}
-
 /// <summary>
 /// UserSelected records a user's choice, kept apart from a reliable detection.
 /// </summary>

@@ -12,13 +12,6 @@ public enum ProfileVerificationConfidence
     DisputedConflictNoted
 }
 
-public enum ModelCompatibilityStatus
-{
-    Compatible,
-    Unsupported,
-    Unknown
-}
-
 public enum KeyboardRamKind
 {
     NoneOrUnknown,

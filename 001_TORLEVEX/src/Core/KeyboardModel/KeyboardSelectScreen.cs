@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using TORLEVEX.Core.KeyboardModel.Korg;
 
 namespace TORLEVEX.Core.KeyboardModel;
 

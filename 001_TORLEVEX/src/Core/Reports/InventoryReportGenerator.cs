@@ -75,12 +75,12 @@ public static class InventoryReportGenerator
         sb.AppendLine(new string('-', 60));
         // Ordered by observed size, largest first. OrderByDescending is stable, so entries of
         // equal size keep their source order.
-        foreach (var kvp in result.Summary.ResourceTypeDistribution.OrderByDescending(x => x.Value.ObservedBytes))
+        foreach (var kvp in result.Summary.ResourceTypeDistribution.OrderByDescending(x => x.Value.Bytes))
         {
             // Resource keys are shown by display name, while the extension table prints its keys
             // unchanged.
             string name = KorgResourceClassifier.GetDisplayName(kvp.Key);
-            sb.AppendLine($"{name,-32} | {kvp.Value.FileCount,8:N0} | {ExplorerItem.FormatBytes(kvp.Value.ObservedBytes),14}");
+            sb.AppendLine($"{name,-32} | {kvp.Value.Count,8:N0} | {ExplorerItem.FormatBytes(kvp.Value.Bytes),14}");
         }
         sb.AppendLine();
 
@@ -91,9 +91,9 @@ public static class InventoryReportGenerator
         sb.AppendLine($"{"Extension",-12} | {"Files",8} | {"Total Size",14}");
         // Same layout as above with a 12-wide key column: 12+3+8+3+14 = 40 dashes.
         sb.AppendLine(new string('-', 40));
-        foreach (var kvp in result.Summary.ExtensionDistribution.OrderByDescending(x => x.Value.ObservedBytes))
+        foreach (var kvp in result.Summary.ExtensionDistribution.OrderByDescending(x => x.Value.Bytes))
         {
-            sb.AppendLine($"{kvp.Key,-12} | {kvp.Value.FileCount,8:N0} | {ExplorerItem.FormatBytes(kvp.Value.ObservedBytes),14}");
+            sb.AppendLine($"{kvp.Key,-12} | {kvp.Value.Count,8:N0} | {ExplorerItem.FormatBytes(kvp.Value.Bytes),14}");
         }
         sb.AppendLine();
 
@@ -236,12 +236,12 @@ public static class InventoryReportGenerator
         sb.AppendLine("    <table>");
         sb.AppendLine("      <thead><tr><th>Resource Classification</th><th>File Count</th><th>Observed Size</th></tr></thead>");
         sb.AppendLine("      <tbody>");
-        foreach (var kvp in result.Summary.ResourceTypeDistribution.OrderByDescending(x => x.Value.ObservedBytes))
+        foreach (var kvp in result.Summary.ResourceTypeDistribution.OrderByDescending(x => x.Value.Bytes))
         {
             sb.AppendLine("        <tr>");
             sb.AppendLine($"          <td><strong>{System.Net.WebUtility.HtmlEncode(KorgResourceClassifier.GetDisplayName(kvp.Key))}</strong></td>");
-            sb.AppendLine($"          <td>{kvp.Value.FileCount:N0}</td>");
-            sb.AppendLine($"          <td>{System.Net.WebUtility.HtmlEncode(ExplorerItem.FormatBytes(kvp.Value.ObservedBytes))}</td>");
+            sb.AppendLine($"          <td>{kvp.Value.Count:N0}</td>");
+            sb.AppendLine($"          <td>{System.Net.WebUtility.HtmlEncode(ExplorerItem.FormatBytes(kvp.Value.Bytes))}</td>");
             sb.AppendLine("        </tr>");
         }
         sb.AppendLine("      </tbody>");
@@ -252,12 +252,12 @@ public static class InventoryReportGenerator
         sb.AppendLine("    <table>");
         sb.AppendLine("      <thead><tr><th>Extension</th><th>File Count</th><th>Observed Size</th></tr></thead>");
         sb.AppendLine("      <tbody>");
-        foreach (var kvp in result.Summary.ExtensionDistribution.OrderByDescending(x => x.Value.ObservedBytes))
+        foreach (var kvp in result.Summary.ExtensionDistribution.OrderByDescending(x => x.Value.Bytes))
         {
             sb.AppendLine("        <tr>");
             sb.AppendLine($"          <td><strong>{System.Net.WebUtility.HtmlEncode(kvp.Key)}</strong></td>");
-            sb.AppendLine($"          <td>{kvp.Value.FileCount:N0}</td>");
-            sb.AppendLine($"          <td>{System.Net.WebUtility.HtmlEncode(ExplorerItem.FormatBytes(kvp.Value.ObservedBytes))}</td>");
+            sb.AppendLine($"          <td>{kvp.Value.Count:N0}</td>");
+            sb.AppendLine($"          <td>{System.Net.WebUtility.HtmlEncode(ExplorerItem.FormatBytes(kvp.Value.Bytes))}</td>");
             sb.AppendLine("        </tr>");
         }
         sb.AppendLine("      </tbody>");

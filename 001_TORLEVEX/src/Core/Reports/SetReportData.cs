@@ -54,3 +54,9 @@ public sealed record SetReportData(
     bool SoundMappingVerified = true,
     IReadOnlyList<string>? Notes = null,
     bool RamIsUserChoice = false);
+
+/// <summary>One item of a report section: its bank, its slot counted from one, its name and what is said about it.</summary>
+public sealed record SetReportItem(string Bank, int Slot, string Name, string? Status, IReadOnlyList<string>? Notes);
+
+/// <summary>One kind of item in a report (styles, sounds…): its title, how many banks hold it, and the items.</summary>
+public sealed record SetReportSection(string Title, int BankCount, IReadOnlyList<SetReportItem> Items);

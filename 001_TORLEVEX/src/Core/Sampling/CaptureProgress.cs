@@ -1,6 +1,6 @@
 namespace TORLEVEX.Core.Sampling;
 
 /// <summary>
-/// Receipt is optional and defaults to null.
+/// Take and Receipt are optional and default to null.
 /// </summary>
-public sealed record CaptureProgress(long Finished,long Total,string State,CaptureTake Take,TakeReceipt? Receipt=null);
+public sealed record CaptureProgress(long Finished,long Total,string State,CaptureTake? Take=null,TakeReceipt? Receipt=null);

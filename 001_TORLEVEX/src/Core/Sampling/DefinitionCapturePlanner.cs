@@ -68,7 +68,7 @@ public static class DefinitionCapturePlanner
     /// </summary>
     public static CapturePlan Probes(CapturePlan candidate) =>
         candidate.ZonePlans==null ? throw new InvalidDataException("Program zones required.") :
-        candidate with { DiscoveryRequest = candidate, DiscoveryVersion = Version, Settings = candidate.Settings with { Repetitions=1 }, ZonePlans=[..candidate.ZonePlans.Select(p=>p with { Zones=[..p.Zones.Select(z=>{ var z2=z with{}; z2.Roots=[..new[]{z.Roots[0],z.Roots[z.Roots.Length/2],z.Roots[^1]}.Distinct().Order()]; z2.Velocities=z.Velocities; return z2; })] })] };
+        candidate with { DiscoveryRequest = candidate, DiscoveryVersion = Version, Settings = candidate.Settings with { Repetitions=1 }, ZonePlans=[..candidate.ZonePlans.Select(p=>p with { Zones=[..p.Zones.Select(z=>z with { Roots=[..new[]{z.Roots[0],z.Roots[z.Roots.Length/2],z.Roots[^1]}.Distinct().Order()] })] })] };
     public static CapturePlan Resolve(CaptureSessionStore probes, CancellationToken cancel)
     {
         // Only plans built by Probes with this Version can be resolved.
@@ -83,7 +83,7 @@ public static class DefinitionCapturePlanner
                 // count and order.
                 cancel.ThrowIfCancellationRequested(); var zone=source.Zones[zoneIndex]; var probe=actual.Zones[zoneIndex];
                 // Every root and velocity of the probe must already be verified; any gap throws.
-                var receipts = probe.Roots.SelectMany(n => probe.Velocities.Select(v => probes.Verified(new CaptureTake(p, n, v)) ?? throw new InvalidDataException("Program scan incomplete; resume the job."))).ToArray();
+                var receipts = probe.Roots.SelectMany(n => probe.Velocities.Select(v => probes.Verified(new CaptureTake(p, n, v, 0)) ?? throw new InvalidDataException("Program scan incomplete; resume the job."))).ToArray();
                 var gains = probe.Velocities.Length>1 ? AdaptiveDiscovery.LevelOnlyCurve(probes.Root, receipts) : null;
                 // With a level curve, the zone is recorded only at its last velocity. The curve is
                 // kept only if some gain is below 0.9999, so a flat curve is dropped.

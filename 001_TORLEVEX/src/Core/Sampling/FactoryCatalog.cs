@@ -30,7 +30,7 @@ public sealed record FactoryPreset(
     public int? SelectorVelocity { get; init; }
 
     /// <summary>True for every kind other than a plain preset.</summary>
-    public bool OneShot => Kind != PresetKind.Preset;
+    public bool OneShot => Kind != PresetKind.Melodic;
 
     /// <summary>The bank-select address as the operator reads it, MSB/LSB/PROGRAM.</summary>
     public string Address => $"{Msb}/{Lsb}/{Program}";

@@ -16,7 +16,7 @@ public static class PackedRomSelector
     public static bool ValidPreset(FactoryPreset p) => p.SelectorVelocity != null
         ? p.Id.StartsWith("pa700-rom-multisample-", StringComparison.Ordinal) &&
             int.TryParse(p.Id["pa700-rom-multisample-".Length..], out int id) && id is >= 0 and <= 818 &&
-            p.SelectorVelocity == Velocity(id) && p.Kind == FactoryPresetKind.Multisample &&
+            p.SelectorVelocity == Velocity(id) && p.Kind == PresetKind.Melodic &&
             p.Msb == 121 && p.Lsb == 64 + (id / 2) / 128 && p.Program == (id / 2) % 128
         : true;
 

@@ -49,8 +49,7 @@ namespace TORLEVEX.Core.Sampling
                             Finished=completedIds.Count,Total=total,
                             State=$"Checking this sound {p.Finished}/{p.Total} · {p.State}"
                         }));
-                        await scheduler.Run(check, midi, audio, checkProgress, meter, cancel, estimateLimits: false,
-                            acceptedValidation: null, commitVerified: false, setupOutput: true);
+                        await scheduler.Run(check, midi, audio, checkProgress, meter, cancel);
                         var resolved=DefinitionCapturePlanner.Resolve(check, cancel);
                         CaptureSessionStore.AtomicJson(Path.Combine(folder,"analysis.json"),
                             new DiscoveryCheckpoint(checkPlan.Hash,resolved));
@@ -81,8 +80,7 @@ namespace TORLEVEX.Core.Sampling
                     // sounds.
                     if(p.Receipt!=null)completedIds.Add(p.Receipt.Take.Id);
                     progress?.Report(p with{Finished=completedIds.Count,Total=total,State="Recording masters · " + p.State});});
-                await scheduler.Run(master, midi, audio, wrapped, meter, cancel, estimateLimits:false,
-                    acceptedValidation:null, commitVerified:false, setupOutput:true, presetId:preset.Id);
+                await scheduler.Run(master, midi, audio, wrapped, meter, cancel, onlyPresetId:preset.Id);
                 // Stop before the next sound if any take is still unverified. The probe folder is
                 // kept for the resume.
                 if(presetTakes.Any(t=>master.Verified(t)==null)) throw new IOException("Sound is incomplete; resume to finish it.");

@@ -1,5 +1,3 @@
-using TORLEVEX.Core.AudioCapture;
-
 namespace TORLEVEX.Core.Sampling;
 
 /// <summary>

@@ -36,5 +36,7 @@ public static class TakeEdit
 		for (int i = 0; i < result.Length; i++) result[i] = (short)((stereo[(start + i) * 2] + stereo[(start + i) * 2 + 1]) / 2);
 		return result;
 	}
+	/// <summary>Interleaved frames [startFrame,endFrame) of a take with any channel count, as a new array.</summary>
+	public static short[] Trim(short[] samples, int channels, int startFrame, int endFrame) => samples[(startFrame * channels)..(endFrame * channels)];
 	public sealed record Info(string Freq, string SampleSize, string Duration, string FileSize);
 }

@@ -51,7 +51,7 @@ public static class TimeSliceExport
     {
         // Drops the last four characters of the name, the extension it is expected to end with; a
         // name shorter than four characters throws here.
-        var stem = SampleEdit.FileName(name)[..^4];
+        var stem = TakeEdit.FileName(name)[..^4];
         // The padding grows with the part count. With 9 parts the names run _01.._09; with 150
         // parts they run _001.._150. Index 0 becomes _01.
         var width = Math.Max(2, count.ToString(CultureInfo.InvariantCulture).Length);
@@ -107,7 +107,7 @@ public static class TimeSliceExport
         if (!Directory.Exists(parent))
             throw new DirectoryNotFoundException($"The folder does not exist: {parent}");
 
-        var folder = NewFolder(parent, SampleEdit.FileName(name)[..^4]);
+        var folder = NewFolder(parent, TakeEdit.FileName(name)[..^4]);
         // The names are built once so that the files and the points text always agree.
         var fileNames = slices.Select((_, i) => SliceFileName(name, i, slices.Count)).ToArray();
         var written = new List<string>();
@@ -116,7 +116,7 @@ public static class TimeSliceExport
             for (var i = 0; i < slices.Count; i++)
             {
                 var part = new EditableWav(wav.Rate, wav.Channels,
-                    SampleEdit.Trim(wav.Samples, wav.Channels, slices[i].Start, slices[i].End));
+                    TakeEdit.Trim(wav.Samples, wav.Channels, slices[i].Start, slices[i].End));
                 WriteNew(Path.Combine(folder, fileNames[i]), EditableWavWriter.Encode(part), written);
             }
             if (writePoints)

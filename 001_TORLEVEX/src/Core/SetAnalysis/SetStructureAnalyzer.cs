@@ -126,7 +126,7 @@ public static class SetStructureAnalyzer
             standardOverviews.AsReadOnly(),
             additionalOverviews.AsReadOnly(),
             aggregateExtensions,
-            BoundaryNote: "Folder-layout observation only: describes observed immediate subdirectories and extension distributions in this folder. "
+            ScopeNote: "Folder-layout observation only: describes observed immediate subdirectories and extension distributions in this folder. "
                         + "It does not verify internal KORG file semantics, model compatibility, sound dependencies, or validity.");
     }
 

@@ -236,7 +236,7 @@ public static class SoundMemoryService
         string remainingCapacity;
         // Only None gets the ROM text. Every RAM kind reports that remaining capacity is not
         // measured, since free RAM is never derived from disk.
-        if (profile.RamKind == KeyboardRamKind.None)
+        if (profile.RamKind == KeyboardRamKind.NoneOrUnknown)
         {
             remainingCapacity = "Не е налична (ROM инструмент)";
         }

@@ -20,7 +20,7 @@ public sealed record KmpKsfReference(
     /// а файл подтвержден на диске. Если оценка неизвестна, метод вернет false.
     /// </summary>
     public bool IsResolved =>
-        Evidence == DependencyEvidenceStatus.AuthoritativeTableParsed
+        Evidence == DependencyEvidenceStatus.Verified
         && !string.IsNullOrWhiteSpace(TargetKsfFileName)
         && IsResourceFound;
 

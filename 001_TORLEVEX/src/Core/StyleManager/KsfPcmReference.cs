@@ -18,7 +18,7 @@ public sealed record KsfPcmReference(
     /// ссылка не считается готовой.
     /// </summary>
     public bool IsResolved =>
-        Evidence == DependencyEvidenceStatus.AuthoritativeTableParsed
+        Evidence == DependencyEvidenceStatus.Verified
         && !string.IsNullOrWhiteSpace(TargetPcmFileName)
         && WaveformBytes is > 0
         && IsPcmFileFound;

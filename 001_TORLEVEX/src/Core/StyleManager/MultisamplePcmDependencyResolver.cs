@@ -307,7 +307,7 @@ public static class MultisamplePcmDependencyResolver
             targetKsfFileName,
             byteOffset,
             physicallyFound,
-            trulyVerified ? DependencyEvidenceStatus.Verified : DependencyEvidenceStatus.Unresolved,
+            trulyVerified ? DependencyEvidenceStatus.Verified : DependencyEvidenceStatus.Observed,
             reason);
     }
 
@@ -362,7 +362,7 @@ public static class MultisamplePcmDependencyResolver
             sampleDataOffset,
             waveformBytes,
             physicallyFound,
-            trulyVerified ? DependencyEvidenceStatus.Verified : DependencyEvidenceStatus.Unresolved,
+            trulyVerified ? DependencyEvidenceStatus.Verified : DependencyEvidenceStatus.Observed,
             reason);
     }
 }

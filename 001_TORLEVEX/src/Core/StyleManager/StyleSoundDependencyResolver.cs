@@ -97,7 +97,7 @@ public static class StyleSoundDependencyResolver
             string sp = Path.Combine(setFolderPath, "SOUND");
             // Existence is checked first because EnumerateFiles throws on a missing folder. A
             // SOUND folder without any .PCG file counts as missing.
-            hasSoundFolder = Directory.Exists(sp) && Directory.EnumerateFiles(sp, "*.PCG", TORLEVEX.Core.FileSystem.Fs.Ci).Any();
+            hasSoundFolder = Directory.Exists(sp) && Directory.EnumerateFiles(sp, "*.PCG", TORLEVEX.Core.Fs.Ci).Any();
         }
 
         // 3. Създаваме референца-резултат

@@ -1,5 +1,3 @@
-using TORLEVEX.Core.AudioCapture;
-using TORLEVEX.Core.CrossUserBank;
 using TORLEVEX.Core.Format;
 using TORLEVEX.Core.Format.Codec;
 using TORLEVEX.Core.Format.Graph;
@@ -7,9 +5,7 @@ using TORLEVEX.Core.Format.Korf;
 using TORLEVEX.Core.Format.Sound;
 using TORLEVEX.Core.Format.Style;
 using TORLEVEX.Core.Inventory;
-using TORLEVEX.Core.Korf.Container;
 using TORLEVEX.Core.Model;
-using TORLEVEX.Core.SafeWrite;
 
 namespace TORLEVEX.Core.StyleManager;
 

@@ -76,7 +76,7 @@ public static class StyleTransferPlanner
         if (source.HasExplicitModel && target.HasExplicitModel)
         {
             compat = ModelCompatibilityGuard.Validate(source.Profile, target.Profile,
-                expectedFamily: null, ModelOperationKind.TransferOrMerge);
+                targetRamOption: null, ModelOperationKind.TransferOrMerge);
             // Either a non-Compatible status or CanProceed being false is enough to block. compat
             // stays null unless both sides have an explicit model.
             if (compat.Status != ModelCompatibilityStatus.Compatible || !compat.CanProceed)

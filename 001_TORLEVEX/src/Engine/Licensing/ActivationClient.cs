@@ -10,17 +10,6 @@ using System.Threading.Tasks;
 namespace TORLEVEX.Engine.Licensing;
 
 /// <summary>
-/// The answer of the licence server for a licence operation.
-/// </summary>
-public sealed record ActivationResult(
-    bool Success,
-    string? Token,
-    string? ErrorCode,
-    string Message,
-    // true when the server could not be reached at all
-    bool NetworkError);
-
-/// <summary>
 /// The answer of the licence server to a check: whether the licence is still good,
 /// why not if it isn't, and a fresh token if the server sent one.
 /// </summary>
@@ -86,7 +75,7 @@ public sealed class ActivationClient
         var normal = SerialNumber.Normalize(serial);
         if (!SerialNumber.IsValid(normal))
         {
-            // Rejected locally without any request, so NetworkError is false and no connection is
+            // Rejected locally without any request, so Offline is false and no connection is
             // needed to see this message.
             return Task.FromResult(new ActivationResult(
                 false, null, "invalid_serial",
@@ -148,7 +137,7 @@ public sealed class ActivationClient
         }
         catch (Exception ex) when (IsOffline(ex, ct))
         {
-            // This is the only kind of failure with NetworkError set to true.
+            // This is the only kind of failure with Offline set to true.
             return new ActivationResult(false, null, "offline", OfflineMessage, true);
         }
     }
@@ -212,7 +201,7 @@ public sealed class ActivationClient
             if (response.IsSuccessStatusCode)
             {
                 // A success status is not enough. Without a string "token" in the body the result
-                // is "bad_answer" and Success stays false.
+                // is "bad_answer" and Ok stays false.
                 var token = await ReadString(response, "token", ct).ConfigureAwait(false);
                 return token is null
                     ? new ActivationResult(false, null, "bad_answer",

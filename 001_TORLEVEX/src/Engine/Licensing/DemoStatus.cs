@@ -10,7 +10,7 @@ public sealed record DemoStatus(
     DateTimeOffset Ends,
     DateTimeOffset Now,
     bool Expired,
-    string Reason)
+    string? Reason)
 {
     /// <summary>How much time of the trial is left, as a <see cref="TimeSpan"/>.</summary>
     public TimeSpan Remaining => Expired || Ends <= Now ? TimeSpan.Zero : Ends - Now;

@@ -54,7 +54,7 @@ public sealed class DemoStore : IDemoStore
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "KorgSetManager", "state.dat"),
         };
-        _useRegistry = true;
+        _useRegistry = OperatingSystem.IsWindows();
     }
 
     /// <summary>The copy from the first location that has a usable one.</summary>

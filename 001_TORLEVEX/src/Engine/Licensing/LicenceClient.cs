@@ -25,6 +25,9 @@ public static class SerialNumber
    private const int BodyLength = 12;
    private const int CheckLength = 4;
 
+   /// <summary>The fixed prefix with its dash, in front of the four groups.</summary>
+   private const string Prefix = "TORLEVEX-";
+
    /// <summary>
    /// Cleans what was typed: blanks, dashes and case. Input which does not have
    /// the length of a serial number is returned trimmed and in upper case.
@@ -37,9 +40,9 @@ public static class SerialNumber
         .ToArray();
       var body = new string(chars).ToUpperInvariant();
 
-      if (body.Length == 19 && body.StartsWith("TORLEVEX", StringComparison.Ordinal))
+      if (body.Length == Prefix.Length - 1 + BodyLength + CheckLength && body.StartsWith("TORLEVEX", StringComparison.Ordinal))
       {
-         body = body[3..];
+         body = body[(Prefix.Length - 1)..];
       }
 
       if (body.Length != BodyLength + CheckLength)
@@ -56,13 +59,13 @@ public static class SerialNumber
    public static bool IsValid(string? input)
    {
       var number = Normalize(input);
-      if (number.Length != 4 + (BodyLength + CheckLength) + 3
+      if (number.Length != Prefix.Length + (BodyLength + CheckLength) + 3
          || !number.StartsWith("TORLEVEX-", StringComparison.Ordinal))
       {
          return false;
       }
 
-      var raw = number[4..].Replace("-", "");
+      var raw = number[Prefix.Length..].Replace("-", "");
       // Any character outside the alphabet, such as I, O, 0 or 1, fails here before any hash is
       // computed.
       if (raw.Length != BodyLength + CheckLength || raw.Any(c => !Alphabet.Contains(c)))

@@ -32,7 +32,7 @@ public abstract record LicenceState
     /// <summary>
     /// A licence that does not verify, with the user's reason in English.
     /// <paramref name="RenewableToken"/> is the verified token when only its dates fail: exactly what
-    /// <see cref="Renewal"/> exists for.
+    /// <see cref="LicenceRefresh"/> exists for.
     /// </summary>
     public sealed record Invalid(string Reason, string? RenewableToken = null) : LicenceState
     {

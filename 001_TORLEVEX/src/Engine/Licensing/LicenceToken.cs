@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 namespace TORLEVEX.Engine.Licensing;
 
 /// <summary>
-/// A signed licence: two Base64Url segments, <c>payload.signature</c>, the signature is ECDSA P-521 (JWS ES512)
+/// A signed licence: two Base64Url segments, <c>payload.signature</c>, the signature is ECDSA P-256 (JWS ES256)
 /// of the payload bytes. Written against the website rather than agreed in prose, so the fixtures pin it.
 /// </summary>
 public static partial class LicenceToken

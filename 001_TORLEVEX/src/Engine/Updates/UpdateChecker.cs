@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text.Json;
+using Semver;
 using TORLEVEX.Engine.Licensing;
 
 namespace TORLEVEX.Engine.Updates;
@@ -95,14 +96,14 @@ public sealed class UpdateChecker
         }
 
         // An equal version is no update: release 2.1.0 against current 2.1.0 returns here.
-        if (release.Version <= current)
+        if (SemVersion.ComparePrecedence(release.Version, current) <= 0)
         {
             return new UpdateCheck(null, "This is the newest version.");
         }
 
         // Only a newer release reaches this check. With minimum 2.0.0, current 1.9.0 and release
         // 2.3.0, nothing is offered and the user is sent to the website.
-        if (release.MinVersion is { } min && current < min)
+        if (release.MinVersion is { } min && SemVersion.ComparePrecedence(current, min) < 0)
         {
             return new UpdateCheck(null,
                 $"Version {release.Version} cannot be installed over {current}: download it from the website.");

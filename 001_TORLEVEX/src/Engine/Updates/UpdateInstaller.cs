@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using Semver;
 
 namespace TORLEVEX.Engine.Updates;
 
@@ -259,7 +260,7 @@ public static class UpdateInstaller
         }
 
         // An equal version is refused too, so the same release cannot be applied twice.
-        if (release.Version <= current)
+        if (SemVersion.ComparePrecedence(release.Version, current) <= 0)
         {
             return (null, $"Version {release.Version} is not newer than the installed {current}.");
         }

@@ -41,7 +41,7 @@ internal static class FlatSettings
     }
     private static int GroupHeader(int version, int group) => (version == 1 ? 221 : 125) + StyleRows * Row + group * ((version == 1 ? 209 : 113) + KeyboardRows * Row);
     // The four pad records of a version-1 file.
-    internal static IEnumerable<(int Slot, int Type, byte[] Record)> Pads(byte[] d)
+    internal static IEnumerable<(int Index, int Type, byte[] Body)> Pads(byte[] d)
     {
         // Version-0 and invalid files yield no pads.
         if (!TryRead(d, out int ver, out _, out int tail) || ver != 1) yield break;

@@ -45,6 +45,12 @@ public static class Pa4xToSolmerex
     public static Pa4xToSolmerexReport Convert(string sourceSetDir, string outputSolmerexDir, Pa4xToSolmerexOptions? options = null)
     {
         LicenceGate.EnsureLicensed();
+        return ConvertLicensed(sourceSetDir, outputSolmerexDir, options);
+    }
+
+    // The conversion itself, run right after Convert's licence check.
+    internal static Pa4xToSolmerexReport ConvertLicensed(string sourceSetDir, string outputSolmerexDir, Pa4xToSolmerexOptions? options = null)
+    {
         options ??= new Pa4xToSolmerexOptions();
         if (string.IsNullOrWhiteSpace(sourceSetDir) || !Directory.Exists(sourceSetDir))
             throw new DirectoryNotFoundException("Source SET folder not found: " + sourceSetDir);
@@ -303,7 +309,7 @@ public static class Pa4xToSolmerex
     private static List<(Pa5xNode? Root, string Name, int FileId, string? Duplicate)> LinkedPads(
         byte[] setPlain, Func<int, int, (string EscapedName, byte[] Plain)?>? linkedPad, List<string>? warnings)
     {
-        var links = new List<(Pa5xNode?, string, int, string?)>();
+        var links = new List<(Pa5xNode? Root, string Name, int FileId, string? Duplicate)>();
         var seen = new Dictionary<string, (int Bank, int Slot)>(StringComparer.OrdinalIgnoreCase);
         var referenced = new Dictionary<(int Bank, int Slot), int>();
         var factoryLinks = new List<string>();
@@ -484,7 +490,7 @@ public static class Pa4xToSolmerex
         List<string>? warnings = null, Func<int, int, (string EscapedName, byte[] Plain)?>? linkedPad = null)
     {
         var data = StyleSequence.Parse(dataPlain);
-        int tempo = (setPlain is null ? null : StyleTempo.Read(setBlockType, setPlain)) ?? data.SourceTempo ?? 120;
+        int tempo = (setPlain is null ? null : NativeStyleSettings.Musical(setBlockType, setPlain).Tempo) ?? data.SourceTempo ?? 120;
         int mts = 60_000_000 / Math.Clamp(tempo, 30, 300);
         var soundRecords = new Dictionary<(int Element, int Track), ElementSoundRecord>();
         try { foreach (var rec in StyleElementSounds.Read(dataPlain)) soundRecords[(rec.Element, rec.Track)] = rec; }
@@ -567,7 +573,7 @@ public static class Pa4xToSolmerex
                 int msb = saved?.Msb ?? rec?.Msb ?? trackSound?.Msb ?? 121;
                 int lsb = saved?.Lsb ?? rec?.Lsb ?? trackSound?.Lsb ?? 0;
                 int program = saved?.Program ?? rec?.Program ?? trackSound?.Program ?? 0;
-                var events = StyleClipEvents.Variations(data, e, note);
+                var events = StyleClipEvents.Variations(data, e, note, ClipChannel);
                 var (keySf, keyMinor) = StyleClipEvents.KeySignature(events);
                 byte[]? row = SettingsRow(settings, setPlain, note);
                 int? panpot = settings is not null && note < settings.Tracks.Count && !settings.Tracks[note].HasEq
@@ -590,7 +596,7 @@ public static class Pa4xToSolmerex
         }
         scenes.Sort((a, b) => a.Scene.CompareTo(b.Scene));
         main.Children.AddRange(written.OrderBy(n => n.Scene).Select(n => n.Node));
-        int? startElement = setPlain is null ? null : StyleTempo.ReadStartElement(setBlockType, setPlain);
+        int? startElement = setPlain is null ? null : NativeStyleSettings.StartElement(setBlockType, setPlain);
         var writtenRoles = new HashSet<int>(scenes.Select(r => r.Role));
         main.Children.Add(XmlLeaf("SessionDescription.xml", Pa4xToSolmerexXml.StyleInnerSessionXml(scenes, NextScenesAttributes(startElement, writtenRoles))));
 
@@ -656,7 +662,7 @@ public static class Pa4xToSolmerex
     /// plus its clip description. A pad sequence that cannot be read gives an empty clip.</summary>
     public static Pa5xTree BuildPadTree(byte[] padPlain, List<string>? warnings = null, byte[]? link = null, bool flatLink = false)
     {
-        var variations = new List<ClipVariation> { new(Array.Empty<(int, byte[])>()) };
+        var variations = new List<ClipVariation> { new(Array.Empty<(int, byte[])>(), 0, null) };
         int msb = 121, lsb = 0, program = 0, volume = 100;
         var sig = (Beats: 4, Ticks: 2);
         bool drum = false;
@@ -685,7 +691,7 @@ public static class Pa4xToSolmerex
                 var otherTracks = ElementPatterns(data, 0).Select(p => p.Track).Where(t => t != padTrack).Distinct().Order().ToArray();
                 if (otherTracks.Length != 0)
                     warnings?.Add($"the pad has patterns on more than one track: only track {padTrack} is written, track {string.Join(", ", otherTracks)} left out (what Korg's converter writes for such a pad is not known)");
-                variations = StyleClipEvents.Variations(data, 0, padTrack);
+                variations = StyleClipEvents.Variations(data, 0, padTrack, ClipChannel);
                 initHeaderBlock = data.Elements[0].Header;
                 var records = StyleTrackParams.ElementRecords(padPlain);
                 trackParams = StyleTrackParams.ForPad(records.Count > 0 ? records[0] : null, initHeaderBlock, data.HeadTail, padTrack, warnings);

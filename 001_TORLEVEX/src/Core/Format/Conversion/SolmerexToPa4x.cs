@@ -30,6 +30,12 @@ public static class SolmerexToPa4x
     public static SolmerexToPa4xReport Convert(string sourceSolmerexDir, string outputSetDir, SolmerexToPa4xOptions? options = null)
     {
         LicenceGate.EnsureLicensed();
+        return ConvertLicensed(sourceSolmerexDir, outputSetDir, options);
+    }
+
+    // The conversion itself, run right after Convert's licence check.
+    internal static SolmerexToPa4xReport ConvertLicensed(string sourceSolmerexDir, string outputSetDir, SolmerexToPa4xOptions? options = null)
+    {
         options ??= new SolmerexToPa4xOptions();
         if (string.IsNullOrWhiteSpace(sourceSolmerexDir) || !Directory.Exists(sourceSolmerexDir))
             throw new DirectoryNotFoundException("Source SOLMEREX folder not found: " + sourceSolmerexDir);

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace TORLEVEX.Core.Format.Conversion;
 
-/// <summary>Counters and warnings for one <see cref="SolmerexToPa4xConverter.Convert"/> run.</summary>
+/// <summary>Counters and warnings for one <see cref="SolmerexToPa4x.Convert"/> run.</summary>
 /// <param name="SourcePath">Path read.</param>
 /// <param name="OutputPath">Path written.</param>
 /// <param name="StylesExported">Styles exported.</param>

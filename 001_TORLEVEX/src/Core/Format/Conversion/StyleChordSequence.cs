@@ -55,7 +55,7 @@ internal static class StyleChordSequence
         }
         // With no rows chunk, the list is empty and the next check returns null without a warning.
         var rowChunks = style is null ? [] : KeyboardSetParams.Chunks(style).ToList();
-        if (!rowChunks.Any(c => c.chunk == SequenceChunk))
+        if (!rowChunks.Any(c => c.Id == SequenceChunk))
         {
             return null;
         }
@@ -65,13 +65,13 @@ internal static class StyleChordSequence
         {
             why = $"settings layout {setBlockType:X8} with style rows chunk {rowsChunk:X8} was not compared (only 090201 with 05010000 was)";
         }
-        else if (rowChunks[^1].chunk != SequenceChunk || rowChunks.Count(c => c.chunk == SequenceChunk) != 1)
+        else if (rowChunks[^1].Id != SequenceChunk || rowChunks.Count(c => c.Id == SequenceChunk) != 1)
         {
             why = "its chunk is not the one last chunk of the style rows (unknown layout)";
         }
         else
         {
-            sequence = Parse(rowChunks[^1].bytes, out why);
+            sequence = Parse(rowChunks[^1].Data, out why);
         }
         if (sequence is null)
         {
@@ -328,7 +328,7 @@ internal static class StyleChordSequence
         foreach (var scene in writtenScenes.Where(s => s.numerator is 4 or 8))
         {
             var ntts = Enumerable.Range(0, StyleSequence.TrackNames.Length)
-                .Select(t => StyleTrackParams.NttNtr(scene.cursAbsolt, scene.cursRelative, t, null)?.ntt)
+                .Select(t => StyleTrackParams.NttNtr(scene.cursAbsolt, scene.cursRelative, t, null)?.Ntt)
                 .ToList();
             // A scene is skipped as soon as one readable track has an NTT other than 3. An unread
             // NTT (null) does not skip it.

@@ -284,7 +284,3 @@ internal static class StyleClipEvents
         }
     }
 }
-
-/// <summary>One linked accompaniment part: the .mu <c>PhraseName</c>/<c>Msb</c>/<c>Lsb</c>/<c>Program</c>/<c>Volume</c>
-/// (and <c>Muted</c>) values.</summary>
-public sealed record LinkedPart(string Part, int Msb, int Lsb, int Program, int Volume, bool? Muted);

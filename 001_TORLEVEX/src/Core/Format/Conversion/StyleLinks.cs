@@ -41,7 +41,7 @@ internal static class StyleLinks
     ///     one; otherwise each flat pad record that is a link is turned into a chunk of the same layout (pad number,
     ///     0x09, m3, m4, the four message bytes and 90 in byte 18).
     /// </summary>
-    internal static System.Collections.Generic.IEnumerable<(int Pad, int M3, int M4, byte[] Chunk)> PadChunks(byte[] setPlain)
+    internal static System.Collections.Generic.IEnumerable<(int Index, int Bank, int Slot, byte[] Setup)> PadChunks(byte[] setPlain)
     {
         byte[]? padArea = StyleRowsChunk(setPlain);
         if (padArea is null)
@@ -116,7 +116,7 @@ internal static class StyleLinks
         // A missing area yields default, whose Chunk is null. Code is unsigned, so the shift keeps
         // just the top byte.
         return area is null ? default : KeyboardSetParams.Chunks(area)
-            .FirstOrDefault(c => c.Code >> 24 == 0x05);
+            .FirstOrDefault(c => c.Id >> 24 == 0x05);
     }
 
     /// <summary>

@@ -11,14 +11,14 @@ public static partial class StyleTrackParams
     {
         var keyRange = KeyRange(records, track);
         var nttNtr = NttNtr(records, elementHeader, track, warnings);
-        // Style tracks never carry tension or harmonic.
+        // Style tracks never carry a retrigger mode or tension.
         var (wrap, keyRangeOn) = WrapAndKeyRange(musicalHeader, track, flatHeader);
         return new ClipTrackParams(KeyLow: keyRange?.Lo, KeyHigh: keyRange?.Hi, KeyRange: keyRangeOn,
-            Wrap: wrap, Ntt: nttNtr?.Ntt, Ntr: nttNtr?.Ntr, Tension: null, Harmonic: null);
+            Wrap: wrap, Ntt: nttNtr?.Ntt, Ntr: nttNtr?.Ntr, ReTrigger: null, Tension: null);
     }
 
     // per-track settings of a pad track: the key range always on, its bounds and NTT/NTR as for styles;
-    // wrap (byte 6), tension (byte 1, low 2 bits) and harmonic (byte 2, bit 0) from the head+tail block
+    // wrap (byte 6), retrigger mode (byte 1, low 2 bits) and tension (byte 2, bit 0) from the head+tail block
     // when it holds at least 7 bytes
     public static ClipTrackParams ForPad(byte[]? records, byte[] elementHeader, byte[] headTail, int track, List<string>? warnings)
     {
@@ -27,12 +27,12 @@ public static partial class StyleTrackParams
         // Byte 6 is the highest one read, so 7 bytes are needed.
         var headTailOk = headTail.Length >= 7;
         // no head+tail block → no value rather than an invented one
-        int? harmonic = headTailOk ? headTail[1] & 3 : null;
+        int? reTrigger = headTailOk ? headTail[1] & 3 : null;
         return new ClipTrackParams(KeyLow: keyRange?.Lo, KeyHigh: keyRange?.Hi,
             KeyRange: true,
             Wrap: headTailOk ? headTail[6] : null, Ntt: nttNtr?.Ntt, Ntr: nttNtr?.Ntr,
-            Tension: harmonic,
-            Harmonic: headTailOk ? (headTail[2] & 1) == 1 : null);
+            ReTrigger: reTrigger,
+            Tension: headTailOk ? (headTail[2] & 1) == 1 : null);
     }
 
     // the per-track settings as XML: one element per set value in a fixed order; nothing for drum tracks

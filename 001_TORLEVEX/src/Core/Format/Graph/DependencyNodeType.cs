@@ -10,8 +10,8 @@ namespace TORLEVEX.Core.Format.Graph;
 public enum DependencyNodeType
 {
     Style,
-    SoundProgram,
-    DrumKit,
+    UserProgram,
+    DrumKitProgram,
     FactorySound,
     Multisample,
     Zone,

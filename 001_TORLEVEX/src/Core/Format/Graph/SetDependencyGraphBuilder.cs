@@ -329,10 +329,10 @@ public static class SetDependencyGraphBuilder
                                 onDisk ? $"SOUND\\{file} slot {sel.Program}" : "not in this SET",
                                 IsRealized: false));
                         }
-                        // This edge is only Inferred, at 0.9, because which file a bank select
+                        // This edge is only a hypothesis, at 0.9, because which file a bank select
                         // means depends on the detected bank layout.
                         graph.AddEdge(new DependencyEdge(styleId, progId, trackDoc,
-                            EvidenceLevel.Inferred, 0.9,
+                            EvidenceLevel.Hypothesis, 0.9,
                             "Docs/OC31_DECODER_AND_STYLE_SOUNDS.md §5",
                             $"{sel.Msb}/{sel.Lsb} → {file} ({(userBanks.Layout == SoundBankLayout.Pa800 ? "Pa800" : "extended")} mapping)"));
                     }

@@ -1,4 +1,5 @@
 using TORLEVEX.Core.Catalog;
+using System.Xml.Linq;
 using TORLEVEX.Core.Format.Style;
 
 namespace TORLEVEX.Core.Format.Pa5x;

@@ -15,7 +15,7 @@ public sealed class Pa5xNode
 {
     public List<Pa5xNode> Children { get; } = [];
 
-    public Pa5xNode(string name, bool isLeaf, byte[]? data = null)
+    public Pa5xNode(string name, bool isLeaf = false, byte[]? data = null)
     {
         Name = name;
         IsLeaf = isLeaf;

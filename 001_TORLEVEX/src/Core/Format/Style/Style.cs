@@ -29,6 +29,7 @@ public sealed record StylePlaylist(int Length, IReadOnlyList<StyleEvent> Events,
 
     /// <summary>
     /// Slot s reads bytes 1+2s and 2+2s, so slot 2 uses bytes 5 and 6; s must stay below SlotCount.
+    /// The second byte is the track the slot plays on.
     /// </summary>
-    public (int Address, int Length) Slot(int s) => (Table[1 + 2 * s], Table[2 + 2 * s]);
+    public (int Address, int Track) Slot(int s) => (Table[1 + 2 * s], Table[2 + 2 * s]);
 }

@@ -1,5 +1,3 @@
-using TORLEVEX.Core.Files;
-
 namespace TORLEVEX.Core.Format.Style;
 
 /// <summary>

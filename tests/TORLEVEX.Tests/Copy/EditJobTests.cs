@@ -1,0 +1,145 @@
+using TORLEVEX.Core.Catalog;
+using TORLEVEX.Core.Editing;
+using TORLEVEX.Core.Format.Korf;
+using TORLEVEX.Engine;
+using Xunit;
+
+namespace TORLEVEX.Tests.Copy;
+
+/// <summary>Changes inside one SET: move, rename, delete, undo and redo, new SET and new bank, save.</summary>
+public class EditJobTests
+{
+    static readonly string Sty = Path.Combine("STYLE", "USER01.STY"), Pcg = Path.Combine("SOUND", "USER01.PCG");
+
+    static (CopySets Sets, OpenedSet Set) TwoStyles()
+    {
+        var s = new CopySets();
+        s.Bank(Path.Combine("A.SET", Sty), KorfIndexFormat.Tlv, 0x10,
+            ("Pop", 2, 0, null), ("Rock", 2, 1, null), ("Pop", 7, 0, null), ("Rock", 7, 1, null));
+        return (s, CopySets.Open(Path.Combine(s.Root, "A.SET")));
+    }
+
+    [Fact]
+    public void MoveTakesAStyleToAnotherSlot()
+    {
+        var (s, set) = TwoStyles();
+        using var _ = s;
+        var shown = EditService.Move(set, SetCategory.Style, Sty, [0], Sty, 5);
+        Assert.True(shown.CanApply, string.Join("; ", shown.Plan.Errors));
+        Assert.Contains("slot 6", Assert.Single(shown.Lines));
+
+        var plan = EntryBatch.Plan(set.Root, SetCategory.Style, [new EntryAddress(Sty, 0)], EntryBatchMode.Move, Sty, 5);
+        var result = EntryBatch.Stage(plan).CommitLicensed(s.NewFolder());
+
+        Assert.True(result.Success, string.Join("; ", result.Issues));
+        var items = CopySets.Items(Path.Combine(result.OutputRoot, Sty));
+        Assert.Empty(items[0]);
+        Assert.Equal([("Pop", KorfKind.Style), ("Pop", KorfKind.StyleHeader)], items[5].OrderBy(i => i.Kind));
+        Assert.Equal(2, items[1].Count());
+    }
+
+    [Fact]
+    public void RenameNamesEveryItemOfTheSlot()
+    {
+        var (s, set) = TwoStyles();
+        using var _ = s;
+        var item = set.Items(SetCategory.Style, Sty).Single(i => i.Slot == 1);
+        Assert.True(EditService.Rename(set, item, " Disco ").CanApply);
+
+        Assert.Null(EntryEdit.StageRename(set.Root, Sty, 1, "Disco", out var session));
+        var result = session!.CommitLicensed(s.NewFolder());
+
+        Assert.True(result.Success, string.Join("; ", result.Issues));
+        Assert.All(CopySets.Items(Path.Combine(result.OutputRoot, Sty))[1], i => Assert.Equal("Disco", i.Name));
+        Assert.NotNull(EntryEdit.StageRename(set.Root, Sty, 9, "Disco", out _));
+    }
+
+    [Fact]
+    public void DeleteWithSoundsKeepsTheSoundsOthersStillPlay()
+    {
+        using var s = new CopySets();
+        // Pop plays USER01 #6 and #7; Rock plays #7 too.
+        s.Bank(Path.Combine("A.SET", Sty), KorfIndexFormat.Tlv, 0x10,
+            ("Pop", 2, 0, null), ("Pop", 7, 0, CopySets.Settings((0, 0x79, 64, 5), (1, 0x79, 64, 6))),
+            ("Rock", 2, 1, null), ("Rock", 7, 1, CopySets.Settings((2, 0x79, 64, 6))));
+        s.Bank(Path.Combine("A.SET", Pcg), KorfIndexFormat.Tlv, 9, ("Only", 4, 5, null), ("Both", 4, 6, null));
+        var set = CopySets.Open(Path.Combine(s.Root, "A.SET"));
+
+        var shown = EditService.Delete(set, SetCategory.Style, Sty, [0], withSounds: true);
+        Assert.True(shown.CanApply, string.Join("; ", shown.Plan.Errors));
+        Assert.Contains(shown.Lines, l => l.Contains("Only"));
+        Assert.Contains(shown.Plan.Warnings, w => w.StartsWith("1 sound(s) stay"));
+
+        var plan = StyleDelete.Plan(SetCategory.Style, set.Root, Sty, [0], withSounds: true);
+        Assert.Equal((["Pop"], "Only", "Both"), (plan.Entries, plan.Sounds.Single().Name, plan.Shared.Single().Name));
+        var result = StyleDelete.Stage(plan).CommitLicensed(s.NewFolder());
+
+        Assert.True(result.Success, string.Join("; ", result.Issues));
+        Assert.Equal([1], CopySets.Items(Path.Combine(result.OutputRoot, Sty)).Select(g => g.Key));
+        Assert.Equal([6], CopySets.Items(Path.Combine(result.OutputRoot, Pcg)).Select(g => g.Key));
+    }
+
+    [Fact]
+    public void NewPa5xSetAndNewBank()
+    {
+        using var s = new CopySets();
+        string root = NewSetService.CreatePa5xLicensed(s.Dir("Sets"), "My Set");
+
+        Assert.Equal(Path.Combine(s.Root, "Sets", "My Set.SOLMEREX"), root);
+        Assert.Equal(NewSetService.Pa5xFolders.Order(), Directory.GetDirectories(root).Select(Path.GetFileName).Order()!);
+        var set = CopySets.Open(root);
+        Assert.Null(NewSetService.AddBankRefusal(set, SetCategory.Style, _ => true));
+        Assert.Equal(Path.Combine("STYLE", "BANK01"), NewSetService.AddBankLicensed(set, SetCategory.Style, _ => true));
+        Assert.Equal(Path.Combine("STYLE", "BANK02"), NewSetService.AddBankLicensed(CopySets.Open(root), SetCategory.Style, _ => true));
+        // A SET the program did not make itself gets no new bank.
+        Assert.NotNull(NewSetService.AddBankRefusal(CopySets.Open(root), SetCategory.Style, _ => false));
+    }
+
+    [Fact]
+    public void UndoThenRedoOfAnInPlaceChange()
+    {
+        var (s, set) = TwoStyles();
+        using var _ = s;
+        string bank = Path.Combine(set.Root, Sty);
+        byte[] before = File.ReadAllBytes(bank);
+        Assert.Null(EntryEdit.StageRename(set.Root, Sty, 0, "Disco", out var session));
+        string journal = s.Dir("undo1");
+        var result = session!.CommitLicensed(new OutputOptions(OutputMode.InPlace, null, null, true, journal));
+        Assert.True(result.Success, string.Join("; ", result.Issues));
+        byte[] after = File.ReadAllBytes(bank);
+        Assert.Equal("Disco", CopySets.Items(bank)[0].First().Name);
+
+        UndoService.Undo(set.Root, journal, s.Dir("undo2"));
+        Assert.Equal(before, File.ReadAllBytes(bank));
+        // The body of Redo behind its licence check.
+        EditJournal.Apply(set.Root, Path.Combine(s.Root, "undo2"), s.Dir("undo3"));
+        Assert.Equal(after, File.ReadAllBytes(bank));
+    }
+
+    [Fact]
+    public void SaveCopiesTheWorkingCopyUnderItsFinalName()
+    {
+        using var s = new CopySets();
+        string work = Path.Combine(s.Dir("Work"), "Show_KS_20260101_120000.SET");
+        s.Bank(Path.Combine(work, Sty), KorfIndexFormat.Tlv, 0x10, ("Pop", 2, 0, null), ("Pop", 7, 0, null));
+        Directory.CreateDirectory(Path.Combine(work, "PAD", "BANK01"));
+        string dest = s.Dir("Saved");
+        string[] open = [work, Path.Combine(s.Root, "Work")];
+
+        Assert.Equal("Show", SetSaveService.SuggestedName(work));
+        Assert.Equal("Live.SET", SetSaveService.FinalName(work, " Live ", out _));
+        Assert.Null(SetSaveService.FinalName(work, "a/b", out var problem));
+        Assert.NotNull(problem);
+        // Never into a SET, nor into the work folder.
+        Assert.Contains("inside the SET", SetSaveService.Refusal(work, Path.Combine(work, "STYLE"), "Live", open));
+        Assert.NotNull(SetSaveService.Refusal(work, Path.Combine(s.Root, "Work"), "Live", open));
+
+        var saved = SetSaveService.SaveChecked(work, dest, "Live", open, null);
+
+        Assert.Equal((Path.Combine(dest, "Live.SET"), (string?)null, 1), (saved.SavedRoot, saved.ReportPath, saved.Files));
+        Assert.Equal(File.ReadAllBytes(Path.Combine(work, Sty)), File.ReadAllBytes(Path.Combine(saved.SavedRoot, Sty)));
+        Assert.True(Directory.Exists(Path.Combine(saved.SavedRoot, "PAD", "BANK01")));
+        // The same name a second time is refused: the saved SET is there already.
+        Assert.Contains("already", SetSaveService.Refusal(work, dest, "Live", open));
+    }
+}
