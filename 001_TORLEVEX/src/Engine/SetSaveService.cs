@@ -26,8 +26,8 @@ public static class SetSaveService
     }
 
     /// <summary>Why the working copy cannot be saved as <paramref name="name"/> in
-    /// <paramref name="folder"/>, or null. The folder must exist, lie in no SET, and neither lie in
-    /// nor hold any of <paramref name="openRoots"/>; the saved SET must not exist yet.</summary>
+    /// <paramref name="folder"/>, or null. The folder must exist and lie in no SET, in none of
+    /// <paramref name="openRoots"/> and not in the working copy; the saved SET must not exist yet.</summary>
     public static string? Refusal(string workRoot, string folder, string name, IEnumerable<string> openRoots)
     {
         if (string.IsNullOrWhiteSpace(folder)) return "Choose the folder.";
@@ -37,8 +37,8 @@ public static class SetSaveService
         if (!Directory.Exists(full)) return "This folder does not exist.";
         if (WriteGuard.InsideSetRefusal(full) is { } inside) return inside;
         foreach (string root in openRoots.Append(workRoot))
-            if (SetEditSession.IsInside(full, root) || SetEditSession.IsInside(root, full))
-                return "The folder must not be inside an open SET or the work folder, nor hold one: " + root;
+            if (SetEditSession.IsInside(full, root))
+                return "The folder must not be inside an open SET or the work folder: " + root;
         if (FinalName(workRoot, name, out string? problem) is not { } finalName) return problem;
         string target = Path.Combine(full, finalName);
         if (Directory.Exists(target) || File.Exists(target)) return "There is already a SET with this name: " + target;

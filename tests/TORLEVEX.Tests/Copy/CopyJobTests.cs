@@ -1,6 +1,7 @@
 using TORLEVEX.Core.Catalog;
 using TORLEVEX.Core.Editing;
 using TORLEVEX.Core.Format.Korf;
+using TORLEVEX.Core.Format.Pa5x;
 using TORLEVEX.Engine;
 using Xunit;
 
@@ -11,6 +12,27 @@ namespace TORLEVEX.Tests.Copy;
 public class CopyJobTests
 {
     static readonly string Sty = Path.Combine("STYLE", "USER01.STY"), Pcg = Path.Combine("SOUND", "USER01.PCG");
+
+    [Fact]
+    public void BrowsingListsTheBoxesAndCountsTheSamples()
+    {
+        using var s = new CopySets();
+        string root = s.Solmerex("A.SOLMEREX", ("Brass", 0), ("Choir", 3));
+        // Two sample rows: the first has its PCM record (100 mono frames), the second has none.
+        var rows = new byte[2][];
+        for (int i = 0; i < 2; i++) { rows[i] = new byte[Pa5xKmp.SampleSize]; rows[i][Pa5xKmp.SampleSlotAt] = (byte)i; }
+        byte[] kmp = [1, 3, 0, 0, 0, 2, .. new byte[12], .. rows[0], .. rows[1]];
+        s.Bank(Path.Combine("A.SOLMEREX", "MULTISMP", "RAM.KMP"), KorfIndexFormat.Tlv, 0, ("RAM", 0, 0, kmp));
+        var pcm = new byte[38 + 200];
+        (pcm[8], pcm[9], pcm[12], pcm[13], pcm[17]) = (0x01, 0x10, 0xAC, 0x44, 100);
+        s.Bank(Path.Combine("A.SOLMEREX", "PCM", "RAM01.PCM"), KorfIndexFormat.Tlv, 0, ("S0", 0, 0, pcm));
+        var set = CopySets.Open(root);
+
+        Assert.Equal([("Brass", 0), ("Choir", 3)], set.Items(SetCategory.Sound, Pcg).Select(i => (i.Name, i.Slot)));
+        var samples = UsageService.Samples(set, null);
+        Assert.Equal((true, 2, 1), (samples.Known, samples.Samples, samples.MissingSamples));
+        Assert.Equal(SampleType.Normal, SampleManagerModel.Load(root).Samples[0].Type);
+    }
 
     [Fact]
     public void StyleGoesWithTheUserSoundItPlays()

@@ -11,19 +11,19 @@ public class EditJobTests
 {
     static readonly string Sty = Path.Combine("STYLE", "USER01.STY"), Pcg = Path.Combine("SOUND", "USER01.PCG");
 
-    static (CopySets Sets, OpenedSet Set) TwoStyles()
+    static CopySets TwoStyles(out OpenedSet set)
     {
         var s = new CopySets();
-        s.Bank(Path.Combine("A.SET", Sty), KorfIndexFormat.Tlv, 0x10,
+        s.Bank(Path.Combine("A.SET", Sty), KorfIndexFormat.Fixed24, 0x10,
             ("Pop", 2, 0, null), ("Rock", 2, 1, null), ("Pop", 7, 0, null), ("Rock", 7, 1, null));
-        return (s, CopySets.Open(Path.Combine(s.Root, "A.SET")));
+        set = CopySets.Open(Path.Combine(s.Root, "A.SET"));
+        return s;
     }
 
     [Fact]
     public void MoveTakesAStyleToAnotherSlot()
     {
-        var (s, set) = TwoStyles();
-        using var _ = s;
+        using var s = TwoStyles(out var set);
         var shown = EditService.Move(set, SetCategory.Style, Sty, [0], Sty, 5);
         Assert.True(shown.CanApply, string.Join("; ", shown.Plan.Errors));
         Assert.Contains("slot 6", Assert.Single(shown.Lines));
@@ -41,8 +41,7 @@ public class EditJobTests
     [Fact]
     public void RenameNamesEveryItemOfTheSlot()
     {
-        var (s, set) = TwoStyles();
-        using var _ = s;
+        using var s = TwoStyles(out var set);
         var item = set.Items(SetCategory.Style, Sty).Single(i => i.Slot == 1);
         Assert.True(EditService.Rename(set, item, " Disco ").CanApply);
 
@@ -71,7 +70,8 @@ public class EditJobTests
         Assert.Contains(shown.Plan.Warnings, w => w.StartsWith("1 sound(s) stay"));
 
         var plan = StyleDelete.Plan(SetCategory.Style, set.Root, Sty, [0], withSounds: true);
-        Assert.Equal((["Pop"], "Only", "Both"), (plan.Entries, plan.Sounds.Single().Name, plan.Shared.Single().Name));
+        Assert.Equal("Pop", plan.Entries.Single());
+        Assert.Equal(("Only", "Both"), (plan.Sounds.Single().Name, plan.Shared.Single().Name));
         var result = StyleDelete.Stage(plan).CommitLicensed(s.NewFolder());
 
         Assert.True(result.Success, string.Join("; ", result.Issues));
@@ -98,8 +98,7 @@ public class EditJobTests
     [Fact]
     public void UndoThenRedoOfAnInPlaceChange()
     {
-        var (s, set) = TwoStyles();
-        using var _ = s;
+        using var s = TwoStyles(out var set);
         string bank = Path.Combine(set.Root, Sty);
         byte[] before = File.ReadAllBytes(bank);
         Assert.Null(EntryEdit.StageRename(set.Root, Sty, 0, "Disco", out var session));

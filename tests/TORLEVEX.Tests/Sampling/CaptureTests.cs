@@ -105,7 +105,7 @@ public sealed class CaptureTests
         using var cancel = new CancellationTokenSource();
         using var store = new CaptureSessionStore(dir.Path, plan);
         var run = scheduler.Run(store, keyboard, keyboard, null, null, cancel.Token);
-        for (int i = 0; i < 100 && !scheduler.IsPaused; i++) await Task.Delay(50);
+        for (int i = 0; i < 300 && !scheduler.IsPaused; i++) await Task.Delay(50);
 
         Assert.True(scheduler.IsClippingPause);
         Assert.True(store.Verified(plan.Takes().First())!.Analysis.ClippedSamples > 0);

@@ -21,12 +21,12 @@ public sealed class RomLibraryTests : IDisposable
     public void Dispose() { Environment.SetEnvironmentVariable("KORG_ROM_LIBRARY_DATA", _previous); _dir.Dispose(); }
 
     /// <summary>A bundled kit with one ROM source whose name puts it in the single-root noise family.</summary>
-    string Kit()
+    string Kit(string name = "Key Off Noise")
     {
         string kit = _dir.Sub("kit");
         Directory.CreateDirectory(Path.Combine(kit, "Batch01"));
         File.WriteAllText(Path.Combine(kit, "Batch01", "batch.json"), """{"Banks":[{"BankSha256":"BANK"}]}""");
-        var plan = Plan(new FactoryPreset("pa700-rom-multisample-000", "Key Off Noise", "ROM", 121, 64, 0, PresetKind.Melodic, 1) { SelectorVelocity = 127 });
+        var plan = Plan(new FactoryPreset("pa700-rom-multisample-000", name, "ROM", 121, 64, 0, PresetKind.Melodic, 1) { SelectorVelocity = 127 });
         plan = plan with { Settings = plan.Settings with { Velocities = [127] } };
         new CaptureSessionStore(Path.Combine(kit, "requests", "Batch01"), plan).Dispose();
         return kit;
@@ -141,6 +141,34 @@ public sealed class RomLibraryTests : IDisposable
         Assert.Throws<InvalidDataException>(() => FactoryDefinitions.Verify(definition with { DecodedSha256 = new string('0', 64) }, bank));
         // With no recorded library installed the audit refuses to run.
         Assert.Throws<InvalidDataException>(() => FactoryQualityAudit.Write(_dir.Sub("audit.json")));
+    }
+
+    [Fact]
+    public void DenserSizesArePlannedAsQualityUpgrades()
+    {
+        // Eco keeps the family ceiling; Normal spaces piano roots 6 apart, beyond that ceiling.
+        string kit = Kit("Grand Piano");
+        var eco = RomRevisionStore.Read(RomBatchQueue.Prepare(kit, "Batch01", RomLibrarySize.Eco).Revisions[0]);
+        var normal = RomRevisionStore.Read(RomBatchQueue.Prepare(kit, "Batch01", RomLibrarySize.Normal).Revisions[0]);
+        Assert.Equal((false, 9), (eco.ExplicitQualityUpgrade, eco.Roots.Length));
+        Assert.Equal((true, 16), (normal.ExplicitQualityUpgrade, normal.Roots.Length));
+    }
+
+    [Fact]
+    public void SustainLoopIsProposedOnlyForASteadyHeldTone()
+    {
+        const int rate = 48000;
+        RomProbeSignal Held(Func<int, double> level)
+        {
+            var left = new float[rate * 3]; var right = new float[left.Length];
+            for (int i = 0; i < left.Length; i++) right[i] = 0.8f * (left[i] = (float)(level(i) * Math.Sin(2 * Math.PI * 261.6 * i / rate)));
+            return new RomProbeSignal(60, 127, rate, left, right, 0, left.Length, 0.0001);
+        }
+        var loop = RomSourceAnalysis.FindLoop(Held(_ => 0.4))!;
+        Assert.InRange(loop.RelativeError, 0, 0.02);
+        Assert.Equal(rate * 3 - rate / 10, loop.End);
+        // A tone fading by half over the held span drifts past the 0.75 dB gate.
+        Assert.Null(RomSourceAnalysis.FindLoop(Held(i => 0.4 * Math.Pow(0.5, i / (double)(rate * 3)))));
     }
 
     [Fact]

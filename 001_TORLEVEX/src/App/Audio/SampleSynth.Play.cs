@@ -138,14 +138,21 @@ public sealed partial class SampleSynth
             }
             Array.Clear(_partBuffer, 0, n);
             double pitch = _pitch[part] = AdvancePitch(part, frames);
+            int echoSend = 0;
             for (int i = _voices.Count - 1; i >= 0; i--)
             {
                 var v = _voices[i];
                 if (v.Part != part) continue;
+                echoSend = Math.Max(echoSend, v.EffectSend);
                 if (!MixVoice(v, v.WetOnly ? _fx1 : _partBuffer, frames, pitch, m, v.WetOnly)) _voices.RemoveAt(i);
-                else if (v.EffectSend > 0) echo = true;
                 if (v.WetOnly) { for (int k = 0; k < n; k++) _send[k] += _fx1[k]; }
-                if (v.EffectSend > 0) AddEcho(v, frames);
+            }
+            // The track's echo send feeds the part's voices to the delay bus.
+            if (echoSend > 0)
+            {
+                echo = true;
+                float level = Math.Min(echoSend, 127) / 127f;
+                for (int k = 0; k < n; k++) _fx2[k] += _partBuffer[k] * level;
             }
             if (np is not null)
             {
@@ -263,7 +270,7 @@ public sealed partial class SampleSynth
             int j = i + 1 < end ? i + 1 : loops && v.WrapLoopBoundary ? v.LoopStart : i;
             double l = pcm[i] + (pcm[j] - pcm[i]) * frac;
             var right = v.Right;
-            double r = right is not null && j < right.Length ? right[i] + (right[j] - right[i]) * frac : l;
+            double r = right is not null && i < right.Length && j < right.Length ? right[i] + (right[j] - right[i]) * frac : l;
             double env = capturedRelease ? 1 : Envelope(v, m);
             if (v.DrumAttack > 0) env *= Math.Min(1, v.Age * 1000.0 / (v.DrumAttack * (double)Rate));
             if (v.DrumDecay > 0) env *= Math.Exp(-v.Age * 1000.0 / (v.DrumDecay * (double)Rate));
@@ -280,12 +287,5 @@ public sealed partial class SampleSynth
             v.Age++;
         }
         return true;
-    }
-
-    /// <summary>Feeds a voice's share of the part buffer to the echo bus at its send level.</summary>
-    private void AddEcho(Voice v, int frames)
-    {
-        float send = Math.Clamp(v.EffectSend, 0, 127) / 127f;
-        for (int k = 0; k < frames * 2; k++) _fx2[k] += _partBuffer[k] * send;
     }
 }

@@ -1,0 +1,50 @@
+using TORLEVEX.Core.Format.Conversion;
+using TORLEVEX.Core.Format.Pa5x;
+using TORLEVEX.Engine;
+using Xunit;
+
+namespace TORLEVEX.Tests.Converter;
+
+/// <summary>Inspection and conversion both ways, through the code the gated Convert calls run after their licence check.</summary>
+public class ConvertJobTests
+{
+    [Fact]
+    public void Pa4xSetConvertsToPa5xFilesThatReadBack()
+    {
+        using var s = new ConvertSets();
+        string src = s.Pa4x("Show.SET", (121, 64, 5), ("Piano", 5));
+        string dst = s.Path("out/Show.SOLMEREX");
+
+        var report = Pa4xToSolmerex.ConvertLicensed(src, dst);
+
+        Assert.Equal((1, 1, 1, 1), (report.StylesConverted, report.PadsConverted, report.KeyboardSetsConverted, report.SoundBanksCopied));
+        Assert.Empty(Directory.GetDirectories(s.Path("out"), "*.converting_*"));
+        Assert.True(File.Exists(Path.Combine(dst, "ConversionReport.txt")));
+        var files = Directory.GetFiles(dst, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(dst, f).Replace('\\', '/')).Order().ToList();
+        Assert.Contains(files, f => f.StartsWith("STYLE/") && f.EndsWith("Pop.stg"));
+        Assert.Contains(files, f => f.StartsWith("PAD/") && f.EndsWith("Hit.pdc"));
+        Assert.Contains(files, f => f.StartsWith("KEYBOARDSET/") && f.EndsWith("Stage.ksc"));
+        foreach (var f in files.Where(f => f.EndsWith(".stg") || f.EndsWith(".pdc") || f.EndsWith(".ksc")))
+            Assert.NotNull(Pa5xTree.Parse(File.ReadAllBytes(Path.Combine(dst, f))));
+    }
+
+    [Fact]
+    public void Pa5xStylesBecomeMidiFilesThatReadBack()
+    {
+        using var s = new ConvertSets();
+        string src = s.Pa5x("Show.SOLMEREX", 36, 38, 42);
+        var check = ConvertService.Inspect(src);
+        Assert.True(check.IsPa5xSolmerex && check.IsSupported, check.RejectReasonEn);
+        Assert.Equal((1536, false), (check.RamLimitMb, check.RamExceeded));
+        string dst = s.Path("out/" + ConvertService.OutputName(src, toPa5x: false));
+
+        var report = SolmerexToPa4x.ConvertLicensed(check.ResolvedRoot, dst);
+
+        Assert.Equal((1, 1, false), (report.StylesExported, report.SoundBanksCopied, report.NativePa5xLibraryDetected));
+        Assert.True(File.Exists(Path.Combine(dst, "SOUND", "USER01.PCG")));
+        var smf = Smf.Parse(File.ReadAllBytes(Path.Combine(dst, "STYLES_MIDI", "BANK01", "Pop.mid")));
+        // The drum track plays on MIDI channel 10 (status 0x99), from the start of the first element.
+        Assert.Equal([(0, 36), (384, 38), (768, 42)], smf.Events.Where(e => e.Status == 0x99 && e.D2 > 0).Select(e => (e.Tick, e.D1)));
+        Assert.StartsWith("Show_Pa4X_ImportSMF", Path.GetFileName(dst));
+    }
+}

@@ -1,0 +1,120 @@
+using System.Buffers.Binary;
+using TORLEVEX.Core.Catalog;
+using TORLEVEX.Core.Format.Conversion;
+using TORLEVEX.Core.Format.Korf;
+using TORLEVEX.Core.Format.Pa5x;
+using TORLEVEX.Core.Format.Style;
+using TORLEVEX.Engine;
+using TORLEVEX.Tests.Foundation;
+
+namespace TORLEVEX.Tests.Converter;
+
+/// <summary>SET folders for the convert tests, built in a temp folder with the project's KORF writer.</summary>
+internal sealed class ConvertSets : IDisposable
+{
+    public const KorfIndexFormat Tlv = KorfIndexFormat.Tlv;
+
+    /// <summary>Block type of a flat (version 0) settings block, as styles and keyboard sets store it.</summary>
+    public const uint FlatSettingsType = 0x09000200;
+
+    public string Root { get; } = Directory.CreateTempSubdirectory("torlevex-convert-").FullName;
+
+    public void Dispose() => Directory.Delete(Root, recursive: true);
+
+    public string Path(string rel) => System.IO.Path.Combine(Root, rel);
+
+    /// <summary>Writes a file under the temp root, creating its folders.</summary>
+    public string File(string rel, byte[] data)
+    {
+        string path = Path(rel);
+        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
+        System.IO.File.WriteAllBytes(path, data);
+        return path;
+    }
+
+    /// <summary>A KORF bank file of one bank: an item per (name, kind, slot, block type, payload).</summary>
+    public string Bank(string rel, byte bank, params (string Name, byte Kind, byte Slot, uint Type, byte[] Data)[] items)
+    {
+        var doc = KorfDocument.CreateEmpty(Tlv);
+        foreach (var (name, kind, slot, type, data) in items)
+            doc.Items.Add(new KorfItem(SetBuilder.Record(Tlv, name, kind, bank, slot), KorfWriter.MakeBlock(type, data), Tlv));
+        return File(rel, doc.Save());
+    }
+
+    /// <summary>
+    /// A flat settings block (version 0) with one keyboard group: rows 0-7 are the style tracks, rows 8-11 the
+    /// four keyboard parts (full key and velocity range, volume 100). Rows not given play 121/0/0.
+    /// </summary>
+    public static byte[] Settings(params (int Row, byte Msb, byte Lsb, byte Program)[] sounds)
+    {
+        var d = new byte[125 + 296 + 261];
+        d[3] = 8;
+        d[20] = 1;
+        BinaryPrimitives.WriteUInt32BigEndian(d.AsSpan(4), (uint)(d.Length - 9));
+        for (int row = 0; row < 12; row++)
+        {
+            int o = row < 8 ? 125 + row * 37 : 125 + 296 + 113 + (row - 8) * 37;
+            (byte msb, byte lsb, byte program) = (121, 0, 0);
+            foreach (var s in sounds.Where(s => s.Row == row))
+                (msb, lsb, program) = (s.Msb, s.Lsb, s.Program);
+            (d[o], d[o + 2], d[o + 3], d[o + 4], d[o + 6], d[o + 7]) = (127, 127, msb, lsb, program, 100);
+        }
+        return d;
+    }
+
+    /// <summary>A style (or pad) sequence block: the name chunk and an empty pattern pool, no element.</summary>
+    public static byte[] Sequence(string name)
+    {
+        var meta = new byte[1 + name.Length + 18];
+        meta[0] = (byte)name.Length;
+        System.Text.Encoding.Latin1.GetBytes(name).CopyTo(meta, 1);
+        byte[] pool = Chunk(0x01000008, [0, 0, 0, 0]);
+        return [.. new byte[8], .. Chunk(0x01000008, meta), .. Chunk(0x02000000, pool)];
+    }
+
+    private static byte[] Chunk(uint tag, byte[] data)
+    {
+        var c = new byte[8 + data.Length];
+        BinaryPrimitives.WriteUInt32BigEndian(c, tag);
+        BinaryPrimitives.WriteInt32BigEndian(c.AsSpan(4), data.Length);
+        data.CopyTo(c, 8);
+        return c;
+    }
+
+    /// <summary>A Pa4X SET with one style (settings playing <paramref name="styleSound"/> on track 0), one pad
+    /// and one keyboard set, plus a sound bank with the given programs.</summary>
+    public string Pa4x(string name, (byte Msb, byte Lsb, byte Program) styleSound, params (string Name, byte Slot)[] sounds)
+    {
+        Bank($"{name}/STYLE/USER01.STY", 0x10,
+            ("Pop", 2, 0, 0x06000000, Sequence("Pop")),
+            ("Pop", 7, 0, FlatSettingsType, Settings((0, styleSound.Msb, styleSound.Lsb, styleSound.Program))));
+        Bank($"{name}/PAD/USER01.PAD", 0x20, ("Hit", 9, 0, 0x0C000000, Sequence("Hit")));
+        Bank($"{name}/KEYBOARDSET/USER01.PRF", 1, ("Stage", 1, 0, FlatSettingsType, Settings((8, 121, 64, 3))));
+        Bank($"{name}/SOUND/USER01.PCG", 9, sounds.Select(s => (s.Name, (byte)4, s.Slot, 0x04000000u, new byte[16])).ToArray());
+        return Path(name);
+    }
+
+    /// <summary>A Pa5X SET with one style whose Var 1 drum clip plays the given keys, one per quarter note, and a Pa4X
+    /// format sound bank.</summary>
+    public string Pa5x(string name, params int[] drumKeys)
+    {
+        var notes = drumKeys.Select((k, i) => new StyleSequence.Note(i * 384, 192, 0, k, 100));
+        var clip = new Pa5xNode("Drum.pdc");
+        clip.Children.Add(new Pa5xNode("Main.mid", true, SmfWriter.WriteClip(9, 120, 0, 0, 100, null, 120, notes, 1536)));
+        var scene = new Pa5xNode("Var1.scn");
+        scene.Children.Add(clip);
+        var ssn = new Pa5xNode("Main.ssn");
+        ssn.Children.Add(scene);
+        var stc = new Pa5xNode("Pop.stc");
+        stc.Children.Add(ssn);
+        var root = new Pa5xNode("");
+        root.Children.Add(stc);
+        File($"{name}/STYLE/BANK01/Pop.stg", Pa5xTree.Create(256, root).Save());
+        // Lower case, as the keyboard writes a Pa5X SET's file names.
+        Bank($"{name}/SOUND/user01.pcg", 9, ("Piano", 4, 0, 0x04000000u, new byte[16]));
+        return Path(name);
+    }
+
+    /// <summary>The SET as the program opens it, without the demo check of <see cref="OpenedSet.Open"/>.</summary>
+    public static OpenedSet Open(string root) => new(SetCatalog.Load(root));
+}
