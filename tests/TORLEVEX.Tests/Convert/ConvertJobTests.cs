@@ -9,6 +9,24 @@ namespace TORLEVEX.Tests.Converter;
 public class ConvertJobTests
 {
     [Fact]
+    public void InspectionTellsAPa4xSetFromAFolderThatIsNoSet()
+    {
+        using var s = new ConvertSets();
+        string set = s.Pa4x("Show.SET", (121, 64, 5), ("Piano", 5), ("Organ", 6));
+        s.File("Show.SET/PCM/RAM01.PCM", new byte[3 * 1048576]);
+        s.File("Photos/holiday.jpg", [1, 2, 3]);
+
+        var pa4x = ConvertService.Inspect(set);
+        var none = ConvertService.Inspect(s.Path("Photos"));
+
+        Assert.True(pa4x.IsSupported && pa4x.IsPa4xSet && !pa4x.IsPa5xSolmerex);
+        Assert.Equal((1, 1, 1, 2, 3L * 1048576), (pa4x.StyleCount, pa4x.KeyboardSetCount, pa4x.PadCount, pa4x.SoundBankCount, pa4x.PcmBytes));
+        Assert.Equal((4096, false), (pa4x.RamLimitMb, pa4x.RamExceeded));
+        Assert.Equal((DetectedSetKind.NotAKorgSet, false, 0, false), (none.Kind, none.IsSupported, none.RamLimitMb, none.RamExceeded));
+        Assert.NotNull(none.RejectReasonEn);
+    }
+
+    [Fact]
     public void Pa4xSetConvertsToPa5xFilesThatReadBack()
     {
         using var s = new ConvertSets();
@@ -46,5 +64,21 @@ public class ConvertJobTests
         // The drum track plays on MIDI channel 10 (status 0x99), from the start of the first element.
         Assert.Equal([(0, 36), (384, 38), (768, 42)], smf.Events.Where(e => e.Status == 0x99 && e.D2 > 0).Select(e => (e.Tick, e.D1)));
         Assert.StartsWith("Show_Pa4X_ImportSMF", Path.GetFileName(dst));
+    }
+
+    [Fact]
+    public void OutputInsideTheSourceAndAPa5xSourceForThePa4xConverterAreRefused()
+    {
+        using var s = new ConvertSets();
+        string pa4x = s.Pa4x("Show.SET", (121, 64, 5));
+        string pa5x = s.Pa5x("Show.SOLMEREX", 36);
+
+        Assert.NotNull(ConvertService.OutputRefusal(pa4x, Path.Combine(pa4x, "STYLE", "Show.SOLMEREX")));
+        Assert.NotNull(ConvertService.OutputRefusal(pa4x, pa4x));
+        Assert.Null(ConvertService.OutputRefusal(pa4x, s.Path("out/Show.SOLMEREX")));
+        Assert.Throws<InvalidOperationException>(() => Pa4xToSolmerex.ConvertLicensed(pa4x, Path.Combine(pa4x, "Show.SOLMEREX")));
+        var wrongWay = Assert.Throws<InvalidOperationException>(() => Pa4xToSolmerex.ConvertLicensed(pa5x, s.Path("out/Back.SOLMEREX")));
+        Assert.Contains("Pa5X", wrongWay.Message);
+        Assert.False(Directory.Exists(s.Path("out")));
     }
 }

@@ -3,6 +3,7 @@ using TORLEVEX.Core.Catalog;
 using TORLEVEX.Core.Format.Conversion;
 using TORLEVEX.Core.Format.Korf;
 using TORLEVEX.Core.Format.Pa5x;
+using TORLEVEX.Core.Format.Sound;
 using TORLEVEX.Core.Format.Style;
 using TORLEVEX.Engine;
 using TORLEVEX.Tests.Foundation;
@@ -113,6 +114,37 @@ internal sealed class ConvertSets : IDisposable
         // Lower case, as the keyboard writes a Pa5X SET's file names.
         Bank($"{name}/SOUND/user01.pcg", 9, ("Piano", 4, 0, 0x04000000u, new byte[16]));
         return Path(name);
+    }
+
+    /// <summary>
+    /// MULTISMP/RAM.KMP in the verified layout (sub types 5/0) and PCM/RAM01.PCM: three samples with 200, 300 and
+    /// 400 bytes of audio in PCM slots 0-2, the first stored compressed. A multisample zone plays sample 0, a drum
+    /// sample plays sample 1; sample 2 is used by nothing.
+    /// </summary>
+    public void Samples(string name)
+    {
+        var primaries = Enumerable.Range(0, 3).Select(i =>
+        {
+            var raw = new byte[111];
+            System.Text.Encoding.Latin1.GetBytes("Sample" + i).CopyTo(raw, 80);
+            raw[96 + 7] = (byte)(i + 1);       // the sample id
+            (raw[104], raw[105]) = (0, (byte)i); // PCM bank (RAM01.PCM) and slot
+            return new KmpPrimarySample(i, "Sample" + i, raw[96..104], 0, (byte)i, 0, 60, raw);
+        }).ToList();
+        byte[] drum = new byte[48];
+        (drum[1], drum[2], drum[3]) = (1, 0xFF, 0xFF);
+        var zone = new KmpZone(0, 0, 0, 127, 60, new byte[20]);
+        var ms = new KmpMultisample(0, 0, "Multi", 0, 1, [0, 0, 0, 0, 0, 0, 0, 9], new byte[128], new byte[10], 0);
+        byte[] table = TORLEVEX.Core.Format.Engine.KmpManagerCore.BuildDecodedPayload(primaries,
+            [new KmpDrumSample(0, "Kick", new byte[8], drum)], [zone], [ms], 5, 0, 3);
+        Bank($"{name}/MULTISMP/RAM.KMP", 0, ("RAM", 0, 0, 0x00050000, table));
+        byte[] Audio(int length, bool compressed)
+        {
+            var d = new byte[length];
+            (d[8], d[9]) = compressed ? ((byte)1, (byte)0x80) : ((byte)1, (byte)16);
+            return d;
+        }
+        Bank($"{name}/PCM/RAM01.PCM", 0, ("S0", 0, 0, 0, Audio(200, true)), ("S1", 0, 1, 0, Audio(300, false)), ("S2", 0, 2, 0, Audio(400, false)));
     }
 
     /// <summary>The SET as the program opens it, without the demo check of <see cref="OpenedSet.Open"/>.</summary>

@@ -20,7 +20,7 @@ public class CopyJobTests
         string root = s.Solmerex("A.SOLMEREX", ("Brass", 0), ("Choir", 3));
         // Two sample rows: the first has its PCM record (100 mono frames), the second has none.
         var rows = new byte[2][];
-        for (int i = 0; i < 2; i++) { rows[i] = new byte[Pa5xKmp.SampleSize]; rows[i][Pa5xKmp.SampleSlotAt] = (byte)i; }
+        for (int i = 0; i < 2; i++) { rows[i] = new byte[Pa5xKmp.SampleSize]; (rows[i][Pa5xKmp.SampleSlotAt], rows[i][Pa5xKmp.SampleIdAt]) = ((byte)i, (byte)(i + 1)); }
         byte[] kmp = [1, 3, 0, 0, 0, 2, .. new byte[12], .. rows[0], .. rows[1]];
         s.Bank(Path.Combine("A.SOLMEREX", "MULTISMP", "RAM.KMP"), KorfIndexFormat.Tlv, 0, ("RAM", 0, 0, kmp));
         var pcm = new byte[38 + 200];
@@ -30,7 +30,8 @@ public class CopyJobTests
 
         Assert.Equal([("Brass", 0), ("Choir", 3)], set.Items(SetCategory.Sound, Pcg).Select(i => (i.Name, i.Slot)));
         var samples = UsageService.Samples(set, null);
-        Assert.Equal((true, 2, 1), (samples.Known, samples.Samples, samples.MissingSamples));
+        Assert.True(samples.Known, samples.Note);
+        Assert.Equal((2, 1), (samples.Samples, samples.MissingSamples));
         Assert.Equal(SampleType.Normal, SampleManagerModel.Load(root).Samples[0].Type);
     }
 
