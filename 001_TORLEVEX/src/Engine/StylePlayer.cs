@@ -117,7 +117,9 @@ public sealed class StylePlayer : IDisposable
     /// <summary>The MIDI preset the keyboard must select, or null when no keyboard plays.</summary>
     public string? KeyboardPreset { get; }
 
+    /// <summary>The section playing (or to start with).</summary>
     public int CurrentElement => _engine.CurrentElement;
+    /// <summary>The section waiting for the next bar line, -1 when none.</summary>
     public int QueuedElement => _engine.QueuedElement;
     public bool IsPlaying => _engine.IsPlaying;
 
@@ -139,12 +141,17 @@ public sealed class StylePlayer : IDisposable
         return _engine.IsPlaying ? null : _engine.PlaybackError ?? "The style has no section to play.";
     }
 
+    /// <summary>Stops playing and silences the outputs.</summary>
     public void Stop() => _engine.Stop();
     /// <summary>Picks a section: queued for the next bar line while playing.</summary>
     public void Select(int element) => _engine.Select(element);
+    /// <summary>The style's own levels back, nothing muted, master full.</summary>
     public void ResetMix() => _engine.ResetMix();
+    /// <summary>The master level (0..127) over every track.</summary>
     public void SetMaster(int value) => _engine.SetMaster(value);
+    /// <summary>A track's level (0..127) on the outputs; the SET is not changed.</summary>
     public void SetMixVolume(int track, int value) => _engine.SetMixVolume(track, value);
+    /// <summary>Silences or restores a track.</summary>
     public void SetMuted(int track, bool muted) => _engine.SetMuted(track, muted);
 
     /// <summary>The meter of a section as text ("4/4 · 2 bars"), or "" when it does not render.</summary>
@@ -174,13 +181,9 @@ public sealed class StylePlayer : IDisposable
         }
     }
 
-    /// <summary>Writes the chosen sections (all playable ones when empty) as a Type-1 MIDI file.</summary>
+    /// <summary>Writes the chosen sections, one after another, as a Type-1 MIDI file (licensed PCs only).</summary>
     public MidiFileExport.Result ExportMidi(string path, IReadOnlyList<int> elements)
-    {
-        var list = elements.Count > 0 ? elements
-            : Enumerable.Range(0, _seq.Elements.Count).Where(_seq.IsElementPlayable).ToList();
-        return MidiFileExport.Write(path, _seq, list, Tempo, _engine.Root, _engine.Minor, _gm, _name);
-    }
+        => MidiFileExport.Write(path, _seq, elements, Tempo, _engine.Root, _engine.Minor, _gm, _name);
 
     private StyleSequence.RenderedElement? Rendered(int element)
     {
@@ -189,6 +192,7 @@ public sealed class StylePlayer : IDisposable
         catch (StyleFormatException) { return null; }
     }
 
+    /// <summary>Stops and closes the outputs.</summary>
     public void Dispose()
     {
         _engine.Dispose();

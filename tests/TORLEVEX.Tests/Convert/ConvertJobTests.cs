@@ -1,6 +1,8 @@
 using TORLEVEX.Core.Format.Conversion;
 using TORLEVEX.Core.Format.Pa5x;
+using TORLEVEX.Core.Editing;
 using TORLEVEX.Engine;
+using TORLEVEX.Engine.Licensing;
 using Xunit;
 
 namespace TORLEVEX.Tests.Converter;
@@ -44,6 +46,13 @@ public class ConvertJobTests
         Assert.Contains(files, f => f.StartsWith("KEYBOARDSET/") && f.EndsWith("Stage.ksc"));
         foreach (var f in files.Where(f => f.EndsWith(".stg") || f.EndsWith(".pdc") || f.EndsWith(".ksc")))
             Assert.NotNull(Pa5xTree.Parse(File.ReadAllBytes(Path.Combine(dst, f))));
+        Assert.Equal("Pop", Pa5xStyle.LoadStyle(Path.Combine(dst, files.Single(f => f.EndsWith(".stg")))).Name);
+        // The keyboard set's part that plays 121/64/3 selects that sound in its clip.
+        var ksc = Pa5xTree.Load(Path.Combine(dst, files.Single(f => f.EndsWith(".ksc"))));
+        var programs = ksc.Root.Children.Where(c => c.Name.StartsWith("Upper") || c.Name == "Lower.mid")
+            .SelectMany(c => Smf.Parse(c.Data).Events).Where(e => (e.Status & 0xF0) == 0xC0).Select(e => e.D1).ToList();
+        Assert.Equal(4, programs.Count);
+        Assert.Contains(3, programs);
     }
 
     [Fact]
@@ -80,5 +89,31 @@ public class ConvertJobTests
         var wrongWay = Assert.Throws<InvalidOperationException>(() => Pa4xToSolmerex.ConvertLicensed(pa5x, s.Path("out/Back.SOLMEREX")));
         Assert.Contains("Pa5X", wrongWay.Message);
         Assert.False(Directory.Exists(s.Path("out")));
+    }
+
+    [Fact]
+    public void ConversionsAndFixSoundsRefuseToWriteWithoutALicence()
+    {
+        using var s = new ConvertSets();
+        string pa4x = s.Pa4x("Show.SET", (121, 64, 3), ("Piano", 3), ("Organ", 4));
+        string pa5x = s.Pa5x("Show.SOLMEREX", 36);
+        string folder = Directory.CreateDirectory(s.Path("out")).FullName;
+        var set = ConvertSets.Open(pa4x);
+        var plan = RemapService.Plan(set, [new RemapPair(new(121, 64, 3), new(121, 64, 4))], RemapScopes.All);
+        Assert.True(plan.CanApply, string.Join("; ", plan.Errors));
+
+        Action[] writes =
+        [
+            () => ConvertService.Convert(pa4x, Path.Combine(folder, "Show.SOLMEREX")),
+            () => ConvertService.ConvertToPa4x(pa5x, Path.Combine(folder, "Show_Pa4X")),
+            () => Pa4xToSolmerex.Convert(pa4x, Path.Combine(folder, "Show.SOLMEREX")),
+            () => SolmerexToPa4x.Convert(pa5x, Path.Combine(folder, "Show_Pa4X")),
+            () => RemapService.Apply(set, plan, folder),
+            () => SoundRemap.Apply(plan, new OutputOptions(OutputMode.NewFolder, folder)),
+        ];
+
+        Assert.False(LicenceGate.IsLicensed);
+        Assert.All(writes, w => Assert.Throws<LicenceRequiredException>(w));
+        Assert.Empty(Directory.EnumerateFileSystemEntries(folder));
     }
 }

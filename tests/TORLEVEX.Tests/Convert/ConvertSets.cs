@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using TORLEVEX.Core.Catalog;
+using TORLEVEX.Core.Format.Codec;
 using TORLEVEX.Core.Format.Conversion;
 using TORLEVEX.Core.Format.Korf;
 using TORLEVEX.Core.Format.Pa5x;
@@ -86,9 +87,10 @@ internal sealed class ConvertSets : IDisposable
     /// and one keyboard set, plus a sound bank with the given programs.</summary>
     public string Pa4x(string name, (byte Msb, byte Lsb, byte Program) styleSound, params (string Name, byte Slot)[] sounds)
     {
+        // Style blocks are stored OC31-compressed (flag 0x20 in the block type), as the keyboard writes them.
         Bank($"{name}/STYLE/USER01.STY", 0x10,
-            ("Pop", 2, 0, 0x06000000, Sequence("Pop")),
-            ("Pop", 7, 0, FlatSettingsType, Settings((0, styleSound.Msb, styleSound.Lsb, styleSound.Program))));
+            ("Pop", 2, 0, 0x06000020, Oc31Encoder.Encode(Sequence("Pop"))),
+            ("Pop", 7, 0, FlatSettingsType | 0x20, Oc31Encoder.Encode(Settings((0, styleSound.Msb, styleSound.Lsb, styleSound.Program)))));
         Bank($"{name}/PAD/USER01.PAD", 0x20, ("Hit", 9, 0, 0x0C000000, Sequence("Hit")));
         Bank($"{name}/KEYBOARDSET/USER01.PRF", 1, ("Stage", 1, 0, FlatSettingsType, Settings((8, 121, 64, 3))));
         Bank($"{name}/SOUND/USER01.PCG", 9, sounds.Select(s => (s.Name, (byte)4, s.Slot, 0x04000000u, new byte[16])).ToArray());

@@ -76,7 +76,12 @@ public class SetContentTests
 
         var style = Assert.Single(set.Items(SetCategory.Style, withHealth: true));
         Assert.Equal(("Pop", HealthStatus.Missing), (style.Name, style.Health));
-        Assert.Equal(HealthStatus.Ok, ok.Items(SetCategory.Style, withHealth: true).Single().Health);
+        // The same style over a filled slot is not missing anything (its sound's format is not one the check reads).
+        Assert.Equal(HealthStatus.Unknown, ok.Items(SetCategory.Style, withHealth: true).Single().Health);
         Assert.Null(set.Items(SetCategory.Style).Single().Health);
+        // The usage panel names the missing sound; the sound side lists the style that plays it.
+        var use = Assert.Single(UsageService.For(set, style).Sounds);
+        Assert.Equal(("USER01", 10, true), (use.Bank, use.Slot, use.Missing));
+        Assert.Equal(["Pop"], UsageService.UsedBy(ok, ok.Items(SetCategory.Sound).Single())!);
     }
 }

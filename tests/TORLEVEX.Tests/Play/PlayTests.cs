@@ -194,7 +194,7 @@ public sealed class PlayTests : IDisposable
         Assert.Equal(2, notes.Count(n => n.Channel == 2));
 
         using var player = StylePlayer.Open(set, style, -1, null, true);
-        Assert.Throws<LicenceRequiredException>(() => player.ExportMidi(path + "2", []));
+        Assert.Throws<LicenceRequiredException>(() => player.ExportMidi(path + "2", [0]));
         Assert.False(File.Exists(path + "2"));
     }
 
@@ -239,5 +239,40 @@ public sealed class PlayTests : IDisposable
         synth.NoteOff(0, 72, 0);
         for (int i = 0; i < 10; i++) synth.Render(buffer, 4410);
         Assert.Equal(0, synth.ActiveVoices);
+    }
+
+    [Fact]
+    public void GmStandInComesFromTheDlsBank()
+    {
+        // One melodic instrument (program 48, keys 0..127, wave 0: unity 57, fine tune 30 cents, a
+        // loop) and one drum kit (key 36 only, wave 1), as Windows' gm.dls lays them out.
+        static byte[] Chunk(string id, params byte[][] parts)
+        {
+            var body = parts.SelectMany(p => p).ToArray();
+            return [.. System.Text.Encoding.ASCII.GetBytes(id), .. BitConverter.GetBytes(body.Length), .. body, .. new byte[body.Length & 1]];
+        }
+        static byte[] List(string type, params byte[][] parts) => Chunk("LIST", [.. System.Text.Encoding.ASCII.GetBytes(type), .. parts.SelectMany(p => p)]);
+        static byte[] Ints(params int[] v) => v.SelectMany(BitConverter.GetBytes).ToArray();
+        static byte[] Shorts(params short[] v) => v.SelectMany(BitConverter.GetBytes).ToArray();
+        static byte[] Wsmp(short unity, short fine, int loopStart, int loopLength)
+            => Chunk("wsmp", Ints(20), Shorts(unity, fine), Ints(0, 0, 1, 16, 0, loopStart, loopLength));
+        static byte[] Instrument(uint bank, int program, short low, short high, int wave)
+            => List("ins ", Chunk("insh", Ints(1, (int)bank, program)),
+                List("lrgn", List("rgn ", Chunk("rgnh", Shorts(low, high, 0, 127, 0, 0)), Chunk("wlnk", Shorts(0, 0), Ints(1, wave)))));
+        static byte[] Wave(short value, params byte[][] extra)
+            => List("wave", [.. Chunk("fmt ", Shorts(1, 1), Ints(22050, 44100), Shorts(2, 16)), .. extra.SelectMany(e => e), .. Chunk("data", Shorts(Enumerable.Repeat(value, 1000).ToArray()))]);
+        var waves = new[] { Wave(1000, Wsmp(57, 30, 100, 800)), Wave(-2000) };
+        var pool = List("wvpl", waves);
+        var dls = Chunk("RIFF", [.. "DLS "u8.ToArray(), .. Chunk("colh", Ints(2)),
+            .. List("lins", Instrument(0, 48, 0, 127, 0), Instrument(0x80000000, 0, 36, 36, 1)),
+            .. Chunk("ptbl", Ints(8, 2, 0, waves[0].Length)), .. pool]);
+        using var resolver = new SoundResolver(_sets.Pa4x, DlsBank.Parse(dls), allowGmFallback: true);
+
+        var strings = Assert.Single(resolver.ResolveAll(false, 121, 0, 48, 64, () => 48));
+        Assert.Equal((22050, 100, 800, 1000), (strings.Rate, strings.LoopStart, strings.LoopLength, strings.Pcm[5]));
+        Assert.Equal(64 - 57 + 0.3, strings.Semitones, 6);
+        var kick = Assert.Single(resolver.ResolveAll(true, 120, 0, 0, 36, () => 0));
+        Assert.Equal((-2000, 0.0, true), (kick.Pcm[0], kick.Semitones, kick.OneShot));
+        Assert.Empty(resolver.ResolveAll(true, 120, 0, 0, 38, () => 0));
     }
 }

@@ -63,8 +63,10 @@ public sealed class DlsBank
                     cues.Add((int)BinaryPrimitives.ReadUInt32LittleEndian(d.AsSpan(o + head + 4 * i)));
             }
             else if (id == "LIST" && size >= 4 && Id(d, o) == "lins")
+            {
                 foreach (var (iid, io, isize) in Chunks(d, o + 4, o + size))
                     if (iid == "LIST" && isize >= 4 && Id(d, io) == "ins ") bank.ReadInstrument(d, io + 4, io + isize);
+            }
             else if (id == "LIST" && size >= 4 && Id(d, o) == "wvpl")
                 (wvpl, wvplEnd) = (o + 4, o + size);
         }
@@ -102,8 +104,10 @@ public sealed class DlsBank
                     (int)(BinaryPrimitives.ReadUInt32LittleEndian(d.AsSpan(co + 8)) & 0x7F), []);
             }
             else if (id == "LIST" && size >= 4 && Id(d, co) == "lrgn" && ins is not null)
+            {
                 foreach (var (rid, ro, rsize) in Chunks(d, co + 4, co + size))
                     if (rid == "LIST" && rsize >= 4 && Id(d, ro) == "rgn ") ins.Regions.Add(ReadRegion(d, ro + 4, ro + rsize));
+            }
         }
         if (ins is not null) _instruments.Add(ins);
     }

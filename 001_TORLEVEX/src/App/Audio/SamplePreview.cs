@@ -189,6 +189,7 @@ public sealed class SamplePreview : IDisposable
     public static bool LooksPlayable(Pa5xPcm pcm)
         => pcm.Rate is >= 4000 and <= 192000 && pcm.Left.Length > 0 && pcm.Left.Any(s => s != 0);
 
+    /// <summary>Drops the decoded samples and the PCM banks read.</summary>
     public void Dispose()
     {
         lock (_lock) { _pcm.Clear(); _decoded.Clear(); }

@@ -51,7 +51,8 @@ public static class SampleCompress
         Layout layout;
         string why;
         try { layout = ReadLayout(KorfDocument.Load(kmp), out why); }
-        catch (Exception e) when (e is InvalidDataException or IOException or ArgumentException or IndexOutOfRangeException)
+        catch (Exception e) when (e is InvalidDataException or IOException or UnauthorizedAccessException
+                                      or ArgumentException or IndexOutOfRangeException)
         {
             (layout, why) = (null, e.Message);
         }
@@ -115,7 +116,9 @@ public static class SampleCompress
         {
             string file = Path.Combine(root, "PCM", p.PcmFileName);
             try { bank = File.Exists(file) ? KorfDocument.Load(file) : null; }
-            catch (InvalidDataException) { bank = null; }
+            catch (Exception e) when (e is InvalidDataException or IOException or UnauthorizedAccessException
+                                          or ArgumentException or IndexOutOfRangeException)
+            { bank = null; }
             banks[p.PcmFileName] = bank;
         }
         return bank?.Items.FirstOrDefault(i => i.Slot == p.PcmSlot);
