@@ -79,7 +79,7 @@ public partial class App : Application
     {
         using var http = new HttpClient { Timeout = DemoSync.Timeout };
         if (await DemoSync.RunAsync(http, LicenceKeys.BaseUrl, MachineId.Raw, LicenceGate.AdoptServerDemoStart))
-            LicenceVm.Instance.Reload();
+            LicenceVm.Instance.RefreshDemo();
     }
 
     private static void Crash(Exception ex, string where)

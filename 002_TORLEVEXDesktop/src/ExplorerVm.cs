@@ -22,7 +22,7 @@ public sealed class ExplorerRow(ExplorerItem item) : Observable
     private SetSummary? _summary;
 
     /// <summary>The folder as the explorer engine lists it.</summary>
-    public ExplorerItem Item { get; } = item;
+    private ExplorerItem Item { get; } = item;
     /// <summary>The folder name.</summary>
     public string Name => Item.Name;
     /// <summary>The full path.</summary>
@@ -40,9 +40,13 @@ public sealed class ExplorerRow(ExplorerItem item) : Observable
     }
     /// <summary>The figures; an unknown one shows "?".</summary>
     public string Styles => Count(_summary?.Styles);
+    /// <summary>The keyboard sets (performances).</summary>
     public string Performances => Count(_summary?.Performances);
+    /// <summary>The pads.</summary>
     public string Pads => Count(_summary?.Pads);
+    /// <summary>The sounds.</summary>
     public string Sounds => Count(_summary?.Sounds);
+    /// <summary>The PCM files.</summary>
     public string PcmFiles => Count(_summary?.PcmFiles);
     /// <summary>The SET size.</summary>
     public string Size => _summary?.TotalBytes is { } b ? ExplorerItem.FormatBytes(b) : "";
@@ -68,6 +72,7 @@ public sealed class ExplorerVm : Observable
     private bool _busy;
     private CancellationTokenSource? _reading;
 
+    /// <summary>Lists the Desktop as the first place; it is scanned when the explorer is first shown.</summary>
     public ExplorerVm(MainViewModel main)
     {
         Main = main;
@@ -83,7 +88,7 @@ public sealed class ExplorerVm : Observable
             var path = p switch { ExplorerRow r => r.Path, string s => s, _ => null };
             if (path != null) _ = ChooseAsync(path);
         });
-        CancelPickCommand = new Cmd(_ => { Main.CancelPick(); Raise(nameof(IsPicking)); });
+        CancelPickCommand = new Cmd(_ => { Main.CancelPick(); Raise(nameof(IsPicking)); Raise(nameof(ChooseText)); });
     }
 
     /// <summary>The main window's view model.</summary>
@@ -119,11 +124,17 @@ public sealed class ExplorerVm : Observable
     /// <summary>The action a double-click on a row takes.</summary>
     public string ChooseText => Loc.X(IsPicking ? "Open this SET here" : "Double-click to open this folder.");
 
+    /// <summary>Scans the place given as the parameter.</summary>
     public ICommand ShowPlaceCommand { get; }
+    /// <summary>Removes the dropped folder given as the parameter from the places.</summary>
     public ICommand RemoveTabCommand { get; }
+    /// <summary>Scans the folder above the one shown.</summary>
     public ICommand UpCommand { get; }
+    /// <summary>Asks for a folder: a SET folder is chosen, any other is scanned.</summary>
     public ICommand BrowseCommand { get; }
+    /// <summary>Hands the row or recent path given as the parameter to the page waiting for a pick, else opens it.</summary>
     public ICommand ChooseCommand { get; }
+    /// <summary>Drops the pick a page asked for; a choice opens the SET again.</summary>
     public ICommand CancelPickCommand { get; }
 
     /// <summary>Each time the explorer is shown: the pick banner, and the Desktop the first time.</summary>

@@ -130,4 +130,6 @@ public partial class ProblemReportWindow : Window
             Say("The clipboard is busy. Select the text and copy it yourself.", true);
         }
     }
+
+    private void OnClose(object sender, RoutedEventArgs e) => Close();
 }

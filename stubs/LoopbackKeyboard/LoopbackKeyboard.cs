@@ -39,13 +39,11 @@ public sealed class LoopbackKeyboard : IInstrumentSource, IAudioCaptureBackend
     public double InputGain { get; set; } = 1;
     /// <summary>Note-ons still to come that sound nothing, as with a cable pulled.</summary>
     public int MuteNextNotes { get; set; }
-    /// <summary>The preset last selected.</summary>
-    public FactoryPreset? Preset { get; private set; }
     /// <summary>Every MIDI call so far, oldest first.</summary>
     public IReadOnlyList<string> Calls { get { lock (_gate) return [.. _calls]; } }
     public string TransportDescription => "Loopback keyboard";
 
-    public void Select(FactoryPreset preset) { lock (_gate) { Preset = preset; _calls.Add($"Select {preset.Msb}/{preset.Lsb}/{preset.Program}"); } }
+    public void Select(FactoryPreset preset) { lock (_gate) _calls.Add($"Select {preset.Msb}/{preset.Lsb}/{preset.Program}"); }
     public void ResetControllers(IReadOnlyDictionary<int, int> controllers) { lock (_gate) _calls.Add("Controllers " + string.Join(",", controllers.Select(c => $"{c.Key}={c.Value}"))); }
     public void NoteOn(int note, int velocity)
     {

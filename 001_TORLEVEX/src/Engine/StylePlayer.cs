@@ -121,6 +121,7 @@ public sealed class StylePlayer : IDisposable
     public int CurrentElement => _engine.CurrentElement;
     /// <summary>The section waiting for the next bar line, -1 when none.</summary>
     public int QueuedElement => _engine.QueuedElement;
+    /// <summary>True while the style plays.</summary>
     public bool IsPlaying => _engine.IsPlaying;
 
     /// <summary>The style's sections, each with whether it has notes to play.</summary>
@@ -154,12 +155,13 @@ public sealed class StylePlayer : IDisposable
     /// <summary>Silences or restores a track.</summary>
     public void SetMuted(int track, bool muted) => _engine.SetMuted(track, muted);
 
-    /// <summary>The meter of a section as text ("4/4 · 2 bars"), or "" when it does not render.</summary>
+    /// <summary>The meter of a section as English text the caller translates ("Meter 4/4  ·  Length
+    /// (bars) 2"), or "" when it does not render.</summary>
     public string MeterText(int element)
     {
         var r = Rendered(element);
         return r is not null && StyleProperties.MeterOf(r.Length, r.BarTicks) is { } m
-            ? $"{m.Signature} · {m.Bars} " + (m.Bars == 1 ? "bar" : "bars") : "";
+            ? $"Meter {m.Signature}  ·  Length (bars) {m.Bars}" : "";
     }
 
     /// <summary>What each track of a section plays.</summary>

@@ -83,7 +83,7 @@ public class ConvertJobTests
         string pa5x = s.Pa5x("Show.SOLMEREX", 36);
 
         Assert.NotNull(ConvertService.OutputRefusal(pa4x, Path.Combine(pa4x, "STYLE", "Show.SOLMEREX")));
-        Assert.NotNull(ConvertService.OutputRefusal(pa4x, pa4x));
+        Assert.NotNull(ConvertService.OutputRefusal(pa4x, s.Root));
         Assert.Null(ConvertService.OutputRefusal(pa4x, s.Path("out/Show.SOLMEREX")));
         Assert.Throws<InvalidOperationException>(() => Pa4xToSolmerex.ConvertLicensed(pa4x, Path.Combine(pa4x, "Show.SOLMEREX")));
         var wrongWay = Assert.Throws<InvalidOperationException>(() => Pa4xToSolmerex.ConvertLicensed(pa5x, s.Path("out/Back.SOLMEREX")));

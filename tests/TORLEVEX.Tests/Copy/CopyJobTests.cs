@@ -36,6 +36,23 @@ public class CopyJobTests
     }
 
     [Fact]
+    public void BrowsingAStyleTellsTheSoundsItPlaysAndWhichAreMissing()
+    {
+        using var s = new CopySets();
+        // Pop plays USER01 #6, which the SET holds, and #7, which it lacks.
+        s.Bank(Path.Combine("A.SET", Sty), KorfIndexFormat.Tlv, 0x10,
+            ("Pop", 2, 0, null), ("Pop", 7, 0, CopySets.Settings((0, 0x79, 64, 5), (1, 0x79, 64, 6))));
+        s.Bank(Path.Combine("A.SET", Pcg), KorfIndexFormat.Tlv, 9, ("Piano", 4, 5, null));
+        var set = CopySets.Open(Path.Combine(s.Root, "A.SET"));
+
+        var usage = UsageService.For(set, set.Items(SetCategory.Style, Sty).Single());
+        Assert.True(usage.Known, usage.Note);
+        Assert.Equal((2, 1), (usage.Count, usage.Missing));
+        Assert.Contains(usage.Sounds, u => u.Name == "Piano" && u.Slot == 6 && !u.Missing);
+        Assert.Equal(["Pop"], UsageService.UsedBy(set, set.Items(SetCategory.Sound, Pcg).Single()));
+    }
+
+    [Fact]
     public void StyleGoesWithTheUserSoundItPlays()
     {
         using var s = new CopySets();
@@ -94,8 +111,8 @@ public class CopyJobTests
     }
 
     [Theory]
-    [InlineData(SetCategory.Pad, "PAD", "USER01.PAD", KorfKind.Pad)]
-    [InlineData(SetCategory.Performance, "PERFORM", "USER01.PRF", KorfKind.Performance)]
+    [InlineData(SetCategory.Pad, "PAD", "USER01.PAD", (byte)9)]
+    [InlineData(SetCategory.Performance, "PERFORM", "USER01.PRF", (byte)1)]
     public void PadOrKeyboardSetIsCopiedIntoTheTargetBank(SetCategory category, string folder, string file, byte kind)
     {
         using var s = new CopySets();

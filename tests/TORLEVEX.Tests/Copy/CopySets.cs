@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using TORLEVEX.Core.Catalog;
 using TORLEVEX.Core.Editing;
+using TORLEVEX.Core.Format.Codec;
 using TORLEVEX.Core.Format.Korf;
 using TORLEVEX.Engine;
 using TORLEVEX.Tests.Foundation;
@@ -22,8 +23,13 @@ internal sealed class CopySets : IDisposable
     {
         var doc = KorfDocument.CreateEmpty(format);
         foreach (var (name, kind, slot, data) in items)
-            doc.Items.Add(new KorfItem(SetBuilder.Record(format, name, kind, bank, slot),
-                KorfWriter.MakeBlock((uint)kind << 24, data ?? Enumerable.Repeat(slot, 16).ToArray()), format));
+        {
+            byte[] payload = data ?? Enumerable.Repeat(slot, 16).ToArray();
+            // Style settings are stored compressed, as the keyboard writes them.
+            doc.Items.Add(new KorfItem(SetBuilder.Record(format, name, kind, bank, slot), kind == KorfKind.StyleHeader
+                ? KorfWriter.MakeBlock((uint)kind << 24 | 0x20, Oc31Encoder.Encode(payload))
+                : KorfWriter.MakeBlock((uint)kind << 24, payload), format));
+        }
         string path = Path.Combine(Root, rel);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllBytes(path, doc.Save());

@@ -29,7 +29,7 @@ public sealed class LicenceTests : IDisposable
     }
 
     [Fact]
-    public async Task Activation_IsRefused_ForSerialAndAccount()
+    public async Task Activation_AndDeactivation_AreRefused()
     {
         using var server = new LoopbackServer();
         var client = new ActivationClient(server.Http, server.BaseUrl);
@@ -46,6 +46,9 @@ public sealed class LicenceTests : IDisposable
         Assert.False(byAccount.Ok);
         Assert.Equal("invalid_credentials", byAccount.ErrorCode);
         Assert.Equal(ActivationClient.MessageFor("invalid_credentials", null), byAccount.Message);
+
+        // Deactivation needs the server's yes too.
+        Assert.False((await client.DeactivateAsync("token")).Ok);
 
         // A mistyped serial never reaches the server.
         var count = server.Requests.Count;

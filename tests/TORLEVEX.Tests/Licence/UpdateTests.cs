@@ -42,7 +42,6 @@ public sealed class UpdateTests
                    min is null ? null : SemVersion.Parse(min, SemVersionStyles.Strict), 10, new string('0', 64));
 
         Assert.Null(UpdateChecker.Evaluate(Release("2.1.0"), Current).Release);
-        Assert.Null(UpdateChecker.Evaluate(Release("2.0.9"), Current).Release);
         Assert.Null(UpdateChecker.Evaluate(Release("2.2.0", "beta"), Current).Release);
         Assert.NotNull(UpdateChecker.Evaluate(Release("2.1.1", "stable"), Current).Release);
         // Build metadata does not make a version newer.

@@ -37,7 +37,7 @@ public sealed class PlayTests : IDisposable
         Assert.Equal((PlaySets.Tempo, true), (player.Tempo, player.TempoFromStyle));
         Assert.Equal("Studio Ctrl", player.KeyboardPreset);
         Assert.Equal([("Var 1", true), ("Var 2", true)], player.Elements().Select(e => (e.Name, e.HasNotes)));
-        Assert.Equal("4/4 · 1 bar", player.MeterText(0));
+        Assert.Equal("Meter 4/4  ·  Length (bars) 1", player.MeterText(0));
         Assert.All(player.Tracks(0), t => Assert.Equal("keyboard", t.Plays));
         player.Tempo = 300;
         Assert.Null(player.Start());
@@ -138,16 +138,9 @@ public sealed class PlayTests : IDisposable
         var volumes = new[] { 100, 100, 64, 100, 100, 100, 100, 90 };
         Assert.Throws<LicenceRequiredException>(() => StyleWriteService.WriteLevels(set, style, volumes, outParent));
 
-        // Behind the check: the bank staged as MixWrite stages it, committed by the session's body.
-        var session = new SetEditSession(set.Root);
-        var bank = session.Open(style.BankRel)!;
-        int index = bank.Items.FindIndex(i => i.Slot == style.Slot && i.Kind == 7);
-        var plain = bank.Items[index].Decode();
-        var placed = MixWrite.Read(true, plain);
-        for (int t = 0; t < 8; t++) plain[placed[t].VolumeOffset] = (byte)volumes[t];
-        bank.Items[index] = bank.Items[index].WithContent(plain);
-        session.Touch(style.BankRel, 7, (byte)style.Slot);
-        var written = session.CommitLicensed(new OutputOptions(OutputMode.NewFolder, outParent));
+        // Behind the check: MixWrite's own write, committed by the session's body.
+        var written = MixWrite.Apply(set.Root, style.BankRel, style.Slot, true, volumes,
+            new OutputOptions(OutputMode.NewFolder, outParent), (session, o) => session.CommitLicensed(o));
 
         Assert.True(written.Success, string.Join("; ", written.Issues));
         var back = PlaySets.Open(written.OutputRoot!);

@@ -57,6 +57,9 @@ public sealed class CaptureTests
         string sfz = File.ReadAllText(Assert.Single(Directory.GetFiles(export, "*.sfz")));
         var upper = mapping.Regions.Single(r => r.Root == 72);
         Assert.Contains($"<region> sample={upper.File} pitch_keycenter=72 lokey=61 hikey=72 lovel=1 hivel=127", sfz);
+        // The exported library plays back shifted from its root, with the captured level standing for velocity.
+        Assert.True(new TORLEVEX.App.Sampling.CapturedLibrary(export, mapping).TryResolve(false, 121, 0, 0, 50, 100, out var voice));
+        Assert.Equal((2d, true), (voice!.Semitones, voice.CapturedDynamics));
         // An export never overwrites an existing folder.
         Assert.Throws<IOException>(() => SamplePackageExporter.Export(store, library, export, true, CancellationToken.None));
     }

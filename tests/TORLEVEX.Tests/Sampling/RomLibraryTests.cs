@@ -33,9 +33,9 @@ public sealed class RomLibraryTests : IDisposable
     }
 
     /// <summary>Prepares the Eco queue and records its one revision through the recorder stand-in.</summary>
-    async Task<(string Kit, string Revision, RomCaptureController Controller)> Recorded(bool stopWhenRecording = false)
+    async Task<(string Kit, string Revision, RomCaptureController Controller)> Recorded(bool stopWhenRecording = false, string name = "Key Off Noise")
     {
-        string kit = Kit();
+        string kit = Kit(name);
         var queue = RomBatchQueue.Prepare(kit, "Batch01", RomLibrarySize.Eco);
         string revision = Assert.Single(queue.Revisions);
         var controller = new RomCaptureController();
@@ -155,20 +155,23 @@ public sealed class RomLibraryTests : IDisposable
     }
 
     [Fact]
-    public void SustainLoopIsProposedOnlyForASteadyHeldTone()
+    public async Task SustainLoopIsProposedOnlyForASteadyHeldTone()
     {
-        const int rate = 48000;
-        RomProbeSignal Held(Func<int, double> level)
-        {
-            var left = new float[rate * 3]; var right = new float[left.Length];
-            for (int i = 0; i < left.Length; i++) right[i] = 0.8f * (left[i] = (float)(level(i) * Math.Sin(2 * Math.PI * 261.6 * i / rate)));
-            return new RomProbeSignal(60, 127, rate, left, right, 0, left.Length, 0.0001);
-        }
-        var loop = RomSourceAnalysis.FindLoop(Held(_ => 0.4))!;
-        Assert.InRange(loop.RelativeError, 0, 0.02);
-        Assert.Equal(rate * 3 - rate / 10, loop.End);
+        var (_, revision, _) = await Recorded(name: "Strings");
+        string captures = Path.Combine(Path.GetDirectoryName(revision)!, "captures");
+        // Middle C: each 20 ms level window spans several periods of the test tone, so its level holds steady.
+        var receipt = Directory.GetFiles(Path.Combine(captures, "takes"), "*.json").Select(f => CaptureReceiptReader.ReadVerified(captures, Path.GetFileName(f))).Single(r => r.Take.Note == 60);
+        var take = new RecordedRomTake(receipt.Take.Note, captures, receipt.Take.Id + ".json", receipt.Sha256);
+        var proposal = RomSustainPreparation.Analyze(new RecordedRomSource(0, "Strings", false, [], [take]), take);
+        Assert.InRange(proposal.Loop!.RelativeError, 0, 0.02);
+        // The held segment starts 5 ms before the first signal; the loop ends 100 ms before note-off.
+        Assert.Equal(receipt.Analysis.NoteOffFrame - (receipt.Analysis.FirstSignal - 240) - 4800, proposal.Loop.End);
+
         // A tone fading by half over the held span drifts past the 0.75 dB gate.
-        Assert.Null(RomSourceAnalysis.FindLoop(Held(i => 0.4 * Math.Pow(0.5, i / (double)(rate * 3)))));
+        const int rate = 48000;
+        var left = new float[rate * 3]; var right = new float[left.Length];
+        for (int i = 0; i < left.Length; i++) right[i] = 0.8f * (left[i] = (float)(0.4 * Math.Pow(0.5, i / (double)left.Length) * Math.Sin(2 * Math.PI * 261.6 * i / rate)));
+        Assert.Null(RomSourceAnalysis.FindLoop(new RomProbeSignal(60, 127, rate, left, right, 0, left.Length, 0.0001)));
     }
 
     [Fact]

@@ -64,7 +64,8 @@ public sealed class SampleFileTests
         var bank = Pa800RomBank.TryLoad(dir.Path)!;
         Assert.Equal(2, bank.SampleCount);
         var voice = Assert.Single(bank.Resolve(false, 121, 0, 5, 62, 100)!);
-        Assert.Equal((2d, 44100), (voice.Semitones, voice.Rate));
+        // Layers are brought to full level, so the played velocity still shapes the level.
+        Assert.Equal((2d, 44100, false), (voice.Semitones, voice.Rate, voice.CapturedDynamics));
         Assert.Equal(0d, Assert.Single(bank.Resolve(false, 121, 0, 5, 72, 100)!).Semitones);
         Assert.Null(bank.Resolve(false, 121, 0, 6, 60, 100));
     }

@@ -132,7 +132,7 @@ public sealed class Pa800RomBank
         {
             new VoiceSource(pcm.Value.Left, pcm.Value.Rate, hit.Semitones,
                 loops ? loopStart : -1, loops ? loopEnd - loopStart : 0, hit.Gain,
-                OneShot: oneShot, FromSet: false, CapturedDynamics: true, Right: pcm.Value.Right),
+                OneShot: oneShot, FromSet: false, Right: pcm.Value.Right),
         };
     }
 

@@ -105,6 +105,10 @@ public sealed class SoundResolver : IDisposable
         _captureModel = captureModel;
         _allowGmFallback = allowGmFallback;
         _map = UserBankMap.For(setRoot);
+        // The installed drum library and the configured pilots; each is null when absent.
+        _drums = Pa700DrumLibrary.OpenInstalled();
+        _romPilot = RomSourcePilotLibrary.OpenConfigured();
+        _mixedPilot = Pa700MixedSourcePilot.OpenConfigured(setRoot, _romPilot);
         // An unreadable PA5x set leaves the sampler null, so the set is resolved through its SOUND
         // files instead. Other exceptions propagate.
         if (Pa5xSoundTransfer.IsPa5x(setRoot) && Pa5xSampler.CanOpen(setRoot))

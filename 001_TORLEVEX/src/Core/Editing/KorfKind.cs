@@ -7,14 +7,10 @@ namespace TORLEVEX.Core.Editing;
 /// </summary>
 public static class KorfKind
 {
-    /// <summary>Keyboard set / performance (.PRF).</summary>
-    public const byte Performance = 1;
     /// <summary>Style data; the item that carries the style's name.</summary>
     public const byte Style = 2;
     /// <summary>Sound / program (.PCG).</summary>
     public const byte Sound = 4;
     /// <summary>Style settings (the eight track volumes and the sound picks).</summary>
     public const byte StyleHeader = 7;
-    /// <summary>Pad (.PAD).</summary>
-    public const byte Pad = 9;
 }

@@ -24,6 +24,12 @@ public static class MixWrite
 
     /// <param name="volumes">One value per submix block, in file order 1..n, 0–127.</param>
     public static SetEditResult Apply(string root, string bankRel, int slot, bool style, IReadOnlyList<int> volumes, OutputOptions output)
+        => Apply(root, bankRel, slot, style, volumes, output, (session, o) => session.Commit(o));
+
+    // The same, with the commit handed in: SetEditSession.Commit (behind its licence check), or the
+    // write that runs right after that check.
+    internal static SetEditResult Apply(string root, string bankRel, int slot, bool style, IReadOnlyList<int> volumes,
+        OutputOptions output, Func<SetEditSession, OutputOptions, SetEditResult> commit)
     {
         // The source bank stays untouched, so it can serve as the reference in the read-back check
         // below.
@@ -67,7 +73,7 @@ public static class MixWrite
         session.Touch(bankRel, item.Kind, item.Slot);
         session.Note($"Mix written to '{item.Name}' ({bankRel} #{slot + 1}): volumes {string.Join(", ", placed.Select((s, i) => s.Volume == volumes[i] ? $"{s.Volume}" : $"{s.Volume}→{volumes[i]}"))}. Only the volume bytes changed.");
 
-        var written = session.Commit(output);
+        var written = commit(session, output);
         if (!written.Success) return written;
 
         // The bank read back holds the change, and every other block is

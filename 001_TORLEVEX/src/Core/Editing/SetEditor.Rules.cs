@@ -28,7 +28,7 @@ public static class SetLayoutRules
     /// </summary>
     public static int StyleCapacity(KorfDocument? doc, KorfIndexFormat format)
     {
-        // every format other than LK gets 48 slots, whatever the document holds.
+        // every format other than LK (the Fixed24 index) gets 48 slots, whatever the document holds.
         if (format != KorfIndexFormat.Fixed24) return 48;
         // on LK, one item in slot 32 or higher lifts the capacity from 32 to 40; a null document
         // stays at 32.

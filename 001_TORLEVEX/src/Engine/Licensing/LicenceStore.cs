@@ -17,7 +17,7 @@ public sealed class LicenceStore
     }
 
     /// <summary>The licence file in the program's local data folder.</summary>
-    public static string DefaultFile => Path.Combine(AppSettings.DataRoot(Environment.SpecialFolder.LocalApplicationData), "licence.token");
+    private static string DefaultFile => Path.Combine(AppSettings.DataRoot(Environment.SpecialFolder.LocalApplicationData), "licence.token");
 
     /// <summary>The stored licence, verified: no file is the demo. Never throws, because the gate reads it bare.</summary>
     public LicenceState Load()

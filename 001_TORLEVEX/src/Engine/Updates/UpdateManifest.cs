@@ -19,8 +19,8 @@ public sealed class UpdatesExpiredException()
 /// <summary>
 /// A release as the publisher signed it: the manifest is JSON text
 /// (<c>{"version", "channel"?, "minVersion"?, "size", "sha256"}</c>) and the signature is the base64url
-/// P-256 signature of its UTF-8 bytes. Only <see cref="Verify"/> makes one, so every release in the
-/// program has passed the signature.
+/// P-256 signature of its UTF-8 bytes. <see cref="Verify"/> makes one from a signed answer and keeps
+/// both strings, which the update helper verifies again before it installs anything.
 /// </summary>
 public sealed partial record UpdateManifest(SemVersion Version, string? Channel, SemVersion? MinVersion, long Size, string Sha256)
 {

@@ -58,7 +58,7 @@ public static class SettingsSoundRows
 
     /// <summary>Every sound row of the block, style rows first, from the flat or the chunked layout,
     /// without the strict value checks.</summary>
-    public static bool TryReadAllRows(byte[] d, out IReadOnlyList<SettingsSoundRow> rows)
+    internal static bool TryReadAllRows(byte[] d, out IReadOnlyList<SettingsSoundRow> rows)
     {
         var list = new List<SettingsSoundRow>();
         rows = list;
