@@ -2,6 +2,7 @@ using TORLEVEX.Core.Catalog;
 using TORLEVEX.Core.Editing;
 using TORLEVEX.Core.Format.Korf;
 using TORLEVEX.Engine;
+using TORLEVEX.Engine.Licensing;
 using Xunit;
 
 namespace TORLEVEX.Tests.Copy;
@@ -83,6 +84,12 @@ public class EditJobTests
     public void NewPa5xSetAndNewBank()
     {
         using var s = new CopySets();
+        // Making the SET opens it, and opening stops once this PC's demo is over.
+        if (LicenceGate.DemoExpired)
+        {
+            Assert.Throws<LicenceRequiredException>(() => NewSetService.CreatePa5xLicensed(s.Dir("Sets"), "My Set"));
+            return;
+        }
         string root = NewSetService.CreatePa5xLicensed(s.Dir("Sets"), "My Set");
 
         Assert.Equal(Path.Combine(s.Root, "Sets", "My Set.SOLMEREX"), root);
