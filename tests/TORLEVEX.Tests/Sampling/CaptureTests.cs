@@ -6,7 +6,13 @@ using static TORLEVEX.Tests.Sampling.SamplingData;
 
 namespace TORLEVEX.Tests.Sampling;
 
+/// <summary>Capture runs in real time and fails a take when its audio queue overruns, so it runs
+/// alone rather than beside the other tests on a busy machine.</summary>
+[CollectionDefinition(nameof(CaptureTests), DisableParallelization = true)]
+public sealed class CaptureCollection;
+
 /// <summary>In-process capture through the loopback keyboard, and the library built from it.</summary>
+[Collection(nameof(CaptureTests))]
 public sealed class CaptureTests
 {
     static async Task<CaptureSessionStore> Capture(string root, CapturePlan plan, LoopbackKeyboard keyboard, CaptureScheduler? scheduler = null, CancellationToken cancel = default)
