@@ -29,7 +29,7 @@ public sealed class DlsBank
     private readonly List<PoolWave?> _waves = [];
 
     /// <summary>Where Windows keeps its General MIDI bank.</summary>
-    public static string WindowsPath => Path.Combine(
+    private static string WindowsPath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "drivers", "gm.dls");
 
     /// <summary>The Windows General MIDI bank, or null when this machine has none or it cannot be read.</summary>
@@ -42,10 +42,10 @@ public sealed class DlsBank
     }
 
     /// <summary>Reads a DLS file.</summary>
-    public static DlsBank Load(string path) => Parse(File.ReadAllBytes(path));
+    private static DlsBank Load(string path) => Parse(File.ReadAllBytes(path));
 
     /// <summary>Reads a DLS image.</summary>
-    public static DlsBank Parse(byte[] d)
+    internal static DlsBank Parse(byte[] d)
     {
         if (d.Length < 12 || Id(d, 0) != "RIFF" || Id(d, 8) != "DLS ")
             throw new InvalidDataException("Not a DLS file.");

@@ -15,11 +15,8 @@ public sealed class ResidentPlaybackTask(string setRoot)
     private SoundResolver? _resolver;
     private long _budget = long.MaxValue, _bytes;
 
-    /// <summary>The SET the task plays from.</summary>
-    public string SetRoot => setRoot;
-
     /// <summary>Bytes of sample data the task holds.</summary>
-    public long CachedBytes => Interlocked.Read(ref _bytes);
+    private long CachedBytes => Interlocked.Read(ref _bytes);
 
     /// <summary>Prepares every enabled part: its native sound and the voices of every key at the
     /// default velocity, as long as the budget allows.</summary>
@@ -70,8 +67,9 @@ public sealed class ResidentPlaybackTask(string setRoot)
         public IReadOnlyList<VoiceSource> Voices(bool drum, int msb, int lsb, int program, int key, int velocity)
         {
             if (_voices.TryGetValue((key, velocity), out var known)) return known;
+            // An address carries no track: a melodic one falls back as an accompaniment track's does.
             var voices = _task.Resolver.ResolveAll(drum, msb, lsb, program, key,
-                () => GmGuess.ForSound(drum ? 0 : 2, msb, lsb, program, ""), velocity);
+                () => GmGuess.ForSound(drum ? 0 : 3, msb, lsb, program, ""), velocity);
             long bytes = voices.Sum(v => 2L * (v.Pcm.Length + (v.Right?.Length ?? 0)));
             // Past the budget the voices are handed on without being kept.
             if (_task.CachedBytes + bytes <= _task._budget && _voices.TryAdd((key, velocity), voices))

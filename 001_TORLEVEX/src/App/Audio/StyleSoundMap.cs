@@ -20,7 +20,7 @@ public static class StyleSoundMap
         ("dist", 30), ("guitar", 25), ("slap", 36), ("fretless", 35), ("synth bass", 38), ("synbass", 38),
         ("pick", 34), ("bass", 33), ("violin", 40), ("cello", 42), ("harp", 46), ("timpani", 47),
         ("string", 48), ("choir", 52), ("voice", 53), ("trumpet", 56), ("trombone", 57), ("horn", 60),
-        ("brass", 61), ("sax", 65), ("oboe", 68), ("clarinet", 71), ("flute", 73), ("pan flute", 75),
+        ("brass", 61), ("sax", 65), ("oboe", 68), ("clarinet", 71), ("pan flute", 75), ("flute", 73),
         ("lead", 80), ("pad", 88), ("sitar", 104), ("banjo", 105), ("kanun", 107), ("ney", 77),
         ("oud", 105), ("bouzouki", 105), ("saz", 105), ("fiddle", 110), ("whistle", 78),
     ];

@@ -4,7 +4,8 @@ namespace TORLEVEX.Core.Editing;
 
 /// <summary>
 /// What <see cref="SampleCompress.Analyze"/> measured in a SET's samples. <see cref="Refused"/> says why the
-/// unused samples cannot be removed; the figures stay zero when the table could not be read at all.
+/// unused samples cannot be removed; the table's figures stay zero when it could not be read at all, while
+/// <see cref="PcmBytes"/> is measured in every case.
 /// </summary>
 public sealed record SampleCompressPlan
 {
@@ -17,9 +18,10 @@ public sealed record SampleCompressPlan
     /// <summary>Primary sample rows of the table.</summary>
     public int Samples { get; init; }
 
-    /// <summary>Rows whose audio is stored compressed, and the bytes of that audio.</summary>
+    /// <summary>Rows whose audio is stored compressed.</summary>
     public int CompressedSamples { get; init; }
 
+    /// <summary>Bytes of the compressed audio those rows play.</summary>
     public long CompressedBytes { get; init; }
 
     /// <summary>All PCM data of the SET, in bytes.</summary>

@@ -20,8 +20,10 @@ public sealed record ConvertSetInspection(
     string? RejectReasonTr = null,
     string? RejectReasonEn = null)
 {
+    /// <summary>True for a Pa4X .SET folder (converted towards a Pa5X).</summary>
     public bool IsPa4xSet => Kind == DetectedSetKind.Pa4xSet;
 
+    /// <summary>True for a Pa5X .SOLMEREX folder (converted towards a Pa4X).</summary>
     public bool IsPa5xSolmerex => Kind == DetectedSetKind.Pa5xSolmerex;
 
     /// <summary>
