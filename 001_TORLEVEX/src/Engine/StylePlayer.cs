@@ -78,7 +78,7 @@ public sealed class StylePlayer : IDisposable
         IStyleOutput? pc = null;
         if (midi is null || !keyboardHasSet)
         {
-            resolver = new SoundResolver(set.Root, DlsBank.LoadWindows(), allowGmFallback: true, soundFont: Sf2Bank.Default)
+            resolver = new SoundResolver(set.Root, DlsBank.Windows, allowGmFallback: true, soundFont: Sf2Bank.Default)
                 { SoundModel = family };
             audio = new AudioEngine();
             audio.Synth.Resolver = resolver;

@@ -32,8 +32,13 @@ public sealed class DlsBank
     private static string WindowsPath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "drivers", "gm.dls");
 
-    /// <summary>The Windows General MIDI bank, or null when this machine has none or it cannot be read.</summary>
-    public static DlsBank? LoadWindows()
+    private static readonly Lazy<DlsBank?> WindowsBank = new(LoadWindows);
+
+    /// <summary>The Windows General MIDI bank, read once on first use (it is not changed after it is
+    /// read); null when this machine has none or it cannot be read.</summary>
+    public static DlsBank? Windows => WindowsBank.Value;
+
+    private static DlsBank? LoadWindows()
     {
         var path = WindowsPath;
         if (!OperatingSystem.IsWindows() || !File.Exists(path)) return null;

@@ -1,4 +1,5 @@
-using System.Text;
+using System.Runtime.InteropServices;
+using TORLEVEX.Core.Format.Engine;
 using TORLEVEX.Core.Format.Korf;
 using TORLEVEX.Core.Format.Pa5x;
 using TORLEVEX.Core.Format.Sound;
@@ -173,17 +174,7 @@ public sealed class SamplePreview : IDisposable
 
     /// <summary>A mono 16-bit PCM WAV file image.</summary>
     public static byte[] Wav(short[] mono, int rate)
-    {
-        using var ms = new MemoryStream(44 + mono.Length * 2);
-        using var w = new BinaryWriter(ms);
-        w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + mono.Length * 2);
-        w.Write(Encoding.ASCII.GetBytes("WAVEfmt ")); w.Write(16);
-        w.Write((short)1); w.Write((short)1); w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
-        w.Write(Encoding.ASCII.GetBytes("data")); w.Write(mono.Length * 2);
-        foreach (var s in mono) w.Write(s);
-        w.Flush();
-        return ms.ToArray();
-    }
+        => ConversionEngine.BuildWav(MemoryMarshal.AsBytes(mono.AsSpan()), (uint)rate);
 
     /// <summary>True when decoded PCM has a usable rate and some sound in it.</summary>
     public static bool LooksPlayable(Pa5xPcm pcm)

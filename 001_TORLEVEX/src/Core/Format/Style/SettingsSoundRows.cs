@@ -44,6 +44,17 @@ public static class SettingsSoundRows
     /// <summary>The block's keyboard sound rows alone, from the flat or the chunked layout, without the strict value checks.</summary>
     public static bool TryReadKeyboardRows(byte[] d, out IReadOnlyList<SettingsSoundRow> rows)
     {
+        // The keyboard view skips style rows. They are bounds-checked all the same, so one out of
+        // bounds fails the keyboard read too.
+        var ok = TryReadAllRows(d, out var all);
+        rows = all.Where(r => r.Group >= 0).ToList();
+        return ok;
+    }
+
+    /// <summary>Every sound row of the block, style rows first, from the flat or the chunked layout,
+    /// without the strict value checks.</summary>
+    internal static bool TryReadAllRows(byte[] d, out IReadOnlyList<SettingsSoundRow> rows)
+    {
         var list = new List<SettingsSoundRow>();
         rows = list;
         // Header bytes 00, 00 or 01, 00, 08 mean the flat layout; anything else is tried as
@@ -56,21 +67,7 @@ public static class SettingsSoundRows
         return ok;
     }
 
-    /// <summary>Every sound row of the block, style rows first, from the flat or the chunked layout,
-    /// without the strict value checks.</summary>
-    internal static bool TryReadAllRows(byte[] d, out IReadOnlyList<SettingsSoundRow> rows)
-    {
-        var list = new List<SettingsSoundRow>();
-        rows = list;
-        var ok = d.Length >= 4 && d[0] == 0 && d[2] == 0 && d[3] == 8 && d[1] <= 1
-            ? Flat(d, d[1], list, strict: false, styleRows: true)
-            : Chunked(d, list, strict: false, styleRows: true);
-        if (!ok)
-            list.Clear();
-        return ok;
-    }
-
-    private static bool Flat(byte[] d, int version, List<SettingsSoundRow> list, bool strict = true, bool styleRows = false)
+    private static bool Flat(byte[] d, int version, List<SettingsSoundRow> list, bool strict = true)
     {
         // At least 24 bytes, so the size at 4 and the group count at 20 can be read.
         if (d.Length < 24 || d[0] != 0 || d[1] != version || d[2] != 0 || d[3] != 8)
@@ -89,14 +86,14 @@ public static class SettingsSoundRows
             return false; // size prefix says the data goes to the end, and the layout it decodes to says where it is
 
         for (var p = 0; p < StyleRows; p++)
-            if (!Add(d, header + p * Row, -1, p, list, strict, styleRows)) return false;
+            if (!Add(d, header + p * Row, -1, p, list, strict)) return false;
         for (var g = 0; g < performances; g++)
             for (var r = 0; r < KeyboardRows; r++)
                 if (!Add(d, header + 296 + g * stride + extra + r * Row, g, r, list, strict)) return false;
         return true;
     }
 
-    private static bool Chunked(byte[] d, List<SettingsSoundRow> list, bool strict = true, bool styleRows = false)
+    private static bool Chunked(byte[] d, List<SettingsSoundRow> list, bool strict = true)
     {
         // Top chunk 0, inside it chunk 0x01000000; that one holds one style group (0x02000000)
         // and keyboard groups (0x03000000), each a single list chunk of sound elements.
@@ -129,7 +126,7 @@ public static class SettingsSoundRows
                 // The body holds the index at 0 and the row's eight bytes from 9, ending at 17.
                 if (itemSize - itemOffset < 17 || BinaryPrimitives.ReadInt32BigEndian(d.AsSpan(itemOffset)) != index)
                     return false; // each element announces its own index; a mismatch is not this shape
-                if (!Add(d, itemOffset + 9, sound ? -1 : group, index++, list, strict, styleRows))
+                if (!Add(d, itemOffset + 9, sound ? -1 : group, index++, list, strict))
                     return false;
             }
             if (index != (sound ? StyleRows : KeyboardRows))
@@ -143,15 +140,11 @@ public static class SettingsSoundRows
         return done;
     }
 
-    private static bool Add(byte[] d, int o, int group, int index, List<SettingsSoundRow> list, bool strict, bool styleRows = false)
+    private static bool Add(byte[] d, int o, int group, int index, List<SettingsSoundRow> list, bool strict)
     {
         // The row's sound bytes must lie inside the block.
         if (o < 1 || o + 8 > d.Length)
             return false;
-        // Style rows are bounds-checked above before being skipped, so one out of bounds fails the
-        // keyboard read too.
-        if (!strict && group < 0 && !styleRows) // the keyboard view skips style rows
-            return true;
 
         // Strict reads take only rows whose values are in MIDI range.
         if (strict && (d[o + 5] != 0 || d[o + 3] > 127 || d[o + 4] > 127 || d[o + 6] > 127))
