@@ -12,32 +12,12 @@ public static class RomShortLoopReview {
   if(keyupEnd-heardStart<sampleRate*2)return null;
   if(PcmWave.Inspect(file).Frames>sampleRate*120L)throw new InvalidDataException("Unexpected recording length.");
   float[] pcm=PcmWave.ReadBlocks(file).SelectMany(b=>b).ToArray();
-  int context=sampleRate/50,minimum=heardStart+sampleRate/2,maximum=keyupEnd-sampleRate/2;
-  double best=double.PositiveInfinity;int bestStart=-1;
-  void Evaluate(int start){
-   double difference=0,scale=0;
-   for(int delta=-context;delta<context;delta++)for(int channel=0;channel<2;channel++){
-    double a=pcm[(start+delta)*2+channel],b=pcm[(keyupEnd+delta)*2+channel];
-    difference+=(a-b)*(a-b);scale+=a*a+b*b;
-   }
-   double value=Math.Sqrt(difference/Math.Max(scale,1e-20));
-   if(value<best){best=value;bestStart=start;}
-  }
-  // Coarse 32-frame steps first, then every frame within 32 of the best start.
-  for(int start=minimum;start<=maximum;start+=32)Evaluate(start);
-  if(bestStart<0)return null;int center=bestStart;for(int start=Math.Max(minimum,center-32);start<=Math.Min(maximum,center+32);start++)Evaluate(start);
-  double drift=0;
-  foreach(int channel in new[]{0,1}){
-   double heard=double.PositiveInfinity,kept=0;
-   // Twelve 20 ms windows spread from loop start to end give each channel's quietest and loudest
-   // level.
-   for(int sample=0;sample<12;sample++){int start=bestStart+(keyupEnd-bestStart-context)*sample/11;double energy=0;for(int offset=0;offset<context;offset++){double x=pcm[(start+offset)*2+channel];energy+=x*x;}double rms=Math.Sqrt(energy/context);heard=Math.Min(heard,rms);kept=Math.Max(kept,rms);}
-   // A quiet window within ten times the noise baseline means the loop would cross near-silence,
-   // so no proposal.
-   if(heard<=Math.Max(receipt.Analysis.BaselineLeft,receipt.Analysis.BaselineRight)*10)return null;
-   drift=Math.Max(drift,20*Math.Log10(kept/Math.Max(heard,1e-20)));
-  }
+  float[][] channels=[new float[pcm.Length/2],new float[pcm.Length/2]];
+  for(int frame=0;frame<pcm.Length/2;frame++){channels[0][frame]=pcm[frame*2];channels[1][frame]=pcm[frame*2+1];}
+  // A quiet window within ten times the noise baseline means the loop would cross near-silence,
+  // so no proposal.
+  if(RomSourceAnalysis.Seam(channels,sampleRate,heardStart,keyupEnd,Math.Max(receipt.Analysis.BaselineLeft,receipt.Analysis.BaselineRight),default) is not { } seam)return null;
   // The proposal is returned even when it fails the 0.02 seam and 0.75 dB drift gate.
-  return new RomShortLoopProposal(receipt.Sha256,bestStart,keyupEnd,best,drift,best<=.02&&drift<=.75);
+  return new RomShortLoopProposal(receipt.Sha256,seam.Start,keyupEnd,seam.Error,seam.Drift,seam.Error<=.02&&seam.Drift<=.75);
  }
 }

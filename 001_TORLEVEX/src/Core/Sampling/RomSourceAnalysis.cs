@@ -1,6 +1,6 @@
 namespace TORLEVEX.Core.Sampling;
 
-/// <summary>Measures ROM probe recordings; the seam search is the one of the short-loop review.</summary>
+/// <summary>Measures ROM probe recordings; the short-loop review uses the same seam search.</summary>
 public static class RomSourceAnalysis
 {
     /// <summary>
@@ -10,12 +10,25 @@ public static class RomSourceAnalysis
     public static RomLoopCandidate? FindLoop(RomProbeSignal signal, CancellationToken cancel = default)
     {
         signal.Validate();
-        int rate = signal.Rate, context = rate / 50;
+        int rate = signal.Rate;
         // The loop ends 100 ms before the held span ends so no release sound enters it.
         int end = signal.HeldEnd - rate / 10;
         if (end - signal.Onset < rate * 2) return null;
-        int minimum = signal.Onset + rate / 2, maximum = end - rate / 2;
-        float[][] channels = [signal.Left, signal.Right];
+        return Seam([signal.Left, signal.Right], rate, signal.Onset, end, signal.NoisePeak, cancel) is { } seam
+               && seam.Error <= .02 && seam.Drift <= .75
+            ? new RomLoopCandidate(seam.Start, end, rate / 50, seam.Error, seam.Drift)
+            : null;
+    }
+
+    /// <summary>
+    /// The loop start that best matches the seam at <paramref name="end"/>, searched from half a second
+    /// after <paramref name="heardStart"/> to half a second before the end, with its seam error and
+    /// level drift; null when no start is searched or the held span comes near the noise floor.
+    /// </summary>
+    internal static (int Start, double Error, double Drift)? Seam(float[][] channels, int rate, int heardStart, int end,
+        double noise, CancellationToken cancel)
+    {
+        int context = rate / 50, minimum = heardStart + rate / 2, maximum = end - rate / 2;
         double best = double.PositiveInfinity; int bestStart = -1;
         void Evaluate(int start)
         {
@@ -38,7 +51,7 @@ public static class RomSourceAnalysis
         foreach (var pcm in channels)
         {
             double quiet = double.PositiveInfinity, loud = 0;
-            // Twelve windows spread from loop start to end give each channel's quietest and loudest level.
+            // Twelve 20 ms windows spread from loop start to end give each channel's quietest and loudest level.
             for (int window = 0; window < 12; window++)
             {
                 int start = bestStart + (end - bestStart - context) * window / 11; double energy = 0;
@@ -46,9 +59,9 @@ public static class RomSourceAnalysis
                 double rms = Math.Sqrt(energy / context); quiet = Math.Min(quiet, rms); loud = Math.Max(loud, rms);
             }
             // A window within ten times the noise peak means the loop would cross near-silence.
-            if (quiet <= signal.NoisePeak * 10) return null;
+            if (quiet <= noise * 10) return null;
             drift = Math.Max(drift, 20 * Math.Log10(loud / Math.Max(quiet, 1e-20)));
         }
-        return best <= .02 && drift <= .75 ? new RomLoopCandidate(bestStart, end, context, best, drift) : null;
+        return (bestStart, best, drift);
     }
 }
