@@ -40,11 +40,7 @@ public static class SampleCompress
     /// </remarks>
     public static SampleCompressPlan Analyze(string root)
     {
-        long pcmBytes = Directory.Exists(root)
-            ? Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories)
-                .Where(f => string.Equals(Path.GetExtension(f), ".PCM", StringComparison.OrdinalIgnoreCase))
-                .Sum(f => new FileInfo(f).Length)
-            : 0;
+        long pcmBytes = Directory.Exists(root) ? new SetEditSession(root).PcmBytesBefore() : 0;
         string kmp = Path.Combine(root, KmpRel);
         if (!File.Exists(kmp))
             return Refuse(root, Loc.T("SET'te RAM.KMP yok")) with { PcmBytes = pcmBytes };
