@@ -260,22 +260,8 @@ public static class CopyService
         // why the plan was not applied.
         if (!plan.CanApply)
             throw new InvalidOperationException("plan cannot be applied: " + string.Join("; ", plan.Errors));
-        string outParent = Path.GetFullPath(outputParent);
-
-        // Defense in depth behind the UI's checks: a copy must never write
-        // into one of the SETs it is reading from.
-        if (SetEditSession.IsInside(outParent, plan.SourceRoot) || SetEditSession.IsInside(outParent, plan.TargetRoot))
-            throw new InvalidOperationException(
-                "The output folder must not be inside a SET that is being read.");
-
-        // A copy is a write too: it must not land inside any other SET.
-        string? setRefusal = WriteGuard.InsideSetRefusal(outParent);
-        // A non-null refusal text becomes the exception message unchanged.
-        if (setRefusal != null)
-            throw new InvalidOperationException(setRefusal);
-
-        var result = plan.Run(new OutputOptions(OutputMode.NewFolder, outParent, outputName));
-        return new CopyResult(result.Success, result.OutputRoot, result.ReportPath, result.ChangedFiles, result.Issues);
+        // A copy must never write into one of the SETs it is reading from, nor inside any other SET.
+        return WriteGuard.Run(plan.Run, outputParent, outputName, [plan.SourceRoot, plan.TargetRoot]);
     }
 
     /// <summary>

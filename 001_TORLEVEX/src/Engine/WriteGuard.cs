@@ -38,8 +38,10 @@ public static class WriteGuard
         LicenceGate.EnsureLicensed();
         ArgumentNullException.ThrowIfNull(apply);
         string outParent = Path.GetFullPath(outputParent);
+        // Defense in depth behind the UI's checks: a write must never land in a SET it is reading from.
         if (readRoots.Any(r => SetEditSession.IsInside(outParent, r)))
             throw new InvalidOperationException("The output folder must not be inside a SET that is being read.");
+        // A non-null refusal text becomes the exception message unchanged.
         if (InsideSetRefusal(outParent) is { } refusal)
             throw new InvalidOperationException(refusal);
         var result = apply(new OutputOptions(OutputMode.NewFolder, outParent, outputName));
