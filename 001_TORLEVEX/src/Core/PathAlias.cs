@@ -9,12 +9,7 @@ public static class PathAlias
     /// <summary>True when <paramref name="path"/> is <paramref name="root"/> or lies below it, after
     /// the links of the existing parts of both paths are followed.</summary>
     public static bool IsInsideReal(string path, string root)
-    {
-        string p = Real(path), r = Real(root);
-        // The trailing separator stops a folder named Set2 from counting as inside Set.
-        return (p.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar)
-            .StartsWith(r.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
-    }
+        => Editing.SetEditSession.IsInside(Real(path), Real(root));
 
     /// <summary>Free bytes of the drive holding <paramref name="path"/>; null when they cannot be measured.</summary>
     public static long? FreeBytes(string path)

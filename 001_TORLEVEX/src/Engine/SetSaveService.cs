@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using TORLEVEX.Core.Editing;
 using TORLEVEX.Core.Reports;
 using TORLEVEX.Engine.Licensing;
@@ -75,7 +74,7 @@ public static class SetSaveService
                 string dst = Path.Combine(saved, Path.GetRelativePath(workRoot, src));
                 Directory.CreateDirectory(Path.GetDirectoryName(dst)!);
                 File.Copy(src, dst);
-                if (!Sha(src).AsSpan().SequenceEqual(Sha(dst)))
+                if (SetEditSession.Sha(src) != SetEditSession.Sha(dst))
                     throw new IOException("The copy does not read back the same: " + Path.GetRelativePath(workRoot, src));
                 files++;
                 bytes += new FileInfo(dst).Length;
@@ -100,9 +99,4 @@ public static class SetSaveService
         return new SaveSetResult(saved, reportPath, files, bytes);
     }
 
-    static byte[] Sha(string path)
-    {
-        using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
-        return SHA256.HashData(fs);
-    }
 }

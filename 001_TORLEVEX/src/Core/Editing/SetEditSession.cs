@@ -634,7 +634,7 @@ public sealed class SetEditSession
         return parent.StartsWith(dir, StringComparison.OrdinalIgnoreCase);
     }
 
-    private static string Sha(string path)
+    internal static string Sha(string path)
     {
         using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
         return Convert.ToHexString(SHA256.HashData(fs));
