@@ -44,9 +44,10 @@ public static class RomLibraryReuse
             {
                 var receipt = RecordedRomCatalog.Verify(source!, take);
                 var plan = CaptureSessionStore.ReadPlan(take.Archive);
-                // The same rules as for archive takes: full velocity, first repetition, no review,
-                // long enough for the family and recorded with the same window and settings.
-                if (receipt.Take.Velocity != 127 || receipt.Take.Repetition != 0 || receipt.Analysis.NeedsReview ||
+                // The same rules as for archive takes (Verify has already refused any take not at full
+                // velocity or not the first repetition): no review, long enough for the family and
+                // recorded with the same window and settings.
+                if (receipt.Analysis.NeedsReview ||
                     !RomCaptureDuration.Accepts(request.Family, receipt.Analysis, receipt.Format) ||
                     !RomCaptureDuration.SameCaptureWindow(plan.Settings, receipt.Take.Preset, request.Plan.Settings, preset) ||
                     RomRevisionStore.SettingsIdentity(plan.Settings) != RomRevisionStore.SettingsIdentity(request.Plan.Settings)) continue;
