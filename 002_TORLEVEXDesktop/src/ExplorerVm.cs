@@ -209,11 +209,13 @@ public sealed class ExplorerVm : Observable
             var desktop = string.Equals(folder, Places[0].Path, StringComparison.OrdinalIgnoreCase);
             var items = await Task.Run(() =>
             {
-                // On the Desktop the SET folders lying on it come first, then what the scan finds below.
+                // On the Desktop the SET folders lying on it are taken first; the scan adds the others
+                // it finds (the list is sorted by name when it is shown).
                 var list = desktop ? DesktopSetDiscoveryService.DiscoverDirectDesktopSets(folder).ToList() : new List<ExplorerItem>();
+                var seen = new HashSet<string>(list.Select(i => i.FullPath), StringComparer.OrdinalIgnoreCase);
                 SetFinder.Find(folder, p =>
                 {
-                    if (!list.Any(i => string.Equals(i.FullPath, p, StringComparison.OrdinalIgnoreCase)))
+                    if (seen.Add(p))
                         list.Add(ExplorerItem.FromFileSystemInfo(new DirectoryInfo(p)));
                 }, ct);
                 return list;
