@@ -1,47 +1,27 @@
 using System.Buffers.Binary;
-using TORLEVEX.Core.Catalog;
 using TORLEVEX.Core.Format.Codec;
 using TORLEVEX.Core.Format.Conversion;
 using TORLEVEX.Core.Format.Korf;
 using TORLEVEX.Core.Format.Pa5x;
 using TORLEVEX.Core.Format.Sound;
 using TORLEVEX.Core.Format.Style;
-using TORLEVEX.Engine;
 using TORLEVEX.Tests.Foundation;
 
 namespace TORLEVEX.Tests.Converter;
 
 /// <summary>SET folders for the convert tests, built in a temp folder with the project's KORF writer.</summary>
-internal sealed class ConvertSets : IDisposable
+internal sealed class ConvertSets() : SetBuilder("torlevex-convert-")
 {
     public const KorfIndexFormat Tlv = KorfIndexFormat.Tlv;
 
     /// <summary>Block type of a flat (version 0) settings block, as styles and keyboard sets store it.</summary>
     public const uint FlatSettingsType = 0x09000200;
 
-    public string Root { get; } = Directory.CreateTempSubdirectory("torlevex-convert-").FullName;
-
-    public void Dispose() => Directory.Delete(Root, recursive: true);
-
     public string Path(string rel) => System.IO.Path.Combine(Root, rel);
-
-    /// <summary>Writes a file under the temp root, creating its folders.</summary>
-    public string File(string rel, byte[] data)
-    {
-        string path = Path(rel);
-        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
-        System.IO.File.WriteAllBytes(path, data);
-        return path;
-    }
 
     /// <summary>A KORF bank file of one bank: an item per (name, kind, slot, block type, payload).</summary>
     public string Bank(string rel, byte bank, params (string Name, byte Kind, byte Slot, uint Type, byte[] Data)[] items)
-    {
-        var doc = KorfDocument.CreateEmpty(Tlv);
-        foreach (var (name, kind, slot, type, data) in items)
-            doc.Items.Add(new KorfItem(SetBuilder.Record(Tlv, name, kind, bank, slot), KorfWriter.MakeBlock(type, data), Tlv));
-        return File(rel, doc.Save());
-    }
+        => File(rel, Bank(Tlv, bank, items));
 
     /// <summary>
     /// A flat settings block (version 0) with one keyboard group: rows 0-7 are the style tracks, rows 8-11 the
@@ -72,15 +52,6 @@ internal sealed class ConvertSets : IDisposable
         System.Text.Encoding.Latin1.GetBytes(name).CopyTo(meta, 1);
         byte[] pool = Chunk(0x01000008, [0, 0, 0, 0]);
         return [.. new byte[8], .. Chunk(0x01000008, meta), .. Chunk(0x02000000, pool)];
-    }
-
-    private static byte[] Chunk(uint tag, byte[] data)
-    {
-        var c = new byte[8 + data.Length];
-        BinaryPrimitives.WriteUInt32BigEndian(c, tag);
-        BinaryPrimitives.WriteInt32BigEndian(c.AsSpan(4), data.Length);
-        data.CopyTo(c, 8);
-        return c;
     }
 
     /// <summary>A Pa4X SET with one style (settings playing <paramref name="styleSound"/> on track 0), one pad
@@ -148,7 +119,4 @@ internal sealed class ConvertSets : IDisposable
         }
         Bank($"{name}/PCM/RAM01.PCM", 0, ("S0", 0, 0, 0, Audio(200, true)), ("S1", 0, 1, 0, Audio(300, false)), ("S2", 0, 2, 0, Audio(400, false)));
     }
-
-    /// <summary>The SET as the program opens it, without the demo check of <see cref="OpenedSet.Open"/>.</summary>
-    public static OpenedSet Open(string root) => new(SetCatalog.Load(root));
 }

@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using TORLEVEX.Core.Catalog;
 using TORLEVEX.Core.Editing;
 using TORLEVEX.Core.Format.Codec;
 using TORLEVEX.Core.Format.Korf;
@@ -9,32 +8,21 @@ using TORLEVEX.Tests.Foundation;
 namespace TORLEVEX.Tests.Copy;
 
 /// <summary>SET folders for the copy tests, built in a temp folder with the project's KORF writer.</summary>
-internal sealed class CopySets : IDisposable
+internal sealed class CopySets() : SetBuilder("torlevex-copy-")
 {
-    public string Root { get; } = Directory.CreateTempSubdirectory("torlevex-copy-").FullName;
-
-    public void Dispose() => Directory.Delete(Root, recursive: true);
-
     /// <summary>The full path of <paramref name="rel"/>, its folder made.</summary>
     public string Dir(string rel) => Directory.CreateDirectory(Path.Combine(Root, rel)).FullName;
 
     /// <summary>Writes a KORF bank at <paramref name="rel"/> under the temp root.</summary>
     public string Bank(string rel, KorfIndexFormat format, byte bank, params (string Name, byte Kind, byte Slot, byte[]? Data)[] items)
-    {
-        var doc = KorfDocument.CreateEmpty(format);
-        foreach (var (name, kind, slot, data) in items)
+        => File(rel, Bank(format, bank, items.Select(i =>
         {
-            byte[] payload = data ?? Enumerable.Repeat(slot, 16).ToArray();
+            byte[] payload = i.Data ?? Enumerable.Repeat(i.Slot, 16).ToArray();
             // Style settings are stored compressed, as the keyboard writes them.
-            doc.Items.Add(new KorfItem(SetBuilder.Record(format, name, kind, bank, slot), kind == KorfKind.StyleHeader
-                ? KorfWriter.MakeBlock((uint)kind << 24 | 0x20, Oc31Encoder.Encode(payload))
-                : KorfWriter.MakeBlock((uint)kind << 24, payload), format));
-        }
-        string path = Path.Combine(Root, rel);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllBytes(path, doc.Save());
-        return path;
-    }
+            return i.Kind == KorfKind.StyleHeader
+                ? (i.Name, i.Kind, i.Slot, (uint)i.Kind << 24 | 0x20, Oc31Encoder.Encode(payload))
+                : (i.Name, i.Kind, i.Slot, (uint)i.Kind << 24, payload);
+        }).ToArray()));
 
     /// <summary>A Pa5X SET: the standard folders, a sound bank and an empty sample library.</summary>
     public string Solmerex(string name, params (string Name, byte Slot)[] sounds)
@@ -59,9 +47,6 @@ internal sealed class CopySets : IDisposable
         }
         return d;
     }
-
-    /// <summary>The SET as the program opens it, without the demo check of <see cref="OpenedSet.Open"/>.</summary>
-    public static OpenedSet Open(string root) => new(SetCatalog.Load(root));
 
     /// <summary>Name and kind of each item of a bank file, by slot.</summary>
     public static ILookup<int, (string Name, byte Kind)> Items(string path)

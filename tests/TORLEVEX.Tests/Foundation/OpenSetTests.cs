@@ -29,7 +29,7 @@ public class OpenSetTests
         b.File("Show.SET/GLOBAL/SETUP.GBL", Encoding.ASCII.GetBytes("model PA4X global setup"));
         string root = Path.Combine(b.Root, "Show.SET");
 
-        var set = new OpenedSet(SetCatalog.Load(root));
+        var set = Open(root);
 
         Assert.Equal("Show.SET", set.Name);
         var styles = set.Banks(SetCategory.Style);
@@ -60,7 +60,7 @@ public class OpenSetTests
         b.File("Live.SOLMEREX/PCM/RAM01.PCM", new byte[64]);
         string root = Path.Combine(b.Root, "Live.SOLMEREX");
 
-        var set = new OpenedSet(SetCatalog.Load(root));
+        var set = Open(root);
 
         var styles = set.Banks(SetCategory.Style);
         Assert.Equal(["BANK01", "BANK02"], styles.Select(s => s.FileName));
@@ -83,7 +83,7 @@ public class OpenSetTests
         using var b = new SetBuilder();
         b.File("Show.SET/STYLE/USER01.STY", Bank(format, 0x10, ("Pop", 2, 0), ("Pop", 7, 0)));
 
-        var set = new OpenedSet(SetCatalog.Load(Path.Combine(b.Root, "Show.SET")));
+        var set = Open(Path.Combine(b.Root, "Show.SET"));
 
         var recognition = SetRecognizer.Recognize(set);
         Assert.Equal((family, RecognitionBasis.FromStructure), (recognition.Profile?.FamilyCode, recognition.Basis));

@@ -5,6 +5,7 @@ using TORLEVEX.Core.Format.Codec;
 using TORLEVEX.Core.Format.Conversion;
 using TORLEVEX.Core.Format.Korf;
 using TORLEVEX.Engine;
+using TORLEVEX.Tests.Foundation;
 
 namespace TORLEVEX.Tests.Play;
 
@@ -14,7 +15,7 @@ namespace TORLEVEX.Tests.Play;
 /// settings, and an encrypted style; its bass sound is a sine sample of the SET's own
 /// (USER01.PCG → RAM.KMP → RAM01.PCM). A Pa5X SET holds the same style converted to an STG.
 /// </summary>
-internal sealed class PlaySets : IDisposable
+internal sealed class PlaySets : SetBuilder
 {
     public const int Tempo = 96;
     public const int DrumKey = 36, BassKeyA = 40, BassKeyB = 43;
@@ -25,63 +26,25 @@ internal sealed class PlaySets : IDisposable
     public static readonly (byte Vol, byte Msb, byte Lsb, byte Prog)[] Sounds =
         [(100, 120, 0, 0), (100, 120, 0, 0), (100, 121, 64, 0), (100, 121, 0, 48), (100, 121, 0, 24), (100, 121, 0, 0), (100, 121, 0, 4), (100, 121, 0, 56)];
 
-    public string Temp { get; } = Directory.CreateTempSubdirectory("torlevex-play-").FullName;
-    public string Pa4x => Path.Combine(Temp, "Show.SET");
-    public string Pa5x => Path.Combine(Temp, "Live.SOLMEREX");
+    public string Pa4x => Path.Combine(Root, "Show.SET");
+    public string Pa5x => Path.Combine(Root, "Live.SOLMEREX");
 
-    public PlaySets()
+    public PlaySets() : base("torlevex-play-")
     {
-        Write(Pa4x, "STYLE/USER01.STY", Bank(
+        File("Show.SET/STYLE/USER01.STY", Bank(KorfIndexFormat.Fixed24, 0,
             ("Pop Ballad", 2, 0, 0x06000020, Oc31Encoder.Encode(StyleData("Pop Ballad"))),
             ("Pop Ballad", 7, 0, 0x09000220, Oc31Encoder.Encode(Settings())),
             ("Locked", 2, 1, 0x06000060, new byte[32]),
             ("Locked", 7, 1, 0x09000200, Settings())));
-        Write(Pa4x, "SOUND/USER01.PCG", Bank(("Sine Bass", 4, 0, 0x10010038, Program())));
-        Write(Pa4x, "MULTISMP/RAM.KMP", Bank(("RAM", 5, 0, 0x04010018, Kmp())));
-        Write(Pa4x, "PCM/RAM01.PCM", Bank(("Sine", 6, 0, 0x0B000018, Pcm())));
-        Write(Pa4x, "GLOBAL/SETUP.GBL", Encoding.ASCII.GetBytes("model PA4X global setup"));
-        Write(Pa5x, "STYLE/BANK01/01 Pop Ballad.STG",
+        File("Show.SET/SOUND/USER01.PCG", Bank(KorfIndexFormat.Fixed24, 0, ("Sine Bass", 4, 0, 0x10010038, Program())));
+        File("Show.SET/MULTISMP/RAM.KMP", Bank(KorfIndexFormat.Fixed24, 0, ("RAM", 5, 0, 0x04010018, Kmp())));
+        File("Show.SET/PCM/RAM01.PCM", Bank(KorfIndexFormat.Fixed24, 0, ("Sine", 6, 0, 0x0B000018, Pcm())));
+        File("Show.SET/GLOBAL/SETUP.GBL", Encoding.ASCII.GetBytes("model PA4X global setup"));
+        File("Live.SOLMEREX/STYLE/BANK01/01 Pop Ballad.STG",
             Pa4xToSolmerex.BuildStyleTree("Pop Ballad", StyleData("Pop Ballad"), Settings(), 0x09000200).Save());
     }
 
-    public void Dispose() => Directory.Delete(Temp, recursive: true);
-
-    /// <summary>The SET as the program opens it after the demo check.</summary>
-    public static OpenedSet Open(string root) => new(SetCatalog.Load(root));
-
     public static SetItem Style(OpenedSet set, string name) => set.Items(SetCategory.Style).Single(i => i.Name == name);
-
-    private static void Write(string root, string rel, byte[] data)
-    {
-        var path = Path.Combine(root, rel);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllBytes(path, data);
-    }
-
-    /// <summary>A KORF bank of (name, kind, slot, block type, payload) items.</summary>
-    private static byte[] Bank(params (string Name, byte Kind, byte Slot, uint Type, byte[] Payload)[] items)
-    {
-        var doc = KorfDocument.CreateEmpty(KorfIndexFormat.Fixed24);
-        foreach (var (name, kind, slot, type, payload) in items)
-        {
-            // Fixed24 record: name[18], kind, bank, slot, then the subtype (block type bits 16..8).
-            var r = new byte[24];
-            Encoding.Latin1.GetBytes(name).CopyTo(r, 0);
-            (r[18], r[19], r[20], r[21], r[22]) = (kind, 0, slot, (byte)(type >> 16), (byte)(type >> 8));
-            doc.Items.Add(new KorfItem(r, KorfWriter.MakeBlock(type, payload), KorfIndexFormat.Fixed24));
-        }
-        return doc.Save();
-    }
-
-    private static byte[] Chunk(uint tag, params byte[][] parts)
-    {
-        var body = parts.SelectMany(p => p).ToArray();
-        var c = new byte[8 + body.Length];
-        BinaryPrimitives.WriteUInt32BigEndian(c, tag);
-        BinaryPrimitives.WriteInt32BigEndian(c.AsSpan(4), body.Length);
-        body.CopyTo(c, 8);
-        return c;
-    }
 
     private static byte[] U32(int v) { var b = new byte[4]; BinaryPrimitives.WriteInt32BigEndian(b, v); return b; }
 

@@ -27,7 +27,7 @@ public sealed class PlayTests : IDisposable
     public void PlayerPlaysTheSectionsToTheKeyboardAndSwitchesAndStops()
     {
         // The winmm stand-in reads the file it logs to when the MIDI port opens.
-        var log = Path.Combine(_sets.Temp, "midi.txt");
+        var log = Path.Combine(_sets.Root, "midi.txt");
         Assert.Equal(0, SetEnv("WINMM_MIDI_OUT_FILE", log, 1));
         var set = PlaySets.Open(_sets.Pa4x);
         var midi = PlayerService.MidiDevices().Single();
@@ -134,7 +134,7 @@ public sealed class PlayTests : IDisposable
         var set = PlaySets.Open(_sets.Pa4x);
         var style = PlaySets.Style(set, "Pop Ballad");
         Assert.Equal(Enumerable.Repeat(100, 8), StyleWriteService.StoredVolumes(set, style));
-        var outParent = Directory.CreateDirectory(Path.Combine(_sets.Temp, "out")).FullName;
+        var outParent = Directory.CreateDirectory(Path.Combine(_sets.Root, "out")).FullName;
         var volumes = new[] { 100, 100, 64, 100, 100, 100, 100, 90 };
         Assert.Throws<LicenceRequiredException>(() => StyleWriteService.WriteLevels(set, style, volumes, outParent));
 
@@ -164,7 +164,7 @@ public sealed class PlayTests : IDisposable
         Assert.All(plan.Changes, c => Assert.Equal((to, style.Slot, from), (c.To, c.Slot, c.Place.Sound)));
         // Both sections' track records and the settings row.
         Assert.Equal(3, plan.Changes.Count);
-        Assert.Throws<LicenceRequiredException>(() => StyleWriteService.WriteSound(set, plan, _sets.Temp));
+        Assert.Throws<LicenceRequiredException>(() => StyleWriteService.WriteSound(set, plan, _sets.Root));
     }
 
     [Fact]
@@ -173,7 +173,7 @@ public sealed class PlayTests : IDisposable
         var set = PlaySets.Open(_sets.Pa4x);
         var style = PlaySets.Style(set, "Pop Ballad");
         var (seq, tempo) = StyleFile.Read(set, style);
-        var path = Path.Combine(_sets.Temp, "pop.mid");
+        var path = Path.Combine(_sets.Root, "pop.mid");
 
         var result = MidiFileExport.WriteLicensed(path, seq, [0, 1], tempo!.Value, 0, false, Gm, "Pop Ballad", (_, lsb, p) => GmGuess.DrumKit(lsb, p));
 
@@ -197,7 +197,7 @@ public sealed class PlayTests : IDisposable
         var set = PlaySets.Open(_sets.Pa4x);
         var (seq, _) = StyleFile.Read(set, PlaySets.Style(set, "Pop Ballad"));
         using var resolver = new SoundResolver(set.Root);
-        var path = Path.Combine(_sets.Temp, "pop.wav");
+        var path = Path.Combine(_sets.Root, "pop.wav");
 
         var result = new StyleWavRenderer(resolver).Render(path, seq, [0], 120, 0, false, Gm, new HashSet<int>());
 

@@ -4,6 +4,7 @@ using TORLEVEX.App;
 using TORLEVEX.App.Sampling;
 using TORLEVEX.Core.Format.Korf;
 using TORLEVEX.Core.Sampling;
+using TORLEVEX.Tests.Foundation;
 using Xunit;
 using static TORLEVEX.Tests.Sampling.SamplingData;
 
@@ -128,10 +129,7 @@ public sealed class RomLibraryTests : IDisposable
     {
         // A factory bank with one item: slot 0 of kind 1, named "Grand".
         string bank = _dir.Sub("SOUND.PCG");
-        var doc = KorfDocument.CreateEmpty(KorfIndexFormat.Fixed24);
-        var record = new byte[24]; "Grand"u8.CopyTo(record); record[18] = 1;
-        doc.Items.Add(new KorfItem(record, KorfWriter.MakeBlock(1u << 24, new byte[16]), KorfIndexFormat.Fixed24));
-        File.WriteAllBytes(bank, doc.Save());
+        File.WriteAllBytes(bank, SetBuilder.Bank(KorfIndexFormat.Fixed24, 0, ("Grand", 1, 0)));
         string fileHash = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(bank)));
         string itemHash = Convert.ToHexString(SHA256.HashData(KorfDocument.Load(bank).Items[0].Decode()));
         var definition = new FactoryDefinition("Sound", "Piano", "Grand", "SOUND.PCG", fileHash, itemHash, 0, 1, 121, 0, 0);

@@ -4,6 +4,7 @@ using TORLEVEX.App.Sampling;
 using TORLEVEX.Core.FactoryRom;
 using TORLEVEX.Core.Format.Korf;
 using TORLEVEX.Core.Sampling;
+using TORLEVEX.Tests.Foundation;
 using Xunit;
 using static TORLEVEX.Tests.Sampling.SamplingData;
 
@@ -84,12 +85,9 @@ public sealed class SampleFileTests
             (data[o - 4], data[o - 3], data[o - 2], data[o - 1]) = (0, 127, 0, 127);
             (data[o], data[o + 1], data[o + 3], data[o + 4]) = ((byte)parts[k].Msb, (byte)parts[k].Lsb, (byte)parts[k].Program, (byte)parts[k].Volume);
         }
-        var doc = KorfDocument.CreateEmpty(KorfIndexFormat.Fixed24);
-        var record = new byte[24]; "Live"u8.CopyTo(record); record[18] = 1;
-        doc.Items.Add(new KorfItem(record, KorfWriter.MakeBlock(1u << 24, data), KorfIndexFormat.Fixed24));
         string set = Path.Combine(dir.Path, "TEST.SET");
         Directory.CreateDirectory(Path.Combine(set, "PERFORM"));
-        File.WriteAllBytes(Path.Combine(set, "PERFORM", "BANK01.PRF"), doc.Save());
+        File.WriteAllBytes(Path.Combine(set, "PERFORM", "BANK01.PRF"), SetBuilder.Bank(KorfIndexFormat.Fixed24, 0, ("Live", 1, 0, 1u << 24, data)));
 
         var uses = RomUsageScan.Scan([set]);
         Assert.Equal([(121, 0, 5), (121, 0, 24)], uses.Keys.Order());
