@@ -1004,7 +1004,9 @@ public sealed class CopyVm : PageVm
             // point at the entries where they landed
             if (change.Where is { } dest && ReferenceEquals(dest.SetVm, reopened))
                 dest.Show(change.BankRel, change.Landing.ToHashSet());
-            MarkUnsaved(newRoot);
+            // Only a working copy waits for Save SET; a SET this program made is rewritten where
+            // the user asked for it, so it is already saved.
+            if (IsWorkingCopy(newRoot)) MarkUnsaved(newRoot);
             Info(Loc.Auto(change.Title) + Loc.X(": done and checked. Ctrl+Z takes it back. Press Save SET to keep the result."));
         });
     }
@@ -1273,7 +1275,7 @@ public sealed class CopyVm : PageVm
         // moves both panels over to the new SetVm.
         if (current is { } target) await Main.ReplaceSetAsync(target, next);
         RaiseUndo();
-        MarkUnsaved(next);
+        if (IsWorkingCopy(next)) MarkUnsaved(next);
         Info(undo ? Loc.F("Taken back: {0}.", Loc.Auto(step.Title)) : Loc.F("Put back: {0}.", Loc.Auto(step.Title)));
     });
 

@@ -82,6 +82,7 @@ public sealed class SlotTile : Observable
             // singular text.
             UsageText = value is { Known: true } u ? (u.Count == 1 ? Loc.X("1 sound") : Loc.F("{0} sounds", u.Count)) : "";
             HasMissing = value is { Known: true, Missing: > 0 };
+            Raise(nameof(MissingTip));
         }
     }
 
