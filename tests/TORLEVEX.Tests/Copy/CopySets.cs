@@ -1,7 +1,9 @@
 using System.Buffers.Binary;
 using TORLEVEX.Core.Editing;
 using TORLEVEX.Core.Format.Codec;
+using TORLEVEX.Core.Format.Conversion;
 using TORLEVEX.Core.Format.Korf;
+using TORLEVEX.Core.Format.Pa5x;
 using TORLEVEX.Engine;
 using TORLEVEX.Tests.Foundation;
 
@@ -32,6 +34,16 @@ internal sealed class CopySets() : SetBuilder("torlevex-copy-")
             sounds.Select(s => (s.Name, KorfKind.Sound, s.Slot, (byte[]?)null)).ToArray());
         Bank(Path.Combine(name, "MULTISMP", "RAM.KMP"), KorfIndexFormat.Tlv, 0, ("RAM", 0, 0, [1, 3, .. new byte[16]]));
         return Path.Combine(Root, name);
+    }
+
+    /// <summary>A Pa5X style or pad file at <paramref name="rel"/>: one clip whose Main.mid plays the given sound.</summary>
+    public string Clip(string rel, byte msb, byte lsb, byte program)
+    {
+        var clip = new Pa5xNode("Clip.pdc");
+        clip.Children.Add(new Pa5xNode("Main.mid", true, SmfWriter.WriteClip(0, msb, lsb, program, null, null, 120, [], 1536)));
+        var root = new Pa5xNode("");
+        root.Children.Add(clip);
+        return File(rel, Pa5xTree.Create(256, root).Save());
     }
 
     /// <summary>A style settings block (flat layout, no keyboard groups) whose style tracks play the given sounds.</summary>

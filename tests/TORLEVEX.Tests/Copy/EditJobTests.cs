@@ -52,6 +52,17 @@ public class EditJobTests
         Assert.True(result.Success, string.Join("; ", result.Issues));
         Assert.All(CopySets.Items(Path.Combine(result.OutputRoot, Sty))[1], i => Assert.Equal("Disco", i.Name));
         Assert.NotNull(EntryEdit.StageRename(set.Root, Sty, 9, "Disco", out _));
+
+        // A Pa5X pad file carries no number: it is found at the slot the catalog gives it and stays unnumbered.
+        string pa5x = s.Solmerex("B.SOLMEREX"), pads = Path.Combine("PAD", "BANK01"), pads2 = Path.Combine("PAD", "BANK02");
+        s.Clip(Path.Combine("B.SOLMEREX", pads, "Conga.pdc"), 121, 64, 0);
+        s.Dir(Path.Combine("B.SOLMEREX", pads2));
+        Assert.Null(EntryEdit.StageRename(pa5x, pads, 0, "Bongo", out var padRename));
+        Assert.Equal(["Bongo.pdc"], Directory.GetFiles(Path.Combine(padRename!.CommitLicensed(s.NewFolder()).OutputRoot, pads)).Select(Path.GetFileName));
+        var padMove = new SetEditSession(pa5x);
+        Assert.Null(EntryEdit.MoveSolmerexToBank(padMove, pa5x, pads, 0, pads2, 3));
+        string moved = padMove.CommitLicensed(s.NewFolder()).OutputRoot;
+        Assert.Equal([Path.Combine(pads2, "Conga.pdc")], Directory.GetFiles(Path.Combine(moved, "PAD"), "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(moved, f)));
     }
 
     [Fact]
@@ -78,6 +89,16 @@ public class EditJobTests
         Assert.True(result.Success, string.Join("; ", result.Issues));
         Assert.Equal([1], CopySets.Items(Path.Combine(result.OutputRoot, Sty)).Select(g => g.Key));
         Assert.Equal([6], CopySets.Items(Path.Combine(result.OutputRoot, Pcg)).Select(g => g.Key));
+
+        // A Pa5X SET with no sample library: the check after writing has no samples to compare.
+        string pa5x = s.Solmerex("B.SOLMEREX", ("Solo", 0)), styles = Path.Combine("STYLE", "BANK01");
+        File.Delete(Path.Combine(pa5x, "MULTISMP", "RAM.KMP"));
+        s.Clip(Path.Combine("B.SOLMEREX", styles, "01 Pop.stg"), 121, 64, 0);
+        var p5 = StyleDelete.Plan(SetCategory.Style, pa5x, styles, [0], withSounds: true);
+        Assert.Equal("Solo", p5.Sounds.Single().Name);
+        var written = StyleDelete.Stage(p5).CommitLicensed(s.NewFolder());
+        Assert.True(written.Success, string.Join("; ", written.Issues));
+        Assert.Empty(StyleDelete.VerifySolmerex(p5, written.OutputRoot));
     }
 
     [Fact]

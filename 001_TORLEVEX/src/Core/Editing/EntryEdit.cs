@@ -149,7 +149,6 @@ public static class EntryEdit
     // Dosya adındaki numara ve ayırıcı olduğu gibi korunur; yalnız ad kısmı değişir.
     private static SetEditResult? RenameSolmerex(SetEditSession session, string root, string bankRel, int slot, string newName)
     {
-        // If two files share a number, the first one enumerated is used.
         var entry = SolmerexEntries(root, bankRel).FirstOrDefault(e => e.Slot == slot);
         if (entry is null)
         {
@@ -267,12 +266,12 @@ public static class EntryEdit
         }
 
         session.PutRawFileFrom(
-            Path.Combine(bankRel, (to + 1).ToString().PadLeft(digits, '0') + mover.Separator + mover.Name + mover.Extension),
+            Path.Combine(bankRel, mover.FileAt(to, digits)),
             Path.Combine(root, mover.Rel));
         if (displaced is not null)
         {
             session.PutRawFileFrom(
-                Path.Combine(bankRel, (from + 1).ToString().PadLeft(digits, '0') + displaced.Separator + displaced.Name + displaced.Extension),
+                Path.Combine(bankRel, displaced.FileAt(from, digits)),
                 Path.Combine(root, displaced.Rel));
         }
 
@@ -315,7 +314,7 @@ public static class EntryEdit
 
         var session = new SetEditSession(root);
         return solmerexFrom
-            ? MoveSolmerexToBank(session, root, fromBank, fromSlot, toBank, toSlot, output)
+            ? MoveSolmerexToBank(session, root, fromBank, fromSlot, toBank, toSlot) ?? session.Commit(output)
             : MoveKorfToBank(session, category, fromBank, fromSlot, toBank, toSlot, output);
     }
 
@@ -406,7 +405,8 @@ public static class EntryEdit
         return session.Commit(output);
     }
 
-    private static SetEditResult MoveSolmerexToBank(SetEditSession session, string root, string fromBank, int fromSlot, string toBank, int toSlot, OutputOptions output)
+    // Stages the move in the session MoveToBank commits; the refusal instead when there is none.
+    internal static SetEditResult? MoveSolmerexToBank(SetEditSession session, string root, string fromBank, int fromSlot, string toBank, int toSlot)
     {
         var mover = SolmerexEntries(root, fromBank).FirstOrDefault(e => e.Slot == fromSlot);
         if (mover is null)
@@ -424,14 +424,14 @@ public static class EntryEdit
             session.RemoveRawFile(displaced.Rel);
         }
 
-        session.PutRawFileFrom(Path.Combine(toBank, (toSlot + 1).ToString().PadLeft(digits, '0') + mover.Separator + mover.Name + mover.Extension), Path.Combine(root, mover.Rel));
+        session.PutRawFileFrom(Path.Combine(toBank, mover.FileAt(toSlot, digits)), Path.Combine(root, mover.Rel));
         if (displaced is not null)
         {
-            session.PutRawFileFrom(Path.Combine(fromBank, (fromSlot + 1).ToString().PadLeft(digits, '0') + displaced.Separator + displaced.Name + displaced.Extension), Path.Combine(root, displaced.Rel));
+            session.PutRawFileFrom(Path.Combine(fromBank, displaced.FileAt(fromSlot, digits)), Path.Combine(root, displaced.Rel));
         }
 
         session.Note(Loc.T("Taşındı: '{0}' {1} #{2} → {3} #{4}", mover.Name, Path.GetFileName(fromBank), fromSlot + 1, Path.GetFileName(toBank), toSlot + 1));
-        return session.Commit(output);
+        return null;
     }
 
     /// <summary>
@@ -508,7 +508,7 @@ public static class EntryEdit
             foreach (var e in moving)
             {
                 session.PutRawFileFrom(
-                    Path.Combine(bankRel, (map[e.Slot] + 1).ToString().PadLeft(Math.Max(2, e.Number.Length), '0') + e.Separator + e.Name + e.Extension),
+                    Path.Combine(bankRel, e.FileAt(map[e.Slot], Math.Max(2, e.Number.Length))),
                     Path.Combine(root, e.Rel));
             }
 
@@ -557,7 +557,13 @@ public static class EntryEdit
         }
     }
 
-    private sealed record SolmerexEntry(int Slot, string Rel, string Number, string Separator, string Name, string Extension);
+    private sealed record SolmerexEntry(int Slot, string Rel, string Number, string Separator, string Name, string Extension)
+    {
+        // The file name at another slot: a numbered file takes that slot's number, padded to the
+        // given width; an unnumbered one (a Pa5X pad) keeps its name, as the catalog places it by name.
+        public string FileAt(int slot, int digits)
+            => (Number.Length == 0 ? "" : (slot + 1).ToString().PadLeft(digits, '0') + Separator) + Name + Extension;
+    }
 
     private static readonly Regex Numbered = new(@"^(?<n>\d{1,3})(?<sep>\s+)(?<name>.*)$");
 
@@ -573,20 +579,31 @@ public static class EntryEdit
     private static List<SolmerexEntry> SolmerexEntries(string root, string bankRel)
     {
         var result = new List<SolmerexEntry>();
-        foreach (var file in Directory.EnumerateFiles(Path.Combine(root, bankRel)))
+        // A bank folder sits in its category's folder and the catalog reads it with that category's
+        // extension; reading it the same way finds each file at the slot the catalog shows.
+        var top = bankRel.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)[0];
+        var (category, ext) = SetCatalog.SolmerexExtensions.FirstOrDefault(e => SetCatalog.Layout[e.Key].Folders.Contains(top, StringComparer.OrdinalIgnoreCase));
+        if (ext is null)
         {
+            return result;
+        }
+
+        foreach (var entry in SetCatalog.ReadFolderBank(category, Path.Combine(root, bankRel), ext).Entries.Values)
+        {
+            var file = entry.FilePath;
             var rel = Path.Combine(bankRel, Path.GetFileName(file));
             var m = Numbered.Match(Path.GetFileNameWithoutExtension(file));
-            // Only names of the form "<1–3 digits><whitespace><name>" count. Others are ignored,
-            // and so is number 0, so slot index = number − 1.
-            if (!m.Success || !int.TryParse(m.Groups["n"].Value, out var number) || number < 1)
+            // A file the catalog did not place by its number (no number, number 0, or a number
+            // another file took) keeps no number: its whole stem is its name.
+            if (!m.Success || !int.TryParse(m.Groups["n"].Value, out var number) || number - 1 != entry.Slot)
             {
+                result.Add(new SolmerexEntry(entry.Slot, rel, "", "", Path.GetFileNameWithoutExtension(file), Path.GetExtension(file)));
                 continue;
             }
 
             // The number text and separator are kept exactly as found, so a rename can rebuild the
             // file name. The name part may be empty.
-            result.Add(new SolmerexEntry(number - 1, rel,
+            result.Add(new SolmerexEntry(entry.Slot, rel,
                 m.Groups["n"].Value, m.Groups["sep"].Value, m.Groups["name"].Value,
                 Path.GetExtension(file)));
         }

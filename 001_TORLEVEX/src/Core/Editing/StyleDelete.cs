@@ -419,6 +419,8 @@ public static partial class StyleDelete
     public static List<string> VerifySolmerex(StyleDeletePlan plan, string outRoot)
     {
         List<string> issues = [];
+        // Without the sampler data there are no samples to compare, as the planner found.
+        if (!Pa5xSampler.CanOpen(plan.Root)) return issues;
         Pa5xKmp src = Pa5xKmp.Load(Path.Combine(plan.Root, Pa5xSoundTransfer.KmpRel));
         Pa5xKmp kmp;
         try { kmp = Pa5xKmp.Load(Cmp(Pa5xSoundTransfer.KmpRel)); }
