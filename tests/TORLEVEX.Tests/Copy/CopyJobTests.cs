@@ -3,6 +3,7 @@ using TORLEVEX.Core.Editing;
 using TORLEVEX.Core.Format.Korf;
 using TORLEVEX.Core.Format.Pa5x;
 using TORLEVEX.Engine;
+using TORLEVEX.Tests.Converter;
 using Xunit;
 
 namespace TORLEVEX.Tests.Copy;
@@ -33,6 +34,15 @@ public class CopyJobTests
         Assert.True(samples.Known, samples.Note);
         Assert.Equal((2, 1), (samples.Samples, samples.MissingSamples));
         Assert.Equal(SampleType.Normal, SampleManagerModel.Load(root).Samples[0].Type);
+
+        // A Pa4X SET's RAM.KMP is read too: three samples, the third without its PCM record.
+        using var c = new ConvertSets();
+        string pa4x = c.Pa4x("Show.SET", (121, 64, 5), ("Piano", 5));
+        c.Samples("Show.SET");
+        c.Bank("Show.SET/PCM/RAM01.PCM", 0, ("S0", 0, 0, 0, pcm), ("S1", 0, 1, 0, pcm));
+        var pa4xSamples = UsageService.Samples(CopySets.Open(pa4x), null);
+        Assert.True(pa4xSamples.Known, pa4xSamples.Note);
+        Assert.Equal((3, 1), (pa4xSamples.Samples, pa4xSamples.MissingSamples));
     }
 
     [Fact]

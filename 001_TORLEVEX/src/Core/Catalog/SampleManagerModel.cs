@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Text;
+using TORLEVEX.Core.Editing;
 using TORLEVEX.Core.Format.Korf;
 using TORLEVEX.Core.Format.Pa5x;
 using TORLEVEX.Core.Format.Sound;
@@ -26,13 +27,20 @@ public static class SampleManagerModel
     {
         string kmpPath = Path.Combine(root, "MULTISMP", "RAM.KMP");
         if (!File.Exists(kmpPath)) return new SampleLibrary(Array.Empty<SampleInfo>());
-        var kmp = Pa5xKmp.Load(kmpPath);
+        // A Pa5X SET has its own table; any other RAM.KMP is read as SampleCompress reads it, and the
+        // multisample table's primary sample rows are the samples.
+        var rows = Pa5xSoundTransfer.IsPa5x(root)
+            ? Pa5xKmp.Load(kmpPath).Samples.Select(row => (
+                Name: Encoding.Latin1.GetString(row, Pa5xKmp.SampleNameAt, Pa5xKmp.SampleIdAt - Pa5xKmp.SampleNameAt).TrimEnd('\0', ' '),
+                Id: Convert.ToHexString(row, Pa5xKmp.SampleIdAt, Pa5xKmp.SampleBankAt - Pa5xKmp.SampleIdAt),
+                File: (int)row[Pa5xKmp.SampleBankAt], Slot: (int)row[Pa5xKmp.SampleSlotAt], RootKey: (int)row[^1])).ToList()
+            : (SampleCompress.ReadLayout(KorfDocument.Load(kmpPath), out var why) ?? throw new InvalidDataException("RAM.KMP: " + why))
+                .Table.PrimarySamples.Select(p => (p.Name, Id: p.IdHex, File: (int)p.PcmBank, Slot: (int)p.PcmSlot, RootKey: (int)p.RootKey)).ToList();
         var pcmFiles = new Dictionary<int, KorfDocument?>();
-        var samples = new List<SampleInfo>(kmp.Samples.Count);
-        for (int i = 0; i < kmp.Samples.Count; i++)
+        var samples = new List<SampleInfo>(rows.Count);
+        for (int i = 0; i < rows.Count; i++)
         {
-            byte[] row = kmp.Samples[i];
-            int file = row[Pa5xKmp.SampleBankAt], slot = row[Pa5xKmp.SampleSlotAt];
+            var (name, id, file, slot, rootKey) = rows[i];
             string pcmName = $"RAM{file + 1:D2}.PCM";
             if (!pcmFiles.TryGetValue(file, out var doc))
             {
@@ -56,10 +64,8 @@ public static class SampleManagerModel
                 }
                 catch (InvalidDataException) { }
             }
-            string name = Encoding.Latin1.GetString(row, Pa5xKmp.SampleNameAt, Pa5xKmp.SampleIdAt - Pa5xKmp.SampleNameAt).TrimEnd('\0', ' ');
-            string id = Convert.ToHexString(row, Pa5xKmp.SampleIdAt, Pa5xKmp.SampleBankAt - Pa5xKmp.SampleIdAt);
             samples.Add(new SampleInfo(i, name, id, type, pcmName, slot, item?.Block.Length ?? 0,
-                rate, channels, frames, loopStart, loopEnd, row[^1]));
+                rate, channels, frames, loopStart, loopEnd, rootKey));
         }
         return new SampleLibrary(samples);
     }

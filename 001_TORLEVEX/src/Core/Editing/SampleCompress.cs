@@ -135,7 +135,7 @@ public static class SampleCompress
     /// parsed counts must equal the header counts. A table that is locked refuses the whole SET, because it
     /// cannot be parsed.
     /// </remarks>
-    private static Layout ReadLayout(KorfDocument doc, out string why)
+    internal static Layout ReadLayout(KorfDocument doc, out string why)
     {
         why = null;
         // Only a KMP holding exactly one block is handled, and an empty one is refused too.
@@ -254,7 +254,7 @@ public static class SampleCompress
     public static readonly string KmpRel = Path.Combine("MULTISMP", "RAM.KMP");
     /// <summary>The parsed layout plus the region offsets inside <c>Decoded</c> (absolute offsets, so a
     /// repacked copy is rebuilt with the same strides).</summary>
-    private sealed record Layout(byte[] Decoded, KmpMultisampleTable Table, int S1, int S2, int Z, int Ms,
+    internal sealed record Layout(byte[] Decoded, KmpMultisampleTable Table, int S1, int S2, int Z, int Ms,
         int Off1, int Off2, int Off3, int Off4, KorfItem Item, byte Sub1, byte Sub2)
     {
         /// <summary>
