@@ -3,6 +3,7 @@ using TORLEVEX.App.Audio;
 using TORLEVEX.Core.Editing;
 using TORLEVEX.Core.Format.Sound;
 using TORLEVEX.Core.Format.Style;
+using TORLEVEX.Engine.Licensing;
 
 namespace TORLEVEX.Engine;
 
@@ -66,10 +67,20 @@ public sealed class StylePlayer : IDisposable
     /// factory sounds and this PC the SET's own sounds.
     /// </summary>
     /// <exception cref="StylePlayException">The style cannot be read.</exception>
+    /// <exception cref="LicenceRequiredException">The demo is over.</exception>
     public static StylePlayer Open(OpenedSet set, SetItem style, int device, int? midi, bool keyboardHasSet)
     {
+        // Playing styles stops with the demo, as opening sets does.
+        LicenceGate.EnsureDemoActive();
+        return OpenActive(set, style, device, midi, keyboardHasSet);
+    }
+
+    // The opening itself, run right after Open's demo check.
+    internal static StylePlayer OpenActive(OpenedSet set, SetItem style, int device, int? midi, bool keyboardHasSet)
+    {
         var (seq, tempo) = StyleFile.Read(set, style);
-        var family = set.Model.Profile?.FamilyCode ?? "";
+        // The family the program recognizes the SET as: the model detector names none for a SOLMEREX.
+        var family = SetRecognizer.Recognize(set).Profile?.FamilyCode ?? "";
         GmSoundNames.ModelFamily = family;
         var describe = SoundUsageReport.Describer(set.Root);
         SoundResolver? resolver = null;
@@ -136,6 +147,14 @@ public sealed class StylePlayer : IDisposable
 
     /// <summary>Starts playing; null when it plays, else the reason it cannot.</summary>
     public string? Start()
+    {
+        // A player opened before the demo ended must not play on after it.
+        if (LicenceGate.DemoExpired) return LicenceGate.ExpiredMessage;
+        return StartActive();
+    }
+
+    // The start itself, run right after Start's demo check.
+    internal string? StartActive()
     {
         if (_engine.Error is { } error) return error;
         _engine.Start();

@@ -104,7 +104,7 @@ public static class UsageService
         }
         // The sounds can still be listed; the note flags that the graph had no record of the style
         // itself.
-        return new ItemUsage(true, uses, health.Status == HealthStatus.Unknown ? "This style was not found in the set's sound map." : null);
+        return new ItemUsage(true, uses, health.Status == HealthStatus.NotChecked ? "This style was not found in the set's sound map." : null);
     }
 
     /// <summary>The reverse of <see cref="For"/>: the styles and pads that play a selected bank

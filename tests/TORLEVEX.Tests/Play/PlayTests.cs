@@ -32,7 +32,7 @@ public sealed class PlayTests : IDisposable
         var set = PlaySets.Open(_sets.Pa4x);
         var midi = PlayerService.MidiDevices().Single();
 
-        using var player = StylePlayer.Open(set, PlaySets.Style(set, "Pop Ballad"), -1, midi.Id, keyboardHasSet: true);
+        using var player = StylePlayer.OpenActive(set, PlaySets.Style(set, "Pop Ballad"), -1, midi.Id, keyboardHasSet: true);
 
         Assert.Equal((PlaySets.Tempo, true), (player.Tempo, player.TempoFromStyle));
         Assert.Equal("Studio Ctrl", player.KeyboardPreset);
@@ -40,7 +40,7 @@ public sealed class PlayTests : IDisposable
         Assert.Equal("Meter 4/4  ·  Length (bars) 1", player.MeterText(0));
         Assert.All(player.Tracks(0), t => Assert.Equal("keyboard", t.Plays));
         player.Tempo = 300;
-        Assert.Null(player.Start());
+        Assert.Null(player.StartActive());
         Assert.True(player.IsPlaying);
         Thread.Sleep(300);
         player.Select(1);
@@ -73,7 +73,7 @@ public sealed class PlayTests : IDisposable
     public void PcOutputWithoutAudioDeviceReportsItsError()
     {
         var set = PlaySets.Open(_sets.Pa4x);
-        using var player = StylePlayer.Open(set, PlaySets.Style(set, "Pop Ballad"), -1, null, keyboardHasSet: true);
+        using var player = StylePlayer.OpenActive(set, PlaySets.Style(set, "Pop Ballad"), -1, null, keyboardHasSet: true);
 
         Assert.Null(player.KeyboardPreset);
         var bass = player.Tracks(0).Single(t => t.Track == 2);
@@ -81,7 +81,7 @@ public sealed class PlayTests : IDisposable
         Assert.True(player.Tracks(0).Single(t => t.Track == 0).Silent);
         if (!OperatingSystem.IsWindows())
         {
-            Assert.NotNull(player.Start());
+            Assert.NotNull(player.StartActive());
             Assert.False(player.IsPlaying);
         }
     }
@@ -109,12 +109,15 @@ public sealed class PlayTests : IDisposable
     {
         var set = PlaySets.Open(_sets.Pa5x);
 
-        using var player = StylePlayer.Open(set, PlaySets.Style(set, "Pop Ballad"), -1, null, keyboardHasSet: true);
+        using var player = StylePlayer.OpenActive(set, PlaySets.Style(set, "Pop Ballad"), -1, null, keyboardHasSet: true);
 
         Assert.Equal(PlaySets.Tempo, player.Tempo);
         Assert.Contains(player.Elements(), e => e.HasNotes);
         var first = player.Elements().First(e => e.HasNotes).Index;
         Assert.Contains(player.Tracks(first), t => t.SoundAddress == "121,64,0");
+        // Recognized as PA5X, the SET's style goes to the keyboard through the studio preset.
+        using var keyboard = StylePlayer.OpenActive(set, PlaySets.Style(set, "Pop Ballad"), -1, PlayerService.MidiDevices().Single().Id, true);
+        Assert.Equal("Studio Ctrl", keyboard.KeyboardPreset);
     }
 
     [Fact]
@@ -123,7 +126,7 @@ public sealed class PlayTests : IDisposable
         var set = PlaySets.Open(_sets.Pa4x);
         var locked = PlaySets.Style(set, "Locked");
 
-        var e = Assert.Throws<StylePlayException>(() => StylePlayer.Open(set, locked, -1, null, true));
+        var e = Assert.Throws<StylePlayException>(() => StylePlayer.OpenActive(set, locked, -1, null, true));
         Assert.Contains("protected", e.Message);
         Assert.Throws<StylePlayException>(() => StyleProperties.Load(set, locked));
     }
@@ -145,7 +148,7 @@ public sealed class PlayTests : IDisposable
         Assert.True(written.Success, string.Join("; ", written.Issues));
         var back = PlaySets.Open(written.OutputRoot!);
         Assert.Equal(volumes, StyleWriteService.StoredVolumes(back, PlaySets.Style(back, "Pop Ballad")));
-        using var player = StylePlayer.Open(back, PlaySets.Style(back, "Pop Ballad"), -1, null, true);
+        using var player = StylePlayer.OpenActive(back, PlaySets.Style(back, "Pop Ballad"), -1, null, true);
         Assert.Equal(64, player.TrackVolume(2, 0));
     }
 
@@ -186,7 +189,7 @@ public sealed class PlayTests : IDisposable
         Assert.Equal(4, notes.Count(n => n.Channel == 10 && n.NoteNumber == PlaySets.DrumKey));
         Assert.Equal(2, notes.Count(n => n.Channel == 2));
 
-        using var player = StylePlayer.Open(set, style, -1, null, true);
+        using var player = StylePlayer.OpenActive(set, style, -1, null, true);
         Assert.Throws<LicenceRequiredException>(() => player.ExportMidi(path + "2", [0]));
         Assert.False(File.Exists(path + "2"));
     }
