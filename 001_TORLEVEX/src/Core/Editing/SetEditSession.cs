@@ -173,11 +173,10 @@ public sealed class SetEditSession
                 var suffix = string.Equals(Path.GetExtension(BaseRoot.TrimEnd(Path.DirectorySeparatorChar)), ".SOLMEREX", StringComparison.OrdinalIgnoreCase) ? ".SOLMEREX" : ".SET";
                 var outName = options.OutputName ?? $"{BaseName(BaseRoot)}_KS_{DateTime.Now:yyyyMMdd_HHmmss}{suffix}";
                 outRoot = Path.Combine(outParent, outName);
-                // The loop runs only when no output name was given. outName[..^4] cuts the
-                // four-character .SET/.SOLMEREX suffix, so name.SET becomes name_2.SET, then
-                // name_3.SET.
+                // The loop runs only when no output name was given. It cuts the .SET/.SOLMEREX
+                // suffix, so name.SET becomes name_2.SET, then name_3.SET.
                 for (int i = 2; options.OutputName == null && (Directory.Exists(outRoot) || File.Exists(outRoot)); i++)
-                    outRoot = Path.Combine(outParent, outName[..^4] + $"_{i}{suffix}");
+                    outRoot = Path.Combine(outParent, outName[..^suffix.Length] + $"_{i}{suffix}");
                 // Both directions are refused. Output inside the source would be picked up by the
                 // source enumeration, and the reverse would copy into itself.
                 if (PathAlias.IsInsideReal(outRoot, BaseRoot) || PathAlias.IsInsideReal(BaseRoot, outRoot))
