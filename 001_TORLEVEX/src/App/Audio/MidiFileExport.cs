@@ -91,10 +91,10 @@ public static class MidiFileExport
                 // Drum tracks, tracks 1/2 and fixed notes keep their key. Every other note is
                 // retuned to the chord root, with 7 passed for minor.
                 int key = drums || n.Track < 2 || n.Fixed ? n.Key : StyleChord.Retune(n.Key, minor ? 7 : 0, root);
-                // Each note lasts at least 1 tick and its note-off stays inside its section. For
-                // example, with Length 1536, Tick 1500 and note length 100, the note ends at
-                // offset + 1535.
-                int start = offset + n.Tick, end = offset + Math.Min(r.Length - 1, n.Tick + Math.Max(1, n.Length));
+                // Each note lasts at least 1 tick and its note-off falls no later than its section's end.
+                // For example, with Length 1536, Tick 1500 and note length 100, the note ends at
+                // offset + 1536.
+                int start = offset + n.Tick, end = offset + Math.Min(r.Length, n.Tick + Math.Max(1, n.Length));
                 tracks[n.Track + 1].Add((start, new byte[] { (byte)(0x90 | ch), (byte)key, (byte)Math.Clamp(n.Velocity, 1, 127) }));
                 tracks[n.Track + 1].Add((end, new byte[] { (byte)(0x80 | ch), (byte)key, 0 }));
                 notes++;
