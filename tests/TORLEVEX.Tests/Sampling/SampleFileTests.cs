@@ -111,6 +111,10 @@ public sealed class SampleFileTests
 
         Assert.False(captures.Save(121, 0, 5, 61, Tone(Pa700Captures.Rate, 0.3, level: 0.01)));
         Assert.Equal(1, captures.Count(121, 0, 5));
+        // A clipped recording that reaches the lowest 16-bit value is saved too.
+        short[] clipped = Tone(Pa700Captures.Rate, 0.3);
+        clipped[clipped.Length / 2] = short.MinValue;
+        Assert.True(captures.Save(121, 0, 5, 64, clipped));
     }
 
     [Fact]

@@ -96,11 +96,11 @@ public sealed class Pa700Captures
         // The opening peak is taken over the first 10 ms, which is 441 frames at 44,100.
         var head = Math.Min(frames, rate / 100);
         var opening = 0;
-        for (var i = 0; i < head * 2; i++) opening = Math.Max(opening, Math.Abs(interleaved[i]));
+        for (var i = 0; i < head * 2; i++) opening = Math.Max(opening, Math.Abs((int)interleaved[i]));
         // An opening peak of 100 gives 800, 20 gives 400 (floor), and 500 gives 2500 (ceiling).
         var threshold = Math.Clamp(opening * 8, 400, 2500);
         var loud = 0;
-        for (var i = 0; i < frames * 2; i++) loud = Math.Max(loud, Math.Abs(interleaved[i]));
+        for (var i = 0; i < frames * 2; i++) loud = Math.Max(loud, Math.Abs((int)interleaved[i]));
         // A threshold of 400 needs a peak of at least 1200, and 800 needs 2400.
         if (loud < Math.Max(threshold * 3, 1200)) return null;
         var first = 0;
@@ -117,7 +117,7 @@ public sealed class Pa700Captures
         for (var i = 0; i < count; i++) { l[i] = interleaved[(first + i) * 2]; r[i] = interleaved[(first + i) * 2 + 1]; }
         return new Pa700Take(l, r, rate, 0);
     }
-    private static int FramePeak(short[] interleaved, int frame) => Math.Max(Math.Abs(interleaved[frame * 2]), Math.Abs(interleaved[frame * 2 + 1]));
+    private static int FramePeak(short[] interleaved, int frame) => Math.Max(Math.Abs((int)interleaved[frame * 2]), Math.Abs((int)interleaved[frame * 2 + 1]));
 
     /// <summary>
     /// Returns false when the take holds nothing. No file is written then and any earlier recording
