@@ -52,7 +52,7 @@ public sealed class WaveOut : IDisposable
     /// <summary>Convert the configured frame count at the fixed 44.1 kHz
     /// render rate, rounding upwards because ceiling latency is safe.</summary>
     public static int RequestedLatencyMs(int frames)
-        => (int)Math.Ceiling(ValidateBufferFrames(frames) * 3000.0 / 44100.0);
+        => (int)Math.Ceiling(ValidateBufferFrames(frames) * 1000.0 / 44100.0);
 
     /// <summary>The endpoint-device ID of a waveOut device
     /// (e.g. <c>\\?\swd#mmdevapi#{...0.0.0.00000000}.{...}</c>). WASAPI's
