@@ -110,7 +110,7 @@ internal sealed class Pa700DrumLibrary
             // 32767 maps to 1.0 and 65535 to about 2.0. The value multiplies the level.
             double pitch = BinaryPrimitives.ReadUInt16BigEndian(layer[2..]) / 32767d;
             int pan = layer[5];
-            double tune = userRam is null ? 0 : selectedLayer.Transpose + selectedLayer.TuneCents / 100d;
+            double tune = selectedLayer.Transpose + selectedLayer.TuneCents / 100d;
             if (source == 1)
             {
                 if (selectedLayer.DryLevel == 0 ||
