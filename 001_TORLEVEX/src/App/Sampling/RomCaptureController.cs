@@ -142,8 +142,8 @@ public sealed class RomCaptureController
         // If every missing take is already captured, this resumes straight to staging without
         // opening devices.
         if(kit.CapturedNew(request)==request.Missing.Length){StageDrumCandidate(kit.SessionFolder(request),request);return;}
-        // The lock is opened and released at once, so this only throws while another run holds it.
-        using(new FileStream(Path.Combine(Path.GetTempPath(),"TORLEVEX-ROM-input.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None)){}
+        // Held for the whole run with FileShare.None, so another capture in any process fails while this one owns the input.
+        using var inputLock=new FileStream(Path.Combine(Path.GetTempPath(),"TORLEVEX-ROM-input.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);
         var archive=kit.SessionFolder(request);Directory.CreateDirectory(archive);
         if(IsArchiveActive(Path.Combine(archive,"masters"))) throw new IOException("This drum archive is already recording.");
         var requestPath=Path.Combine(archive,"capture-request.json");
