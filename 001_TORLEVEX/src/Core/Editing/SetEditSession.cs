@@ -89,7 +89,7 @@ public sealed class SetEditSession
     public IReadOnlyCollection<string> RemovedFiles => _removed;
 
     public void PutRawFile(string relPath, byte[] data)
-    { _raw[relPath] = data; _removed.Remove(relPath); }
+    { _raw[relPath] = data; _rawFrom.Remove(relPath); _removed.Remove(relPath); }
 
     /// <summary>Dosyayı diske hiçbir ayrıştırma yapmadan kopyalar (büyük SMP'ler için; Commit kendisi yine doğrular).</summary>
     public void PutRawFileFrom(string relPath, string sourcePath)
