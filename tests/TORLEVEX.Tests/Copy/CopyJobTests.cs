@@ -88,6 +88,9 @@ public class CopyJobTests
         Assert.True(result.Success, string.Join("; ", result.Issues));
         var styles = CopySets.Items(Path.Combine(result.OutputRoot, Sty));
         Assert.Equal([("Pop", KorfKind.Style), ("Pop", KorfKind.StyleHeader)], styles[1]);
+        // Into a bank of one style, the new data block still goes ahead of every settings block.
+        Assert.Equal([KorfKind.Style, KorfKind.Style, KorfKind.StyleHeader, KorfKind.StyleHeader],
+            KorfDocument.Load(Path.Combine(result.OutputRoot, Sty)).Items.Select(i => i.Kind));
         Assert.Equal(("Lead", "Pad"), (CopySets.Items(Path.Combine(result.OutputRoot, Pcg))[5].Single().Name,
             CopySets.Items(Path.Combine(result.OutputRoot, Pcg))[copy.TargetSlot].Single().Name));
         // The copied style now plays the sound where it landed.
