@@ -354,7 +354,12 @@ public static class VolumeLevel
         }
         // Gains within ±0.05 dB become exactly 0, and others are rounded to 0.1 dB, which is the
         // gain Apply and Prove use.
-        return Math.Abs(applied) < 0.05 ? 0 : Math.Round(applied, 1);
+        double rounded = Math.Round(applied, 1);
+        if (rounded > maxGain)
+        {
+            rounded = Math.Floor(maxGain * 10) / 10;
+        }
+        return Math.Abs(applied) < 0.05 ? 0 : rounded;
     }
 
     private static bool NewWords(Pa700SoundParameters sound, double gainDb, out List<(int Number, int Word)> words)
