@@ -155,11 +155,17 @@ public sealed class FileViewerModel
         if (Directory.Exists(full))
         {
             var n = 0;
-            var option = recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
+            var option = new EnumerationOptions
+            {
+                RecurseSubdirectories = recursive,
+                IgnoreInaccessible = true,
+                AttributesToSkip = 0,
+                MatchType = MatchType.Win32
+            };
             try
             {
-                // Enumeration is lazy, so an access error stops it partway; files added before the
-                // error stay added and are counted in n.
+                // Inaccessible folders are skipped; if enumeration still fails partway, files added
+                // before the error stay added and are counted in n.
                 foreach (var f in Directory.EnumerateFiles(full, "*.*", option))
                 {
                     if (AddFile(f)) n++;
