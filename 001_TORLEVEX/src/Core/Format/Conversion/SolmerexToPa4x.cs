@@ -54,18 +54,19 @@ public static class SolmerexToPa4x
         // output untouched. The total is still reported when the library is not copied.
         List<string> pcmSources = FindFiles(src, "PCM", "*.pcm");
         long pcmTotal = pcmSources.Sum(f => new FileInfo(f).Length);
-        if (options.CopyLibrary && options.MaxPcmBytes is { } cap && pcmTotal > cap)
+        bool pa5xLibrary = false;
+        var kmp = FindFiles(src, "MULTISMP", "*.kmp").FirstOrDefault();
+        // Only the first KMP in name order is probed. A successful Pa5X load marks the library
+        // native, InvalidDataException marks it foreign, and any other exception propagates.
+        if (kmp is not null) { try { Pa5xKmp.Load(kmp); pa5xLibrary = true; } catch (InvalidDataException) { pa5xLibrary = false; } }
+        if (options.CopyLibrary && !pa5xLibrary && options.MaxPcmBytes is { } cap && pcmTotal > cap)
             throw new InvalidOperationException($"PCM size ({pcmTotal / 1_048_576.0:F1} MB) exceeds Pa4X RAM limit ({cap / 1_048_576.0:F1} MB). Conversion aborted before writing.");
 
         var warnings = new List<string>();
         Directory.CreateDirectory(dst);
 
         int soundBanks = 0, pcmCopied = 0;
-        bool kmpCopied = false, pa5xLibrary = false;
-        var kmp = FindFiles(src, "MULTISMP", "*.kmp").FirstOrDefault();
-        // Only the first KMP in name order is probed. A successful Pa5X load marks the library
-        // native, InvalidDataException marks it foreign, and any other exception propagates.
-        if (kmp is not null) { try { Pa5xKmp.Load(kmp); pa5xLibrary = true; } catch (InvalidDataException) { pa5xLibrary = false; } }
+        bool kmpCopied = false;
         if (options.CopyLibrary)
         {
             if (pa5xLibrary)
