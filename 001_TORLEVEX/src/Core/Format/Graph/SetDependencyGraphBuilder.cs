@@ -389,13 +389,13 @@ public static class SetDependencyGraphBuilder
         }
         if (elements is null || elements.Count == 0)
             return own;
-        // Element-sound programs replace the secondary tracks; the settings' entries
-        // beyond them are kept.
+        // Element-sound programs replace the secondary tracks they list; the settings' other
+        // entries are kept.
         return elements
             .GroupBy(r => (r.Track, r.Msb, r.Lsb, r.Program))
             .Select(g => g.First())
             .Select(r => new TrackSoundSelection(r.Track, r.Offset, 0, 127, r.Msb, r.Lsb, r.Program))
-            .Concat(own.Where(s => s.Ordinal >= secondaryTracks))
+            .Concat(own.Where(s => s.Ordinal >= secondaryTracks || !elements.Any(e => e.Track == s.Ordinal)))
             .ToList();
     }
 
