@@ -53,7 +53,7 @@ namespace TORLEVEX.Core.Format.Style
                 return section.Length >= 8 ? section[6..] : default;
             }
 
-            if (generation != 0x00090201)
+            if (generation is not 0x00090200 and not 0x00090201)
                 return default;
 
             var s = Child(m, 0x04020200);
