@@ -58,7 +58,7 @@ public static class StyleElementSounds
             var tag = (uint)((b[off] << 24) | (b[off + 1] << 16) | (b[off + 2] << 8) | b[off + 3]);
             var sz = (b[off + 4] << 24) | (b[off + 5] << 16) | (b[off + 6] << 8) | b[off + 7];
             // A size with the top bit set reads as negative.
-            if (sz < 0 || off + 8 + sz > end)
+            if (sz < 0 || sz > end - off - 8)
             {
                 if (strict) throw new StyleFormatException("chunk size runs past its parent");
                 yield break;
