@@ -130,6 +130,8 @@ public sealed class SetInventoryService
             // directory entry.
             if (cancellationToken.IsCancellationRequested)
             {
+                isCompleted = false;
+                cancelOrErrorMessage = "Scan was cancelled by the user.";
                 break;
             }
 
