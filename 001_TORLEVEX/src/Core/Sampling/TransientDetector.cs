@@ -60,7 +60,7 @@ public static class TransientDetector
         {
             var value = 0;
             for (var ch = 0; ch < channels; ch++)
-                value = Math.Max(value, Math.Abs(interleaved[f * channels + ch]));
+                value = Math.Max(value, Math.Abs((int)interleaved[f * channels + ch]));
             var i = (f - start) / step;
             if (value > peak[i]) peak[i] = value;
         }
