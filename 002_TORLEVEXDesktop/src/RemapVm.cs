@@ -44,6 +44,10 @@ public sealed class RemapVm : PageVm
         }, null);
         ChooseToCommand = new Cmd(_ => ChooseTo(), _ => !Busy && Main.Active != null);
 
+        // A checked plan was made from what the boxes held, so any edit to a pair drops it.
+        foreach (PairVm pair in Pairs)
+            pair.PropertyChanged += (_, _) => ClearPlan();
+
         // The labels under the first pair follow what is in its boxes.
         Pairs[0].PropertyChanged += (_, e) =>
         {
