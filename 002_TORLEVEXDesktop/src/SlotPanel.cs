@@ -362,9 +362,9 @@ namespace TORLEVEX.Desktop
                 summary = await Task.Run(() => UsageService.Samples(vm.Set, model));
             }
             catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException) { return; }
-            // The set may have been swapped during the background count, and then its result must
-            // not overwrite the bars of the new set.
-            if (vm != _set) return;
+            // The set or the keyboard model may have changed during the background count, and then
+            // its result must not overwrite the bars of the newer choice.
+            if (vm != _set || model != _ramModel) return;
             if (!summary.Known)
             {
                 SamplePercent = 0; SampleBrush = Heat(0); SampleBarText = Loc.X(summary.Note ?? "samples not read");
