@@ -178,10 +178,10 @@ public sealed class MainViewModel : Observable
         var vm = await Task.Run(() =>
         {
             var fresh = OpenedSet.Open(root);
-            bool is4;
-            try { is4 = ConvertService.Inspect(fresh.Root).IsPa4xSet; }
-            catch { is4 = false; }
-            return new SetVm(fresh, is4);
+            bool isPa4x;
+            try { isPa4x = ConvertService.Inspect(fresh.Root).IsPa4xSet; }
+            catch { isPa4x = false; }
+            return new SetVm(fresh, isPa4x);
         });
 
         var index = old == null ? -1 : Sets.IndexOf(old);
@@ -220,10 +220,10 @@ public sealed class MainViewModel : Observable
             var vm = await Task.Run(() =>
             {
                 var set = OpenedSet.Open(path);
-                bool is4;
-                try { is4 = ConvertService.Inspect(set.Root).IsPa4xSet; }
-                catch { is4 = false; }
-                return new SetVm(set, is4);
+                bool isPa4x;
+                try { isPa4x = ConvertService.Inspect(set.Root).IsPa4xSet; }
+                catch { isPa4x = false; }
+                return new SetVm(set, isPa4x);
             });
 
             var again = FindOpen(vm.Set.Root);
@@ -279,7 +279,7 @@ public sealed class MainViewModel : Observable
         foreach (var n in Nav) n.IsCurrent = ReferenceEquals(n, _currentNav);
 
         if (vm == null) Explorer.OnShown();
-        Current = vm != null ? (object)_currentNav!.Page : Explorer;
+        Current = vm != null ? _currentNav!.Page : Explorer;
         Raise(nameof(HasSets));
         if (vm != null) _ = _currentNav!.Page.OnShownAsync();
     }

@@ -106,8 +106,8 @@ public sealed class StylePropertiesVm : Observable
         await Play.LoadAsync(_set.Set, _item);
 
         // Picks the first playable element, then any first element, or -1 when the style has none.
-        var first = Groups.SelectMany(g => g.Items).ToList();
-        ShowElement((first.FirstOrDefault(e => e.Playable) ?? first.FirstOrDefault())?.Element.Index ?? -1);
+        var elements = Groups.SelectMany(g => g.Items).ToList();
+        ShowElement((elements.FirstOrDefault(e => e.Playable) ?? elements.FirstOrDefault())?.Element.Index ?? -1);
         // Only player errors are shown here; other player messages are ignored.
         if (Play.Status.Length > 0 && Play.StatusIsError)
             Status = Play.Status;

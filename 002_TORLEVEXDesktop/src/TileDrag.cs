@@ -68,8 +68,8 @@ public static class TileDrag {
             // the tree. If there is none, the drop does nothing. A null tile means the whole row
             // range.
             for(DependencyObject at = button; at != null; at = VisualTreeHelper.GetParent(at)) {
-                if(at is FrameworkElement el && el.DataContext is SlotPanel bank) {
-                    bank.Host?.Drop(payload, bank, null, row, Ctrl(args));
+                if(at is FrameworkElement el && el.DataContext is SlotPanel panel) {
+                    panel.Host?.Drop(payload, panel, null, row, Ctrl(args));
                     return;
                 }
             }
@@ -103,8 +103,8 @@ public static class TileDrag {
         // Clearing the press point first stops moves during or after this drag from starting
         // another; DoDragDrop blocks until the drop ends.
         _pressed = null;
-        var payload = tile.Owner.PickForDrag(tile);
-        DragDrop.DoDragDrop(button, new DataObject(Format, new DragPayload(tile.Owner, payload)),
+        var tiles = tile.Owner.PickForDrag(tile);
+        DragDrop.DoDragDrop(button, new DataObject(Format, new DragPayload(tile.Owner, tiles)),
             DragDropEffects.Move | DragDropEffects.Copy);
     }
 

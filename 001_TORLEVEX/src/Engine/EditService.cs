@@ -128,7 +128,7 @@ public static class EditService
         // The lines are copied into a new list so the removed-sound lines can be appended without
         // touching the plan.
         var lines = p.Entries.Select(e => e).ToList();
-        lines.AddRange(p.Sounds.Select(s => (string)$"sound also removed: {s.Name}  ({s.BankFile}, slot {s.Slot + 1})"));
+        lines.AddRange(p.Sounds.Select(s => $"sound also removed: {s.Name}  ({s.BankFile}, slot {s.Slot + 1})"));
         var warnings = p.Warnings.ToList();
         // Sounds still used elsewhere are kept. They are reported as a count rather than listed.
         if (p.Shared.Count > 0) warnings.Add($"{p.Shared.Count} sound(s) stay because something else still uses them.");

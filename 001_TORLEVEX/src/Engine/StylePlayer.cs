@@ -104,11 +104,10 @@ public sealed class StylePlayer : IDisposable
             // A keyboard without this SET can play only its factory sounds (LSB below 64).
             output = pc is null ? keyboard : new HybridStyleOutput(pc, keyboard, (_, s) => s.Lsb < 64);
         }
-        var r = resolver;
         int Gm(int track, int msb, int lsb, int program)
             => GmGuess.ForSound(track, msb, lsb, program,
                 describe(new SoundRef((byte)msb, (byte)lsb, (byte)program)).Name, family,
-                r?.SetCarries(StyleTrackSound.IsDrumKit(track, msb), msb, lsb, program));
+                resolver?.SetCarries(StyleTrackSound.IsDrumKit(track, msb), msb, lsb, program));
         return new StylePlayer(seq, style.Name, Math.Clamp(tempo ?? TempoFromName(style.Name), 30, 300), tempo is not null,
             output, resolver, audio, port, midi is not null && keyboardHasSet, port is null ? null : PaStyleMidi.Preset(family), Gm);
     }

@@ -82,23 +82,22 @@ public static class UsageService
         foreach (var byTarget in health.Lines.Where(l => !l.Relation.Contains('→') && l.Target.Contains("[PCG:", StringComparison.Ordinal))
                                              .GroupBy(l => l.Target))
         {
-            var line = byTarget.First();
-            var t = line.Target;
+            var target = byTarget.First().Target;
             // The target reads like "Piano [PCG:A.PCG#5]". The tag runs from after "[PCG:" to just
             // before the closing bracket, so it is "A.PCG#5". That gives file "A.PCG", slot 5,
             // shown as program 6 in bank "A". A slot that does not parse becomes -1 and is shown
             // as 0.
-            var tagAt = t.LastIndexOf("[PCG:", StringComparison.Ordinal) + "[PCG:".Length;
-            var tag = t[tagAt..^1];
+            var tagAt = target.LastIndexOf("[PCG:", StringComparison.Ordinal) + "[PCG:".Length;
+            var tag = target[tagAt..^1];
             var hash = tag.IndexOf('#');
             var file = tag[..hash];
-            var s = int.TryParse(tag[(hash + 1)..], out var v) ? v : -1;
-            var name = t[..t.LastIndexOf(" [", StringComparison.Ordinal)];
+            var soundSlot = int.TryParse(tag[(hash + 1)..], out var v) ? v : -1;
+            var name = target[..target.LastIndexOf(" [", StringComparison.Ordinal)];
             var missing = byTarget.Any(l => l.Status == HealthStatus.Missing);
             // Missing wins over caution. A sound is only marked uncertain when none of its lines
             // is missing.
             var caution = !missing && byTarget.Any(l => l.Status == HealthStatus.Unknown);
-            uses.Add(new SoundUse(Path.GetFileNameWithoutExtension(file), s + 1,
+            uses.Add(new SoundUse(Path.GetFileNameWithoutExtension(file), soundSlot + 1,
                 missing ? "(not in this set)" : name, missing, caution,
                 string.Join(", ", byTarget.Select(l => l.Relation.Replace("track ", "")).Distinct().Take(4))));
         }
@@ -166,13 +165,12 @@ public static class UsageService
     {
         // The with-copy leaves the cached summary untouched, so a model change only swaps Limit on
         // each call and never re-reads the library.
-        var summary = SampleCache.GetValue(set, static set => Read(set)) with
+        return SampleCache.GetValue(set, static set => Read(set)) with
         {
             // The documented memory, if the profile knows one for this machine - the model change
             // takes effect without re-reading the library.
             Limit = model is null ? null : SampleManagerModel.DocumentedSampleLimit(model.FamilyCode),
         };
-        return summary;
     }
 
     private static SampleSummary Read(OpenedSet set)

@@ -105,14 +105,14 @@ public sealed class ReportClient
       }
 
       // The length is counted after trimming, so padding with blanks cannot reach the minimum.
-      var message = report.Message.Trim().Length;
-      if (message < MessageMin)
+      var messageLength = report.Message.Trim().Length;
+      if (messageLength < MessageMin)
       {
          return $"Describe the problem in a few words (at least {MessageMin} characters).";
       }
-      if (message > MessageMax)
+      if (messageLength > MessageMax)
       {
-         return $"The text is too long ({message} characters, at most {MessageMax}). Please shorten it.";
+         return $"The text is too long ({messageLength} characters, at most {MessageMax}). Please shorten it.";
       }
 
       return ValidateAttachments(report.Attachments);

@@ -94,7 +94,7 @@ public static class ReportLog
             continue;
          }
          // Escape makes dots and similar characters in the name literal, and case is ignored.
-         text = Regex.Replace(text, Regex.Escape(value), marker == "<user>" ? "<user>" : "<pc>", RegexOptions.IgnoreCase);
+         text = Regex.Replace(text, Regex.Escape(value), marker, RegexOptions.IgnoreCase);
       }
       return text;
    }
