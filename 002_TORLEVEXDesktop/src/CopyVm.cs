@@ -58,12 +58,12 @@ public sealed class CopyVm : PageVm
 
     public CopyVm(MainViewModel main) : base(main)
     {
-        A = new SlotPanel("TARGET", isTarget: true, main.Sets) { Host = this };
-        B = new SlotPanel("SOURCE", isTarget: false, main.Sets) { Host = this };
+        TargetPanel = new SlotPanel("TARGET", isTarget: true, main.Sets) { Host = this };
+        SourcePanel = new SlotPanel("SOURCE", isTarget: false, main.Sets) { Host = this };
         Main.SetReplaced += OnSetReplaced;
         // Either panel showing another set means the pair verdict has to be worked out again.
-        A.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(SlotPanel.SetVm)) RefreshPair(); };
-        B.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(SlotPanel.SetVm)) RefreshPair(); };
+        TargetPanel.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(SlotPanel.SetVm)) RefreshPair(); };
+        SourcePanel.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(SlotPanel.SetVm)) RefreshPair(); };
 
         TileClickCommand = new Cmd(p =>
         {
@@ -73,7 +73,7 @@ public sealed class CopyVm : PageVm
         UndoCommand = new Cmd(_ => StepAsync(undo: true), _ => Here && !Busy && _undo.Count > 0);
         RedoCommand = new Cmd(_ => StepAsync(undo: false), _ => Here && !Busy && _redo.Count > 0);
         CopyToTargetCommand = new Cmd(_ => CopyToTargetAsync(),
-            _ => Here && !Busy && !CopyBlocked && B.Selected.Any());
+            _ => Here && !Busy && !CopyBlocked && SourcePanel.Selected.Any());
         CopyBankCommand = new Cmd(_ => CopyBankAsync(), _ => Here && !Busy && CopyBankRefusal == null);
         NewBankCommand = new Cmd(_ => NewBankAsync(), _ => Here && !Busy && NewBankRefusal == null);
         NewSetCommand = new Cmd(_ => NewSetAsync(), _ => Here && !Busy);
@@ -92,12 +92,12 @@ public sealed class CopyVm : PageVm
         PropertiesCommand = new Cmd(p => ShowPropertiesAsync(PickOne(p)), p => Here && PickOne(p)?.Item != null);
         SaveSetCommand = new Cmd(_ => SaveSetAsync(), _ => CanSave);
         FixSoundsCommand = new Cmd(_ => RemapWindow.Open(Main), _ => Main.Active != null);
-        SelectAllCommand = new Cmd(_ => (_focus ?? A).SelectAll(), _ => Here && !Busy);
+        SelectAllCommand = new Cmd(_ => (_focus ?? TargetPanel).SelectAll(), _ => Here && !Busy);
         DeselectCommand = new Cmd(_ =>
         {
-            A.ClearSelection();
-            B.ClearSelection();
-        }, _ => Here && (A.HasSelection || B.HasSelection));
+            TargetPanel.ClearSelection();
+            SourcePanel.ClearSelection();
+        }, _ => Here && (TargetPanel.HasSelection || SourcePanel.HasSelection));
     }
 
     // -- Page surface -------------------------------------------------------
@@ -117,9 +117,9 @@ public sealed class CopyVm : PageVm
     /// </summary>
     public override double MinPageHeight => HasReport || _result != null ? 750 : 650;
 
-    public SlotPanel A { get; }
+    public SlotPanel TargetPanel { get; }
 
-    public SlotPanel B { get; }
+    public SlotPanel SourcePanel { get; }
 
     public IReadOnlyList<CategoryChoice> Categories => SlotPanel.Categories;
 
@@ -162,8 +162,8 @@ public sealed class CopyVm : PageVm
             // Null is ignored, and an unchanged choice does nothing, so the panels are not
             // reloaded needlessly.
             if (value == null || !Set(ref _category, value)) return;
-            A.ChangeCategory(value.Category);
-            B.ChangeCategory(value.Category);
+            TargetPanel.ChangeCategory(value.Category);
+            SourcePanel.ChangeCategory(value.Category);
             Raise(nameof(PropertiesHeader));
             RefreshPair();
         }
@@ -189,7 +189,7 @@ public sealed class CopyVm : PageVm
 
     private string Kind => SlotPanel.KindWord(_category.Category);
 
-    public string? NewBankRefusal => A.SetVm is { } t
+    public string? NewBankRefusal => TargetPanel.SetVm is { } t
         ? TORLEVEX.Engine.NewSetService.AddBankRefusal(t.Set, _category.Category, OutputRegistry.Contains) is { } r ? Loc.Auto(r) : null
         : Loc.X("Load or create the target set first.");
 
@@ -198,35 +198,35 @@ public sealed class CopyVm : PageVm
     public string? CopyBankRefusal {
         get {
             // A bank that is only a place (IsPlace) has nothing on disk to copy from.
-            if (B.SetVm is null || B.Bank is not { IsPlace: false }) return Loc.X("Load a source set and pick one of its banks.");
-            if (A.SetVm is null || A.Bank is null) return Loc.X("Load or create the target set and pick the bank it goes into.");
+            if (SourcePanel.SetVm is null || SourcePanel.Bank is not { IsPlace: false }) return Loc.X("Load a source set and pick one of its banks.");
+            if (TargetPanel.SetVm is null || TargetPanel.Bank is null) return Loc.X("Load or create the target set and pick the bank it goes into.");
             if (Blocked is { } why) return why;
             // For example, a source bank with 5 entries and a target bank with 3 free slots is
             // refused; 5 free slots are enough.
-            int needed = B.Tiles.Count(t => !t.IsEmpty);
+            int needed = SourcePanel.Tiles.Count(t => !t.IsEmpty);
             if (needed == 0) return Loc.X("The source bank is empty.");
-            int room = A.Tiles.Count(t => t.IsEmpty);
-            return room < needed ? Loc.F("The target bank {0} has {1} free slots; the source bank has {2} entries. Pick (or make) a bank with room.", A.Bank.Title, room, needed) : null;
+            int room = TargetPanel.Tiles.Count(t => t.IsEmpty);
+            return room < needed ? Loc.F("The target bank {0} has {1} free slots; the source bank has {2} entries. Pick (or make) a bank with room.", TargetPanel.Bank.Title, room, needed) : null;
         }
     }
 
-    public string CopyBankTip => CopyBankRefusal is { } r ? r : Loc.F("Copies every entry of {0} into the target bank {1}, into its free slots in order (one step: Ctrl+Z takes it all back).", B.Bank?.Title, A.Bank?.Title);
+    public string CopyBankTip => CopyBankRefusal is { } r ? r : Loc.F("Copies every entry of {0} into the target bank {1}, into its free slots in order (one step: Ctrl+Z takes it all back).", SourcePanel.Bank?.Title, TargetPanel.Bank?.Title);
 
     private void RefreshPair()
     {
         var category = _category.Category;
-        var pair = A.SetVm is { } t && B.SetVm is { } s
+        var pair = TargetPanel.SetVm is { } t && SourcePanel.SetVm is { } s
             ? CopyService.Compatibility(s.Set, t.Set, category) : null;
 
         // for sounds, tell the target the sound places of the two sets
-        A.SetPlaces(category == SetCategory.Sound && A.SetVm != null && B.SetVm != null
-            ? NewSetService.SoundPlaces(A.SetVm.Set, B.SetVm.Set) : Array.Empty<string>());
+        TargetPanel.SetPlaces(category == SetCategory.Sound && TargetPanel.SetVm != null && SourcePanel.SetVm != null
+            ? NewSetService.SoundPlaces(TargetPanel.SetVm.Set, SourcePanel.SetVm.Set) : Array.Empty<string>());
 
         // when the target has no bank of this kind, say up front whether + New bank can make one
         string? noBank = null;
         // Reported only when both panels show a set and the target has no bank of this kind at
         // all.
-        if (A.SetVm is { } tg && B.SetVm != null && A.Banks.Count == 0)
+        if (TargetPanel.SetVm is { } tg && SourcePanel.SetVm != null && TargetPanel.Banks.Count == 0)
             noBank = Pa5xSoundTransfer.IsPa5x(tg.Set.Root) && NewSetService.HasFolderBanks(category)
                 ? Loc.F("'{0}' has no {1} bank yet: + New bank makes one (in a set this program made).", tg.Name, Kind)
                 : Loc.F("'{0}' has no {1} bank: there is no box to copy into (the program does not create bank files here).", tg.Name, Kind);
@@ -288,13 +288,13 @@ public sealed class CopyVm : PageVm
         if (Main.Active != null && !ReferenceEquals(Main.Active, _seenActive))
         {
             _seenActive = Main.Active;
-            A.SetVm = Main.Active;
+            TargetPanel.SetVm = Main.Active;
         }
-        if (A.SetVm == null || !Main.Sets.Contains(A.SetVm)) A.SetVm = Main.Active;
+        if (TargetPanel.SetVm == null || !Main.Sets.Contains(TargetPanel.SetVm)) TargetPanel.SetVm = Main.Active;
         // The source gets the first open set other than the target. With only one set open it
         // stays empty.
-        if (B.SetVm == null || !Main.Sets.Contains(B.SetVm))
-            B.SetVm = Main.Sets.FirstOrDefault(s => !ReferenceEquals(s, A.SetVm));
+        if (SourcePanel.SetVm == null || !Main.Sets.Contains(SourcePanel.SetVm))
+            SourcePanel.SetVm = Main.Sets.FirstOrDefault(s => !ReferenceEquals(s, TargetPanel.SetVm));
         return Task.CompletedTask;
     }
 
@@ -302,8 +302,8 @@ public sealed class CopyVm : PageVm
     {
         // After a commit or an undo the set is reopened as a new SetVm; a panel showing the old
         // one follows to the new one.
-        if (ReferenceEquals(A.SetVm, old)) A.Refresh(now);
-        if (ReferenceEquals(B.SetVm, old)) B.Refresh(now);
+        if (ReferenceEquals(TargetPanel.SetVm, old)) TargetPanel.Refresh(now);
+        if (ReferenceEquals(SourcePanel.SetVm, old)) SourcePanel.Refresh(now);
         if (ReferenceEquals(_seenActive, old)) _seenActive = now;
         RefreshPair();
     }
@@ -315,7 +315,7 @@ public sealed class CopyVm : PageVm
     private SlotTile? _info;
 
     /// <summary>The box whose sounds the sheet lists: the cursor's box, unless that is empty.</summary>
-    public SlotTile? Info => _info;
+    public SlotTile? InfoTile => _info;
 
     public bool HasInfo => _info?.Item != null;
 
@@ -343,7 +343,7 @@ public sealed class CopyVm : PageVm
         // in the sheet's own panel clears it.
         if (tile == null && _info != null && !ReferenceEquals(_info.Owner, panel)) return;
         _info = tile;
-        Raise(nameof(Info));
+        Raise(nameof(InfoTile));
         Raise(nameof(HasInfo));
         Raise(nameof(InfoName));
         Raise(nameof(InfoLine));
@@ -468,10 +468,10 @@ public sealed class CopyVm : PageVm
         }
         // Loading into the target also makes the set active. _seenActive is updated so
         // OnShownAsync does not put it in again.
-        if (ReferenceEquals(panel, A))
+        if (ReferenceEquals(panel, TargetPanel))
         {
             Main.Activate(vm);
-            A.SetVm = vm;
+            TargetPanel.SetVm = vm;
             _seenActive = vm;
         }
         else panel.SetVm = vm;
@@ -551,7 +551,7 @@ public sealed class CopyVm : PageVm
             return Task.CompletedTask;
         }
         // Paste goes to the clicked tile's panel, else the panel last focused, else the target.
-        var dest = tile?.Owner ?? _focus ?? A;
+        var dest = tile?.Owner ?? _focus ?? TargetPanel;
         if (dest.Bank is not { } bank || dest.SetVm is not { } target)
         {
             Fail("Choose a SET and a bank first, then paste.");
@@ -582,8 +582,8 @@ public sealed class CopyVm : PageVm
     /// target.</summary>
     public Task CopyToTargetAsync()
     {
-        var picked = B.Selected.ToList();
-        if (picked.Count == 0 || B.SetVm == null || B.Bank == null)
+        var picked = SourcePanel.Selected.ToList();
+        if (picked.Count == 0 || SourcePanel.SetVm == null || SourcePanel.Bank == null)
         {
             Info("Pick boxes in the source (right) first.");
             return Task.CompletedTask;
@@ -593,13 +593,13 @@ public sealed class CopyVm : PageVm
             ShowProblem("This cannot be copied into the target.", [why]);
             return Task.CompletedTask;
         }
-        if (A.SetVm == null || A.Bank == null)
+        if (TargetPanel.SetVm == null || TargetPanel.Bank == null)
         {
             Fail("Choose a set and a bank in the target first.");
             return Task.CompletedTask;
         }
-        return TransferAsync(B.SetVm, B.Category, B.Bank.Rel, picked.Select(t => t.Slot).ToList(),
-            picked.Select(t => t.Name).ToList(), A, A.Bank, A.Cursor, forceCopy: true);
+        return TransferAsync(SourcePanel.SetVm, SourcePanel.Category, SourcePanel.Bank.Rel, picked.Select(t => t.Slot).ToList(),
+            picked.Select(t => t.Name).ToList(), TargetPanel, TargetPanel.Bank, TargetPanel.Cursor, forceCopy: true);
     }
 
     /// <summary>
@@ -613,14 +613,14 @@ public sealed class CopyVm : PageVm
             ShowProblem("The bank cannot be copied.", [why]);
             return Task.CompletedTask;
         }
-        var entries = B.Tiles.Where(t => !t.IsEmpty).ToList();
+        var entries = SourcePanel.Tiles.Where(t => !t.IsEmpty).ToList();
         // First cannot fail here. The refusal check above proved the target has at least as many
         // free slots as the source has entries, and that there is at least one entry.
-        var at = A.Tiles.First(t => t.IsEmpty);
+        var at = TargetPanel.Tiles.First(t => t.IsEmpty);
         // The null-forgiving operators rest on the same check, which refuses when either panel has
         // no set or bank.
-        return TransferAsync(B.SetVm!, B.Category, B.Bank!.Rel, entries.Select(t => t.Slot).ToList(),
-            entries.Select(t => t.Name).ToList(), A, A.Bank!, at, forceCopy: true);
+        return TransferAsync(SourcePanel.SetVm!, SourcePanel.Category, SourcePanel.Bank!.Rel, entries.Select(t => t.Slot).ToList(),
+            entries.Select(t => t.Name).ToList(), TargetPanel, TargetPanel.Bank!, at, forceCopy: true);
     }
 
     /// <summary>True when the copied slots of the set still hold the names that were copied.</summary>
@@ -793,7 +793,7 @@ public sealed class CopyVm : PageVm
         { ShowProblem("The new set was not created.", [e.Message]); return; }
         OutputRegistry.Add(root); // a SET the user chose to create is saved in place like any SET this
                                   // program wrote: no output folder asked, the report kept next to it
-        await LoadPathAsync(A, root);
+        await LoadPathAsync(TargetPanel, root);
         ClearReport();
         Info("The empty set " + Path.GetFileName(root)
              + " is ready as the target. Drag styles, sounds or whole banks into it from the source on the right.");
@@ -810,7 +810,7 @@ public sealed class CopyVm : PageVm
             return;
         }
         if (!LicenceFirst()) return;
-        if (A.SetVm is not { } target) return;
+        if (TargetPanel.SetVm is not { } target) return;
         var category = _category.Category;
         string rel;
         try { rel = await Task.Run(() => NewSetService.AddBank(target.Set, category,
@@ -824,7 +824,7 @@ public sealed class CopyVm : PageVm
         Push(new(root, "New bank " + Path.GetFileName(rel), null, null, AddedBank: rel));
         // Reopening makes the panel list the new bank, so it can be selected next.
         await Main.ReplaceSetAsync(target, root);
-        A.SelectBank(rel);
+        TargetPanel.SelectBank(rel);
         ClearReport();
         Info("New bank " + Path.GetFileName(rel) + " added to the target. Ctrl+Z takes it back.");
     });
@@ -1024,7 +1024,7 @@ public sealed class CopyVm : PageVm
 
     /// <summary>Save SET is offered only when the target set is one of the program's own working
     /// copies — i.e. there is unsaved work in it.</summary>
-    public bool CanSave => !Busy && A.SetVm is { } s && IsWorkingCopy(s.Set.Root);
+    public bool CanSave => !Busy && TargetPanel.SetVm is { } s && IsWorkingCopy(s.Set.Root);
 
     /// <summary>True when <paramref name="root"/> is one of this program's working copies.</summary>
     private static bool IsWorkingCopy(string root) => OutputRegistry.Contains(root)
@@ -1085,7 +1085,7 @@ public sealed class CopyVm : PageVm
 
     public Task SaveSetAsync() => RunAsync(async () =>
     {
-        if (A.SetVm is not { } target || !IsWorkingCopy(target.Set.Root))
+        if (TargetPanel.SetVm is not { } target || !IsWorkingCopy(target.Set.Root))
         {
             Info("There is nothing to save yet: change the SET first.");
             return;
