@@ -8,13 +8,13 @@ public sealed class BankRow(string title, string rel, int capacity, int used, st
     private bool _isCurrent;
 
     public string Title { get; } = title;
-    /// <summary>File in SetData: "PRG3/00Set3.KSC" or "User/00begin.KSC"; empty for a place that would be created.</summary>
+    /// <summary>The bank's path relative to the SET: a bank file such as "STYLE\USER01.STY" or a bank folder such as "PAD\BANK01"; for a place, the path its first copy creates.</summary>
     public string Rel { get; } = rel;
     public int Capacity { get; } = capacity;
     public int Used { get; } = used;
-    /// <summary>Short form: "BK3", "US2".</summary>
+    /// <summary>Short name for the bank bar and messages: "Fav 3" or "User 2" for a numbered bank file of a SET, "DK 2" or "USER 5" for a sound bank of a SOLMEREX; any other bank keeps its own name.</summary>
     public string Short { get; } = shortName;
-    /// <summary>A place with no set file: dropping there creates the set.</summary>
+    /// <summary>A place with no bank file yet: the first copy dropped there creates it.</summary>
     public bool IsPlace { get; } = isPlace;
     /// <summary>
     /// A place row has no real counts, so it shows the "new" text instead of used/capacity.

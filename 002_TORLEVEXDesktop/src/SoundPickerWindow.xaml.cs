@@ -12,7 +12,7 @@ namespace TORLEVEX.Desktop;
 /// A list of what is already on the keyboard, for when the sound wanted is one of those.
 /// The filter is what you find once there are six hundred of them, because the rest of
 /// the app shows sounds beside their numbers and the pickers do too, but typing a name
-/// is how somebody who does not know the basses by number number finds the bass.</summary>
+/// is how somebody who does not know the basses by number finds the bass.</summary>
 public partial class SoundPickerWindow : Window
 {
     private readonly IReadOnlyList<SetSound> _all;

@@ -2,15 +2,14 @@ namespace TORLEVEX.Engine;
 
 /// <summary>
 /// Provenance of a classified set family — which evidence the recognition rests on. The
-/// family label alone is strength-blind (KIPS notes); this record is what keeps the
-/// strength honest, displayable and pinned per handle. Persisted in session version 3
-/// (energy-timemachine H3).
+/// family label alone does not say how sure it is; the basis is what lets the result say so
+/// and ask the user to check (<see cref="SetRecognition.NeedsCheck"/>).
 /// </summary>
 public enum RecognitionBasis
 {
-    /// <summary>Not recorded — a pre-5.1.2 saved handle whose label was inferred from the name.</summary>
+    /// <summary>No evidence: the keyboard was not recognized.</summary>
     None,
-    /// <summary>v2 metadata request-public-value.</summary>
+    /// <summary>The model the SET's own data names.</summary>
     InSetData,
     /// <summary>Filename token.</summary>
     FromName,
