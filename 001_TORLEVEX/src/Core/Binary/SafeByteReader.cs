@@ -131,8 +131,8 @@ public sealed class SafeByteReader
         {
             return "-";
         }
-        long payloadStart = ReadUInt32BE(stepPos + 4);
-        if (payloadStart < 4)
+        long bodyLength = ReadUInt32BE(stepPos + 4);
+        if (bodyLength < 4)
         {
             return "-";
         }

@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using TORLEVEX.Core.Editing;
 using TORLEVEX.Core.Format.Korf;
 
 namespace TORLEVEX.Core.Catalog;
@@ -234,7 +235,7 @@ public sealed class SetCatalog
     /// </summary>
     public static CatalogBank ReadFolderBank(SetCategory category, string folder, string ext)
     {
-        var bank = new Dictionary<int, CatalogEntry>();
+        var entries = new Dictionary<int, CatalogEntry>();
         var unnumbered = new List<string>();
         // Ordinal case-insensitive order makes "first file for a slot wins" give the same result
         // on every run.
@@ -245,8 +246,8 @@ public sealed class SetCatalog
             var m = Numbered.Match(stem);
             // File numbers are 1-based and slots 0-based, so "07 EP in Town" takes slot 6. Number
             // 0, a taken slot, or more than three digits sends the file to the unnumbered list.
-            if (m.Success && int.TryParse(m.Groups["n"].Value, out int n) && n >= 1 && !bank.ContainsKey(n - 1))
-                bank[n - 1] = new CatalogEntry(n - 1, m.Groups["name"].Value.Trim(), 0, file);
+            if (m.Success && int.TryParse(m.Groups["n"].Value, out int n) && n >= 1 && !entries.ContainsKey(n - 1))
+                entries[n - 1] = new CatalogEntry(n - 1, m.Groups["name"].Value.Trim(), 0, file);
             else unnumbered.Add(file);
         }
         // Unnumbered files: place each into the lowest FREE slot.
@@ -255,11 +256,11 @@ public sealed class SetCatalog
         // slots 0 and 2, so two unnumbered files take slots 1 and 3.
         foreach (var f in unnumbered)
         {
-            while (bank.ContainsKey(next)) next++;
-            bank[next] = new CatalogEntry(next, Path.GetFileNameWithoutExtension(f), 0, f);
+            while (entries.ContainsKey(next)) next++;
+            entries[next] = new CatalogEntry(next, Path.GetFileNameWithoutExtension(f), 0, f);
         }
         // Folder banks carry no issues, an Unknown index format and kind 0 for every entry.
-        return new CatalogBank(category, folder, bank, Array.Empty<string>(), KorfIndexFormat.Unknown);
+        return new CatalogBank(category, folder, entries, Array.Empty<string>(), KorfIndexFormat.Unknown);
     }
 
     /// <summary>Parses the KORF container and its index from the bank file;
@@ -267,7 +268,7 @@ public sealed class SetCatalog
     public static CatalogBank ReadBank(SetCategory category, string file)
     {
         var issues = new List<string>();
-        var bank = new Dictionary<int, CatalogEntry>();
+        var entries = new Dictionary<int, CatalogEntry>();
         var format = KorfIndexFormat.Unknown;
         try
         {
@@ -277,7 +278,7 @@ public sealed class SetCatalog
             if (!container.IsValid)
             {
                 issues.AddRange(container.Issues);
-                return new CatalogBank(category, file, bank, issues, KorfIndexFormat.Unknown);
+                return new CatalogBank(category, file, entries, issues, KorfIndexFormat.Unknown);
             }
 
             // The catalog surfaces only NAMED index records.
@@ -288,12 +289,12 @@ public sealed class SetCatalog
             var records = index.Records.Where(r => !string.IsNullOrWhiteSpace(r.Name));
             if (category == SetCategory.Style)
                 // only kind-2 records are listed
-                records = records.Where(r => r.Kind == 2);
+                records = records.Where(r => r.Kind == KorfKind.Style);
 
             // When several records share a slot, the first in index order is kept.
             foreach (var r in records)
-                if (!bank.ContainsKey(r.Slot))
-                    bank[r.Slot] = new CatalogEntry(r.Slot, r.Name.Trim(), r.Kind, file);
+                if (!entries.ContainsKey(r.Slot))
+                    entries[r.Slot] = new CatalogEntry(r.Slot, r.Name.Trim(), r.Kind, file);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -301,7 +302,7 @@ public sealed class SetCatalog
             // failed read the format stays Unknown.
             issues.Add(ex.Message);
         }
-        return new CatalogBank(category, file, bank, issues, format);
+        return new CatalogBank(category, file, entries, issues, format);
     }
 
     /// <summary>Reads a whole file with read-only access, opened with

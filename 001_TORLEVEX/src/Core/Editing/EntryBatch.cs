@@ -165,8 +165,8 @@ public static class EntryBatch
             string path = Path.Combine(plan.Root, file);
             // A null snapshot means the file was absent at planning and must still be absent;
             // a folder at the path also counts as a change.
-            bool missing = Directory.Exists(path) || (before is null ? File.Exists(path) : !File.Exists(path) || !SameBytes(before, SetEditSession.ReadShared(path)));
-            if (missing) throw new InvalidDataException($"Bank changed since planning: {file}. Re-plan before applying.");
+            bool changed = Directory.Exists(path) || (before is null ? File.Exists(path) : !File.Exists(path) || !SameBytes(before, SetEditSession.ReadShared(path)));
+            if (changed) throw new InvalidDataException($"Bank changed since planning: {file}. Re-plan before applying.");
         }
 
         SetEditSession session = new(plan.Root);
@@ -209,17 +209,17 @@ public static class EntryBatch
             KorfItem[] items = operation.Items.Select(i => i.WithBankSlot(target.Bank, (byte)operation.To.Slot)).ToArray();
             if (plan.Category == SetCategory.Style)
             {
-                KorfItem style = items.Single(i => i.Kind == 2);
-                KorfItem tempo = items.Single(i => i.Kind == 7);
-                // In a grouped bank the style goes after the last style and its tempo goes at
+                KorfItem style = items.Single(i => i.Kind == KorfKind.Style);
+                KorfItem settings = items.Single(i => i.Kind == KorfKind.StyleHeader);
+                // In a grouped bank the style goes after the last style and its settings go at
                 // the end, which keeps the grouped order.
                 if (target.Grouped)
                 {
-                    int lastStyle = targetDocument.Items.FindLastIndex(i => i.Kind == 2);
+                    int lastStyle = targetDocument.Items.FindLastIndex(i => i.Kind == KorfKind.Style);
                     targetDocument.Items.Insert(lastStyle + 1, style);
-                    targetDocument.Items.Add(tempo);
+                    targetDocument.Items.Add(settings);
                 }
-                else SetLayoutRules.PutStyle(targetDocument, style, tempo);
+                else SetLayoutRules.PutStyle(targetDocument, style, settings);
             }
             else foreach (KorfItem item in items) SetLayoutRules.PutSingle(targetDocument, item);
             foreach (KorfItem item in items) session.Touch(operation.To.BankFile, item.Kind, item.Slot);
@@ -317,17 +317,17 @@ public static class EntryBatch
         // highest slot of 39 gives 40 even where the floor is 32.
         int capacity = plan.Category switch
         {
-            SetCategory.Sound => 128,
+            SetCategory.Sound => SetLayoutRules.SoundCapacity,
             SetCategory.Style => formatCheck.Select(d => SetLayoutRules.StyleCapacity(d, document.Format)).DefaultIfEmpty(SetLayoutRules.StyleCapacity(document, document.Format)).Max(),
             SetCategory.Pad => Math.Max(Directory.Exists(Path.Combine(plan.Root, "KEYBOARDSET")) ? 48 : 32,
                 formatCheck.SelectMany(d => d.Items).Select(i => i.Slot + 1).DefaultIfEmpty(0).Max()),
             _ => Math.Max(32, formatCheck.SelectMany(d => d.Items).Select(i => i.Slot + 1).DefaultIfEmpty(0).Max())
         };
-        // Grouped means every style item comes before every tempo item. Needing more than two
-        // items keeps a single style/tempo pair from counting, and with no tempo item FindIndex
-        // returns -1, so the bank is not grouped.
-        bool grouped = document.Items.Count > 2 && document.Items.FindLastIndex(i => i.Kind == 2)
-            < document.Items.FindIndex(i => i.Kind == 7);
+        // Grouped means every style item comes before every settings item. Needing more than two
+        // items keeps a single style/settings pair from counting, and with no settings item
+        // FindIndex returns -1, so the bank is not grouped.
+        bool grouped = document.Items.Count > 2 && document.Items.FindLastIndex(i => i.Kind == KorfKind.Style)
+            < document.Items.FindIndex(i => i.Kind == KorfKind.StyleHeader);
         BankState state = new(document, bank.Value, capacity, grouped);
         plan.Banks.Add(file, state);
         return state;
@@ -341,7 +341,7 @@ public static class EntryBatch
         int capacity = category switch
         {
             SetCategory.Style => SetLayoutRules.StyleCapacity(document, document.Format),
-            SetCategory.Sound => 128,
+            SetCategory.Sound => SetLayoutRules.SoundCapacity,
             _ => 256
         };
         foreach (IGrouping<byte, KorfItem> slot in document.Items.GroupBy(i => i.Slot))
@@ -349,8 +349,8 @@ public static class EntryBatch
             // A Style slot holds exactly one kind-2 and one kind-7 item; every other category
             // holds exactly one item of its own kind.
             bool validSlot = category == SetCategory.Style
-                ? slot.Count() == 2 && slot.Count(i => i.Kind == 2) == 1 && slot.Count(i => i.Kind == 7) == 1
-                : slot.Count() == 1 && slot.Single().Kind == category switch { SetCategory.Pad => 9, SetCategory.Sound => 4, _ => 1 };
+                ? slot.Count() == 2 && slot.Count(i => i.Kind == KorfKind.Style) == 1 && slot.Count(i => i.Kind == KorfKind.StyleHeader) == 1
+                : slot.Count() == 1 && slot.Single().Kind == category switch { SetCategory.Pad => 9, SetCategory.Sound => KorfKind.Sound, _ => 1 };
             if (!validSlot) throw new InvalidDataException($"{file} #{slot.Key + 1}: invalid entry kinds/group.");
             CheckSlot(new(file, slot.Key), capacity);
         }

@@ -41,7 +41,7 @@ public static class MixWrite
         if (bank is null) return Fail($"{bankRel} cannot be read.");
 
         // Styles look for a block of kind 7, keyboard sets for kind 1, in the given slot.
-        var wanted = (byte)(style ? 7 : 1);
+        var wanted = (byte)(style ? KorfKind.StyleHeader : 1);
         var index = bank.Items.FindIndex(i => i.Slot == slot && i.Kind == wanted);
         if (index < 0) return Fail(style
             ? "This Style has no settings block to hold a mix."

@@ -94,10 +94,10 @@ public static class Pa5xSoundTransfer
             // Overwriting without a pick uses consecutive slots from startSlot, whether they are
             // used or not. The taken set keeps two sounds of this plan from the same free slot.
             if (targets is null && !overwrite)
-                for (; dstSlot < 128 && (tgt.IsSlotUsed(dstSlot) || taken.Contains(dstSlot)); dstSlot++) { }
+                for (; dstSlot < SetLayoutRules.SoundCapacity && (tgt.IsSlotUsed(dstSlot) || taken.Contains(dstSlot)); dstSlot++) { }
             // The next search starts after this slot even if this sound then fails.
             dst = dstSlot + 1;
-            if (dstSlot >= 128) { plan.Errors.Add(TORLEVEX.Core.Localization.Loc.T("'{0}': hedef bankta yer yok (kapasite {1}).", item.Name, 128)); continue; }
+            if (dstSlot >= SetLayoutRules.SoundCapacity) { plan.Errors.Add(TORLEVEX.Core.Localization.Loc.T("'{0}': hedef bankta yer yok (kapasite {1}).", item.Name, SetLayoutRules.SoundCapacity)); continue; }
             // Copying a sound onto its own slot of the same bank does nothing and is not listed.
             if (plan.SameSolmerex && string.Equals(srcPath, tgtPath, StringComparison.OrdinalIgnoreCase) && dstSlot == sourceSlot) continue;
             taken.Add(dstSlot);
@@ -264,7 +264,7 @@ public static class Pa5xSoundTransfer
             {
                 var s = dk.Samples[row];
                 // A sample's bank and slot are bytes 115 and 116 of its row.
-                if (!pcmIndex.TryGetValue(((int)s[115], (int)s[116]), out var id) || id != Pa5xKmp.SampleId(s))
+                if (!pcmIndex.TryGetValue((s[115], s[116]), out var id) || id != Pa5xKmp.SampleId(s))
                 { issues.Add(Loc.T("'{0}': sample '{1}' PCM'de yok (bank {2} slot {3})", item.Name, Pa5xKmp.SampleNameOf(s), s[115], s[116])); break; }
             }
         }
@@ -476,8 +476,8 @@ public static class Pa5xSoundTransfer
     private static ulong PcmId(KorfItem item)
     {
         var r = item.Record;
-        var info = BinaryPrimitives.ReadUInt16BigEndian(r.AsSpan(2));
-        for (int p = 4, k = 0; k < info && p + 4 <= r.Length; k++)
+        var entries = BinaryPrimitives.ReadUInt16BigEndian(r.AsSpan(2));
+        for (int p = 4, k = 0; k < entries && p + 4 <= r.Length; k++)
         {
             var id = BinaryPrimitives.ReadUInt16BigEndian(r.AsSpan(p));
             var len = BinaryPrimitives.ReadUInt16BigEndian(r.AsSpan(p + 2));
@@ -565,10 +565,10 @@ public static class Pa5xSoundTransfer
             // Each setup record starts with a 2-byte length, counted from after those two bytes,
             // and a 2-byte field count. The record end q is clamped to the setup size, so a bad
             // length cannot read past it.
-            int q = System.Math.Min(p + 2 + BinaryPrimitives.ReadUInt16BigEndian(setupData.AsSpan(p)), setup), info = BinaryPrimitives.ReadUInt16BigEndian(setupData.AsSpan(p + 2)), k = p + 4;
+            int q = System.Math.Min(p + 2 + BinaryPrimitives.ReadUInt16BigEndian(setupData.AsSpan(p)), setup), fields = BinaryPrimitives.ReadUInt16BigEndian(setupData.AsSpan(p + 2)), k = p + 4;
             int bank = -1, slot = -1;
             ulong id = 0;
-            for (int i = 0; i < info && k + 4 <= q; i++)
+            for (int i = 0; i < fields && k + 4 <= q; i++)
             {
                 int rid = BinaryPrimitives.ReadUInt16BigEndian(setupData.AsSpan(k)), len = BinaryPrimitives.ReadUInt16BigEndian(setupData.AsSpan(k + 2));
                 if (k + 4 + len > q) break;

@@ -55,9 +55,9 @@ public static class SampleCompress
         if (layout is null)
             return Refuse(root, Loc.T("RAM.KMP okunamadı: ") + why) with { PcmBytes = pcmBytes };
 
-        KmpMultisampleTable t = layout.Table;
-        var used = new HashSet<int>(t.Zones.Where(z => z.HasSample).Select(z => z.SampleIndex));
-        foreach (KmpDrumSample d in t.DrumSamples)
+        KmpMultisampleTable table = layout.Table;
+        var used = new HashSet<int>(table.Zones.Where(z => z.HasSample).Select(z => z.SampleIndex));
+        foreach (KmpDrumSample d in table.DrumSamples)
         {
             used.Add(d.PrimaryIndex);
             used.Add(d.RightPrimaryIndex);
@@ -68,7 +68,7 @@ public static class SampleCompress
         var counted = new HashSet<(string, byte)>();
         long unusedBytes = 0, compressedBytes = 0;
         int compressed = 0;
-        foreach (KmpPrimarySample p in t.PrimarySamples)
+        foreach (KmpPrimarySample p in table.PrimarySamples)
         {
             KorfItem item = p.HasPcm ? PcmBlock(root, p, banks) : null;
             bool isUnused = !used.Contains(p.Index);
@@ -92,16 +92,16 @@ public static class SampleCompress
         return new SampleCompressPlan
         {
             Root = root,
-            Refused = !layout.Verified || layout.S1 != RowLength ? UnverifiedLayoutReason(layout)
+            Refused = !layout.Verified || layout.PrimaryStride != RowLength ? UnverifiedLayoutReason(layout)
                 : shared ? SharedAudioReason : null,
-            Samples = t.PrimarySamples.Count,
+            Samples = table.PrimarySamples.Count,
             CompressedSamples = compressed,
             CompressedBytes = compressedBytes,
             PcmBytes = pcmBytes,
             Unused = unused,
             UnusedBytes = unusedBytes,
             UnusedIsUpperBound = shared,
-            UnverifiedLayout = !layout.Verified || layout.S1 != RowLength,
+            UnverifiedLayout = !layout.Verified || layout.PrimaryStride != RowLength,
         };
     }
 
@@ -151,9 +151,9 @@ public static class SampleCompress
             why = "the table is locked";
             return null;
         }
-        byte[] d = item.Decode();
+        byte[] data = item.Decode();
         // The header is 10 bytes, so this check keeps every U16 read below in range.
-        if (d.Length < 10)
+        if (data.Length < 10)
         {
             why = "too short";
             return null;
@@ -164,7 +164,7 @@ public static class SampleCompress
         var (pStride, keyStride, zStride, mStride) = KmpMultisampleTable.GetStrides(s1, s2);
         // Bytes 2, 4, 6 and 8 hold the four big-endian record counts. The record regions follow
         // the 10-byte header in this order.
-        int samples = U16(d, 2), keys = U16(d, 4), zones = U16(d, 6), structs = U16(d, 8);
+        int samples = U16(data, 2), keys = U16(data, 4), zones = U16(data, 6), structs = U16(data, 8);
         int off1 = 10;
         // For example, 2 primary samples with a 111-byte stride put the keyboard region at 10 + 2
         // * 111 = 232.
@@ -172,7 +172,7 @@ public static class SampleCompress
         int off3 = off2 + keys * keyStride;
         int end = off3 + zones * zStride;
         // The size must match exactly, so any trailing or missing byte refuses the table.
-        if (end + structs * mStride != d.Length)
+        if (end + structs * mStride != data.Length)
         {
             why = $"layout {s1}/{s2} does not match its size";
             return null;
@@ -185,23 +185,22 @@ public static class SampleCompress
             why = $"layout {s1}/{s2} has no sample places";
             return null;
         }
-        var t = KmpMultisampleTable.Read(d, s1, s2);
-        if (!t.IsConsistent)
+        var table = KmpMultisampleTable.Read(data, s1, s2);
+        if (!table.IsConsistent)
         {
-            why = string.Join("; ", t.Issues);
+            why = string.Join("; ", table.Issues);
             return null;
         }
         // Read can pass IsConsistent yet return fewer records than the header declares, so the
         // counts are compared as well.
-        if (t.PrimarySamples.Count != samples || t.DrumSamples.Count != keys || t.Zones.Count != zones
-            || t.Multisamples.Count != structs)
+        if (table.PrimarySamples.Count != samples || table.DrumSamples.Count != keys || table.Zones.Count != zones
+            || table.Multisamples.Count != structs)
         {
             why = "counts do not match";
             return null;
         }
-        // The primary stride is stored as S1, the keyboard stride as S2 and the zone stride as Z.
         // The end of the zone region becomes Off4.
-        return new Layout(d, t, pStride, keyStride, zStride, mStride, off1, off2, off3, end, item, s1, s2);
+        return new Layout(data, table, pStride, keyStride, zStride, mStride, off1, off2, off3, end, item, s1, s2);
     }
 
     /// <summary>
@@ -232,11 +231,11 @@ public static class SampleCompress
         => Loc.T("Bu SET'in sample tablosu türü ({0}/{1}) doğrulanmadı: yalnızca Pa700 dönemi türü (5/0) doğrulandı. Kullanılmayan sample'lar yalnızca gösterilir, hiçbir şey kaldırılmaz.",
             subType1, subType2);
     /// <summary>
-    /// S1 is the primary stride here, not a sub type. A row length other than 111 is reported
-    /// first, and the sub type pair is reported only when the row length matches.
+    /// The primary stride is the row length. A row length other than 111 is reported first, and
+    /// the sub type pair is reported only when the row length matches.
     /// </summary>
     private static string UnverifiedLayoutReason(Layout layout)
-        => layout.S1 != RowLength ? UnverifiedLayoutReason(layout.S1) : UnverifiedLayoutReason(layout.Sub1, layout.Sub2);
+        => layout.PrimaryStride != RowLength ? UnverifiedLayoutReason(layout.PrimaryStride) : UnverifiedLayoutReason(layout.Sub1, layout.Sub2);
     /// <summary>Shown when rows of a SET share their audio data with other samples.</summary>
     public static string SharedAudioReason
         => Loc.T("Bu SET'te bazı satırlar ses verisini başka sample'larla paylaşıyor; bu paylaşım yalnızca Pa700 dönemi SET'lerinde doğrulandı.");
@@ -254,8 +253,8 @@ public static class SampleCompress
     public static readonly string KmpRel = Path.Combine("MULTISMP", "RAM.KMP");
     /// <summary>The parsed layout plus the region offsets inside <c>Decoded</c> (absolute offsets, so a
     /// repacked copy is rebuilt with the same strides).</summary>
-    internal sealed record Layout(byte[] Decoded, KmpMultisampleTable Table, int S1, int S2, int Z, int Ms,
-        int Off1, int Off2, int Off3, int Off4, KorfItem Item, byte Sub1, byte Sub2)
+    internal sealed record Layout(byte[] Decoded, KmpMultisampleTable Table, int PrimaryStride, int KeyStride,
+        int ZoneStride, int MultisampleStride, int Off1, int Off2, int Off3, int Off4, KorfItem Item, byte Sub1, byte Sub2)
     {
         /// <summary>
         /// This depends only on the sub type pair, not on the row length.

@@ -130,9 +130,9 @@ public sealed class SetEditSession
         // rather than an exception.
         if (Pa5xTree.LooksLike(actual))
         {
-            string? pab = null;
-            try { Pa5xTree.Parse(actual); } catch (InvalidDataException e) { pab = e.Message; }
-            if (pab != null) yield return rel + ": " + pab;
+            string? parseError = null;
+            try { Pa5xTree.Parse(actual); } catch (InvalidDataException e) { parseError = e.Message; }
+            if (parseError != null) yield return rel + ": " + parseError;
         }
     }
 
@@ -498,7 +498,7 @@ public sealed class SetEditSession
         {
             // Each style slot must hold exactly two records: one kind 2 and one kind 7.
             foreach (var grp in doc.Items.GroupBy(i => i.Slot))
-                if (grp.Count(i => i.Kind == 2) != 1 || grp.Count(i => i.Kind == 7) != 1 || grp.Count() != 2)
+                if (grp.Count(i => i.Kind == KorfKind.Style) != 1 || grp.Count(i => i.Kind == KorfKind.StyleHeader) != 1 || grp.Count() != 2)
                     issues.Add(Loc.T("{0}: slot {1} için tam bir stil verisi (02) ve bir ayar bloğu (07) yok", rel, grp.Key));
         }
         else if (ext is ".PCG" or ".PAD" or ".PRF")
@@ -628,9 +628,9 @@ public sealed class SetEditSession
     {
         // The trailing separator stops a folder named Set2 from counting as inside Set. A path
         // equal to the root counts as inside.
-        var parent = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-        var dir = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-        return parent.StartsWith(dir, StringComparison.OrdinalIgnoreCase);
+        var pathDir = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        var rootDir = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        return pathDir.StartsWith(rootDir, StringComparison.OrdinalIgnoreCase);
     }
 
     internal static string Sha(string path)

@@ -146,16 +146,16 @@ public static class SetLayoutRules
     /// </summary>
     public static void PutStyle(KorfDocument doc, KorfItem data02, KorfItem settings07)
     {
-        int d2 = doc.Items.FindIndex(i => i.Slot == data02.Slot && i.Kind == 2);
-        int s7 = doc.Items.FindIndex(i => i.Slot == settings07.Slot && i.Kind == 7);
+        int d2 = doc.Items.FindIndex(i => i.Slot == data02.Slot && i.Kind == KorfKind.Style);
+        int s7 = doc.Items.FindIndex(i => i.Slot == settings07.Slot && i.Kind == KorfKind.StyleHeader);
         if (d2 >= 0 && s7 >= 0) { doc.Items[d2] = data02; doc.Items[s7] = settings07; return; } // yerinde: yama
         // a half pair left in the slot is cleared first, so the slot never ends up holding
         // duplicate blocks.
         if (d2 >= 0 || s7 >= 0) RemoveSlot(doc, data02.Slot); // artık yarım çift
         // new data goes right after the last kind-2 block and settings go to the end, which keeps
         // all data blocks ahead of all settings blocks.
-        int dataStart = doc.Items.FindLastIndex(i => i.Kind == 2);
-        int settingsStart = doc.Items.FindIndex(i => i.Kind == 7);
+        int dataStart = doc.Items.FindLastIndex(i => i.Kind == KorfKind.Style);
+        int settingsStart = doc.Items.FindIndex(i => i.Kind == KorfKind.StyleHeader);
         if (dataStart >= 0 && settingsStart >= 0 && dataStart < settingsStart && doc.Items.Count >= 2)
         {
             doc.Items.Insert(dataStart + 1, data02);

@@ -22,7 +22,7 @@ public static class SoundRemap
     /// </summary>
     private static readonly (RemapScopes Scope, string Folder, string Mask, byte[] BlockKinds)[] Sources =
     {
-        (RemapScopes.Style,       "STYLE",       "*.STY", [2, 7]),
+        (RemapScopes.Style,       "STYLE",       "*.STY", [KorfKind.Style, KorfKind.StyleHeader]),
         (RemapScopes.Performance, "PERFORM",     "*.PRF", [1]),
         (RemapScopes.Performance, "KEYBOARDSET", "*.PRF", [1]),
         (RemapScopes.Pad,         "PAD",         "*.PAD", [9]),
@@ -80,7 +80,7 @@ public static class SoundRemap
     {
         switch (kind)
         {
-            case 2:
+            case KorfKind.Style:
                 // Only the bits above the low byte are compared. The low byte, which holds the
                 // 0x40 flag tested in Items, does not affect the match.
                 if (blockType >> 8 == 0x60000u)
@@ -108,13 +108,13 @@ public static class SoundRemap
                 }
                 break;
             case 1:
-            case 7:
+            case KorfKind.StyleHeader:
                 if (!SettingsSoundRows.TryRead(blockType, plain, out IReadOnlyList<SettingsSoundRow>? rows))
                     return null;
                 // A negative Group marks a settings row labelled by style track. For kind 7 the
                 // label carries STS Group + 1, so group 0 shows as STS1.
                 return rows.Select(r => new SoundPlace(r.Group < 0 ? Loc.T("{0} (ayar satırı)", StyleSettingsReader.StyleTrackNames[r.Index])
-                                                  : kind == 7 ? $"STS{r.Group + 1} {KeyboardRows[r.Index]}" : KeyboardRows[r.Index],
+                                                  : kind == KorfKind.StyleHeader ? $"STS{r.Group + 1} {KeyboardRows[r.Index]}" : KeyboardRows[r.Index],
                     r.MsbOffset, r.LsbOffset, r.ProgramOffset, new SoundRef(r.Msb, r.Lsb, r.Program))).ToList();
         }
         return null;
@@ -190,11 +190,11 @@ public static class SoundRemap
             .Select(it => (it.File.ToUpperInvariant(), it.Slot)).ToHashSet();
         foreach (var it in items)
         {
-            // Meta below zero means the sequence was unreadable. Such items are counted apart and
-            // never added to the event totals.
-            if (it.Meta > 0)
-                plan.SequenceSoundEvents[it.Scope] = plan.SequenceSoundEvents.GetValueOrDefault(it.Scope) + it.Meta;
-            else if (it.Meta < 0)
+            // SoundEvents below zero means the sequence was unreadable. Such items are counted apart
+            // and never added to the event totals.
+            if (it.SoundEvents > 0)
+                plan.SequenceSoundEvents[it.Scope] = plan.SequenceSoundEvents.GetValueOrDefault(it.Scope) + it.SoundEvents;
+            else if (it.SoundEvents < 0)
                 plan.SequenceUnread++;
             if (it.Places is null)
                 plan.Skipped.Add(new SoundRemapSkip(it.Scope, it.File, it.Slot, it.Block, it.Error));
@@ -273,7 +273,7 @@ public static class SoundRemap
     /// Seçilen kapsamlardaki tüm öğeler; okunamayan dosyalar <paramref name="warnings"/>'e yazılır.
     /// </summary>
     private static IEnumerable<(RemapScopes Scope, string File, int Slot, byte BlockKind, string? Block,
-        IReadOnlyList<SoundPlace>? Places, string Error, int Meta)>
+        IReadOnlyList<SoundPlace>? Places, string Error, int SoundEvents)>
         Items(string root, RemapScopes scopes, List<string> warnings)
     {
         foreach (var (scope, folder, mask, blockKinds) in Sources.Where(s => scopes.HasFlag(s.Scope)))
@@ -285,17 +285,17 @@ public static class SoundRemap
             foreach (string file in Directory.GetFiles(dir, mask, Fs.Ci).OrderBy(f => f, StringComparer.OrdinalIgnoreCase))
             {
                 string relative = Path.GetRelativePath(root, file);
-                KorfDocument? doc = StyleTransfer.TryLoad(file, out string? read);
-                if (doc is null) { warnings.Add(Loc.T("{0} okunamadı: {1}", relative, read!)); continue; }
+                KorfDocument? doc = StyleTransfer.TryLoad(file, out string? error);
+                if (doc is null) { warnings.Add(Loc.T("{0} okunamadı: {1}", relative, error!)); continue; }
                 foreach (KorfItem item in doc.Items.Where(i => blockKinds.Contains(i.Kind)))
                 {
                     // Kind 7 items take the name of the kind 2 item in the same slot, so both
                     // blocks of one style report the same name.
-                    string block = item.Kind != 7 ? item.Name
-                        : doc.Items.FirstOrDefault(i => i.Kind == 2 && i.Slot == item.Slot)?.Name ?? item.Name;
+                    string block = item.Kind != KorfKind.StyleHeader ? item.Name
+                        : doc.Items.FirstOrDefault(i => i.Kind == KorfKind.Style && i.Slot == item.Slot)?.Name ?? item.Name;
                     IReadOnlyList<SoundPlace>? places = null;
                     string why = "";
-                    int meta = 0;
+                    int soundEvents = 0;
                     // Blocks with the 0x40 bit set are never decoded. They are reported as skipped
                     // with no places.
                     if ((item.BlockType & 0x40u) != 0)
@@ -306,12 +306,12 @@ public static class SoundRemap
                             places = Places(item.Kind, item.BlockType, plain);
                             // The sequence count only applies to kinds 2 and 9. It is -1 when the
                             // data does not parse and 0 when there are no events.
-                            if (item.Kind is 2 or 9)
-                                meta = SequenceSoundEvents(plain);
+                            if (item.Kind is KorfKind.Style or 9)
+                                soundEvents = SequenceSoundEvents(plain);
                             if (places is null) why = Loc.T("düzen doğrulanmadı (blok tipi {0})", item.BlockTypeHex);
                         }
                         catch (InvalidDataException) { why = Loc.T("blok çözülemedi"); }
-                    yield return (scope, relative, item.Slot, item.Kind, block, places, why, meta);
+                    yield return (scope, relative, item.Slot, item.Kind, block, places, why, soundEvents);
                 }
             }
         }

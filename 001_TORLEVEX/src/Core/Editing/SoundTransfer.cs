@@ -84,10 +84,10 @@ public static class SoundTransfer
             var target0 = next;
             // reserved keeps two sounds of the same plan off one slot; with overwrite set, slots
             // are used in sequence whatever they hold.
-            if (!overwrite) while (target0 < 128 && (occupied.Contains(target0) || reserved.Contains(target0))) target0++;
+            if (!overwrite) while (target0 < SetLayoutRules.SoundCapacity && (occupied.Contains(target0) || reserved.Contains(target0))) target0++;
             next = target0 + 1;
 
-            if (target0 >= 128) { plan.Errors.Add(Loc.T("'{0}': hedef bankta yer yok (kapasite {1}).", item.Name, 128)); continue; }
+            if (target0 >= SetLayoutRules.SoundCapacity) { plan.Errors.Add(Loc.T("'{0}': hedef bankta yer yok (kapasite {1}).", item.Name, SetLayoutRules.SoundCapacity)); continue; }
             if (sameBank && string.Equals(sourceBank, targetBank, StringComparison.OrdinalIgnoreCase) && target0 == slot) continue;
 
             reserved.Add(target0);

@@ -41,11 +41,11 @@ public static class SoundUsageReport
 				KorfDocument? doc = StyleTransfer.TryLoad(path, out _);
 				if (doc == null) continue;
 				string bank = Path.GetFileNameWithoutExtension(path);
-				foreach (KorfItem style in doc.Items.Where(i => i.Kind == 7))
+				foreach (KorfItem style in doc.Items.Where(i => i.Kind == KorfKind.StyleHeader))
 				{
 					// A kind-2 item in the same slot supplies the display name; without one the
 					// style item's own name is used.
-					string styleName = doc.Items.FirstOrDefault(i => i.Kind == 2 && i.Slot == style.Slot)?.Name ?? style.Name;
+					string styleName = doc.Items.FirstOrDefault(i => i.Kind == KorfKind.Style && i.Slot == style.Slot)?.Name ?? style.Name;
 					// Grouping by sound and track name counts a sound once per track, however many
 					// elements of that track play it.
 					foreach (var g in StyleSoundUses.Read(doc, (int)style.Slot).Where(x => x.Played).GroupBy(x => (x.Sound, x.TrackName)))
@@ -90,7 +90,7 @@ public static class SoundUsageReport
 	{
 		KorfDocument? doc = StyleTransfer.TryLoad(Path.Combine(root, bankFile), out _);
 		// A missing bank, or a slot with no kind-7 item, gives an empty list rather than an error.
-		if (doc == null || !doc.Items.Any(i => i.Kind == 7 && i.Slot == slot)) return Array.Empty<TrackInfo>();
+		if (doc == null || !doc.Items.Any(i => i.Kind == KorfKind.StyleHeader && i.Slot == slot)) return Array.Empty<TrackInfo>();
 		Func<SoundRef, (string Name, HealthStatus Health, string Status)> describe = Describer(root);
 		List<StyleSoundUse> plays = StyleSoundUses.Read(doc, slot).Where(u => u.Played).ToList();
 		List<TrackInfo> result = new List<TrackInfo>();
@@ -149,7 +149,7 @@ public static class SoundUsageReport
 			bool pa = map.Layout == SoundBankLayout.Pa800;
 			return PcgProgramFormats.IsForeign(prog.BlockType)
 				? (prog.Name, pa ? HealthStatus.Missing : HealthStatus.Unknown, (pa ? Loc.T("uyumsuz") : Loc.T("başka")) + " format " + prog.BlockTypeHex)
-				: pa && prog.BlockType != 0x10010038u
+				: pa && prog.BlockType != SetLayoutRules.Pa800ProgramType
 					? (prog.Name, HealthStatus.Unknown, Loc.T("farklı tip {0}", prog.BlockTypeHex))
 					: (prog.Name, HealthStatus.Ok, $"{sf} #{r.Program + 1}");
 		};

@@ -95,8 +95,8 @@ public static partial class StyleDelete
         foreach (string pcg in Directory.EnumerateFiles(Path.Combine(plan.Root, "SOUND"), "*.PCG", Fs.Ci))
         {
             string rel = Path.Combine("SOUND", Path.GetFileName(pcg)).ToUpperInvariant();
-            KorfDocument set = KorfDocument.Load(pcg);
-            foreach (KorfItem item in set.Items)
+            KorfDocument soundBank = KorfDocument.Load(pcg);
+            foreach (KorfItem item in soundBank.Items)
             {
                 // Returning here leaves the delete sets empty, so sounds are still removed but no
                 // sample is.
@@ -181,11 +181,11 @@ public static partial class StyleDelete
         string dir = Path.Combine(plan.Root, "SOUND");
         foreach (string pcg in Directory.Exists(dir) ? Directory.GetFiles(dir, "*.PCG", Fs.Ci) : [])
         {
-            KorfDocument set;
-            try { set = KorfDocument.Load(pcg); }
+            KorfDocument soundBank;
+            try { soundBank = KorfDocument.Load(pcg); }
             catch (InvalidDataException) { continue; }
             bool drums = UserBankMap.IsDrumFile(pcg);
-            foreach (KorfItem item in set.Items)
+            foreach (KorfItem item in soundBank.Items)
             {
                 // Samples of deleted sounds go into orphan and all others into referenced.
                 // Anything also referenced is removed at the end.
@@ -268,7 +268,7 @@ public static partial class StyleDelete
                 foreach (KorfItem item in all) session.Touch(plan.BankRel, item.Kind, item.Slot);
                 // Slots are shown one-based. The name of a kind-2 item is preferred, otherwise the
                 // first item's name is used.
-                session.Note(Loc.T("Silindi: {0} #{1} '{2}'", plan.BankRel, slot + 1, all.FirstOrDefault(i => i.Kind == 2)?.Name ?? all[0].Name));
+                session.Note(Loc.T("Silindi: {0} #{1} '{2}'", plan.BankRel, slot + 1, all.FirstOrDefault(i => i.Kind == KorfKind.Style)?.Name ?? all[0].Name));
             }
             // A bank left with no items is removed, not written empty.
             if (bank.Items.Count == 0) session.RemoveFile(plan.BankRel);
@@ -313,16 +313,16 @@ public static partial class StyleDelete
 
         // 2) RAM.KMP: silinen kayıtlar çıkarılır, kalan sample satırı
         //    indeksleri yeni sıraya göre yeniden yazılır.
-        Pa5xKmp k = Pa5xKmp.Load(Path.Combine(plan.Root, Pa5xSoundTransfer.KmpRel));
+        Pa5xKmp kmp = Pa5xKmp.Load(Path.Combine(plan.Root, Pa5xSoundTransfer.KmpRel));
         Dictionary<int, int> rowMap = [];
         List<byte[]> samples = [];
-        for (int r = 0; r < k.Samples.Count; r++)
+        for (int r = 0; r < kmp.Samples.Count; r++)
         {
             if (plan.DeleteRows.Contains(r)) continue;
             // This maps old row indices to new ones. For example, with rows 0, 1 and 2 and row 1
             // deleted, the map is 0→0 and 2→1.
             rowMap[r] = samples.Count;
-            samples.Add(k.Samples[r]);
+            samples.Add(kmp.Samples[r]);
         }
         byte[] Remap(byte[] row, int at)
         {
@@ -337,40 +337,40 @@ public static partial class StyleDelete
             return copy;
         }
         List<byte[]> zones = [], multis = [];
-        for (int m = 0; m < k.Multis.Count; m++)
+        for (int m = 0; m < kmp.Multis.Count; m++)
         {
             if (plan.DeleteMultis.Contains(m)) continue;
-            byte[] row = (byte[])k.Multis[m].Clone();
+            byte[] row = (byte[])kmp.Multis[m].Clone();
             // Zones are rebuilt contiguously in multisample order, so offset 32 of each kept
             // multisample row is rewritten to point at its first zone in the new list. The zones
             // of deleted multisamples are dropped with them.
             System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(row.AsSpan(32), zones.Count);
-            foreach (int z in k.ZonesOf(m)) zones.Add(Remap(k.Zones[z], 0));
+            foreach (int z in kmp.ZonesOf(m)) zones.Add(Remap(kmp.Zones[z], 0));
             multis.Add(row);
         }
         List<byte[]> drums = [];
-        for (int d = 0; d < k.Drums.Count; d++)
+        for (int d = 0; d < kmp.Drums.Count; d++)
         {
             if (plan.DeleteDrums.Contains(d)) continue;
-            byte[] row = k.Drums[d];
+            byte[] row = kmp.Drums[d];
             // Each drum row holds four sample references at offsets 32, 36, 40 and 44. Remap
             // clones before writing, so the loaded row is never modified.
             for (int i = 0; i < 4; i++) row = Remap(row, 32 + i * 4);
             drums.Add(row);
         }
-        // These rows are captured before k.Samples is cleared, because the PCM step below still
+        // These rows are captured before kmp.Samples is cleared, because the PCM step below still
         // needs their bank byte and ID.
-        List<byte[]> dropped = plan.DeleteRows.Select(r => k.Samples[r]).ToList();
+        List<byte[]> dropped = plan.DeleteRows.Select(r => kmp.Samples[r]).ToList();
 
-        k.Samples.Clear(); k.Samples.AddRange(samples);
-        k.Zones.Clear(); k.Zones.AddRange(zones);
-        k.Multis.Clear(); k.Multis.AddRange(multis);
-        k.Drums.Clear(); k.Drums.AddRange(drums);
+        kmp.Samples.Clear(); kmp.Samples.AddRange(samples);
+        kmp.Zones.Clear(); kmp.Zones.AddRange(zones);
+        kmp.Multis.Clear(); kmp.Multis.AddRange(multis);
+        kmp.Drums.Clear(); kmp.Drums.AddRange(drums);
         // The rebuilt tables are checked before saving. Any inconsistency throws, and nothing from
         // this step is staged.
-        List<string> check = k.Check();
+        List<string> check = kmp.Check();
         if (check.Count > 0) throw new InvalidDataException("RAM.KMP: " + string.Join("; ", check));
-        session.PutRawFile(Pa5xSoundTransfer.KmpRel, k.Save());
+        session.PutRawFile(Pa5xSoundTransfer.KmpRel, kmp.Save());
 
         // 3) PCM: silinen sample'lar kendi bankalarından çıkarılır; boşalan
         //    banka dosyası silinir.
@@ -423,36 +423,36 @@ public static partial class StyleDelete
         if (!Pa5xSampler.CanOpen(plan.Root)) return issues;
         Pa5xKmp src = Pa5xKmp.Load(Path.Combine(plan.Root, Pa5xSoundTransfer.KmpRel));
         Pa5xKmp kmp;
-        try { kmp = Pa5xKmp.Load(Cmp(Pa5xSoundTransfer.KmpRel)); }
+        try { kmp = Pa5xKmp.Load(OutputOrSource(Pa5xSoundTransfer.KmpRel)); }
         catch (InvalidDataException ex) { issues.Add(ex.Message); return issues; }
-        // index holds samples present in the source PCM files, and inMemory those present in the
+        // inSource holds samples present in the source PCM files, and inOutput those present in the
         // output or unchanged source files. A sample is reported only if it existed in the source
         // and is gone from the output.
-        HashSet<(int, int, ulong)> index = [], inMemory = [];
+        HashSet<(int, int, ulong)> inSource = [], inOutput = [];
         foreach (string pcm in Directory.EnumerateFiles(Path.Combine(plan.Root, "PCM"), "*.PCM", Fs.Ci))
         {
-            foreach ((int a, int b, ulong c, long _) in Pa5xSoundTransfer.PcmIndex(pcm)) index.Add((a, b, c));
-            string? f = Cmp(Path.GetRelativePath(plan.Root, pcm));
+            foreach ((int a, int b, ulong c, long _) in Pa5xSoundTransfer.PcmIndex(pcm)) inSource.Add((a, b, c));
+            string? f = OutputOrSource(Path.GetRelativePath(plan.Root, pcm));
             if (f is null || !File.Exists(f)) continue;
-            foreach ((int a, int b, ulong c, long _) in Pa5xSoundTransfer.PcmIndex(f)) inMemory.Add((a, b, c));
+            foreach ((int a, int b, ulong c, long _) in Pa5xSoundTransfer.PcmIndex(f)) inOutput.Add((a, b, c));
         }
         foreach (string pcg in Directory.EnumerateFiles(Path.Combine(plan.Root, "SOUND"), "*.PCG", Fs.Ci))
         {
-            string? f = Cmp(Path.GetRelativePath(plan.Root, pcg));
+            string? f = OutputOrSource(Path.GetRelativePath(plan.Root, pcg));
             if (f is null || !File.Exists(f)) continue;
             foreach (KorfItem item in KorfDocument.Load(f).Items)
             {
                 byte[] raw = item.Decode();
-                (List<int> M, List<int> D) = Pa5xSoundSamples.Find(raw, src);
-                (List<int> m, List<int> d) = Pa5xSoundSamples.Find(raw, kmp);
+                (List<int> sourceMultis, List<int> sourceDrums) = Pa5xSoundSamples.Find(raw, src);
+                (List<int> multis, List<int> drums) = Pa5xSoundSamples.Find(raw, kmp);
                 // If the output KMP resolves fewer multisamples or drum samples than the source
                 // KMP for the same sound data, a link was lost.
-                if (m.Count != M.Count || d.Count != D.Count) { issues.Add(Loc.T("'{0}': sample bağlantısı koptu", item.Name)); continue; }
-                foreach (int r in m.SelectMany(kmp.SamplesOfMulti).Concat(d.SelectMany(kmp.SamplesOfDrum)).Distinct())
+                if (multis.Count != sourceMultis.Count || drums.Count != sourceDrums.Count) { issues.Add(Loc.T("'{0}': sample bağlantısı koptu", item.Name)); continue; }
+                foreach (int r in multis.SelectMany(kmp.SamplesOfMulti).Concat(drums.SelectMany(kmp.SamplesOfDrum)).Distinct())
                 {
                     byte[] row = kmp.Samples[r];
                     (int a, int b, ulong c) need = (row[115], row[116], Pa5xKmp.SampleId(row));
-                    if (index.Contains(need) && !inMemory.Contains(need))
+                    if (inSource.Contains(need) && !inOutput.Contains(need))
                     { issues.Add(Loc.T("'{0}': sample PCM'de yok (bank {1} slot {2})", item.Name, row[115], row[116])); break; }
                 }
             }
@@ -460,7 +460,7 @@ public static partial class StyleDelete
         return issues;
 
         // Çıktıda varsa çıktıdaki yol; silinmiş PCM ise null; yoksa kaynaktaki yol.
-        string? Cmp(string rel)
+        string? OutputOrSource(string rel)
             => File.Exists(Path.Combine(outRoot, rel)) ? Path.Combine(outRoot, rel)
              : plan.RemovedPcm.Contains(rel) ? null : Path.Combine(plan.Root, rel);
     }

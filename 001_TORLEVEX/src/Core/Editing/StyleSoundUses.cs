@@ -51,7 +51,7 @@ public static class StyleSoundUses
             // An item that fails to decode is treated as missing.
             try { return item?.Decode(); } catch (InvalidDataException) { return null; }
         }
-        return Read(Decode(2), Decode(7));
+        return Read(Decode(KorfKind.Style), Decode(KorfKind.StyleHeader));
     }
 
     /// <summary>Redirects every sound whose reference is in <paramref name="map"/> to its

@@ -86,7 +86,7 @@ public sealed class UndoStore
             if (int.TryParse(Path.GetFileName(dir), out _) && !File.Exists(Path.Combine(dir, StepFile)))
                 DeleteDir(dir);
 
-        var undone = new List<Step>();
+        var trimmed = new List<Step>();
         // Steps are oldest first, so trimming from index 0 drops the oldest.
         var stale = UndoSteps(root).ToList();
         long size = stale.Sum(s => SizeOf(s.Folder));
@@ -96,10 +96,10 @@ public sealed class UndoStore
         {
             size -= SizeOf(stale[0].Folder);
             DeleteDir(stale[0].Folder);
-            undone.Add(stale[0]);
+            trimmed.Add(stale[0]);
             stale.RemoveAt(0);
         }
-        return undone;
+        return trimmed;
     }
 
     /// <summary>The Saves Folder files a step's edit changed: ones that no longer hold the content
@@ -155,13 +155,13 @@ public sealed class UndoStore
                 throw new SetChangedException(
                     $"Undoing {current} failed ({undoFailed.Message}); applying the undone steps again failed too. {guardFailed.Message}", guardFailed);
             }
-            catch (Exception failFirst) when (IsIoFailure(failFirst))
+            catch (Exception redoFailed) when (IsIoFailure(redoFailed))
             {
                 // The inner exception is the undo failure; the apply-again failure appears only in
                 // the message.
                 throw new SetChangedException(
                     $"Undoing {current} failed ({undoFailed.Message}), and applying the undone steps again failed too " +
-                    $"({failFirst.Message}). The SET is now as it was before '{undone[^(1 + restored)].Info.Title}': " +
+                    $"({redoFailed.Message}). The SET is now as it was before '{undone[^(1 + restored)].Info.Title}': " +
                     $"{undone.Count - restored} of {count} steps are undone and listed under Redo in the History. " +
                     "Close what uses the SET, then use Undo or Redo from there.", undoFailed);
             }
@@ -311,10 +311,10 @@ public sealed class UndoStore
         // Pre-images are sized from the step's files\ subfolder, while freed is the current size
         // of every touched file. For example, restoring a 10 MB pre-image over a 4 MB file gives
         // put 10 MB and freed 4 MB.
-        var put = journal.Restore.Sum(rel => LengthOf(Path.Combine(stepFolder, "files", rel)));
+        var put = journal.Restore.Sum(rel => LengthOf(Path.Combine(stepFolder, EditJournal.FilesFolder, rel)));
         var freed = journal.Restore.Concat(journal.Delete).Distinct(StringComparer.OrdinalIgnoreCase)
                           .Sum(rel => LengthOf(Path.Combine(root, rel)));
-        return SetEditSession.SpaceProblem(64L * 1024 * 1024, (root, put), (target, freed));
+        return SetEditSession.SpaceProblem(OutputOptions.DefaultReserveBytes, (root, put), (target, freed));
     }
 
     static long LengthOf(string file) => File.Exists(file) ? new FileInfo(file).Length : 0;

@@ -116,7 +116,7 @@ public record ExplorerItem(
 
         // The extension keeps its leading dot and case is ignored, so an unmapped ".txt" becomes
         // ".TXT File". An empty extension falls through to plain "File".
-        string label = extension.ToUpperInvariant() switch
+        return extension.ToUpperInvariant() switch
         {
             ".STY"  => "KORG Style (.STY)",
             ".PCG"  => "KORG Sound (.PCG)",
@@ -127,7 +127,6 @@ public record ExplorerItem(
             _       when !string.IsNullOrEmpty(extension) => extension.ToUpperInvariant() + " File",
             _       => "File",
         };
-        return label;
     }
 
     /// <summary>

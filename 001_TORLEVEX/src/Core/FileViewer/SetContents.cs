@@ -2,6 +2,7 @@ namespace TORLEVEX.Core.FileViewer;
 
 using System.Globalization;
 using TORLEVEX.Core.Catalog;
+using TORLEVEX.Core.Editing;
 using TORLEVEX.Core.Format.Korf;
 
 /// <summary>
@@ -222,7 +223,7 @@ public static class SetContents
         => bank.Category == SetCategory.Sound
             ? item.Kind switch
             {
-                4 => "Sound program",
+                KorfKind.Sound => "Sound program",
                 5 => "Multisample",
                 6 => (item.BlockType & 0x40u) != 0
                     ? "PCM sample (locked)" : "PCM sample",

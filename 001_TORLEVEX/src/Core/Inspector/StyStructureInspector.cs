@@ -279,12 +279,12 @@ public sealed class StyStructureInspector
         if (!lengthValid)
             return;
 
-        long count = (long)(length / 4);
+        long count = length / 4;
 
-        long u32LE4Pos = fileSize - 4;
-        long u32LE4 = reader.ReadUInt32BE(u32LE4Pos);
-        rows.Add(new CheckRow("C33", CheckClass.Mandatory, u32LE4Pos, count.ToString(), u32LE4.ToString(),
-            u32LE4 == count ? CheckResult.Pass : CheckResult.Fail));
+        long countPos = fileSize - 4;
+        long storedCount = reader.ReadUInt32BE(countPos);
+        rows.Add(new CheckRow("C33", CheckClass.Mandatory, countPos, count.ToString(), storedCount.ToString(),
+            storedCount == count ? CheckResult.Pass : CheckResult.Fail));
 
         var stepSet = new HashSet<long>(steps);
         int badC34 = 0;
@@ -363,11 +363,11 @@ public sealed class StyStructureInspector
 
         foreach (long stepOffset in steps)
         {
-            string c4 = reader.MarkerAt(stepOffset);
-            string i02Key = "I02 " + reader.FormatHex4(stepOffset) + " " + c4;
+            string marker = reader.MarkerAt(stepOffset);
+            string i02Key = "I02 " + reader.FormatHex4(stepOffset) + " " + marker;
             observationCounts[i02Key] = observationCounts.GetValueOrDefault(i02Key) + 1;
 
-            switch (c4)
+            switch (marker)
             {
                 case "OC31": oc31Count++; break;
                 case "OC32": oc32Count++; break;
@@ -376,7 +376,7 @@ public sealed class StyStructureInspector
             }
 
             // "-" marks a step with no marker at step+8. Field checks run only on marked steps.
-            if (c4 != "-")
+            if (marker != "-")
             {
                 long offset_plus_8 = stepOffset + 8;
                 long N = reader.ReadUInt32BE(stepOffset + 4);

@@ -398,13 +398,13 @@ public sealed class SetInventoryService
             byExt[ext] = (count + 1, sizeBytes + f.SizeBytes);
         }
 
-        Dictionary<string, (int Count, long Bytes)> byTopFolder = new Dictionary<string, (int, long)>(StringComparer.OrdinalIgnoreCase);
+        Dictionary<string, (int Count, long Bytes)> byFolder = new Dictionary<string, (int, long)>(StringComparer.OrdinalIgnoreCase);
         foreach (InventoryDirectoryEntry d in directories)
         {
             string folderKey = string.IsNullOrEmpty(d.RelativePath) ? "(root)" : d.RelativePath;
             // Every scanned folder gets its own key, nested ones included, holding only its direct
             // file count and bytes.
-            byTopFolder[folderKey] = (d.FileCount, d.TotalBytes);
+            byFolder[folderKey] = (d.FileCount, d.TotalBytes);
         }
 
         int unknownFiles = files.Count(f => f.ResourceType == KorgResourceType.Unknown);
@@ -418,7 +418,7 @@ public sealed class SetInventoryService
             NonEmptyDirectoriesCount: nonEmptyDirs,
             ResourceTypeDistribution: byResType,
             ExtensionDistribution: byExt,
-            DirectoryDistribution: byTopFolder,
+            DirectoryDistribution: byFolder,
             UnrecognizedFilesCount: unknownFiles,
             InaccessibleOrSkippedLocationsCount: noticesCount);
     }
