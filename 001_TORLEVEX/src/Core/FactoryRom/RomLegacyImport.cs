@@ -56,7 +56,7 @@ public static class RomLegacyImport
             var target = address.Msb == 120 ? RomHarvestPlan.Kit(address.Program, 0)
                                             : RomHarvestPlan.Melodic(address.Msb, address.Lsb, address.Program, 0);
             // The path is stored relative to the bank folder, with a forward slash.
-            bank.GetOrAdd(target).Samples.Add(new RomSample(midi, 95, "Pa800_Samples/" + Path.GetFileName(file), 0, -1, -1));
+            bank.GetOrAdd(target).Samples.Add(new RomSample(midi, 95, LegacyFolder + "/" + Path.GetFileName(file), 0, -1, -1));
         }
         // A folder that exists but has no mapped note also gives null.
         return bank.Sounds.Count == 0 ? null : bank;

@@ -14,12 +14,12 @@ public static class SampleLoop
     {
         // At 44100 Hz with 220500 held frames, limit is 220500 - 4410 = 216090.
         int limit = Math.Min(left.Length, heldFrames) - sampleRate / 10;   // the snap-off transient is not material
-        int minPeriod = sampleRate / 2;                                    // the first half second is attack, not sustain
+        int attackEnd = sampleRate / 2;                                    // the first half second is attack, not sustain
         int minLength = sampleRate * 3 / 10;                               // loops shorter than 0.3 s are not kept
         const int Window = 256;
         // Room is needed after the attack for a minimum loop plus a comparison window. At 44100
         // Hz, limit must reach 22050 + 13230 + 256 = 35536.
-        if (limit - minPeriod < minLength + Window) return null;
+        if (limit - attackEnd < minLength + Window) return null;
 
         var mix = new float[limit];
         // A float holds the sum of two shorts exactly. right must be at least limit frames long.
@@ -32,7 +32,7 @@ public static class SampleLoop
             return Math.Sqrt(e / len);
         }
         int span = sampleRate / 10;                                          // a tenth of a second each
-        double head = Rms(minPeriod, span), tail = Rms(limit - span, span);
+        double head = Rms(attackEnd, span), tail = Rms(limit - span, span);
         // The last tenth must keep at least 70% of the RMS just after the attack. A head RMS under
         // 1 counts as silence.
         if (head < 1 || tail < 0.7 * head) return null;                     // not sustaining - leave untagged
@@ -40,7 +40,7 @@ public static class SampleLoop
         int end = -1;                                                        // last rising crossing with material after it
         // The bound leaves room for a start at least minLength earlier, with a full window before
         // it.
-        for (int f = limit - 1; f > minPeriod + minLength + Window && end < 0; f--)
+        for (int f = limit - 1; f > attackEnd + minLength + Window && end < 0; f--)
             if (mix[f - 1] < 0 && mix[f] >= 0) end = f;
         if (end < 0) return null;
 
@@ -48,7 +48,7 @@ public static class SampleLoop
         int best = -1;
         // The energy of the window before the end normalises the match error below.
         for (int i = 0; i < Window; i++) endEnergy += (double)mix[end - Window + i] * mix[end - Window + i];
-        for (int f = minPeriod + Window; f <= end - minLength; f++)
+        for (int f = attackEnd + Window; f <= end - minLength; f++)
         {
             if (mix[f - 1] >= 0 || mix[f] < 0) continue;                     // not a rising crossing
             double err = 0;

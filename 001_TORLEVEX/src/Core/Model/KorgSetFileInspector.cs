@@ -11,7 +11,7 @@ public enum CheckClass { Mandatory, Info }
 /// </summary>
 public enum CheckResult { Pass, Fail, NotChecked, Unknown, Info }
 
-/// <summary>Inspector version and scope wording; no catalogued external files required (R2-09, R2-13).</summary>
+/// <summary>Inspector version and scope wording; no catalogued external files required.</summary>
 public static class OverallStatus
 {
     public const string MatchesObservedStructure

@@ -109,7 +109,7 @@ public static class AdaptiveDiscovery
         {
             var ordered = group.OrderBy(r => r.Take.Velocity).ToArray();
             var reference = Read(root, ordered[^1]);
-            var reference_env = Envelope(root, ordered[^1]);
+            var referenceEnvelope = Envelope(root, ordered[^1]);
             foreach (var receipt in ordered)
             {
                 var f = Read(root, receipt);
@@ -118,7 +118,7 @@ public static class AdaptiveDiscovery
                 // above 1.001 rejects the curve.
                 double gain = f.Rms / reference.Rms;
                 if (gain > 1.001 || gain <= 0) return null;
-                if (!EnvelopeMatches(Envelope(root, receipt), reference_env, gain, receipt, ordered[^1])) return null;
+                if (!EnvelopeMatches(Envelope(root, receipt), referenceEnvelope, gain, receipt, ordered[^1])) return null;
                 if (!values.TryGetValue(receipt.Take.Velocity, out var list)) values[receipt.Take.Velocity] = list = [];
                 list.Add(Math.Min(1, gain));
             }
@@ -187,19 +187,19 @@ public static class AdaptiveDiscovery
         // Reads up to one second of the mono mix from note start. Two 8192-sample Hann windows are
         // analysed, at the start and end of that second; at 48000 Hz they begin at frames 0 and
         // 39808.
-        int sample_rate = receipt.Format.SampleRate; const int size = 8192; double[] bands = new double[96 * 2]; double rms = 0; int windows = 0;
-        var notes = new List<float>(); long frame = 0; long start = Math.Max(receipt.Analysis.FirstSignal, receipt.Analysis.NoteOnFrame);
+        int sampleRate = receipt.Format.SampleRate; const int size = 8192; double[] bands = new double[96 * 2]; double rms = 0; int windows = 0;
+        var mono = new List<float>(); long frame = 0; long start = Math.Max(receipt.Analysis.FirstSignal, receipt.Analysis.NoteOnFrame);
         foreach (var block in PcmWave.ReadBlocks(CaptureSessionStore.ResolveFile(root, receipt.File)))
         {
             for (int i = 0; i < block.Length; i += 2, frame++)
-                if (frame >= start && notes.Count < sample_rate) notes.Add((block[i] + block[i + 1]) * .5f);
-            if (notes.Count >= sample_rate) break;
+                if (frame >= start && mono.Count < sampleRate) mono.Add((block[i] + block[i + 1]) * .5f);
+            if (mono.Count >= sampleRate) break;
         }
-        foreach (int offset in new[] { 0, Math.Max(0, notes.Count - size) })
+        foreach (int offset in new[] { 0, Math.Max(0, mono.Count - size) })
         {
-            if (notes.Count < offset + size) continue;
+            if (mono.Count < offset + size) continue;
             double[] real = new double[size], imaginary = new double[size];
-            for (int i = 0; i < size; i++) { double x = notes[offset + i]; rms += x * x; real[i] = x * (.5 - .5 * Math.Cos(2 * Math.PI * i / (size - 1))); }
+            for (int i = 0; i < size; i++) { double x = mono[offset + i]; rms += x * x; real[i] = x * (.5 - .5 * Math.Cos(2 * Math.PI * i / (size - 1))); }
             // Bit-reversal reorder for the in-place radix-2 FFT, so size must stay a power of two.
             for (int i = 1, j = 0; i < size; i++) { int bit = size >> 1; for (; (j & bit) != 0; j ^= bit, bit >>= 1) ; j ^= bit; if (i < j) (real[i], real[j]) = (real[j], real[i]); }
             for (int length = 2; length <= size; length *= 2) for (int i = 0; i < size; i += length) for (int j = 0; j < length / 2; j++)
@@ -211,7 +211,7 @@ public static class AdaptiveDiscovery
             {
                 // Bin 0 is the semitone at 16.35160 Hz. At 48000 Hz, k = 7 is 41.0 Hz and lands in
                 // bin 16. Lower k give negative notes and are dropped.
-                double frequency = k * (double)sample_rate / size; int note = (int)Math.Round(12 * Math.Log2(frequency / 16.35160));
+                double frequency = k * (double)sampleRate / size; int note = (int)Math.Round(12 * Math.Log2(frequency / 16.35160));
                 if (note is >= 0 and < 96) bands[windows * 96 + note] += real[k] * real[k] + imaginary[k] * imaginary[k];
             }
             // Each window is normalised to sum 1, so bands compare shape rather than loudness.

@@ -66,8 +66,8 @@ public sealed record CapturePlan(SourceIdentity Source, CaptureSettings Settings
                 {
                     // When explicit notes are given, their minimum and maximum replace LowNote and
                     // HighNote.
-                    int low2 = Settings.ExplicitNotes.Length != 0 ? Settings.ExplicitNotes.Min() : Settings.LowNote, high2 = Settings.ExplicitNotes.Length != 0 ? Settings.ExplicitNotes.Max() : Settings.HighNote;
-                    if (grid.Roots[0] != low2 || grid.Roots[^1] != high2) throw new InvalidDataException("Melodic capture grids must include and stay within the authorized minimum and maximum keys.");
+                    int low = Settings.ExplicitNotes.Length != 0 ? Settings.ExplicitNotes.Min() : Settings.LowNote, high = Settings.ExplicitNotes.Length != 0 ? Settings.ExplicitNotes.Max() : Settings.HighNote;
+                    if (grid.Roots[0] != low || grid.Roots[^1] != high) throw new InvalidDataException("Melodic capture grids must include and stay within the authorized minimum and maximum keys.");
                 }
             }
         }
@@ -80,12 +80,12 @@ public sealed record CapturePlan(SourceIdentity Source, CaptureSettings Settings
             {
                 var zones = ZonePlans.SingleOrDefault(p => p.PresetId == preset.Id)?.Zones ?? throw new InvalidDataException("Missing preset zones.");
                 // One-shot presets span keys 0 to 127 whatever range the settings give.
-                int low2 = preset.OneShot ? 0 : Settings.ExplicitNotes.Length != 0 ? Settings.ExplicitNotes.Min() : Settings.LowNote, high2 = preset.OneShot ? 127 : Settings.ExplicitNotes.Length != 0 ? Settings.ExplicitNotes.Max() : Settings.HighNote;
+                int low = preset.OneShot ? 0 : Settings.ExplicitNotes.Length != 0 ? Settings.ExplicitNotes.Min() : Settings.LowNote, high = preset.OneShot ? 127 : Settings.ExplicitNotes.Length != 0 ? Settings.ExplicitNotes.Max() : Settings.HighNote;
                 foreach (var z in zones)
                 {
                     // Roots must start at LowKey and end at HighKey, and a one-shot zone holds
                     // exactly one key.
-                    if (z.LowKey < low2 || z.HighKey > high2 || z.HighKey < z.LowKey || z.LowVelocity < 1 || z.HighVelocity > 127 || z.HighVelocity < z.LowVelocity || z.Roots.Length == 0 || z.Roots[0] != z.LowKey || z.Roots[^1] != z.HighKey || !z.Roots.SequenceEqual(z.Roots.Distinct().OrderBy(n => n)) || z.Velocities.Length == 0 || z.Velocities.Any(v => v < z.LowVelocity || v > z.HighVelocity) || !z.Velocities.SequenceEqual(z.Velocities.Distinct().OrderBy(v => v)) || (preset.OneShot && z.LowKey != z.HighKey))
+                    if (z.LowKey < low || z.HighKey > high || z.HighKey < z.LowKey || z.LowVelocity < 1 || z.HighVelocity > 127 || z.HighVelocity < z.LowVelocity || z.Roots.Length == 0 || z.Roots[0] != z.LowKey || z.Roots[^1] != z.HighKey || !z.Roots.SequenceEqual(z.Roots.Distinct().OrderBy(n => n)) || z.Velocities.Length == 0 || z.Velocities.Any(v => v < z.LowVelocity || v > z.HighVelocity) || !z.Velocities.SequenceEqual(z.Velocities.Distinct().OrderBy(v => v)) || (preset.OneShot && z.LowKey != z.HighKey))
                         throw new InvalidDataException("Invalid key/velocity zone or root coverage.");
                     if (z.GainCurve is not null)
                     {
@@ -93,7 +93,7 @@ public sealed record CapturePlan(SourceIdentity Source, CaptureSettings Settings
                         if (z.Velocities.Length != 1 || z.GainCurve.Any(p => p.Velocity < z.LowVelocity || p.Velocity > z.HighVelocity)) throw new InvalidDataException("A measured gain curve requires one sample velocity inside its programmed zone.");
                     }
                 }
-                for (int key = low2; key <= high2; key++)
+                for (int key = low; key <= high; key++)
                 {
                     // Velocity 0 is left out because a MIDI note-on at velocity 0 acts as a
                     // note-off.

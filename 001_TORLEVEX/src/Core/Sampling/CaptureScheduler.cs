@@ -21,7 +21,7 @@ public sealed class CaptureScheduler{
    if((!references.TryGetValue(receipt.Take.Preset.Id,out var old)||Math.Min(receipt.Analysis.PeakLeft,receipt.Analysis.PeakRight)>Math.Min(old.Analysis.PeakLeft,old.Analysis.PeakRight)))references[receipt.Take.Preset.Id]=receipt;
   }
   await using var recorder=new CaptureRecorder(settings);
-  async Task After(CaptureTake take){
+  async Task WaitWhilePaused(CaptureTake take){
    while(true){
     string reason;CaptureTake? failedTake;
     // Waits while paused, polling every 250 ms. Each pass sends Panic and clears the selection, so
@@ -50,7 +50,7 @@ public sealed class CaptureScheduler{
     // -60 dB gives 0.001.
     if(existing is not null&&(!retryWarnings||(!existing.Analysis.NeedsReview&&onlyTakeIds is null&&(!RequireQuietPreRoll||!(Math.Max(existing.Analysis.BaselineLeft,existing.Analysis.BaselineRight)>=Math.Pow(10,settings.SilenceDb/20)))))){
      Remember(existing);progress?.Report(new(++done,total,"Verified existing take",take,existing));continue;}
-    await After(take);
+    await WaitWhilePaused(take);
     if(selected!=take.Preset.Id){midi.Panic();midi.Select(take.Preset);selected=take.Preset.Id;await Delay(settings.ProgramDelayMs,recorder,cancel);}
     TakeReceipt receipt=null!;
     // Retries+1 attempts, each committed. The receipt is from the last attempt made.
@@ -78,7 +78,7 @@ public sealed class CaptureScheduler{
     // After several silent takes in a row, replay the best healthy take of this
     // preset. If there is none or it fails, pause; otherwise carry on.
     if(silent>=settings.MaxConsecutiveSilent){
-     await After(take);
+     await WaitWhilePaused(take);
      var healthy=false;
      if(references.TryGetValue(take.Preset.Id,out var reference)){
       progress?.Report(new(done,total,$"Checking audio connection · reference note {reference.Take.Note}, velocity {reference.Take.Velocity}",take,null));
@@ -98,7 +98,7 @@ public sealed class CaptureScheduler{
      // check.
      silent=0;progress?.Report(new(done,total,healthy?"Audio connection confirmed · silent takes kept for review":PauseReason,take,null));
     }
-    await After(take);
+    await WaitWhilePaused(take);
    }
     progress?.Report(new(done,total,"Queue complete — review warnings before publishing",null,null));
   }finally{if(!preservePause)Resume();try{midi.Panic();}finally{audio.Stop();}}

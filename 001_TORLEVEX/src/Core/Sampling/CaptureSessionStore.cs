@@ -320,12 +320,12 @@ public sealed class CaptureTimeEstimate
             if (!_zones.TryGetValue(resolved.PresetId, out var old) || !ReferenceEquals(old, resolved))
             {
                 _zones[resolved.PresetId] = resolved;
-                var now = effective.TakesFor(effective.Presets
+                var planned = effective.TakesFor(effective.Presets
                     .Single(p => p.Id == resolved.PresetId)).Select(t => t.Id).ToHashSet();
                 // Every resolved preset must have had takes registered by the constructor's
                 // filter.
                 foreach (var id in _byPreset[resolved.PresetId])
-                    if (!now.Contains(id)) _pending.Remove(id);
+                    if (!planned.Contains(id)) _pending.Remove(id);
             }
         }
     }

@@ -45,17 +45,17 @@ public static class DefinitionCapturePlanner
                         // oscillator's range and the high and low sides use different sources.
                         if (oscillator.VelocitySwitch>oscillator.VelocityBottom && oscillator.VelocitySwitch<=oscillator.VelocityTop && (oscillator.HighBank != oscillator.LowBank || oscillator.HighMultisample != oscillator.LowMultisample || oscillator.HighRamId != oscillator.LowRamId)) velocitySplits.Add(oscillator.VelocitySwitch);
                     }
-                var velocityKinks = velocitySplits.ToArray();
+                var bandEdges = velocitySplits.ToArray();
                 // Takes every min(Step, 3)th value from bottom and always ends with top. Bottom
                 // 60, top 67 and Step 4 give 60, 63, 66, 67.
-                int[] velocities=[..Enumerable.Range(bottom, top-bottom+1).Where(n=>(n-bottom)%Math.Min(settings.Step,3)==0).Append(top).Distinct().Order()];
-                for (int bounds=0; bounds<velocityKinks.Length-1; bounds++)
+                int[] roots=[..Enumerable.Range(bottom, top-bottom+1).Where(n=>(n-bottom)%Math.Min(settings.Step,3)==0).Append(top).Distinct().Order()];
+                for (int band=0; band<bandEdges.Length-1; band++)
                 {
-                    int low1=velocityKinks[bounds], high1=velocityKinks[bounds+1]-1;
-                    // Bands narrower than 16 get one root at their top. Wider bands get three
-                    // roots; for example, 1..63 gives 16, 39, 63.
-                    var roots = high1 - low1 < 16 ? new[] { high1 } : new[] { low1 + (high1 - low1) / 4, low1 + (high1 - low1) * 5 / 8, high1 };
-                    zones.Add(new(bottom,top,low1,high1,velocities,[..roots.Distinct().Order()]));
+                    int bandLow=bandEdges[band], bandHigh=bandEdges[band+1]-1;
+                    // Bands narrower than 16 get one velocity at their top. Wider bands get three
+                    // velocities; for example, 1..63 gives 16, 39, 63.
+                    var velocities = bandHigh - bandLow < 16 ? new[] { bandHigh } : new[] { bandLow + (bandHigh - bandLow) / 4, bandLow + (bandHigh - bandLow) * 5 / 8, bandHigh };
+                    zones.Add(new(bottom,top,bandLow,bandHigh,roots,[..velocities.Distinct().Order()]));
                 }
             }
             plans.Add(new(p.Id,capture?.Evidence??"No matching exported definition; bounded audible comparison, original splits unknown",[..zones]));

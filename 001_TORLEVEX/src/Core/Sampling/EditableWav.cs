@@ -119,23 +119,23 @@ public static class EditableWavReader
         // The rate is checked only after the whole chunk scan.
         if (sampleRate is < 1 or > MaxRate) { refusal = $"The sample rate {sampleRate} Hz is not usable."; return null; }
         // Trailing bytes that do not fill a frame are dropped; 10 bytes of stereo give 2 frames.
-        int frames2 = data.Length / (2 * channels);
-        if (frames2 == 0) { refusal = "The file holds no audio frames."; return null; }
-        var samples = new short[frames2 * channels];
+        int frames = data.Length / (2 * channels);
+        if (frames == 0) { refusal = "The file holds no audio frames."; return null; }
+        var samples = new short[frames * channels];
         Buffer.BlockCopy(data, 0, samples, 0, samples.Length * 2);
 
         if (smpl != null)
         {
-            int root2 = BitConverter.ToInt32(smpl, 12);
+            int smplRoot = BitConverter.ToInt32(smpl, 12);
             // A root outside MIDI's 0..127 is ignored.
-            if (root2 is >= 0 and <= 127) root = root2;
+            if (smplRoot is >= 0 and <= 127) root = smplRoot;
             // The chunk-size minimum of 36 makes offsets 12 and 28 readable. A loop is read only
             // with a count of at least one, 60 bytes present, and an end inside the audio.
             if (BitConverter.ToInt32(smpl, 28) >= 1 && smpl.Length >= 60)
             {
                 int start = BitConverter.ToInt32(smpl, 44);
                 int end = BitConverter.ToInt32(smpl, 48);
-                if (start >= 0 && end > start && end < frames2) { loopStart = start; loopEnd = end; }
+                if (start >= 0 && end > start && end < frames) { loopStart = start; loopEnd = end; }
             }
         }
         return new EditableWav(sampleRate, channels, samples, loopStart, loopEnd, root);

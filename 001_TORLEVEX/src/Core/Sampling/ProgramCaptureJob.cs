@@ -69,7 +69,7 @@ namespace TORLEVEX.Core.Sampling
                 // computed in long. Example: 10 takes × 7500 ms × 48000 Hz × 4 bytes / 1000 =
                 // 14,400,000 bytes, plus 67,108,864.
                 long reserve=(long)presetTakes.Count(t=>master.Verified(t)==null)*
-                    (long)(master.Plan.Settings.PreRollMs+master.Plan.Settings.HoldFor(preset)+master.Plan.Settings.MaxReleaseMs)*
+                    (master.Plan.Settings.PreRollMs+master.Plan.Settings.HoldFor(preset)+master.Plan.Settings.MaxReleaseMs)*
                     master.Plan.Settings.Format.SampleRate*master.Plan.Settings.Format.BlockAlign/1000+
                     64L*1024*1024;
                 if(drive.IsReady&&drive.AvailableFreeSpace<reserve)

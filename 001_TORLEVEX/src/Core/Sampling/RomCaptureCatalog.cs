@@ -14,8 +14,8 @@ public interface IInstrumentSource : IDisposable
 }
 
 /// <summary>
-/// Gated factory-sound families for audio capture. String/Pad/Sweep are not in the user-approved catalog
-/// for this arc; <see cref="LongEffect"/>-class rows are separate protected entries only
+/// Gated factory-sound families for audio capture. String/Pad/Sweep are not in the user-approved catalog;
+/// <see cref="LongEffect"/>-class rows are separate protected entries only
 /// (<see cref="RomCaptureCatalog.Munich7LongEffectCandidates"/>). <see cref="StringsFluteBrassChoir"/> is the
 /// separate strings/flute/brass/choir row.
 /// </summary>
@@ -43,7 +43,7 @@ public enum RomCaptureFamily
     LongEffect
 }
 
-/// <summary>Source kind; only melodic and drum calibration rows will capture (ROM pass 1).</summary>
+/// <summary>Source kind; only melodic and drum calibration rows will capture.</summary>
 public enum PresetKind
 {
     Melodic,

@@ -21,7 +21,7 @@ public static class StreamingDiscovery
 	public static long PeakTemporaryBytes(CapturePlan plan) => plan.Presets.Max(p => PresetPlan(plan, p).Estimate().RequiredFreeBytes);
 	public static async Task<CapturePlan> Run(string root, CapturePlan plan, CaptureScheduler scheduler, IInstrumentSource midi, IAudioCaptureBackend audio, IProgress<CaptureProgress>? progress, CancellationToken cancel)
 	{
-		using CaptureSessionStore pkgStore = new(root, plan);
+		using CaptureSessionStore lease = new(root, plan);
 		List<PresetCaptureGrid> grids = [];
 		for (int i = 0; i < plan.Presets.Length; i++)
 		{

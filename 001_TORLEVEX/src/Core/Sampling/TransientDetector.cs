@@ -71,27 +71,27 @@ public static class TransientDetector
         // The reference is the average of the previous scan steps, zero where there are none yet.
         // A hit has to rise above it by the peak percentage of the loudest step, and hits closer
         // than the minimum distance are skipped.
-        var gateF = globalPeak * (double)s.PeakRange / 100;
+        var gate = globalPeak * (double)s.PeakRange / 100;
         // 20 ms at 44100 Hz with a 44-frame step is 20.04 steps, rounded up to 21.
         var scan = Math.Max(1, (int)Math.Ceiling(s.ScanRangeMs * (double)rate / 1000.0 / step));
         var minGap = Math.Max(1, (int)Math.Ceiling(s.MinDistanceMs * (double)rate / 1000.0 / step));
         var hits = new List<int>();
         long refSum = 0;
-        var nextAt = 0; // the step of the last hit
+        var lastHit = 0; // the step of the last hit
 
         for (var i = 0; i < steps; i++)
         {
             var firstComparable = Math.Max(0, i - scan);
             // refSum holds exactly the steps firstComparable..i-1, so this is their average.
             var floor = i == firstComparable ? 0.0 : (double)refSum / (i - firstComparable);
-            // Step 0 is never a hit. Because nextAt starts at 0, the first hit must also lie at
+            // Step 0 is never a hit. Because lastHit starts at 0, the first hit must also lie at
             // least minGap steps after the start.
-            if (i > 0 && i - nextAt >= minGap && peak[i] - floor >= gateF)
+            if (i > 0 && i - lastHit >= minGap && peak[i] - floor >= gate)
             {
                 // A hit is placed at the first frame of its 1 ms step, not at the exact peak
                 // frame.
                 hits.Add(start + i * step);
-                nextAt = i;
+                lastHit = i;
             }
             refSum += peak[i];
             // The reference keeps only the last scan steps.
