@@ -15,7 +15,7 @@ namespace TORLEVEX.Core.KeyboardModel;
 public static class FactoryPadNames
 {
     /// <summary>The keyboard's own name strings, one group per line.</summary>
-    private const string List1 =
+    private const string Pa800HitPads =
         "88 Cowbell|88 Crash|China|Crash 1|Crash 2|Rev. Cymbal|Ride 1|Ride 2|Ride Bell|Splash|Sticks|Rim-Shot|Hi Tom Flam|Mid Tom Flam|Low Tom Flam|Tom Flam End|Drum Single A|Drum Single B|Drum Single C|Drum Single D|Drum Sing.HouseA|Drum Sing.HouseB|Drum Sing.HouseC|Drum Sing.HouseD|Drum Kit A|Drum Kit B|Drum Kit C|Drum Kit D|Drum Kit E|Drum Kit F\n" +
         "Agogo 1|Agogo 2|Castanet 1|Castanet 2|Conga Hi|Conga Low|Conga Mute|Conga Slap|Cowbell|Cuica 1|Cuica 2|Jingle Bell|Long Guiro|Short Guiro|Open Bells|Rain Stick|Tamb. Acc. 1|Tamb. Acc. 2|Tamb. Open|Tamb. Push|Timbale Hi|Timbale Low|Timbale Rim 1|Timbale Rim 2|Triangle 1|Triangle 2|Vibra Slap|Whistle 1|Whistle 2|Windchimes 1|Windchimes 2|Windchimes 3\n" +
         "Baja 1|Baja 2|China Gong|Darbuka 1|Darbuka 2|Darbuka 3|Darbuka 4|Darbuka 5|Darbuka 6|Darbuka 7|Darbuka 8|Davul|Douf Rim Ak|Dragon Gong|Hollo 1|Hollo 2\n" +
@@ -32,7 +32,7 @@ public static class FactoryPadNames
     /// Group order is the group number that For takes. An entry's position within its line is its
     /// catalog position, so inserting or reordering entries renumbers every entry after it.
     /// </summary>
-    private const string List2 =
+    private const string Pa800SequencePads =
         "Drum DrumBasSolo|Drum Snare Solo|Drum 8 Bt Easy|Drum 8 Bt Medium|Drum Rock 1|Drum Rock 2|Drum Brush 1 3/4|Drum Brush 2 3/4|Drum Disco 1|Drum Disco 2|Drum Disco 3|Drum Disco 4|Drum Funk 1|Drum Funk 2|Drum Brush Shuff|Drum Latin|Drum Progressiv1|Drum Progressiv2|Drum Fill 1|Drum Fill 2|Drum Break|Drum End\n" +
         "Perc FingerSnap|Perc Triang.+HH|Perc Latin 1|Perc Latin 2|Perc Latin 3|Perc Mix|Perc Soft|Perc Conga|Perc Conga+Ride|Perc Conga+Mix|Perc Conga+Bongo|Perc Conga+Tamb.|Perc Shaker|Perc Shak+Tamb 1|Perc Shak+Tamb 2|Perc Shak+Cong 1|Perc Shak+Cong 2|Perc Tambourine1|Perc Tambourine2|Perc Tamb+Conga1|Perc Tamb+Conga2|Perc Guiro+Bongo|Perc Cowbel+Tamb|Perc 3/4|Perc 6/8\n" +
         "Grv Drum 1|Grv Drum 2|Grv Brush|Grv Jazzy|Grv Latin|Grv HipHop 1|Grv HipHop 2|Grv HipHop 3|Grv HipHop 4|Grv HipHop 5|Grv HipHop 6|Grv Funk 1|Grv Funk 2|Grv Funk 3|Grv House 1|Grv House 2|Grv Analog|Grv Garage 1|Grv Garage 2|Grv Dance 1|Grv Dance 2|Grv Techno 1|Grv Techno 2\n" +
@@ -45,11 +45,11 @@ public static class FactoryPadNames
         "Military 1|Military 2|Military 3|Military 4|Horror 1|Horror 2|Horror 3|Horror 4|Lullaby 1|Lullaby 2|Nature - River|Nature - Storm|Metronome 3/4|PreCount 3/4|Metronome 4/4|PreCount 4/4|PreCount 4/4 Dbl|Toccata|5th Intro|Primavera|Circus 1|Circus 2";
 
     /// <summary>
-    /// Hit pad names for the PA4X, PA700 and PA1000 families. The 10 groups follow List1's order,
-    /// and the last group has one more entry at its end. Positions before that entry line up with
-    /// List1.
+    /// Hit pad names for the PA4X, PA700 and PA1000 families. The 10 groups follow the order of
+    /// Pa800HitPads, and the last group has one more entry at its end. Positions before that entry
+    /// line up with Pa800HitPads.
     /// </summary>
-    private const string List3 =
+    private const string Pa4xHitPads =
         "88 Cowbell|88 Crash|China|Crash 1|Crash 2|Rev. Cymbal|Ride 1|Ride 2|Ride Bell|Splash|Sticks|Rim-Shot|Hi Tom Flam|Mid Tom Flam|Low Tom Flam|Tom Flam End|Drum Single A|Drum Single B|Drum Single C|Drum Single D|Drum Sing.HouseA|Drum Sing.HouseB|Drum Sing.HouseC|Drum Sing.HouseD|Drum Kit A|Drum Kit B|Drum Kit C|Drum Kit D|Drum Kit E|Drum Kit F\n" +
         "Agogo 1|Agogo 2|Castanet 1|Castanet 2|Conga Hi|Conga Low|Conga Mute|Conga Slap|Cowbell|Cuica 1|Cuica 2|Jingle Bell|Long Guiro|Short Guiro|Open Bells|Rain Stick|Tamb. Acc. 1|Tamb. Acc. 2|Tamb. Open|Tamb. Push|Timbale Hi|Timbale Low|Timbale Rim 1|Timbale Rim 2|Triangle 1|Triangle 2|Vibra Slap|Whistle 1|Whistle 2|Windchimes 1|Windchimes 2|Windchimes 3\n" +
         "Baya 1|Baya 2|China Gong|Darbuka 1|Darbuka 2|Darbuka 3|Darbuka 4|Darbuka 5|Darbuka 6|Darbuka 7|Darbuka 8|Davul|Douf Rim Ak|Dragon Gong|Hollo 1|Hollo 2\n" +
@@ -63,10 +63,10 @@ public static class FactoryPadNames
 
     /// <summary>
     /// Sequence pad names for the PA4X, PA700 and PA1000 families, in the same 10-group order as
-    /// List2. The synth group and the last group each have entries appended, so positions already
-    /// shared with List2 stay where they are.
+    /// Pa800SequencePads. The synth group and the last group each have entries appended, so
+    /// positions already shared with Pa800SequencePads stay where they are.
     /// </summary>
-    private const string List4 =
+    private const string Pa4xSequencePads =
         "Drum DrumBasSolo|Drum Snare Solo|Drum 8 Bt Easy|Drum 8 Bt Medium|Drum Rock 1|Drum Rock 2|Drum Brush 1 3/4|Drum Brush 2 3/4|Drum Disco 1|Drum Disco 2|Drum Disco 3|Drum Disco 4|Drum Funk 1|Drum Funk 2|Drum Brush Shuff|Drum Latin|Drum Progressiv1|Drum Progressiv2|Drum Fill 1|Drum Fill 2|Drum Break|Drum End\n" +
         "Perc FingerSnap|Perc Triang.+HH|Perc Latin 1|Perc Latin 2|Perc Latin 3|Perc Mix|Perc Soft|Perc Conga|Perc Conga+Ride|Perc Conga+Mix|Perc Conga+Bongo|Perc Conga+Tamb.|Perc Shaker|Perc Shak+Tamb 1|Perc Shak+Tamb 2|Perc Shak+Cong 1|Perc Shak+Cong 2|Perc Tambourine1|Perc Tambourine2|Perc Tamb+Conga1|Perc Tamb+Conga2|Perc Guiro+Bongo|Perc Cowbel+Tamb|Perc 3/4|Perc 6/8\n" +
         "Grv Drum 1|Grv Drum 2|Grv Brush|Grv Jazzy|Grv Latin|Grv HipHop 1|Grv HipHop 2|Grv HipHop 3|Grv HipHop 4|Grv HipHop 5|Grv HipHop 6|Grv Funk 1|Grv Funk 2|Grv Funk 3|Grv House 1|Grv House 2|Grv Analog|Grv Garage 1|Grv Garage 2|Grv Dance 1|Grv Dance 2|Grv Techno 1|Grv Techno 2\n" +
@@ -83,7 +83,7 @@ public static class FactoryPadNames
     /// "hit" or "sequence" entry, so asking for those kinds gives empty results and HasList returns
     /// false.
     /// </summary>
-    private const string List5 =
+    private const string Pa5xFactoryPads =
         "Finger Snap UpBeat|Hand Clap UpBeat|Shaker & Conga 1|Shaker & Conga 2|Shaker & Tambourine 1|Shaker & Tambourine 2|Shaker & Tambourine 3|Shaker Riff|Tambourine & Clap|Tambourine & Clap Shuffle|Tamb 8th Onbeat|Tamb 8th Backbeat|Tamb 8th OnbeatShuffle|Tamb 8th Backbeat Shuffle|Tamb 16th Onbeat|Tamb 16th Backbeat|Tamb 16th Onbeat Shuffle|Tamb 16th Backbeat Shuffle|Tamb 16th Note 4th|Tamb 16th Note Backbeat|Tambourine UpBeat|Conga & Bongo|Conga & Mixed|Conga & Ride|Conga & Tambourine 1|Conga & Tambourine 2|Conga & Tambourine 3|Conga Riff|Beguine Conga|Bongo & Guiro|Soft Percussion|Bossa Element|3/4 Percussion|6/8 Percussion|Cowbell & Tambourine|Cowbell Beat|Hi-Hat UpBeat|Guiro & Maracas|Hi-Hat & Triangle|Maracas & Claves|Latin Percussion 1|Latin Percussion 2|Mambo Element 1|Mambo Element 2|Salsa Element 1|Salsa Element 2|Samba Element 1|Samba Element 2|Rhumba Element 1|Rhumba Element 2|Rhumba Percussion|Mixed Percussion\n" +
         "Darbuka Loop 1|Darbuka Loop 2|Darbuka Loop 3|Darbuka Loop 4|Darbuka Loop 5|Davul Loop|Dumbek Loop 1|Dumbek Loop 2|Dumbek Loop 3|Dumbek Loop 4|Bendir Loop|Ramazan Loop|Tef Loop 1|Tef Loop 2|Tef Loop 3|Sagat Loop 1|Sagat Loop 2|Tefzil Loop|Zil Loop 1|Zil Loop 2\n" +
         "Piano Acc Legato 1|Piano Acc Legato 2|Piano Acc Staccato Hi|Piano Acc Staccato Low|Piano Bossa|Piano Acc 1|Piano Acc 2|Piano Acc 3|Piano Acc 4|Piano Gospel|Piano Ballad King|Piano 6/8|Piano Arpeggio 1|Piano Arpeggio 2|Piano Arp Shuffle|3/4 Piano Arp 1|3/4 Piano Arp 2|Piano Latin Rock|Piano Arp Down|Piano Arp Up|Piano Rhythm 1/8|Piano Rhythm 1/8T|Piano Accomp 1|Piano Accomp 2|Piano Accomp 3|Piano Accomp 4|Piano Accomp 5|Piano Accomp 6|Piano Salsa 1|Piano Salsa 2|Piano UpBeat 1|Piano UpBeat 2|Pno Gliss. Down White|Pno Gliss. Down Black|Pno Gliss. Up White|Pno Gliss. Up Black|Honky End\n" +
@@ -109,9 +109,9 @@ public static class FactoryPadNames
         // zero-length array.
         var g = Groups(familyCode, type);
         // A negative or too-large group gives an empty list instead of throwing. For example,
-        // For("pa4x", "Hit", 2) resolves to ("PA4X", "hit"), which is List3's third line: 16
-        // entries starting with "Baya 1". For("pa4x", "Hit", 10) is empty because List3 has only
-        // groups 0 to 9.
+        // For("pa4x", "Hit", 2) resolves to ("PA4X", "hit"), which is the third line of
+        // Pa4xHitPads: 16 entries starting with "Baya 1". For("pa4x", "Hit", 10) is empty because
+        // Pa4xHitPads has only groups 0 to 9.
         return (group >= 0 && group < g.Length) ? g[group] : System.Array.Empty<string>();
     }
 
@@ -173,18 +173,18 @@ public static class FactoryPadNames
     /// </summary>
     private static readonly (string Family, string Type, string List)[] Tables =
     {
-        ("PA800", "hit",      List1),
-        ("PA800", "sequence", List2),
-        ("PA300", "hit",      List1),
-        ("PA300", "sequence", List2),
-        ("PA600", "hit",      List1),
-        ("PA600", "sequence", List2),
-        ("PA4X",  "hit",      List3),
-        ("PA4X",  "sequence", List4),
-        ("PA700", "hit",      List3),
-        ("PA700", "sequence", List4),
-        ("PA1000","hit",      List3),
-        ("PA1000","sequence", List4),
-        ("PA5X",  "factory",  List5),
+        ("PA800", "hit",      Pa800HitPads),
+        ("PA800", "sequence", Pa800SequencePads),
+        ("PA300", "hit",      Pa800HitPads),
+        ("PA300", "sequence", Pa800SequencePads),
+        ("PA600", "hit",      Pa800HitPads),
+        ("PA600", "sequence", Pa800SequencePads),
+        ("PA4X",  "hit",      Pa4xHitPads),
+        ("PA4X",  "sequence", Pa4xSequencePads),
+        ("PA700", "hit",      Pa4xHitPads),
+        ("PA700", "sequence", Pa4xSequencePads),
+        ("PA1000","hit",      Pa4xHitPads),
+        ("PA1000","sequence", Pa4xSequencePads),
+        ("PA5X",  "factory",  Pa5xFactoryPads),
     };
 }

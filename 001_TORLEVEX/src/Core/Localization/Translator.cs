@@ -60,7 +60,7 @@ internal static class Translator
                  + text[text.TrimEnd().Length..];
 
         if (t.Exact.TryGetValue(text, out var hit)) return hit;
-        if (depth <= MaxDepth && MatchTemplate(t, text, depth) is { } slot) return slot;
+        if (depth <= MaxDepth && MatchTemplate(t, text, depth) is { } filled) return filled;
         // Beyond MaxDepth only exact hits apply, which bounds recursion through holes and splits.
         if (depth > MaxDepth) return text;
 

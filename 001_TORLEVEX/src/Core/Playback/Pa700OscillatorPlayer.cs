@@ -5,7 +5,7 @@ namespace TORLEVEX.Core.Playback;
 /// <summary>Renders decoded oscillators through the documented DSP model.</summary>
 public sealed class Pa700OscillatorPlayer(IPa700WaveSource sources, int rate = 48000)
 {
-    IPa700WaveSource source = sources;
+    IPa700WaveSource _sources = sources;
     readonly int[] _soundControllers = new int[4];
     readonly bool[] _latchedControllers = new bool[2];
     readonly Random _random = new();
@@ -149,7 +149,7 @@ public sealed class Pa700OscillatorPlayer(IPa700WaveSource sources, int rate = 4
             if (pitchKey is < 0 or > 127) continue;
             var dsp = calibration(selection, key, velocity);
             dsp.Validate(Rate);
-            OscillatorWave wave = source.Resolve(selection, pitchKey);
+            OscillatorWave wave = _sources.Resolve(selection, pitchKey);
             if (wave is null && SilenceMissingSources) continue;
             if (wave is null)
                 throw new InvalidDataException($"OSC {selection.Oscillator}: selected source is unavailable. No substitute or partial mix was played.");
@@ -190,11 +190,11 @@ public sealed class Pa700OscillatorPlayer(IPa700WaveSource sources, int rate = 4
                 var matches = result.Where(v => sound.OscillatorBytes(v.Oscillator).Span[39] == group)
                     .Select(v => v.Oscillator).Distinct().OrderBy(x => x).ToArray();
                 if (matches.Length == 0) continue;
-                var key2 = (sound, group);
-                int cycle = _cycles.GetValueOrDefault(key2);
+                var cycleKey = (sound, group);
+                int cycle = _cycles.GetValueOrDefault(cycleKey);
                 int selected = matches[group == 11 ? _random.Next(matches.Length) : cycle % matches.Length];
                 // The counter wraps to 0 instead of overflowing.
-                _cycles[key2] = cycle == int.MaxValue ? 0 : cycle + 1;
+                _cycles[cycleKey] = cycle == int.MaxValue ? 0 : cycle + 1;
                 result.RemoveAll(v => sound.OscillatorBytes(v.Oscillator).Span[39] == group && v.Oscillator != selected);
             }
         }
@@ -284,16 +284,16 @@ public sealed class Pa700OscillatorPlayer(IPa700WaveSource sources, int rate = 4
             // A released voice is stolen first, otherwise the least audible
             // live voice.
             int victim = 0;
-            bool vr = _voices[0].Off >= 0 || _voices[0].ReleaseTriggered;
-            double vl = StealLevel(_voices[0]);
+            bool victimReleased = _voices[0].Off >= 0 || _voices[0].ReleaseTriggered;
+            double victimLevel = StealLevel(_voices[0]);
             for (int i = 1; i < _voices.Count; i++)
             {
                 var v = _voices[i];
-                bool r = v.Off >= 0 || v.ReleaseTriggered;
-                double l = StealLevel(v);
+                bool released = v.Off >= 0 || v.ReleaseTriggered;
+                double level = StealLevel(v);
                 // Released voices beat live ones. Within the same class the quietest wins, and
                 // ties keep the earliest index.
-                if (r && !vr || r == vr && l < vl) { victim = i; vr = r; vl = l; }
+                if (released && !victimReleased || released == victimReleased && level < victimLevel) { victim = i; victimReleased = released; victimLevel = level; }
             }
             _voices.RemoveAt(victim);
         }
@@ -400,7 +400,6 @@ public sealed class Pa700OscillatorPlayer(IPa700WaveSource sources, int rate = 4
                     SourceExhaustedWhileHeld |= v.Off < 0 && !v.ReleaseTriggered;
                     remove = true; break;
                 }
-                const double rad = 6.2831853071795865;
                 double f = v.Pos - i;
                 double sl = left[i] + (left[next] - left[i]) * f;
                 double sr = right[i] + (right[next] - right[i]) * f;
@@ -414,7 +413,7 @@ public sealed class Pa700OscillatorPlayer(IPa700WaveSource sources, int rate = 4
                         // Example: 1000 Hz with envelope 0.5, FilterOctaves 2 and no key tracking
                         // gives 2000 Hz. The clamp keeps it below Nyquist.
                         double cutoff = Math.Clamp(v.Dsp.CutoffHz * Math.Pow(2, env * v.Dsp.FilterOctaves + v.Dsp.KeyTrackOctaves), 10, Rate * .49);
-                        double w = rad * cutoff / Rate, cs = Math.Cos(w);
+                        double w = Math.Tau * cutoff / Rate, cs = Math.Cos(w);
                         // Low-pass biquad coefficients normalized by 1 + alpha.
                         double alpha = Math.Sin(w) / (2 * v.Dsp.Q), den = 1 + alpha;
                         v.B0 = (1 - cs) / (2 * den);
@@ -427,13 +426,13 @@ public sealed class Pa700OscillatorPlayer(IPa700WaveSource sources, int rate = 4
                     // stages.
                     for (int q = 0; q < v.Dsp.FilterStages; q++)
                     {
-                        double ol = v.B0 * sl + v.L1[q];
-                        double er = v.B0 * sr + v.R1[q];
-                        v.L1[q] = v.B1 * sl - v.A1 * ol + v.L2[q];
-                        v.L2[q] = v.B2 * sl - v.A2 * ol;
-                        v.R1[q] = v.B1 * sr - v.A1 * er + v.R2[q];
-                        v.R2[q] = v.B2 * sr - v.A2 * er;
-                        sl = ol; sr = er;
+                        double outLeft = v.B0 * sl + v.L1[q];
+                        double outRight = v.B0 * sr + v.R1[q];
+                        v.L1[q] = v.B1 * sl - v.A1 * outLeft + v.L2[q];
+                        v.L2[q] = v.B2 * sl - v.A2 * outLeft;
+                        v.R1[q] = v.B1 * sr - v.A1 * outRight + v.R2[q];
+                        v.R2[q] = v.B2 * sr - v.A2 * outRight;
+                        sl = outLeft; sr = outRight;
                     }
                 }
                 double gain = Amplitude(v) * v.Gain * v.Dsp.AmpKeyGain;

@@ -39,9 +39,9 @@ public static class SetRootResolver
 
         if (!string.IsNullOrWhiteSpace(currentDirectory))
         {
-            var selectedResult = EvaluateCandidate(currentDirectory);
-            if (selectedResult.IsSuccess)
-                return selectedResult;
+            var currentResult = EvaluateCandidate(currentDirectory);
+            if (currentResult.IsSuccess)
+                return currentResult;
 
             var searchResult = SearchUpwards(currentDirectory);
             if (searchResult.IsSuccess)

@@ -60,8 +60,7 @@ public static class SetStructureAnalyzer
                 // Keeps the on-disk spelling, which is what excludes the folder from the
                 // additional list.
                 matchedStandardNames.Add(child.Name);
-                var overview = InspectSubfolder(child, isStandard: true);
-                standardOverviews.Add(overview);
+                standardOverviews.Add(InspectSubfolder(child, isStandard: true));
             }
             else
             {
@@ -83,8 +82,7 @@ public static class SetStructureAnalyzer
         {
             if (matchedStandardNames.Contains(child.Name))
                 continue;
-            var overview = InspectSubfolder(child, isStandard: false);
-            additionalOverviews.Add(overview);
+            additionalOverviews.Add(InspectSubfolder(child, isStandard: false));
         }
 
         // Aggregate extension counts across the root folder's immediate files
@@ -126,8 +124,7 @@ public static class SetStructureAnalyzer
             standardOverviews.AsReadOnly(),
             additionalOverviews.AsReadOnly(),
             aggregateExtensions,
-            ScopeNote: "Folder-layout observation only: describes observed immediate subdirectories and extension distributions in this folder. "
-                        + "It does not verify internal KORG file semantics, model compatibility, sound dependencies, or validity.");
+            ScopeNote: SetFolderAnalysis.CanonicalScopeNote);
     }
 
     // ── Private helpers ──────────────────────────────────────────────────
