@@ -215,7 +215,7 @@ public static class SoundMultisampleDependencyResolver
                 // 32-byte file passes and still stays unresolved as an unknown mapping.
                 if (fi.Length < MinimumPcgHeaderBytes)
                 {
-                    var ref1 = new SoundMultisampleReference(
+                    var refCorrupted = new SoundMultisampleReference(
                         pcgName,
                         Path.GetFileNameWithoutExtension(pcgName),
                         null,
@@ -227,8 +227,8 @@ public static class SoundMultisampleDependencyResolver
                         DependencyEvidenceStatus.Unknown,
                         UnresolvedReason: ReasonIncompleteOrCorruptedPcg);
 
-                    references.Add(ref1);
-                    unresolved.Add(ref1);
+                    references.Add(refCorrupted);
+                    unresolved.Add(refCorrupted);
                     reasons.Add($"{pcgName}: {ReasonIncompleteOrCorruptedPcg} (Размер: {fi.Length} байта)");
                     continue;
                 }

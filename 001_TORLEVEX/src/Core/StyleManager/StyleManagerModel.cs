@@ -93,8 +93,7 @@ public sealed class StyleManagerModel
         // The root is recorded before the style folder is checked, so IsLoaded is true even when
         // no styles exist.
         SetFolderPath = resolvedRoot;
-        var dirInfo = new DirectoryInfo(resolvedRoot);
-        SetName = dirInfo.Name;
+        SetName = new DirectoryInfo(resolvedRoot).Name;
 
         if (styleDir is null || !Directory.Exists(styleDir))
             return;
@@ -131,8 +130,7 @@ public sealed class StyleManagerModel
     {
         try
         {
-            var fileInfo = new FileInfo(filePath);
-            long size = fileInfo.Length;
+            long size = new FileInfo(filePath).Length;
 
             // An empty file leaves every slot unchanged, though the caller has already set
             // AssociatedFileName.
@@ -263,7 +261,7 @@ public sealed class StyleManagerModel
                     if (seenNames.Add(cleanName))
                     {
                         // Names past the 40th are dropped, though they still enter seenNames.
-                        if (parsedCount < 40)
+                        if (parsedCount < StyleBank.SlotsPerBank)
                         {
                             slotMap[parsedCount] = new ExtractedSlotInfo(cleanName, StyleSlotConfidence.SequentialChunk);
                             parsedCount++;
@@ -278,7 +276,7 @@ public sealed class StyleManagerModel
 
         // Fallback: full linear extraction
         var fallbackNames = ExtractStyleNamesFallback(bytes);
-        for (int i = 0; i < Math.Min(fallbackNames.Count, 40); i++)
+        for (int i = 0; i < Math.Min(fallbackNames.Count, StyleBank.SlotsPerBank); i++)
         {
             slotMap[i] = new ExtractedSlotInfo(fallbackNames[i], StyleSlotConfidence.Candidate);
         }
@@ -328,14 +326,14 @@ public sealed class StyleManagerModel
         string content = Encoding.ASCII.GetString(bytes);
         // The whole file is scanned as ASCII text, so matches may span spaces and line breaks.
         // Each match is 3 to 21 characters and starts with a letter or digit.
-        var regex = System.Text.RegularExpressions.Regex.Matches(content, @"[A-Za-z0-9][A-Za-z0-9\s_\-\.!\*#]{2,20}");
+        var matches = System.Text.RegularExpressions.Regex.Matches(content, @"[A-Za-z0-9][A-Za-z0-9\s_\-\.!\*#]{2,20}");
 
         var skipWords = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             "KORF", "KORG", "STYLE", "BKGD", "BANK", "USER", "STD", "INFO", "MThd", "MTrk", "LIST", "RIFF", "WAVE", "fmt ", "data"
         };
 
-        foreach (System.Text.RegularExpressions.Match m in regex)
+        foreach (System.Text.RegularExpressions.Match m in matches)
         {
             string candidate = CleanStyleName(m.Value.Trim());
             // skipWords rejects exact whole matches only, ignoring case. A word such as "STYLE"
@@ -347,7 +345,7 @@ public sealed class StyleManagerModel
                     !candidates.Contains(candidate, StringComparer.OrdinalIgnoreCase))
                 {
                     candidates.Add(candidate);
-                    if (candidates.Count >= 40)
+                    if (candidates.Count >= StyleBank.SlotsPerBank)
                         break;
                 }
             }

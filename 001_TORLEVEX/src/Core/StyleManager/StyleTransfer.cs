@@ -30,12 +30,12 @@ public sealed record StyleTransferItem(
     /// Slots are grouped eight to a page, and both numbers are one-based for display, so SlotIndex
     /// 13 gives page 2, slot 6.
     /// </summary>
-    public int PageNumber => (SlotIndex / 8) + 1;
+    public int PageNumber => (SlotIndex / StyleBank.SlotsPerPage) + 1;
     /// <summary>
     /// SlotIndex is expected to be zero-based and non-negative, because C# division and remainder
     /// truncate toward zero and would misplace negative values.
     /// </summary>
-    public int PageSlotNumber => (SlotIndex % 8) + 1;
+    public int PageSlotNumber => (SlotIndex % StyleBank.SlotsPerPage) + 1;
 
     /// <summary>
     /// Human-readable slot label suitable for the UI / logs (P1 #1, etc.).

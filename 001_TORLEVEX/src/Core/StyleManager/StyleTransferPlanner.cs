@@ -96,7 +96,7 @@ public static class StyleTransferPlanner
                 // Bank keys match case-insensitively. An index outside 0..39, or a bank that is
                 // absent from the target, skips the occupancy check but still reaches the name
                 // check.
-                if (targetBank != null && item.SlotIndex >= 0 && item.SlotIndex < 40)
+                if (targetBank != null && item.SlotIndex >= 0 && item.SlotIndex < StyleBank.SlotsPerBank)
                 {
                     var occupant = targetBank.Slots[item.SlotIndex];
                     if (!occupant.IsEmpty)
@@ -162,13 +162,12 @@ public static class StyleTransferPlanner
             }
 
             // Ако STY банката липсва физически, това се отчита отделно.
-            if (unresolved.Any(r => r.UnresolvedReason == "Файлът на банката .STY не е открит на диска в папката STYLE/."))
+            if (unresolved.Any(r => r.UnresolvedReason == StyleSoundDependencyResolver.ReasonMissingStyFile))
                 missingDependencies.Add("Липсва файл на банката .STY в папка STYLE/ на изходния SET.");
-            // Reasons are matched by exact string equality with text produced by the dependency
-            // resolver, both here and in the STY check above. Any change in wording on either side
-            // drops the entry. The Contains guard skips this message when the earlier SOUND/.PCG
-            // check already added its own.
-            if (unresolved.Any(r => r.UnresolvedReason == "В контейнера на изходния SET липсва папка SOUND или няма .PCG звукови банки."))
+            // Reasons are matched by exact string equality with the dependency resolver's reason
+            // constants, both here and in the STY check above. The Contains guard skips this
+            // message when the earlier SOUND/.PCG check already added its own.
+            if (unresolved.Any(r => r.UnresolvedReason == StyleSoundDependencyResolver.ReasonMissingSoundFolder))
                 if (!missingDependencies.Any(m => m.Contains("Липсва папка SOUND")))
                     missingDependencies.Add("В изходния SET липсва папка SOUND или няма .PCG звукови банки за избраните стилове.");
 
@@ -430,10 +429,10 @@ public static class StyleTransferPlanner
         {
             // An item can carry both kinds of collision, joined with "; ". An item with none reads
             // as a free position.
-            var its = plan.Collisions.Where(c => c.Item == item).ToList();
-            var where = its.Count == 0
+            var itemCollisions = plan.Collisions.Where(c => c.Item == item).ToList();
+            var where = itemCollisions.Count == 0
                 ? "свободна позиция"
-                : string.Join("; ", its.Select(c => (c.Kind == StyleCollisionKind.SlotOccupied ? "ЗАЕТА позиция → " : "същото име → ") + c.TargetDescription));
+                : string.Join("; ", itemCollisions.Select(c => (c.Kind == StyleCollisionKind.SlotOccupied ? "ЗАЕТА позиция → " : "същото име → ") + c.TargetDescription));
             sb.AppendLine($"  • {item.StyleName,-24} {item.PositionLabel,-22} [{item.Confidence}] – {where}");
         }
 
@@ -451,9 +450,9 @@ public static class StyleTransferPlanner
             // The line appears when either list exists, and a missing list is counted as 0.
             if (dep.ObservedKmpFiles != null || dep.ObservedKsfFiles != null)
             {
-                int k = dep.ObservedKmpFiles?.Count ?? 0;
+                int kmp = dep.ObservedKmpFiles?.Count ?? 0;
                 int ksf = dep.ObservedKsfFiles?.Count ?? 0;
-                sb.AppendLine($"    • Наблюдавани мултисемпъл файлове в MULTISMP ({k + ksf}): {k} .KMP, {ksf} .KSF");
+                sb.AppendLine($"    • Наблюдавани мултисемпъл файлове в MULTISMP ({kmp + ksf}): {kmp} .KMP, {ksf} .KSF");
             }
             if (dep.ObservedPcmFiles != null && dep.ObservedPcmFiles.Count > 0)
             {
