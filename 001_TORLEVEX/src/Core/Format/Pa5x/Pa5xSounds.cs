@@ -259,7 +259,7 @@ public static class Pa5xStyle
             Smf smf;
             // Every clip is scaled to 384 ticks per quarter, so clips of one section share a
             // timebase.
-            try { smf = Smf.Parse(mid.Data).ScaledTo(384); }
+            try { smf = Smf.Parse(mid.Data).ScaledTo(StyleSequence.Ppq); }
             catch (InvalidDataException e) { _warnings.Add($"{clip.Name}: {e.Message}"); return; }
             // The first measure is the setup measure. Its length is subtracted from all note
             // times, and only Volume sent inside it is kept.
@@ -270,16 +270,16 @@ public static class Pa5xStyle
             // Perc (tracks 0 and 1) are never shifted.
             int shift = track >= 2 ? -(chord > 6 ? chord - 12 : chord) : 0;
 
-            int program = -1, msb = 0, lsb = -1, volume = 100;
+            int msb = -1, lsb = 0, program = -1, volume = 100;
             var open = new Dictionary<int, (int T0, int V)>();
             foreach (Smf.Event e in smf.Events)
             {
                 switch (e.Status & 0xF0)
                 {
-                    case 0xB0 when e.D1 == 0: if (program < 0 || lsb < 0) { program = e.D2; } break;
-                    case 0xB0 when e.D1 == 32: if (lsb < 0) { msb = e.D2; } break;
+                    case 0xB0 when e.D1 == 0: if (msb < 0 || program < 0) { msb = e.D2; } break;
+                    case 0xB0 when e.D1 == 32: if (program < 0) { lsb = e.D2; } break;
                     case 0xB0 when e.D1 == 7 && e.Tick < setup: volume = e.D2; break;
-                    case 0xC0: if (lsb < 0) { lsb = e.D1; } break;
+                    case 0xC0: if (program < 0) { program = e.D1; } break;
                     case 0x90 when e.D2 > 0:
                         // A second note-on for a key that is already sounding ends the earlier
                         // note at this tick before the new one opens.
@@ -294,7 +294,7 @@ public static class Pa5xStyle
             }
             // Notes still sounding when the events run out end at the clip's end tick.
             foreach (var (k, (t0, v)) in open) { Add(t0, smf.EndTick, track, k + shift, v, setup); }
-            if (lsb >= 0) { _sounds[track] = new(volume, Math.Max(0, program), msb, lsb < 0 ? 0 : lsb); }
+            if (program >= 0) { _sounds[track] = new(volume, Math.Max(0, msb), lsb, program < 0 ? 0 : program); }
             // The section length is the longest clip after its setup measure is removed.
             _length = Math.Max(_length, smf.EndTick - setup);
             // The bar length is taken from the first clip that has a setup measure.
