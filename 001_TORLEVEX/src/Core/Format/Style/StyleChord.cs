@@ -14,16 +14,15 @@ public static class StyleChord
     public const int Min7 = 9;
     public const int Min7b5 = 10;
 
-    /// <summary>
-    /// Dominant7 also serves as the octave size (12) in every pitch-class calculation in this
-    /// class, so changing its value would break all of them.
-    /// </summary>
     public const int Dominant7 = 12;
     public const int Dominant7b5 = 13;
     /// <summary>7sus4.</summary>
     public const int Sus7 = 14;
     public const int Dim7 = 15;
     public const int Aug = 17;
+
+    /// <summary>Semitones in an octave, the modulus of every pitch-class calculation here.</summary>
+    private const int Octave = 12;
 
     /// <summary>True for minor-family chords (minor, m7, m7b5, dim).</summary>
     public static bool IsMinorFamily(int type)
@@ -58,15 +57,15 @@ public static class StyleChord
         // (0, Major).
         if (valid.Length == 0) return (0, Major);
         // Keys are non-negative here, so the remainder is already a pitch class 0..11.
-        int bass = valid.Min() % Dominant7;
-        int[] pitches = [.. valid.Select(key => key % Dominant7).Distinct()];
+        int bass = valid.Min() % Octave;
+        int[] pitches = [.. valid.Select(key => key % Octave).Distinct()];
 
         int root = bass;
         int type = Major;
         int bestScore = int.MinValue;
         foreach (int candidate in pitches)
         {
-            HashSet<int> intervals = [.. pitches.Select(p => (p - candidate + Dominant7) % Dominant7)];
+            HashSet<int> intervals = [.. pitches.Select(p => (p - candidate + Octave) % Octave)];
             int recognized = Recognize(intervals);
             // Each covered chord tone is worth 10, far more than the one-point bass bonus, so the
             // bass only decides between readings that cover equally. intervals.Count is the same
@@ -97,23 +96,23 @@ public static class StyleChord
             ?? pitchClassesFromRoot.ToHashSet();
         bool Has(int n) => pcs.Contains(n);
 
-        bool m2 = Has(4), m3 = Has(3), p5 = Has(7), tTone = Has(6),
-             t11 = Has(8), m7 = Has(10), maj7 = Has(11),
+        bool maj3 = Has(4), m3 = Has(3), p5 = Has(7), tTone = Has(6),
+             aug5 = Has(8), m7 = Has(10), maj7 = Has(11),
              p4 = Has(5), M2 = Has(2);
         // Order matters. The sus forms need both thirds absent, Min7b5 must precede Dim7 and Min7
         // since its tones satisfy both, and Dominant7b5 must precede Dominant7.
-        if (!m2 && !m3 && p4 && m7) return Sus7;
-        if (!m2 && !m3 && p4) return Sus4;
-        if (!m2 && !m3 && M2 && p5) return Sus2;
+        if (!maj3 && !m3 && p4 && m7) return Sus7;
+        if (!maj3 && !m3 && p4) return Sus4;
+        if (!maj3 && !m3 && M2 && p5) return Sus2;
         if (m3 && tTone && m7) return Min7b5;
         if (m3 && tTone) return Dim7;
         // Aug needs the fifth absent; with interval 7 present the set falls through to the later
         // checks.
-        if (m2 && t11 && !p5) return Aug;
+        if (maj3 && aug5 && !p5) return Aug;
         if (m3 && m7) return Min7;
-        if (m2 && tTone && m7) return Dominant7b5;
-        if (m2 && m7) return Dominant7;
-        if (m2 && maj7) return Maj7;
+        if (maj3 && tTone && m7) return Dominant7b5;
+        if (maj3 && m7) return Dominant7;
+        if (maj3 && maj7) return Maj7;
         if (m3) return Minor;
         return Major;
     }
@@ -139,16 +138,16 @@ public static class StyleChord
         if (key is < 0 or > 127) return key;
         if (ntt == 1)
             return Math.Clamp(
-                key + (root > 6 ? root - Dominant7 : root), 0, 127);
+                key + (root > 6 ? root - Octave : root), 0, 127);
         if (ntt == 7)
             return NearestChordTone(key, chordType, root);
         // The second remainder keeps pc in 0..11. This is the key's own pitch class, taken before
         // the root shift.
-        int pc = ((key % Dominant7) + Dominant7) % Dominant7;
+        int pc = ((key % Octave) + Octave) % Octave;
         // Example: key 64 (pitch class 4), Minor, root 2: Delta gives -1 and the root gives +2, so
         // the result is 65.
         return Math.Clamp(
-            key + Delta(pc, chordType) + (root > 6 ? root - Dominant7 : root),
+            key + Delta(pc, chordType) + (root > 6 ? root - Octave : root),
             0, 127);
     }
 
@@ -169,7 +168,7 @@ public static class StyleChord
             if (candidate is < 0 or > 127) continue;
             // Subtracting the root makes the pitch class relative to the root, matching
             // ChordTones.
-            int pc = ((candidate % Dominant7 - root) + Dominant7) % Dominant7;
+            int pc = ((candidate % Octave - root) + Octave) % Octave;
             int distance = Math.Abs(d);
             if (tones.Contains(pc) && (distance < bestDistance
                 || (distance == bestDistance && d < 0)))
@@ -187,7 +186,7 @@ public static class StyleChord
     /// </summary>
     private static int Delta(int pc, int type) => type switch
     {
-        Major => pc == Min7b5 ? -3 : 0,
+        Major => pc == 10 ? -3 : 0,
         Minor => pc == 4 ? -1 : 0,
         Min7 => pc is 4 or 11 ? -1 : 0,
         Min7b5 => pc is 4 or 7 or 11 ? -1 : 0,
