@@ -156,8 +156,8 @@ public static class Oc31Decoder
                     throw new FormatException($"opcode 0x{opcode:X2} not allowed in state {state} at +0x{at:X}");
                 }
 
-                int at2 = op - distance;
-                if (at2 < 0)
+                int source = op - distance;
+                if (source < 0)
                 {
                     throw new FormatException($"copy distance {distance} before start at +0x{at:X}");
                 }
@@ -171,7 +171,7 @@ public static class Oc31Decoder
                 // Structural matches may overlap themselves (run-length), copy byte-wise
                 for (int k = 0; k < runLength; k++)
                 {
-                    output[op++] = output[at2 + k];
+                    output[op++] = output[source + k];
                 }
 
                 if (literals > 0)

@@ -88,10 +88,10 @@ public static class ConvertSetDetector
         int ups24 = cat.GetBanks(SetCategory.Style)
             .Count(static b => b.Format == KorfIndexFormat.Fixed24);
 
-        int localPerf = cat.Banks.Values.SelectMany(static b => b)
+        int tlvBanks = cat.Banks.Values.SelectMany(static b => b)
             .Count(static b => b.Format == KorfIndexFormat.Tlv);
 
-        bool isUsb = HasFiles(root, "PERFORM", "*.prf", recursive: false)
+        bool hasPerformanceFolder = HasFiles(root, "PERFORM", "*.prf", recursive: false)
             || HasFiles(root, "PERFORMANCE", "*.prf", recursive: false);
 
         // Performance files directly in KEYBOARDSET mark a keyboard-set folder. This overrides
@@ -107,7 +107,7 @@ public static class ConvertSetDetector
 
         // Performance folders, a known older model or fixed-24 style banks mark
         // an older model's SET, unless the folder holds keyboard sets.
-        bool legacySetLayout = !isKeyboardSetOnly && (isUsb || modelHint is not null || ups24 > 0);
+        bool legacySetLayout = !isKeyboardSetOnly && (hasPerformanceFolder || modelHint is not null || ups24 > 0);
         if (legacySetLayout)
         {
             string lbl = modelHint is not null ? $"Korg {modelHint} (.SET)" : "Older Korg SET (Pa800 / Pa2X / Pa3X / Pa600 / Pa900 layout)";
@@ -120,7 +120,7 @@ public static class ConvertSetDetector
         bool hasContent = styleBanks + performBanks + padBanks + soundBanks > 0 || pcm > 0;
         // TLV-indexed banks or keyboard-set files mark a Pa4X folder even when it has no content.
         // Those cases are rejected as empty instead of as not a Korg set.
-        if (localPerf > 0 || isKeyboardSetOnly || hasContent)
+        if (tlvBanks > 0 || isKeyboardSetOnly || hasContent)
         {
             if (!hasContent)
                 return Reject(DetectedSetKind.EmptyOrCorrupt, root,
@@ -247,10 +247,10 @@ public sealed record GlobalBankNames(
 
         // Position alone decides the meaning: the first three lists of four or more names are
         // styles, keyboard sets and pads. Any list not found stays empty.
-        var farmed = lists.Where(static l => l.Count >= 4).ToList();
-        IReadOnlyList<string> styles = farmed.Count > 0 ? farmed[0] : Array.Empty<string>();
-        IReadOnlyList<string> keyboardSets = farmed.Count > 1 ? farmed[1] : Array.Empty<string>();
-        IReadOnlyList<string> pads = farmed.Count > 2 ? farmed[2] : Array.Empty<string>();
+        var longLists = lists.Where(static l => l.Count >= 4).ToList();
+        IReadOnlyList<string> styles = longLists.Count > 0 ? longLists[0] : Array.Empty<string>();
+        IReadOnlyList<string> keyboardSets = longLists.Count > 1 ? longLists[1] : Array.Empty<string>();
+        IReadOnlyList<string> pads = longLists.Count > 2 ? longLists[2] : Array.Empty<string>();
         return new GlobalBankNames(styles, keyboardSets, pads);
     }
 

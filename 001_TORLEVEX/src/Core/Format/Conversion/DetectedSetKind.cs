@@ -1,7 +1,7 @@
 namespace TORLEVEX.Core.Format.Conversion;
 
 /// <summary>
-/// Verified Oasys .SET-slot magic bytes versus RAM block leading text (A2).
+/// Verified Oasys .SET-slot magic bytes versus RAM block leading text.
 /// Full slot grammar for sequential (non-indexed) multi-style files remains unmapped; no label is proven
 /// for Korg-authored multi-entry .SET files from this alone (see KORF_INDEX_BLOCK_0x1C.md).
 /// </summary>

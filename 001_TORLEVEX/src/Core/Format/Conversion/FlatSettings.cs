@@ -60,14 +60,14 @@ internal static class FlatSettings
         int at = tail + 218 + Shift(ver), end = Array.IndexOf(d, (byte)0, at, 41);
         return Encoding.Latin1.GetString(d, at, (end < 0 ? at + 41 : end) - at);
     }
-    internal static (int Header, int?[] Functions, int? SlotAttack)? Controls(byte[] d, int group)
+    internal static (int SlidersMode, int?[] Functions, int? Ensemble)? Controls(byte[] d, int group)
     {
         if (!TryRead(d, out int ver, out int groups, out int tail) || group < 0 || group >= groups) return null;
-        int functions = tail + 272 + Shift(ver), header = d[GroupHeader(ver, group)];
-        int first = group != 0 ? 0 : d[tail + 263 + Shift(ver)];
+        int functions = tail + 272 + Shift(ver), ensemble = d[GroupHeader(ver, group)];
+        int slidersMode = group != 0 ? 0 : d[tail + 263 + Shift(ver)];
         // Only group 0 carries these functions. A slot is null when its first byte is non-zero.
         int?[] gated = Enumerable.Range(0, 4).Select(i => group > 0 ? 0 : d[functions + PadRecord * i] == 0 ? (int?)d[functions + PadRecord * i + 1] : (int?)null).ToArray();
-        return (first, gated, header is <= 1 ? (int?)header : null);
+        return (slidersMode, gated, ensemble is <= 1 ? (int?)ensemble : null);
     }
     private static int Shift(int version) => version == 1 ? 40 : 0;
 }

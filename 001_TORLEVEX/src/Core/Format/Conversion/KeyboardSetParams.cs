@@ -36,17 +36,17 @@ internal static class KeyboardSetParams
         List<(uint Id, byte[] Data)> set = Chunks(group).ToList();
         // FirstOrDefault on a tuple gives a default tuple when nothing matches, so Data is null
         // then. Matching on Id >> 16 compares only the high 16 bits, so any low half is accepted.
-        byte[]? p5   = set.FirstOrDefault(k => k.Id >> 16 == 0x1000).Data; // data[7] = slidersmode
-        List<byte[]> ks = set.Where(k => k.Id >> 16 == 0x1500).Select(k => k.Data).ToList(); // the 4 controller chunks: data[7] = function value
-        byte[]? p7   = set.FirstOrDefault(k => k.Id >> 16 == 0x1200).Data; // data[0] = ensemble enabled
+        byte[]? sliders = set.FirstOrDefault(k => k.Id >> 16 == 0x1000).Data; // data[7] = slidersmode
+        List<byte[]> functions = set.Where(k => k.Id >> 16 == 0x1500).Select(k => k.Data).ToList(); // the 4 controller chunks: data[7] = function value
+        byte[]? ensemble = set.FirstOrDefault(k => k.Id >> 16 == 0x1200).Data; // data[0] = ensemble enabled
         string res = "";
         // All four controller chunks and slidersmode must be present. Otherwise ControlFunctions
         // is left out with no warning, unlike the flat path.
-        if (p5 is { Length: > 7 } && ks.Count == 4 && ks.All(f => f is { Length: > 7 }))
-            res += $"<ControlFunctions slidersmode=\"{p5[7]}\" function1=\"{ks[0][7]}\" function2=\"{ks[1][7]}\" function3=\"{ks[2][7]}\" function4=\"{ks[3][7]}\"/>";
+        if (sliders is { Length: > 7 } && functions.Count == 4 && functions.All(f => f is { Length: > 7 }))
+            res += $"<ControlFunctions slidersmode=\"{sliders[7]}\" function1=\"{functions[0][7]}\" function2=\"{functions[1][7]}\" function3=\"{functions[2][7]}\" function4=\"{functions[3][7]}\"/>";
         // Any other ensemble value, or a missing chunk, drops the set MidiEffect with no warning.
-        if (p7 is { Length: > 0 } && p7[0] is 0 or 1) // only values seen in Korg's converter output
-            res += $"<MidiEffect autosplit=\"0\" ensembleEnabled=\"{p7[0]}\"/>";
+        if (ensemble is { Length: > 0 } && ensemble[0] is 0 or 1) // only values seen in Korg's converter output
+            res += $"<MidiEffect autosplit=\"0\" ensembleEnabled=\"{ensemble[0]}\"/>";
         return res;
     }
 

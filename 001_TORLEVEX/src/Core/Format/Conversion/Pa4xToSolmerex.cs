@@ -320,7 +320,7 @@ public static class Pa4xToSolmerex
         bool flatPads = FlatSettings.IsFlat(setPlain);
         foreach (var pad in StyleLinks.PadChunks(setPlain).OrderBy(p => p.Index))
         {
-            if (pad.Bank < 20) { factoryLinks.Add($"Pad {pad.Index + 1} bank {pad.Bank} slot {pad.Slot}"); continue; }
+            if (pad.Bank < StyleLinks.FirstUserPadBank) { factoryLinks.Add($"Pad {pad.Index + 1} bank {pad.Bank} slot {pad.Slot}"); continue; }
             var own = linkedPad?.Invoke(pad.Bank, pad.Slot);
             if (own is null) { unreadableLinks.Add($"Pad {pad.Index + 1} bank {pad.Bank} slot {pad.Slot}"); continue; }
             if (referenced.GetValueOrDefault((pad.Bank, pad.Slot)) == 0
@@ -365,7 +365,7 @@ public static class Pa4xToSolmerex
     {
         var root = new Pa5xNode(ksaName);
         var clips = new List<string>();
-        bool single = FlatSettings.TryRead(setPlain, out int blocks, out int groupCount, out _) && blocks == 1 && groupCount == 1;
+        bool single = FlatSettings.TryRead(setPlain, out int version, out int groupCount, out _) && version == 1 && groupCount == 1;
         if (groupCount > 1)
         {
             string? n = FlatSettings.Name(setPlain);
@@ -376,8 +376,7 @@ public static class Pa4xToSolmerex
         {
             Pa5xNode ksc;
             if (single && group > 0)
-                ksc = KeyboardSetRoot(Enumerable.Repeat(DefaultPart, 4).ToArray(),
-                    "<ControlFunctions slidersmode=\"0\" function1=\"0\" function2=\"0\" function3=\"0\" function4=\"0\"/><MidiEffect autosplit=\"0\" ensembleEnabled=\"0\"/>");
+                ksc = KeyboardSetRoot(Enumerable.Repeat(DefaultPart, 4).ToArray(), KeyboardSetParams.DefaultControlsXml);
             else
             {
                 try
@@ -491,7 +490,7 @@ public static class Pa4xToSolmerex
     {
         var data = StyleSequence.Parse(dataPlain);
         int tempo = (setPlain is null ? null : NativeStyleSettings.Musical(setBlockType, setPlain).Tempo) ?? data.SourceTempo ?? 120;
-        int mts = 60_000_000 / Math.Clamp(tempo, 30, 300);
+        int usPerBeat = 60_000_000 / Math.Clamp(tempo, 30, 300);
         var soundRecords = new Dictionary<(int Element, int Track), ElementSoundRecord>();
         try { foreach (var rec in StyleElementSounds.Read(dataPlain)) soundRecords[(rec.Element, rec.Track)] = rec; }
         catch (Exception e)
@@ -559,34 +558,34 @@ public static class Pa4xToSolmerex
             scenes.Add((Pa5xSceneNumbers[role], role, sceneFile));
             sceneData.Add((Pa5xSceneNumbers[role], role, (beats, ticks),
                 e < trackParams.Count ? trackParams[e] : null, data.Elements[e].Header));
-            foreach (var (note, _, clipStem, clipTrackType) in SceneTracks)
+            foreach (var (track, _, clipFile, clipTrackType) in SceneTracks)
             {
-                string type = clipType[note] ?? clipTrackType;
-                StyleTrackSound? trackSound = note < rendered.Sounds.Count ? rendered.Sounds[note] : null;
-                ElementSoundRecord? rec = soundRecords.GetValueOrDefault((e, note));
-                int volume = settings is not null && note < settings.Tracks.Count ? settings.Tracks[note].Volume : trackSound?.Volume ?? 100;
+                string type = clipType[track] ?? clipTrackType;
+                StyleTrackSound? trackSound = track < rendered.Sounds.Count ? rendered.Sounds[track] : null;
+                ElementSoundRecord? rec = soundRecords.GetValueOrDefault((e, track));
+                int volume = settings is not null && track < settings.Tracks.Count ? settings.Tracks[track].Volume : trackSound?.Volume ?? 100;
                 int expression = rec?.Volume ?? 127;
-                StyleTrackSound? saved = useSavedSounds && settings is not null && note < settings.Tracks.Count
-                    ? settings.Tracks[note].Sound : null;
+                StyleTrackSound? saved = useSavedSounds && settings is not null && track < settings.Tracks.Count
+                    ? settings.Tracks[track].Sound : null;
                 if (useSavedSounds && saved is null)
-                    warnings?.Add($"{StyleSequence.TrackNames[note]}: the style plays the sounds saved in its settings, but the settings row of this track holds no sound that can be read; the sound of the element is written (unproven: not in Korg's converter output that was compared)");
+                    warnings?.Add($"{StyleSequence.TrackNames[track]}: the style plays the sounds saved in its settings, but the settings row of this track holds no sound that can be read; the sound of the element is written (unproven: not in Korg's converter output that was compared)");
                 int msb = saved?.Msb ?? rec?.Msb ?? trackSound?.Msb ?? 121;
                 int lsb = saved?.Lsb ?? rec?.Lsb ?? trackSound?.Lsb ?? 0;
                 int program = saved?.Program ?? rec?.Program ?? trackSound?.Program ?? 0;
-                var events = StyleClipEvents.Variations(data, e, note, ClipChannel);
+                var events = StyleClipEvents.Variations(data, e, track, ClipChannel);
                 var (keySf, keyMinor) = StyleClipEvents.KeySignature(events);
-                byte[]? row = SettingsRow(settings, setPlain, note);
-                int? panpot = settings is not null && note < settings.Tracks.Count && !settings.Tracks[note].HasEq
-                    ? settings.Tracks[note].Pan : null;
+                byte[]? row = SettingsRow(settings, setPlain, track);
+                int? panpot = settings is not null && track < settings.Tracks.Count && !settings.Tracks[track].HasEq
+                    ? settings.Tracks[track].Pan : null;
                 // Older settings layouts end before the third effect send (CC94); it is written as 0.
                 bool modern = (setBlockType >> 8) >= 0x090200;
                 if (!modern && row is not null && row.Length >= 50 && row[47] != 0)
-                    warnings?.Add($"{StyleSequence.TrackNames[note]}: older settings layout, CC94 (third effect send) written as 0 although byte 47 of the track row is {row[47]} (unproven: not in Korg's converter output that was compared)");
+                    warnings?.Add($"{StyleSequence.TrackNames[track]}: older settings layout, CC94 (third effect send) written as 0 although byte 47 of the track row is {row[47]} (unproven: not in Korg's converter output that was compared)");
                 var bytes = SmfWriter.WriteClipTracks(tempo, beats, ticks, keySf, keyMinor,
                     StyleClipEvents.Setup(ClipChannel, msb, lsb, program, volume, expression, row, modern, events, panpot), events);
-                var node = new Pa5xNode(clipStem);
+                var node = new Pa5xNode(clipFile);
                 node.Children.Add(new Pa5xNode("Main.mid", true, bytes));
-                var setting = StyleTrackParams.ForStyle(e < trackParams.Count ? trackParams[e] : null, data.Elements[e].Header, controlHeader, note, warnings, flatHeader);
+                var setting = StyleTrackParams.ForStyle(e < trackParams.Count ? trackParams[e] : null, data.Elements[e].Header, controlHeader, track, warnings, flatHeader);
                 node.Children.Add(XmlLeaf("ClipDescription.xml", Pa4xToSolmerexXml.PadClipXml(
                     type, start, role < 4, sync, StyleClipEvents.OriginalChordXml(events, type), StyleTrackParams.Xml(type, setting), StyleTrackParams.ChordTableXml(data.Elements[e].Header))));
                 scene.Children.Add(node);
@@ -626,7 +625,7 @@ public static class Pa4xToSolmerex
         root.Children.Add(XmlLeaf("SessionDescription.xml", Pa4xToSolmerexXml.OuterSessionDescriptionXml()));
         var container = new Pa5xNode("");
         container.Children.Add(root);
-        container.Children.Add(XmlLeaf("StageDescription.xml", Pa4xToSolmerexXml.StageDescriptionXml(mts, StyleTrackParams.StageTrackMutes(setBlockType, setPlain),
+        container.Children.Add(XmlLeaf("StageDescription.xml", Pa4xToSolmerexXml.StageDescriptionXml(usPerBeat, StyleTrackParams.StageTrackMutes(setBlockType, setPlain),
             StyleLinks.LiveSetLinks(scenes.Select(r => (r.Scene, r.Role))))));
         return Pa5xTree.Create(256, container);
     }

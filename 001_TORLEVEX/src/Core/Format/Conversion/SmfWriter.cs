@@ -27,7 +27,7 @@ public static class SmfWriter
     {
         numerator = Math.Clamp(numerator, 1, 255);
         denominatorPower = Math.Clamp(denominatorPower, 0, 6);
-        int M = MeasureTicks(numerator, denominatorPower);
+        int measure = MeasureTicks(numerator, denominatorPower);
         int ch = Math.Clamp(channel, 0, 15);
         // bpm 120 gives 500000 µs per quarter. The 30..300 bpm clamp already keeps this within
         // 200000..2000000.
@@ -50,11 +50,11 @@ public static class SmfWriter
         init.Add((0, 0, seq++, [(byte)(0xC0 | ch), (byte)Math.Clamp(program, 0, 127)]));
         if (volume is { } v) init.Add((0, 0, seq++, [(byte)(0xB0 | ch), 0x07, (byte)Math.Clamp(v, 0, 127)])); // Volume
         if (expression is { } e) init.Add((0, 0, seq++, [(byte)(0xB0 | ch), 0x0B, (byte)Math.Clamp(e, 0, 127)])); // Expression
-        int end = M + Math.Max(0, totalLengthTicks);
+        int end = measure + Math.Max(0, totalLengthTicks);
         foreach (var n in notes) {
             // Negative ticks clamp to the first tick after the setup measure. Lengths below 1
             // become 1, so each Note Off follows its Note On.
-            int on = M + Math.Max(0, n.Tick);
+            int on = measure + Math.Max(0, n.Tick);
             int off = on + Math.Max(1, n.Length);
             var key = (byte)Math.Clamp(n.Key, 0, 127);
             // Velocity is at least 1 because a Note On with velocity 0 counts as Note Off.
@@ -125,11 +125,11 @@ public static class SmfWriter
             msg.AddRange(text);
             return (c.Clock, msg.ToArray());
         }), 0, endTick);
-        var ff = Assemble(tr);
+        var file = Assemble(tr);
         // Assemble always writes Format 1. With one track, overwriting the low byte of the format
         // word at offset 9 gives Format 0.
-        ff[9] = 0x00; // Format 0
-        return ff;
+        file[9] = 0x00; // Format 0
+        return file;
     }
 
     // セットアップ用のイベント列(Bank/Program/Volume/Expression と RPN null)。

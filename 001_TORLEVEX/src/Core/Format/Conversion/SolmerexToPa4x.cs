@@ -124,7 +124,7 @@ public static class SolmerexToPa4x
         // microsecond value below always fits FF 51's three bytes.
         int tempo = Math.Clamp(seq.SourceTempo ?? 120, 30, 300);
         // Microseconds per quarter note, e.g. 120 BPM gives 500000 (0x07A120).
-        int el = (int)Math.Round(60_000_000.0 / tempo);
+        int usPerQuarter = (int)Math.Round(60_000_000.0 / tempo);
 
         // Event list: (absTick, order, seq, bytes)
         var ev = new List<(int t, int order, int seqn, byte[] bytes)>();
@@ -138,7 +138,7 @@ public static class SolmerexToPa4x
 
         // Time signature 4/4 and tempo.
         ev.Add((0, -1, seqIn++, new byte[] { 0xFF, 0x58, 4, 4, 2, 24, 8 }));
-        ev.Add((0, -1, seqIn++, new byte[] { 0xFF, 0x51, 3, (byte)((el >> 16) & 0xFF), (byte)((el >> 8) & 0xFF), (byte)(el & 0xFF) }));
+        ev.Add((0, -1, seqIn++, new byte[] { 0xFF, 0x51, 3, (byte)((usPerQuarter >> 16) & 0xFF), (byte)((usPerQuarter >> 8) & 0xFF), (byte)(usPerQuarter & 0xFF) }));
 
         int cursor = 0;
         for (int i = 0; i < ElementMarkers.Length; i++)

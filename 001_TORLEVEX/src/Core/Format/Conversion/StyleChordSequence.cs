@@ -316,19 +316,19 @@ internal static class StyleChordSequence
     }
 
     /// <summary>
-    /// Warns about the chord tracks left out of the 4/4 and 8/8 scenes whose tracks all have
+    /// Warns about the chord tracks left out of the Intro 1 and Ending 1 scenes whose tracks all have
     /// NTT 3 or one that could not be read: Korg's converter derives such a chord track from
     /// the notes with its own chord recognition, which is not reproduced here.
     /// </summary>
-    internal static void WarnChordTracksLeftOut(IEnumerable<(int numerator, byte[] cursAbsolt, byte[] cursRelative)> writtenScenes, List<string> warnings)
+    internal static void WarnChordTracksLeftOut(IEnumerable<(int role, byte[] records, byte[] elementHeader)> writtenScenes, List<string> warnings)
     {
         var listed = new List<string>();
         var unknown = new List<string>();
-        // Only scenes with numerator 4 or 8 are considered.
-        foreach (var scene in writtenScenes.Where(s => s.numerator is 4 or 8))
+        // Only the Intro 1 and Ending 1 scenes (roles 4 and 8) are considered.
+        foreach (var scene in writtenScenes.Where(s => s.role is 4 or 8))
         {
             var ntts = Enumerable.Range(0, StyleSequence.TrackNames.Length)
-                .Select(t => StyleTrackParams.NttNtr(scene.cursAbsolt, scene.cursRelative, t, null)?.Ntt)
+                .Select(t => StyleTrackParams.NttNtr(scene.records, scene.elementHeader, t, null)?.Ntt)
                 .ToList();
             // A scene is skipped as soon as one readable track has an NTT other than 3. An unread
             // NTT (null) does not skip it.
@@ -336,7 +336,7 @@ internal static class StyleChordSequence
             {
                 continue;
             }
-            (ntts.Contains(null) ? unknown : listed).Add(StyleSequence.ElementName(scene.numerator));
+            (ntts.Contains(null) ? unknown : listed).Add(StyleSequence.ElementName(scene.role));
         }
         if (listed.Count > 0)
         {

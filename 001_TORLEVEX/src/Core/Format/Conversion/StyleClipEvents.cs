@@ -24,13 +24,13 @@ internal static class StyleClipEvents
     /// </remarks>
     public static List<ClipVariation> Variations(StyleSequence seq, int element, int track, int channel) {
         StyleElement el = seq.Elements[element];
-        HashSet<int> filling = ChordTable(el).ToArray().Select(v => (int)v).ToHashSet();
-        if (filling.Count == 0) filling.Add(0);
+        HashSet<int> selected = ChordTable(el).ToArray().Select(v => (int)v).ToHashSet();
+        if (selected.Count == 0) selected.Add(0);
         var variations = new List<ClipVariation>();
         for (int p = 0; p < el.Playlists.Count; p++) {
             ClipVariation variation = Build(seq, element, p, track, channel);
             // Null entries keep every variation at its playlist index.
-            variations.Add(filling.Contains(p) || variation.Events.Count > 0 ? variation : null);
+            variations.Add(selected.Contains(p) || variation.Events.Count > 0 ? variation : null);
         }
 
         // Trim the trailing placeholders, keeping at least one entry.
@@ -82,15 +82,15 @@ internal static class StyleClipEvents
         for (int e = 0; e < element; e++) firstSlot += seq.Elements[e].Playlists.Sum(p => p.SlotCount);
         for (int p = 0; p < playlist; p++) firstSlot += el.Playlists[p].SlotCount;
 
-        var selections = new List<(int tick, int slot, int pattern)>();
+        var selections = new List<(int tick, int slot, int stop)>();
         foreach (StyleEvent ev in played.Events) {
             if (ev.Kind != StyleEventKind.Meta || ev.MetaType != 0x7E || ev.MetaData is not { Length: >= 2 }) continue;
             // A start (3) opens a selection only if that slot has none open. A stop (4) closes the
-            // newest open one and stores its tick in the pattern field. Any other start or stop is
+            // newest open one and stores its tick in the stop field. Any other start or stop is
             // ignored.
-            int pending = selections.FindLastIndex(x => x.slot == ev.MetaData[1] && x.pattern < 0);
+            int pending = selections.FindLastIndex(x => x.slot == ev.MetaData[1] && x.stop < 0);
             if (ev.MetaData[0] == 3 && pending < 0) selections.Add((ev.Tick, (byte)ev.MetaData[1], -1));
-            else if (ev.MetaData[0] == 4 && pending >= 0) selections[pending] = selections[pending] with { pattern = ev.Tick };
+            else if (ev.MetaData[0] == 4 && pending >= 0) selections[pending] = selections[pending] with { stop = ev.Tick };
         }
 
         // The tracks' start state maintained from the controller events, and the source chord of the sequence.
@@ -101,7 +101,7 @@ internal static class StyleClipEvents
         // Only the low four bits of the channel are used, e.g. 17 becomes 1.
         int ch = channel & 15;
         foreach (var sel in selections.OrderBy(x => x.tick)) {
-            int slot = sel.slot, tick = sel.tick, until = sel.pattern;
+            int slot = sel.slot, tick = sel.tick, until = sel.stop;
             // Entries are 1-based, and 0 means no pattern, which gives -1.
             int listed = firstSlot + slot < seq.SlotPatterns.Count ? seq.SlotPatterns[firstSlot + slot] - 1 : -1;
             if (slot >= played.SlotCount || 2 + 2 * slot >= played.Table.Length || played.Slot(slot).Track != track || listed < 0 || listed >= seq.Patterns.Count) continue;
@@ -166,20 +166,20 @@ internal static class StyleClipEvents
         }
 
         // Events in tick order, source order among equals; the releases due at a tick go before its new events.
-        var events_ = new List<(int tick, byte[] data)>();
+        var ordered = new List<(int tick, byte[] data)>();
         // Sorting by seq, the insertion index, keeps source order among equal ticks. Releases up
         // to a note's tick are written before it.
         foreach (var n in notes.OrderBy(e => e.on).ThenBy(e => e.seq)) {
-            ReleaseDue(n.on, ref events_, ref sounding);
-            events_.Add((n.on, n.data));
+            ReleaseDue(n.on, ref ordered, ref sounding);
+            ordered.Add((n.on, n.data));
             // Long gates are cut to a multiple of 16 before the release is queued, e.g. on 100,
             // off 8300 gives gate 8200, which becomes 8192, so the release falls at 8292. Shorter
             // gates are kept exactly.
             if (n.note is not null) { int gate = n.off - n.on; InsertSounding((n.on + (gate >= LongGate ? gate & ~0xF : gate), n.note), ref sounding); }
         }
         // Releases still pending are written last.
-        ReleaseDue(int.MaxValue, ref events_, ref sounding);
-        return new ClipVariation(events_, played.Length, chord) { StartControllers = start };
+        ReleaseDue(int.MaxValue, ref ordered, ref sounding);
+        return new ClipVariation(ordered, played.Length, chord) { StartControllers = start };
     }
 
     /// <summary>The controller messages of the start state of one accompaniment track (.mu <c>trackseg</c> SetUpEvent),

@@ -46,10 +46,10 @@ namespace TORLEVEX.Core.Format.Conversion
     public sealed record LinkedPad(int Index, int Bank, int Slot, int? Volume, int? Pan)
     {
         /// <summary>Banks 20..29 are the user banks.</summary>
-        public bool IsUserBank => Bank is >= 20 and <= 29;
+        public bool IsUserBank => Bank is >= StyleLinks.FirstUserPadBank and <= 29;
 
         /// <summary>The user bank number (bank 20 = 1) when <see cref="IsUserBank"/>, else 0.</summary>
-        public int UserBankNumber => IsUserBank ? Bank - 20 + 1 : 0;
+        public int UserBankNumber => IsUserBank ? Bank - StyleLinks.FirstUserPadBank + 1 : 0;
     }
 
     /// <summary>
@@ -101,16 +101,16 @@ namespace TORLEVEX.Core.Format.Conversion
         private static LinkedKeyboardSet ReadSet(byte[] settings, int group, bool muteVerified)
         {
             string name = KeyboardSetParams.GroupName(settings, group).Trim();
-            if (!PerformanceSounds.TryReadStructural(settings, group, out var parts, out var issueValues))
+            if (!PerformanceSounds.TryReadStructural(settings, group, out var parts, out var fault))
                 return new(group, name, Array.Empty<LinkedPart>(),
                     "the keyboard rows of this keyboard set are not in a known layout");
-            if (issueValues != null)
+            if (fault != null)
                 return new(group, name, Array.Empty<LinkedPart>(),
-                    $"a value of this keyboard set was never compared with Korg's output ({issueValues})");
-            var out_ = parts.Select(t => new LinkedPart(t.Track, t.Msb, t.Lsb, t.Program, t.Volume,
+                    $"a value of this keyboard set was never compared with Korg's output ({fault})");
+            var linkedParts = parts.Select(t => new LinkedPart(t.Track, t.Msb, t.Lsb, t.Program, t.Volume,
                 // The mute is shown only where it was verified; elsewhere it is left unshown.
                 muteVerified ? t.Muted : null)).ToList();
-            return new(group, name, out_, null);
+            return new(group, name, linkedParts, null);
         }
 
         private static (IReadOnlyList<LinkedPad> Pads, string? NotRead, IReadOnlyList<int> Undecoded) ReadPads(byte[] settings)

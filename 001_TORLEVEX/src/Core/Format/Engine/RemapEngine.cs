@@ -125,7 +125,7 @@ public static class RemapEngine
             for (int layer = 0; layer < 2; layer++)
             {
                 // E.g. record 1, layer 1 sits at 186 + 179 + 12 = 377.
-                int absoluteOffset = 186 + (179 * i) + (12 * layer);
+                int absoluteOffset = PcgProgramLayout.HeaderLength + (PcgProgramLayout.OscillatorLength * i) + (PcgProgramLayout.LayerLength * layer);
 
                 string currentId = Convert.ToHexString(programDecoded.AsSpan(absoluteOffset, 8));
 
@@ -157,9 +157,9 @@ public static class RemapEngine
 
         bool changed = false;
 
-        const int UpstreamRecordStart = 2671;
+        const int DefaultRecordStart = 2671;
 
-        int startOffset = UpstreamRecordStart;
+        int startOffset = DefaultRecordStart;
         // The start offset is picked from the payload length: the length minus a base must be a
         // multiple of 20. Unmatched lengths keep 2671.
         if (drumKitDecoded.Length >= 5231 && (drumKitDecoded.Length - 5231) % 20 == 0) startOffset = 2671;

@@ -34,10 +34,10 @@ public static class SetDependencyGraphBuilder
             var contentBlock = container.ContentBlocks.FirstOrDefault();
             if (contentBlock is not null)
             {
-                // When the file is too short to hold these bytes, the defaults are 1 for the flag
-                // column and 0 for the nibble order.
-                byte pc1FlagCol = bytes.Length > 57 ? bytes[57] : (byte)1;
-                byte nibbleOrder = bytes.Length > 58 ? bytes[58] : (byte)0;
+                // When the file is too short to hold these bytes, the defaults are 1 for the first
+                // stride page selector and 0 for the second.
+                byte subType1 = bytes.Length > 57 ? bytes[57] : (byte)1;
+                byte subType2 = bytes.Length > 58 ? bytes[58] : (byte)0;
                 // Type-24 blocks carry the table verbatim.
                 byte[]? raw = null;
                 // The byte three past the block's start is its type; type 24 stores the table as
@@ -56,7 +56,7 @@ public static class SetDependencyGraphBuilder
                         graph.Issues.Add($"RAM.KMP: {dec.Status} {dec.Error}");
                 }
                 if (raw is not null)
-                    ramTable = KmpMultisampleTable.Read(raw, pc1FlagCol, nibbleOrder);
+                    ramTable = KmpMultisampleTable.Read(raw, subType1, subType2);
             }
             else
             {
@@ -83,7 +83,7 @@ public static class SetDependencyGraphBuilder
                     graph.AddNode(new DependencyNode(pcgId, DependencyNodeType.PcmResource,
                         $"{ps.PcmFileName} slot {ps.PcmSlot}", "PCM\\" + ps.PcmFileName));
                     graph.AddEdge(new DependencyEdge(sampleId, pcgId, "stored in pcm",
-                        EvidenceLevel.Verified, 1.0, "Docs/RESEARCH_NOTEBOOK.md EXP-01c"));
+                        EvidenceLevel.Verified, 1.0, EvidenceSources.KmpZones));
                 }
             }
             // Drum samples are referenced by the ID their drum-kit layers carry.
@@ -107,7 +107,7 @@ public static class SetDependencyGraphBuilder
                     graph.AddNode(new DependencyNode(zid, DependencyNodeType.Zone, $"zone {zi}",
                         @"MULTISMP\RAM.KMP"));
                     graph.AddEdge(new DependencyEdge(mid, zid, "has zone", EvidenceLevel.Verified,
-                        1.0, "Docs/RESEARCH_NOTEBOOK.md EXP-01c"));
+                        1.0, EvidenceSources.KmpZones));
                     // A zone index outside the zone list is treated like a zone with no sample,
                     // giving an unresolved edge.
                     var zone = zi >= 0 && zi < ramTable.Zones.Count ? ramTable.Zones[zi] : null;
@@ -120,12 +120,12 @@ public static class SetDependencyGraphBuilder
                             graph.AddNode(new DependencyNode(sid, DependencyNodeType.SampleDefinition,
                                 $"sample #{zone.SampleIndex}", @"MULTISMP\RAM.KMP"));
                         graph.AddEdge(new DependencyEdge(zid, sid, "uses sample",
-                            EvidenceLevel.Verified, 1.0, "Docs/RESEARCH_NOTEBOOK.md EXP-01c"));
+                            EvidenceLevel.Verified, 1.0, EvidenceSources.KmpZones));
                     }
                     else
                     {
                         graph.AddEdge(new DependencyEdge(zid, null, "uses sample",
-                            EvidenceLevel.Unresolved, 0.0, "Docs/RESEARCH_NOTEBOOK.md EXP-01c",
+                            EvidenceLevel.Unresolved, 0.0, EvidenceSources.KmpZones,
                             "zone has no sample assigned"));
                     }
                 }
@@ -172,7 +172,7 @@ public static class SetDependencyGraphBuilder
                 {
                     graph.AddEdge(new DependencyEdge(progId, null, layerEdgeKind,
                         EvidenceLevel.Unresolved, 0.0,
-                        "Docs/RESEARCH_NOTEBOOK.md EXP-01, EXP-01b; Research/scripts/regress_pcg_kmp.ps1",
+                        EvidenceSources.PcgToKmp,
                         "program block type " + cb.TypeHex + " is not a known program format"));
                     continue;
                 }
@@ -208,14 +208,14 @@ public static class SetDependencyGraphBuilder
                             graph.AddEdge(new DependencyEdge(progId, drumId, "uses drum sample",
                                 EvidenceLevel.Verified,
                                 drumKnown ? 1.0 : 0.8,
-                                "Docs/RESEARCH_NOTEBOOK.md EXP-01, EXP-01b; Research/scripts/regress_pcg_kmp.ps1",
+                                EvidenceSources.PcgToKmp,
                                 drumKnown ? "" : "drum sample ID not found in MULTISMP\\RAM.KMP"));
                         }
                         continue;
                     }
                     graph.AddEdge(new DependencyEdge(progId, null, layerEdgeKind,
                         EvidenceLevel.Unresolved, 0.0,
-                        "Docs/RESEARCH_NOTEBOOK.md EXP-01, EXP-01b; Research/scripts/regress_pcg_kmp.ps1",
+                        EvidenceSources.PcgToKmp,
                         "drum kit layout not understood"));
                     continue;
                 }
@@ -225,7 +225,7 @@ public static class SetDependencyGraphBuilder
                 {
                     graph.AddEdge(new DependencyEdge(progId, null, layerEdgeKind,
                         EvidenceLevel.Unresolved, 0.0,
-                        "Docs/RESEARCH_NOTEBOOK.md EXP-01, EXP-01b; Research/scripts/regress_pcg_kmp.ps1",
+                        EvidenceSources.PcgToKmp,
                         "program layout not understood"));
                     continue;
                 }
@@ -241,7 +241,7 @@ public static class SetDependencyGraphBuilder
                             "(missing multisample)", "not in this SET", IsRealized: false));
                     graph.AddEdge(new DependencyEdge(progId, sampleId, "uses multisample",
                         programToMultisampleEvidence, known ? 1.0 : 0.8,
-                        "Docs/RESEARCH_NOTEBOOK.md EXP-01, EXP-01b; Research/scripts/regress_pcg_kmp.ps1",
+                        EvidenceSources.PcgToKmp,
                         known ? "" : "multisample ID not found in MULTISMP\\RAM.KMP"));
                 }
             }
@@ -287,7 +287,7 @@ public static class SetDependencyGraphBuilder
                     {
                         graph.AddEdge(new DependencyEdge(styleId, null, "uses sound",
                             EvidenceLevel.Unresolved, 0.0,
-                            "Docs/OC31_DECODER_AND_STYLE_SOUNDS.md §3", $"settings block not decodable: {dec.Status}"));
+                            EvidenceSources.Oc31, $"settings block not decodable: {dec.Status}"));
                         continue;
                     }
                     foreach (var sel in PlayedSelections(bytes, idx, blocks, r.Slot, scb.TypeId, dec.Data))
@@ -304,7 +304,7 @@ public static class SetDependencyGraphBuilder
                                 facId, "keyboard ROM", IsRealized: true));
                             graph.AddEdge(new DependencyEdge(styleId, facId, trackDoc,
                                 EvidenceLevel.Verified, 1.0,
-                                "Docs/OC31_DECODER_AND_STYLE_SOUNDS.md §4, §6 (correction)"));
+                                EvidenceSources.StyleTracks));
                             continue;
                         }
                         var file = userBanks.FileFor(sel.Msb, sel.Lsb);
@@ -312,7 +312,7 @@ public static class SetDependencyGraphBuilder
                         {
                             graph.AddEdge(new DependencyEdge(styleId, null, trackDoc,
                                 EvidenceLevel.Unresolved, 0.0,
-                                "Docs/OC31_DECODER_AND_STYLE_SOUNDS.md §5",
+                                EvidenceSources.UserBanksPa800,
                                 $"bank {sel.Msb}/{sel.Lsb} #{sel.Program} is not a known user bank"));
                             continue;
                         }
@@ -333,7 +333,7 @@ public static class SetDependencyGraphBuilder
                         // means depends on the detected bank layout.
                         graph.AddEdge(new DependencyEdge(styleId, progId, trackDoc,
                             EvidenceLevel.Hypothesis, 0.9,
-                            "Docs/OC31_DECODER_AND_STYLE_SOUNDS.md §5",
+                            EvidenceSources.UserBanksPa800,
                             $"{sel.Msb}/{sel.Lsb} → {file} ({(userBanks.Layout == SoundBankLayout.Pa800 ? "Pa800" : "extended")} mapping)"));
                     }
                 }

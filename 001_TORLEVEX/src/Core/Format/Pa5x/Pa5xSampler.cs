@@ -93,12 +93,12 @@ public sealed class Pa5xSampler
     Melodic ParseMelodic(byte[] d)
     {
         var layers = new List<Layer>();
-        int lastEnd = -1000;
+        int lastAt = -1000;
         for (int i = 0; i + 8 <= d.Length; i++)
         {
             if (!_multi.TryGetValue(BinaryPrimitives.ReadUInt64BigEndian(d.AsSpan(i)), out var n)) continue;
-            if (i - lastEnd < 24) { i += 7; continue; } // same entry seen again
-            lastEnd = i;
+            if (i - lastAt < 24) { i += 7; continue; } // same entry seen again
+            lastAt = i;
 
             // The layer's own velocity window, searched at +30..+40 as the pattern
             // u8 lo | u8 hi | 0 | any | 0x80.
@@ -168,10 +168,10 @@ public sealed class Pa5xSampler
         foreach (var l in sel)
         {
             var mb = _kmp.Multis[l.Multi];
-            int pos = mb[166];
-            if (pos == 0) continue;
+            int zoneCount = mb[Pa5xKmp.MultiCountAt];
+            if (zoneCount == 0) continue;
 
-            int sample = Pa5xKmp.I32(mb, 32) + Math.Clamp(mb[36 + Math.Clamp(key, 0, 127)], 0, pos - 1);
+            int sample = Pa5xKmp.I32(mb, Pa5xKmp.MultiFirstZoneAt) + Math.Clamp(mb[36 + Math.Clamp(key, 0, 127)], 0, zoneCount - 1);
             var z = _kmp.Zones[sample];
             uint s = Pa5xKmp.U32(z, 0);
             if (s == 0xFFFFFFFF || s >= (uint)_kmp.Samples.Count) continue;
@@ -217,7 +217,7 @@ public sealed class Pa5xSampler
     Pa5xPcm? LoadSample(int row)
     {
         var m = _kmp.Samples[row];
-        int file = m[115], slot = m[116];
+        int file = m[Pa5xKmp.SampleBankAt], slot = m[Pa5xKmp.SampleSlotAt];
         var doc = _pcmFiles.GetOrAdd(file, LoadPcmFile);
         var item = doc?.Items.FirstOrDefault(i => i.Slot == slot);
         if (item is null || KorgPcmDecoder.IsEncrypted(item)) return null;

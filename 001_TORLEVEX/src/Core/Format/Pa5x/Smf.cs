@@ -228,13 +228,13 @@ public sealed class Smf
         }
         // Uses long so t*ppq cannot overflow, then truncates. Example 480 to 96: tick 251 becomes
         // 251*96/480 = 50.
-        long num(int t) => (long)t * ppq / Division;
+        long scale(int t) => (long)t * ppq / Division;
         return new Smf
         {
             Division = ppq,
-            MeasureTicks = (int)num(MeasureTicks),
-            EndTick = (int)num(EndTick),
-            Events = Events.Select(e => e with { Tick = (int)num(e.Tick) }).ToList()
+            MeasureTicks = (int)scale(MeasureTicks),
+            EndTick = (int)scale(EndTick),
+            Events = Events.Select(e => e with { Tick = (int)scale(e.Tick) }).ToList()
         };
     }
     /// <summary>

@@ -131,8 +131,8 @@ public sealed class KmpMultisampleTable
         if (block is null) return null;
 
         // Block header bytes +1/+2 select the stride page.
-        byte legacy1 = file[block.Offset + 1];
-        byte legacy2 = file[block.Offset + 2];
+        byte subType1 = file[block.Offset + 1];
+        byte subType2 = file[block.Offset + 2];
 
         // Decode the payload (sub_type 0x18 stored vs compressed).
         byte[]? decoded = null;
@@ -147,7 +147,7 @@ public sealed class KmpMultisampleTable
             Oc31Result oc = Oc31Decoder.Decode(file, block.PayloadOffset, block.PayloadLength);
             if (oc.IsOk) decoded = oc.Data;
         }
-        return decoded is null ? null : KmpMultisampleTable.Read(decoded, legacy1, legacy2);
+        return decoded is null ? null : KmpMultisampleTable.Read(decoded, subType1, subType2);
     }
 
     /// <summary>Decode an already-decoded KORF block payload.
@@ -177,14 +177,14 @@ public sealed class KmpMultisampleTable
         int h4 = decoded[8] << 8 | decoded[9];
 
         // Record strides from the page's stride row.
-        (int stride2b, int stride3b, int stride1b, int stride4b) = GetStrides(subType1, subType2);
+        (int primaryStride, int drumStride, int zoneStride, int msStride) = GetStrides(subType1, subType2);
 
         int off = 10;
 
-        int primaryEnd = off + h1 * stride2b;
-        int drumEnd = primaryEnd + h2 * stride3b;
-        int zoneEnd = drumEnd + h3 * stride1b;
-        int msEnd = zoneEnd + h4 * stride4b;
+        int primaryEnd = off + h1 * primaryStride;
+        int drumEnd = primaryEnd + h2 * drumStride;
+        int zoneEnd = drumEnd + h3 * zoneStride;
+        int msEnd = zoneEnd + h4 * msStride;
         if (msEnd != decoded.Length)
         {
             // The page's stride row may not fit; scan the fixed pages in
@@ -205,13 +205,13 @@ public sealed class KmpMultisampleTable
                     // strides actually used, not the ones passed in.
                     subType1 = c1;
                     subType2 = c2;
-                    stride2b = cp;
-                    stride3b = cd;
-                    stride1b = cz;
-                    stride4b = cm;
-                    primaryEnd = off + h1 * stride2b;
-                    drumEnd = primaryEnd + h2 * stride3b;
-                    zoneEnd = drumEnd + h3 * stride1b;
+                    primaryStride = cp;
+                    drumStride = cd;
+                    zoneStride = cz;
+                    msStride = cm;
+                    primaryEnd = off + h1 * primaryStride;
+                    drumEnd = primaryEnd + h2 * drumStride;
+                    zoneEnd = drumEnd + h3 * zoneStride;
                     msEnd = decoded.Length;
                     break;
                 }
@@ -223,59 +223,59 @@ public sealed class KmpMultisampleTable
         {
             for (int i = 0; i < h1; i++)
             {
-                int pos = off + i * stride2b;
-                byte[] raw = decoded[pos..(pos + stride2b)];
+                int pos = off + i * primaryStride;
+                byte[] raw = decoded[pos..(pos + primaryStride)];
                 string name = "";
-                byte[] tail = new byte[8];
-                byte pairedRecId = 0xFF;
-                byte vRecId = 0xFF;
-                byte drumKey = 60;
-                uint nibbles = 0;
-                if (stride2b >= 59)
+                byte[] sampleId = new byte[8];
+                byte pcmBank = 0xFF;
+                byte pcmSlot = 0xFF;
+                byte rootKey = 60;
+                uint sampleRate = 0;
+                if (primaryStride >= 59)
                 {
-                    // Record tail: 16-B name, 8-B tail, paired-record id u8,
-                    // V_Record_Id u8, u32 nibble group, drum key u8.
-                    int nameStart = stride2b - 31;
+                    // Record tail: 16-B name, 8-B sample id, PCM bank u8,
+                    // PCM slot u8, u32 sample rate, root key u8.
+                    int nameStart = primaryStride - 31;
                     name = Encoding.Latin1.GetString(decoded, pos + nameStart, 16).TrimEnd('\0', ' ');
-                    tail = decoded[(pos + nameStart + 16)..(pos + nameStart + 24)];
-                    pairedRecId = decoded[pos + nameStart + 24];
-                    vRecId = decoded[pos + nameStart + 25];
-                    nibbles = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(decoded.AsSpan(pos + nameStart + 26, 4));
-                    drumKey = decoded[pos + nameStart + 30];
+                    sampleId = decoded[(pos + nameStart + 16)..(pos + nameStart + 24)];
+                    pcmBank = decoded[pos + nameStart + 24];
+                    pcmSlot = decoded[pos + nameStart + 25];
+                    sampleRate = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(decoded.AsSpan(pos + nameStart + 26, 4));
+                    rootKey = decoded[pos + nameStart + 30];
                 }
                 else
                 {
                     // Only the 28-B page lands here. Its records carry just a name at the start,
                     // and the other fields keep their defaults.
-                    name = Encoding.Latin1.GetString(decoded, pos, Math.Min(16, stride2b)).TrimEnd('\0', ' ');
+                    name = Encoding.Latin1.GetString(decoded, pos, Math.Min(16, primaryStride)).TrimEnd('\0', ' ');
                 }
-                primaries.Add(new(i, name, tail, pairedRecId, vRecId, nibbles, drumKey, raw));
+                primaries.Add(new(i, name, sampleId, pcmBank, pcmSlot, sampleRate, rootKey, raw));
             }
             for (int i = 0; i < h2; i++)
             {
-                int pos = primaryEnd + i * stride3b;
-                byte[] raw = decoded[pos..(pos + stride3b)];
+                int pos = primaryEnd + i * drumStride;
+                byte[] raw = decoded[pos..(pos + drumStride)];
                 string drumName = "";
-                byte[] drumTail = new byte[8];
-                if (stride3b >= 30)
+                byte[] drumSampleId = new byte[8];
+                if (drumStride >= 30)
                 {
                     // Tail: last 8 bytes of the record; name at DrumNameOffset.
-                    int nameOff = DrumNameOffset(stride3b);
-                    drumTail = decoded[(pos + stride3b - 8)..(pos + stride3b)];
+                    int nameOff = DrumNameOffset(drumStride);
+                    drumSampleId = decoded[(pos + drumStride - 8)..(pos + drumStride)];
                     drumName = Encoding.Latin1.GetString(decoded, pos + nameOff, 16).TrimEnd('\0', ' ');
                 }
-                drums.Add(new(i, drumName, drumTail, raw));
+                drums.Add(new(i, drumName, drumSampleId, raw));
             }
             for (int i = 0; i < h3; i++)
             {
-                int pos = drumEnd + i * stride1b;
-                byte[] raw = decoded[pos..(pos + stride1b)];
-                int lo = decoded[pos] << 8 | decoded[pos + 1];
-                byte high = stride1b >= 4 ? decoded[pos + 3] : decoded[pos + 2];
-                // The volume is byte 4, but byte 5 is used when byte 4 is zero and byte 5 is not.
+                int pos = drumEnd + i * zoneStride;
+                byte[] raw = decoded[pos..(pos + zoneStride)];
+                int sampleIndex = decoded[pos] << 8 | decoded[pos + 1];
+                byte high = zoneStride >= 4 ? decoded[pos + 3] : decoded[pos + 2];
+                // The root key is byte 4, but byte 5 is used when byte 4 is zero and byte 5 is not.
                 // Records shorter than 5 bytes default to 60.
-                byte vol = stride1b >= 5
-                    ? ((decoded[pos + 4] != 0 || stride1b < 6 || decoded[pos + 5] == 0) ? decoded[pos + 4] : decoded[pos + 5])
+                byte rootKey = zoneStride >= 5
+                    ? ((decoded[pos + 4] != 0 || zoneStride < 6 || decoded[pos + 5] == 0) ? decoded[pos + 4] : decoded[pos + 5])
                     : (byte)60;
                 // The low key continues the previous zone's range; a zone
                 // that does not rise above it starts at 0.
@@ -284,16 +284,16 @@ public sealed class KmpMultisampleTable
                     : (byte)(zones[i - 1].HighKey + 1);
                 // This low key is only provisional. The multisample pass below overwrites it for
                 // every zone that a multisample references.
-                zones.Add(new(i, lo, low, high, vol, raw));
+                zones.Add(new(i, sampleIndex, low, high, rootKey, raw));
             }
             for (int i = 0; i < h4; i++)
             {
-                int pos = zoneEnd + i * stride4b;
-                byte[] raw = decoded[pos..(pos + stride4b)];
+                int pos = zoneEnd + i * msStride;
+                byte[] raw = decoded[pos..(pos + msStride)];
                 string name = Encoding.Latin1.GetString(decoded, pos + 2, 16).TrimEnd('\0', ' ');
                 // In 166-B records the first zone index is the last two bytes of zoneRef
                 // (+26..+27), and the zone count is an explicit byte at +156.
-                if (stride4b == 166)
+                if (msStride == 166)
                 {
                     byte headerByte = decoded[pos + 1];
                     byte[] zoneRef = decoded[(pos + 18)..(pos + 28)];
@@ -305,7 +305,7 @@ public sealed class KmpMultisampleTable
                     msRecords.Add(new(i, pos, name, firstZone, zoneCount, msId, keyMap, zoneRef,
                         headerByte, trailByte, raw));
                 }
-                else if (stride4b >= 156)
+                else if (msStride >= 156)
                 {
                     byte headerByte = decoded[pos + 1];
                     int firstZone = decoded[pos + 18] << 8 | decoded[pos + 19];
@@ -326,7 +326,7 @@ public sealed class KmpMultisampleTable
                 {
                     // 148-B records carry no key map or zone reference. Their last 8 bytes fill
                     // the id slot, and zones are left at 0.
-                    byte[] tail = decoded[(pos + stride4b - 8)..(pos + stride4b)];
+                    byte[] tail = decoded[(pos + msStride - 8)..(pos + msStride)];
                     msRecords.Add(new(i, pos, name, 0, 0, tail, Array.Empty<byte>(), Array.Empty<byte>(),
                         0, 0, raw));
                 }

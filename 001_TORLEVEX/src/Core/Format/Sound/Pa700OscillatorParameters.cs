@@ -26,16 +26,16 @@ public sealed record Pa700OscillatorParameters(Pa700OscillatorProfile Basic,
 
     public double ScaleVelocity(int velocity)
     {
-        var max = Basic.VelocityBottom;
-        var min = Basic.VelocityTop;
+        var bottom = Basic.VelocityBottom;
+        var top = Basic.VelocityTop;
         // Equal bounds would divide by zero, so the top scaled value is returned.
-        if (max == min)
+        if (bottom == top)
         {
             return ScaledVelocityTop;
         }
         // With bottom 1, top 127 and velocity 64 this gives 0.5, the midpoint of the scaled range.
         // A bottom above the top also works, because the divisor turns negative.
-        var v = Math.Clamp((double)(velocity - max) / (min - max), 0.0, 1.0);
+        var v = Math.Clamp((double)(velocity - bottom) / (top - bottom), 0.0, 1.0);
         return ScaledVelocityBottom + (v * (ScaledVelocityTop - ScaledVelocityBottom));
     }
 

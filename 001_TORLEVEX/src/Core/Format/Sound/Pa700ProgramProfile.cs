@@ -31,10 +31,10 @@ public sealed record Pa700ProgramProfile(
         for (var i = 0; i < count; i++)
         {
             var x = d.Slice(313 + i * 198, 198);
-            var pan = x[31]; var low = x[32]; var high = x[33]; var xl = x[34]; var xh = x[35];
-            // A pan of 0 is rejected. Both key ranges must be ordered and stay within 127.
-            if (pan is < 1 or > 127 || low > 127 || high < low || high > 127 || xl > xh || xh > 127) return false;
-            oscillators.Add(new Pa700OscillatorProfile(i + 1, Word(x, 8), x[10], Convert.ToHexString(x[..8]), Word(x, 23), x[25], Convert.ToHexString(x.Slice(15, 8)), pan, low, high, xl, xh));
+            var velocitySwitch = x[31]; var velocityBottom = x[32]; var velocityTop = x[33]; var keyBottom = x[34]; var keyTop = x[35];
+            // A velocity switch of 0 is rejected. The velocity and key ranges must be ordered and stay within 127.
+            if (velocitySwitch is < 1 or > 127 || velocityBottom > 127 || velocityTop < velocityBottom || velocityTop > 127 || keyBottom > keyTop || keyTop > 127) return false;
+            oscillators.Add(new Pa700OscillatorProfile(i + 1, Word(x, 8), x[10], Convert.ToHexString(x[..8]), Word(x, 23), x[25], Convert.ToHexString(x.Slice(15, 8)), velocitySwitch, velocityBottom, velocityTop, keyBottom, keyTop));
         }
         profile = new Pa700ProgramProfile(oscillators.AsReadOnly(), Array.Empty<Pa700DrumLayerProfile>(), 0);
         return true;

@@ -227,7 +227,7 @@ public static class PcgProgramFormats
                     && decoded[candidate + 1] >= decoded[candidate]
                     && decoded[candidate + 1] <= 127
                     && decoded[candidate + 2] == 0
-                    && decoded[candidate + 4] == KeyCount)
+                    && decoded[candidate + 4] == 128)
                 {
                     velocityLow = decoded[candidate];
                     velocityHigh = decoded[candidate + 1];
@@ -261,7 +261,7 @@ public static class PcgProgramFormats
         const int entrySize = KeyEntryLegacy;
         // The legacy index table is 128 entries of 18 bytes ending at Base; for Base 2822 it
         // starts at 518.
-        var indexOffset = f.Base - 128 * entrySize;
+        var indexOffset = f.Base - KeyCount * entrySize;
         if (indexOffset < 0 || d.Length < f.Base || (d.Length - f.Base) % f.Stride != 0)
         {
             return false;
@@ -327,7 +327,7 @@ public static class PcgProgramFormats
         keys = new Dictionary<int, IReadOnlyList<DrumKeyLayer>>();
         // Every offset is tried as a table start; a candidate must begin with first index 0
         // followed by byte 127, and the 128 entries must fit with 8 bytes to spare.
-        for (var start = 0; start + (128 * 20) + 8 <= d.Length; start++)
+        for (var start = 0; start + (KeyCount * KeyEntryExtended) + 8 <= d.Length; start++)
         {
             if (d[start] != 0 || d[start + 1] != 0 || d[start + 2] != 127)
             {
@@ -357,7 +357,7 @@ public static class PcgProgramFormats
             var entries = d.Length - 8 - (expected * ExtendedRecord);
             // A candidate is skipped when its records would start before the last key entry of the
             // table.
-            if (entries < start + (128 * 20) - KeyEntryExtended)
+            if (entries < start + (KeyCount * KeyEntryExtended) - KeyEntryExtended)
             {
                 continue;
             }

@@ -109,16 +109,16 @@ public static class SettingsSoundRows
             if (top is not (0x02000000 or 0x03000000))
                 continue;
 
-            var sound = top == 0x02000000; // the style group; the other kind is a keyboard group
-            if (sound && done)  // a second style group is not this shape
+            var styleGroup = top == 0x02000000; // the style group; the other kind is a keyboard group
+            if (styleGroup && done)  // a second style group is not this shape
                 return false;
             // Chunks stops at the first truncated record, so only whole records are counted.
             var items = Chunks(d, topOffset, topSize).ToList();
             if (items.Count != 1)
                 return false;
-            var list3 = items[0]; // the list chunk
+            var listChunk = items[0]; // the list chunk
             var index = 0;
-            foreach (var (item, itemOffset, itemSize) in Chunks(d, list3.Offset, list3.Size))
+            foreach (var (item, itemOffset, itemSize) in Chunks(d, listChunk.Offset, listChunk.Size))
             {
                 // Other element ids are passed over and take no index.
                 if (item != 0x09000008u && item != 0x09010008u && item != 0x09010108u)
@@ -126,12 +126,12 @@ public static class SettingsSoundRows
                 // The body holds the index at 0 and the row's eight bytes from 9, ending at 17.
                 if (itemSize - itemOffset < 17 || BinaryPrimitives.ReadInt32BigEndian(d.AsSpan(itemOffset)) != index)
                     return false; // each element announces its own index; a mismatch is not this shape
-                if (!Add(d, itemOffset + 9, sound ? -1 : group, index++, list, strict))
+                if (!Add(d, itemOffset + 9, styleGroup ? -1 : group, index++, list, strict))
                     return false;
             }
-            if (index != (sound ? StyleRows : KeyboardRows))
+            if (index != (styleGroup ? StyleRows : KeyboardRows))
                 return false;
-            if (sound)
+            if (styleGroup)
                 done = true;
             else
                 group++;

@@ -2,7 +2,7 @@ using TORLEVEX.Core.Format.Sound;
 
 namespace TORLEVEX.Core.Format.Style;
 
-/// <summary>How much of the versioned settings block (0x500..0x7FF) this refactor could read (A0, A1).</summary>
+/// <summary>How much of the versioned settings block (0x500..0x7FF) could be read.</summary>
 public enum StyleChordSequenceReadState
 {
     /// <summary>Slot selects / whole-file failure did not give settings bytes; the field is not known.</summary>
@@ -14,6 +14,6 @@ public enum StyleChordSequenceReadState
     /// <summary>Selected slot v008/v009 <c>custom_kbd</c> u8 at settings+0x3F is non-zero.</summary>
     Available,
 
-    /// <summary>Other layouts not yet implemented / not understood in this source pass (v007/v010/v011/4000).</summary>
+    /// <summary>Other layouts not yet implemented / not understood (v007/v010/v011/4000).</summary>
     NotUnderstood
 }

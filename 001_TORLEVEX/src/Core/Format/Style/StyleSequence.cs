@@ -344,8 +344,7 @@ public sealed class StyleSequence
             // With an enabled mask the element needs its bit set and a playlist with slots; with
             // no mask, or a bit index of 16 or more, any playlist enables it.
             bool enabled = mask != 0 && bi < 16 ? (mask & 1 << bi) != 0 && on : ps.Count > 0;
-            StyleElement element = new StyleElement(i2, cs[0].data, sounds, ps, bi, enabled);
-            elems.Add(element);
+            elems.Add(new StyleElement(i2, cs[0].data, sounds, ps, bi, enabled));
         }
 
         return new StyleSequence(name, slot, pats, elems)
@@ -512,13 +511,13 @@ public sealed class StyleSequence
         var warnings = new List<string>();
 
         // slot start and end ticks, declared at the playlist top
-        var slotType = new Dictionary<int, int>();
-        var slotRoot = new Dictionary<int, int>();
+        var slotStart = new Dictionary<int, int>();
+        var slotEnd = new Dictionary<int, int>();
         // A 0x7E meta whose first byte is 3 gives a slot's start tick and 4 its end tick; the
         // second byte is the slot number, and only the first marker per slot counts.
         foreach (var m in pl.Events.Where(e => e.Kind == StyleEventKind.Meta && e.MetaType == 0x7E && e.MetaData is { Length: >= 2 }))
-            if (m.MetaData![0] == 3) slotType.TryAdd(m.MetaData[1], m.Tick);
-            else if (m.MetaData[0] == 4) slotRoot.TryAdd(m.MetaData[1], m.Tick);
+            if (m.MetaData![0] == 3) slotStart.TryAdd(m.MetaData[1], m.Tick);
+            else if (m.MetaData[0] == 4) slotEnd.TryAdd(m.MetaData[1], m.Tick);
 
         var notes = new List<Note>();
         var controls = new List<ControlEvent>();
@@ -527,8 +526,8 @@ public sealed class StyleSequence
             var (_, track) = pl.Slot(s);
             // A slot with no start marker is not played; one with no end marker runs to the
             // playlist length.
-            if (!slotType.TryGetValue(s, out int start)) continue;
-            int end = slotRoot.GetValueOrDefault(s, pl.Length);
+            if (!slotStart.TryGetValue(s, out int start)) continue;
+            int end = slotEnd.GetValueOrDefault(s, pl.Length);
             int gi = baseSlot + s;
             if (gi >= SlotPatterns.Count) { warnings.Add($"slot {s}: index outside table"); continue; }
             // Pool indices are 1-based, so a 0 entry becomes -1 and is reported as not playable.
