@@ -82,9 +82,9 @@ public static class Pa700ImportedDrum
    int pointers=record==20?7:8,indexInVoice=0;
    for(int n=0;n<width;n++)
    {
-    int i1=old[pointers+n];
-    if(i1<=indexInVoice||i1>127)return false;
-    row[12+n]=(byte)i1;indexInVoice=i1;
+    int nextIndex=old[pointers+n];
+    if(nextIndex<=indexInVoice||nextIndex>127)return false;
+    row[12+n]=(byte)nextIndex;indexInVoice=nextIndex;
     var source=stored.Slice(tableStart+(previousIndex+n)*record,record);int transpose=(sbyte)source[4];
     if(transpose is<-99 or>99)return false;
     var sample=canonical.AsSpan(3074+(previousIndex+n)*32,32);
@@ -99,8 +99,8 @@ public static class Pa700ImportedDrum
     }
     else if(source[0]==0)
     {
-     int target=Word(stored,0),key=Word(source,2);
-     var reference=Pa700NamedDrumReferences.Find(target,key);
+     int key=Word(source,2);
+     var reference=Pa700NamedDrumReferences.Find(versionWord,key);
      if(reference is not null)Write(sample,2,reference.Target);else sample[0]=0xFE;
     }
    }
@@ -146,8 +146,8 @@ public static class Pa700ImportedSound
      if(o.AmpLevelWord<=0||!(v==0?o.HighLevelWord>0&&!(Math.Max(1,Math.Max(b.VelocityBottom,b.VelocitySwitch))>b.VelocityTop)
       :o.LowLevelWord>0&&!(Math.Max(1,b.VelocityBottom)>Math.Min(b.VelocityTop,b.VelocitySwitch-1))))continue;
      if(span[v+10]!=0||Word(span,v+8)<=819)continue;
-     var enough=Pa700NamedRomReferences.Find(0x13,Word(span,v+8));
-     if(enough is not null){BinaryPrimitives.WriteUInt16BigEndian(span.Slice(v+8,2),(ushort)enough.Target);imported++;}
+     var reference=Pa700NamedRomReferences.Find(0x13,Word(span,v+8));
+     if(reference is not null){BinaryPrimitives.WriteUInt16BigEndian(span.Slice(v+8,2),(ushort)reference.Target);imported++;}
      else {span[v+10]=0xFE;unresolved++;}
     }
    // When nothing was remapped, the original parse is returned unchanged.
@@ -162,8 +162,8 @@ public static class Pa700ImportedSound
   if(layout.Item2==0||stored.Length<layout.Item1+layout.Item2||(stored.Length-layout.Item1)%layout.Item2!=0)return false;
   // The oscillator count sits in the low 5 bits of a byte 25 bytes before the table, or 22 bytes
   // before it in the 177-byte layout.
-  int pcmStart=layout.Item1-25+(layout.Item2==177?3:0),count=(stored.Length-layout.Item1)/layout.Item2;
-  if(count is<1 or>24||(stored[pcmStart]&31)!=count)return false;
+  int countAt=layout.Item1-25+(layout.Item2==177?3:0),count=(stored.Length-layout.Item1)/layout.Item2;
+  if(count is<1 or>24||(stored[countAt]&31)!=count)return false;
   canonical=new byte[313+count*198];
   if(layout.Item1 is 309 or 325)
   {
@@ -219,8 +219,8 @@ public static class Pa700ImportedSound
   int target=Word(row,at+8);
   // Verified slots are not counted as imported; only named references are.
   if(VerifiedRom.TryGetValue((version,target),out int slot)){BinaryPrimitives.WriteUInt16BigEndian(row.Slice(at+8,2),(ushort)slot);return;}
-  if(Pa700NamedRomReferences.Find(version,target) is {} enough)
-  {BinaryPrimitives.WriteUInt16BigEndian(row.Slice(at+8,2),(ushort)enough.Target);mapped++;}
+  if(Pa700NamedRomReferences.Find(version,target) is {} reference)
+  {BinaryPrimitives.WriteUInt16BigEndian(row.Slice(at+8,2),(ushort)reference.Target);mapped++;}
   else {row[at+10]=0xFE;unresolved++;}
  }
  static int Word(ReadOnlySpan<byte> b,int at)=>BinaryPrimitives.ReadUInt16BigEndian(b.Slice(at,2));

@@ -47,5 +47,5 @@ public sealed class KeyboardStyleRemote
     }
 
     /// <summary>Program 103 is Start/Stop.</summary>
-    public void StartStop() => _midi.Program(_channel, 103);
+    public void StartStop() => _midi.Program(_channel, PaStyleMidi.StartStopProgram);
 }

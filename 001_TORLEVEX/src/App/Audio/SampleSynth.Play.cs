@@ -120,8 +120,8 @@ public sealed partial class SampleSynth
         int n = frames * 2;
         Array.Clear(buffer, 0, n);
         if (_partBuffer.Length < n) _partBuffer = new float[n];
-        if (_send.Length < n) { _send = new float[n]; _chorus = new float[n]; _chorusHall = new float[n]; _fx1 = new float[n]; _fx2 = new float[n]; }
-        Array.Clear(_send, 0, n); Array.Clear(_chorus, 0, n); Array.Clear(_chorusHall, 0, n); Array.Clear(_fx2, 0, n);
+        if (_send.Length < n) { _send = new float[n]; _chorus = new float[n]; _chorusHall = new float[n]; _scratch = new float[n]; _delaySend = new float[n]; }
+        Array.Clear(_send, 0, n); Array.Clear(_chorus, 0, n); Array.Clear(_chorusHall, 0, n); Array.Clear(_delaySend, 0, n);
         var mixes = Volatile.Read(ref _mix);
         bool solo = mixes.Any(m => m.Solo), echo = false;
         int nativeVoices = 0;
@@ -144,23 +144,23 @@ public sealed partial class SampleSynth
                 var v = _voices[i];
                 if (v.Part != part) continue;
                 echoSend = Math.Max(echoSend, v.EffectSend);
-                if (!MixVoice(v, v.WetOnly ? _fx1 : _partBuffer, frames, pitch, m, v.WetOnly)) _voices.RemoveAt(i);
-                if (v.WetOnly) { for (int k = 0; k < n; k++) _send[k] += _fx1[k]; }
+                if (!MixVoice(v, v.WetOnly ? _scratch : _partBuffer, frames, pitch, m, v.WetOnly)) _voices.RemoveAt(i);
+                if (v.WetOnly) { for (int k = 0; k < n; k++) _send[k] += _scratch[k]; }
             }
             // The track's echo send feeds the part's voices to the delay bus.
             if (echoSend > 0)
             {
                 echo = true;
                 float level = Math.Min(echoSend, 127) / 127f;
-                for (int k = 0; k < n; k++) _fx2[k] += _partBuffer[k] * level;
+                for (int k = 0; k < n; k++) _delaySend[k] += _partBuffer[k] * level;
             }
             if (np is not null)
             {
                 np.Player.PitchRatio = pitch;
-                Array.Clear(_fx1, 0, n);
-                np.Player.Render(_fx1.AsSpan(0, n));
+                Array.Clear(_scratch, 0, n);
+                np.Player.Render(_scratch.AsSpan(0, n));
                 if (np.Player.LastError is { } failure) FactoryPlaybackError = failure;
-                for (int k = 0; k < n; k++) _partBuffer[k] += _fx1[k];
+                for (int k = 0; k < n; k++) _partBuffer[k] += _scratch[k];
                 nativeVoices += np.Player.ActiveVoices;
             }
             if (m.FilterEnabled) _filters[part].Process(_partBuffer, 0, frames, m.CutoffHz, m.ResonanceQ);
@@ -173,16 +173,16 @@ public sealed partial class SampleSynth
             double left = m.Pan <= 64 ? 1 : (127 - m.Pan) / 63.0, right = m.Pan >= 64 ? 1 : m.Pan / 64.0;
             _ownSend[part] = np is not null;
             var (reverb, chorus) = EffectSends(part, np?.Reverb ?? DefaultReverb, np?.Chorus ?? 0);
-            float rv = reverb / 127f, ch = chorus / 127f, toHall = (np?.ChorusToReverb ?? 0) / 127f;
+            float reverbLevel = reverb / 127f, chorusLevel = chorus / 127f, toHall = (np?.ChorusToReverb ?? 0) / 127f;
             float peak = 0;
             for (int f = 0; f < frames; f++)
             {
                 double g = from + (target - from) * f / frames;
                 float l = (float)(_partBuffer[2 * f] * g * left), r = (float)(_partBuffer[2 * f + 1] * g * right);
                 buffer[2 * f] += l; buffer[2 * f + 1] += r;
-                _send[2 * f] += l * rv; _send[2 * f + 1] += r * rv;
-                _chorus[2 * f] += l * ch; _chorus[2 * f + 1] += r * ch;
-                if (toHall > 0) { _chorusHall[2 * f] += l * ch * toHall; _chorusHall[2 * f + 1] += r * ch * toHall; }
+                _send[2 * f] += l * reverbLevel; _send[2 * f + 1] += r * reverbLevel;
+                _chorus[2 * f] += l * chorusLevel; _chorus[2 * f + 1] += r * chorusLevel;
+                if (toHall > 0) { _chorusHall[2 * f] += l * chorusLevel * toHall; _chorusHall[2 * f + 1] += r * chorusLevel * toHall; }
                 peak = Math.Max(peak, Math.Max(Math.Abs(l), Math.Abs(r)));
             }
             Volatile.Write(ref _peaks[part], peak);
@@ -190,7 +190,7 @@ public sealed partial class SampleSynth
         _hall.AddFrom(buffer, _send, frames);
         _hall.AddChorus(buffer, _chorus, frames);
         _chorusHallReturn.AddFrom(buffer, _chorusHall, frames);
-        if (echo) { Array.Clear(_fx1, 0, n); _soundFx.Add(buffer, _fx1, _fx2, frames); }
+        if (echo) { Array.Clear(_scratch, 0, n); _soundFx.Add(buffer, _scratch, _delaySend, frames); }
         float master = (float)AppliedMaster, outPeak = 0;
         bool clipped = false;
         for (int i = 0; i < n; i++)

@@ -45,7 +45,7 @@ public sealed partial class SampleSynth
         public bool Choke;
         public bool WetOnly;
     }
-    private readonly Part[] _parts = Enumerable.Range(0, 16).Select(_ => new Part()).ToArray();
+    private readonly Part[] _parts = Enumerable.Range(0, Parts).Select(_ => new Part()).ToArray();
     private readonly List<Voice> _voices = new();
     private readonly ConcurrentQueue<Action> _events = new();
     private volatile SoundResolver? _resolver;
@@ -62,8 +62,8 @@ public sealed partial class SampleSynth
     private readonly SoundFxB _soundFx = new();
     private float[] _send = Array.Empty<float>(), _chorus = Array.Empty<float>();
     private float[] _chorusHall = Array.Empty<float>();
-    private float[] _fx1 = Array.Empty<float>();
-    private float[] _fx2 = Array.Empty<float>();
+    private float[] _scratch = Array.Empty<float>();
+    private float[] _delaySend = Array.Empty<float>();
     internal volatile ResidentPlaybackTask? PerformanceTask;
     private readonly bool[] _ownSend = new bool[Parts];
     /// <summary>Per-channel effect sends, -1 when not programmed (falls back
@@ -101,9 +101,9 @@ public sealed partial class SampleSynth
     internal (int Reverb, int Chorus) EffectSends(int part, int reverb, int chorus)
     {
         // A value of -1 means not programmed, and the caller's level is used instead.
-        int rv = System.Threading.Volatile.Read(ref _reverbSend[part]);
-        int ch = System.Threading.Volatile.Read(ref _chorusSend[part]);
-        return (rv < 0 ? reverb : rv, ch < 0 ? chorus : ch);
+        int ownReverb = System.Threading.Volatile.Read(ref _reverbSend[part]);
+        int ownChorus = System.Threading.Volatile.Read(ref _chorusSend[part]);
+        return (ownReverb < 0 ? reverb : ownReverb, ownChorus < 0 ? chorus : ownChorus);
     }
 
     public string? FactoryPlaybackError { get; private set; }
@@ -256,7 +256,7 @@ public sealed partial class SampleSynth
             // single-trigger or the old voice is older than 882 samples (20 ms). Quicker repeats
             // layer.
             if (drum) _voices.RemoveAll(v => v.Part == part && v.Key == key
-                && (srcGroup(sources) || v.Age > (int)(Rate * 0.020)));
+                && (AnySingleTrigger(sources) || v.Age > (int)(Rate * 0.020)));
             foreach (var src in sources)
             {
                 // An exclusive group chokes older voices of the same group by starting their
@@ -270,7 +270,7 @@ public sealed partial class SampleSynth
                 if (_voices.Count >= MaxVoices) _voices.RemoveAt(VoiceToSteal());
                 // Captured dynamics ignore velocity. Set sources use vel^1.5 and the rest use
                 // vel². For example, velocity 64 gives about 0.36 and 0.25.
-                double f = src.CapturedDynamics ? 1 : src.FromSet ? Math.Sqrt(vel) * vel : vel * vel;
+                double velocityGain = src.CapturedDynamics ? 1 : src.FromSet ? Math.Sqrt(vel) * vel : vel * vel;
                 // Pan 64 leaves both sides at 1. Pan 0 gives right 0, and pan 127 gives left 0.
                 // Pan 96 gives left 31/63, about 0.49.
                 double left = src.Pan <= 64 ? 1 : (127 - src.Pan) / 63.0;
@@ -282,7 +282,7 @@ public sealed partial class SampleSynth
                     Pcm = src.Pcm,
                     Right = src.Right,
                     Step = Math.Pow(2, (src.Semitones + (drum ? 0 : mix.FineCents / 100.0)) / 12.0) * src.Rate / Rate,
-                    Gain = src.Gain * ((factoryLayer || src.DrumRom) ? FactoryDrumGain : f)
+                    Gain = src.Gain * ((factoryLayer || src.DrumRom) ? FactoryDrumGain : velocityGain)
                         * LayerGainOf(Volatile.Read(ref _layerGain), part, src.Layer),
                     LeftGain = left * src.LeftGain,
                     RightGain = right * src.RightGain,
@@ -303,7 +303,7 @@ public sealed partial class SampleSynth
         });
     }
 
-    private static bool srcGroup(IReadOnlyList<VoiceSource> sources) => sources.Any(s => s.SingleTrigger);
+    private static bool AnySingleTrigger(IReadOnlyList<VoiceSource> sources) => sources.Any(s => s.SingleTrigger);
 
     private int VoiceToSteal()
     {

@@ -186,7 +186,7 @@ public sealed class Sf2Bank
             {
                 raw = new short[b - a];
                 // Two bytes per frame.
-                s.Position = (long)sdta.Off + 2L * a;
+                s.Position = sdta.Off + 2L * a;
                 // Reads the bytes straight into the short[]; smpl is little-endian, so big-endian
                 // hosts swap after the read.
                 s.ReadExactly(MemoryMarshal.AsBytes(raw.AsSpan()));
@@ -234,13 +234,13 @@ public sealed class Sf2Bank
                     // Zones whose sample was left empty (ROM, or shorter than 2 frames) never
                     // become playable.
                     if (!iz.TryGetValue(53, out int samp) || samp >= _samples.Count || _pcm[samp].Length < 2) continue;
-                    var (ilo, ihi) = Range(iz, 43); var (jlo, jhi) = Range(iz, 44);
+                    var (keyLo, keyHi) = Range(iz, 43); var (velLo, velHi) = Range(iz, 44);
                     // Key and velocity ranges are the intersection of preset and instrument
                     // ranges; preset 0..60 with instrument 48..72 gives 48..60, and an empty
                     // intersection drops the zone.
-                    ilo = Math.Max(ilo, plo); ihi = Math.Min(ihi, phi);
-                    jlo = Math.Max(jlo, vlo); jhi = Math.Min(jhi, vhi);
-                    if (ilo > ihi || jlo > jhi) continue;
+                    keyLo = Math.Max(keyLo, plo); keyHi = Math.Min(keyHi, phi);
+                    velLo = Math.Max(velLo, vlo); velHi = Math.Min(velHi, vhi);
+                    if (keyLo > keyHi || velLo > velHi) continue;
                     var sm = _samples[samp];
                     // Root key order: generator 58 when 0..127, else the sample's own root when
                     // below 128, else 60.
@@ -258,7 +258,7 @@ public sealed class Sf2Bank
                     // An instrument without generator 38 starts from -12000 timecents; the preset
                     // value is added as an offset.
                     int release = (iz.TryGetValue(38, out int rv) ? rv : -12000) + Get(pz, 38);
-                    pre.Zones.Add(new Zone(ilo, ihi, jlo, jhi, samp, root, tune, atten, looping, pan, scale,
+                    pre.Zones.Add(new Zone(keyLo, keyHi, velLo, velHi, samp, root, tune, atten, looping, pan, scale,
                                            Get(iz, 57), release));
                 }
             }

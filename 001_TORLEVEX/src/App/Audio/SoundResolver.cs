@@ -251,12 +251,12 @@ public sealed class SoundResolver : IDisposable
             }
             // Kit rows that the drum library resolves from ROM take precedence over user PCM.
             if (_drums?.ResolveRomKey(item, key, velocity, _preview) is { } romDrum) return romDrum;
-            switch (_preview.ResolveDrumKey(item, key, velocity, out var leftv))
+            switch (_preview.ResolveDrumKey(item, key, velocity, out var sample))
             {
                 // A user PCM kit row plays its own sample with the kit's pan.
                 case SamplePreview.KitKey.Sample:
-                    return [new VoiceSource(leftv.Left, leftv.Rate, 0, -1, 0, 1, true,
-                        FromSet: true, Right: leftv.Right, Pan: _preview.DrumPan(item, key, velocity))];
+                    return [new VoiceSource(sample.Left, sample.Rate, 0, -1, 0, 1, true,
+                        FromSet: true, Right: sample.Right, Pan: _preview.DrumPan(item, key, velocity))];
                 // A factory ROM row has no user PCM: the GM stand-in is used, on
                 // the mapped key when the model's drum map covers it.
                 case SamplePreview.KitKey.Factory:
@@ -264,8 +264,8 @@ public sealed class SoundResolver : IDisposable
                     if (FactoryDrumMap.Covers(SoundModel))
                     {
                         // A negative ordinal leaves gmKey on the played key.
-                        var family = _preview.RomOrdinalOf(item, key, velocity);
-                        if (family >= 0 && FactoryDrumMap.GmKey(family, key)
+                        var ordinal = _preview.RomOrdinalOf(item, key, velocity);
+                        if (ordinal >= 0 && FactoryDrumMap.GmKey(ordinal, key)
                             is { } mapped)
                             gmKey = mapped;
                     }
@@ -332,14 +332,14 @@ public sealed class SoundResolver : IDisposable
         }
         // Drum kits are note-addressed, not program-addressed; GmGuess names the
         // synth's factory stand-in kit.
-        int gmBank = drum ? GmGuess.DrumKit(msb, lsb, prog, SoundModel,
+        int gmPatch = drum ? GmGuess.DrumKit(msb, lsb, prog, SoundModel,
             StyleSoundMap.OrientalKitPreset(_sf2)) : gmProgram();
         // The SoundFont is tried before the DLS. gmProgram has been called only for melodic sounds
         // that the address presets did not answer.
-        if (_sf2 is { } sf && sf.FindVoice(drum, gmBank, key, velocity) is { } sv)
+        if (_sf2 is { } sf && sf.FindVoice(drum, gmPatch, key, velocity) is { } sv)
             return FromSoundFont(sv, drum, key);
         if (_dls is null) return null;
-        var hit = _dls.Find(drum, gmBank, key);
+        var hit = _dls.Find(drum, gmPatch, key);
         if (hit is null) return null;
         // Pitch offset for melodic waves: key 64 on unity 60 with fine tune 50 plays 64 − 60 − 0.5
         // = 3.5 semitones. Drums stay at 0.
@@ -364,8 +364,8 @@ public sealed class SoundResolver : IDisposable
         bool loop = w.LoopStart >= 0 && w.LoopLength > 8;
         // ScaleTuning is in cents per key. At 100, key 64 over unity 60 gives 4 semitones; at 50
         // it gives 2. A fine tune of 50 then subtracts 0.5.
-        double extra = (key - w.UnityNote) * v.ScaleTuning / 100.0 - w.FineTune / 100.0;
-        return new VoiceSource(w.Pcm, w.Rate, extra,
+        double semitones = (key - w.UnityNote) * v.ScaleTuning / 100.0 - w.FineTune / 100.0;
+        return new VoiceSource(w.Pcm, w.Rate, semitones,
             w.LoopStart, w.LoopLength, gain, drum && !loop, Right: v.Right,
             ReleaseMs: v.ReleaseMs, WrapLoopBoundary: loop,
             Pan: v.Pan, ExclusiveGroup: drum ? v.ExclusiveClass : 0);

@@ -305,7 +305,7 @@ public sealed class StylePlayerEngine(IStyleOutput output) : IDisposable
 
             // Flatten notes into on/off events + CC events, merged in time order.
             // grid: note-off 0 < control 1 < note-on 2 at the same tick, so no instant ties.
-            var evs = new List<(int T, int Pri, bool On, bool Drum, int Key, int Vel, int Track, (int A, int B) R)>(r.Notes.Count * 2 + r.Controls.Count);
+            var evs = new List<(int T, int Pri, bool On, bool Drum, int Key, int Vel, int Track, (int Controller, int Value) Cc)>(r.Notes.Count * 2 + r.Controls.Count);
             foreach (var n in r.Notes)
             {
                 var snd = n.Track < r.Sounds.Count ? r.Sounds[n.Track] : null;
@@ -325,7 +325,7 @@ public sealed class StylePlayerEngine(IStyleOutput output) : IDisposable
             // Keyed by source key and track. The stack holds the key actually sounded, so a chord
             // change mid-note still releases the right key. Overlapping notes on one key are
             // released newest first.
-            var stuck = new Dictionary<(int K, int T), Stack<int>>();
+            var sounding = new Dictionary<(int K, int T), Stack<int>>();
             var sw = System.Diagnostics.Stopwatch.StartNew();
             double pos = 0, lastMs = 0;
             int idx = 0, bar = BarLength(r.Length);
@@ -345,31 +345,31 @@ public sealed class StylePlayerEngine(IStyleOutput output) : IDisposable
                 while (idx < evs.Count && evs[idx].T <= pos)
                 {
                     var e = evs[idx++];
-                    if (e.R.A == StyleTrackControl.ProgramChange)
+                    if (e.Cc.Controller == StyleTrackControl.ProgramChange)
                     {
                         // A saved program override ignores program changes in the pattern, as does
                         // a track without a sound.
                         if (!_seq.SavedProgramOverride && (uint)e.Track < (uint)r.Sounds.Count)
                         {
                             var s = r.Sounds[e.Track];
-                            _out.SetTrack(e.Track, s with { Program = Math.Clamp(e.R.B, 0, 127) }, _gm);
+                            _out.SetTrack(e.Track, s with { Program = Math.Clamp(e.Cc.Value, 0, 127) }, _gm);
                         }
                     }
-                    else if (e.R.A >= 0)
+                    else if (e.Cc.Controller >= 0)
                     {
                         bool muted;
                         lock (_lock) muted = _muted.Contains(e.Track);
                         // Controller 130 is sent as CC1.
-                        int cc = e.R.A == 130 ? 1 : e.R.A;
+                        int cc = e.Cc.Controller == 130 ? 1 : e.Cc.Controller;
                         if (!muted && StyleTrackControl.Plays(cc))
                         {
                             // CC7 goes through the mixer, so master and mixer levels still apply.
                             if (cc == 7 && (uint)e.Track < 8)
                             {
-                                _styleVol[e.Track] = e.R.B;
+                                _styleVol[e.Track] = e.Cc.Value;
                                 SendVolume(e.Track);
                             }
-                            else _out.Control(e.Track, cc, e.R.B);
+                            else _out.Control(e.Track, cc, e.Cc.Value);
                         }
                     }
                     else
@@ -383,16 +383,16 @@ public sealed class StylePlayerEngine(IStyleOutput output) : IDisposable
                             {
                                 int key = Transpose(e.Track, e.Key, e.Drum);
                                 _out.NoteOn(e.Track, key, e.Vel);
-                                if (!stuck.TryGetValue(k, out var st)) stuck[k] = st = new Stack<int>();
+                                if (!sounding.TryGetValue(k, out var st)) sounding[k] = st = new Stack<int>();
                                 st.Push(key);   // balanced even if the track mutes mid-note
                             }
                         }
-                        else if (stuck.TryGetValue(k, out var st) && st.Count > 0) _out.NoteOff(e.Track, st.Pop());
+                        else if (sounding.TryGetValue(k, out var st) && st.Count > 0) _out.NoteOff(e.Track, st.Pop());
                     }
                 }
                 Thread.Sleep(1);        // note-paced, ~1 ms resolution
             }
-            foreach (var ((_, t), st) in stuck) while (st.Count > 0) _out.NoteOff(t, st.Pop());   // element ended: silence what's still held
+            foreach (var ((_, t), st) in sounding) while (st.Count > 0) _out.NoteOff(t, st.Pop());   // element ended: silence what's still held
             if (!_run) break;
             // Variations loop; other elements fall back to the last variation played, unless
             // something is queued. An ending stops the style.
@@ -429,7 +429,7 @@ public sealed class StylePlayerEngine(IStyleOutput output) : IDisposable
         // times. Anything under 1536 that is not 1152 or a multiple of it falls back to 384.
         foreach (int len in new[] { 1536, 1152, 1728, 2304 })
             if (elementLength >= len && elementLength % len == 0) return len;
-        return 384;
+        return StyleSequence.Ppq;
     }
 
     public void Dispose() { Stop(); _out.Dispose(); }

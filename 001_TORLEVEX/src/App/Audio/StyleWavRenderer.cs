@@ -29,7 +29,7 @@ public sealed class StyleWavRenderer(SoundResolver resolver)
 
         // At tempo 120, one tick is 60 / (120 × 384) ≈ 1.30 ms, so 384 ticks last 0.5 s. The clamp
         // keeps the tempo within 20 to 400.
-        double secondsPerTick = 60d / (Math.Clamp(tempo, 20, 400) * 384);
+        double secondsPerTick = 60d / (Math.Clamp(tempo, 20, 400) * StyleSequence.Ppq);
         var rendered = new List<(StyleSequence.RenderedElement Element, int Offset)>();
         int totalTicks = 0;
         foreach (int element in elements)
@@ -183,7 +183,7 @@ public sealed class StyleWavRenderer(SoundResolver resolver)
         bool minor,
         IReadOnlySet<int> muted)
     {
-        double frame = 60.0 * Rate / (Math.Clamp(tempo, 20, 400) * 384);
+        double framesPerTick = 60.0 * Rate / (Math.Clamp(tempo, 20, 400) * StyleSequence.Ppq);
         var rendered = elements.Select(e => sequence.Render(e, 0, true)).Where(r => r.Length > 0).ToArray();
         // Every track sound and every program-change target is collected up front so the task can
         // prepare them before rendering. The unsigned compare also rejects negative track numbers.
@@ -196,7 +196,7 @@ public sealed class StyleWavRenderer(SoundResolver resolver)
             s.Volume,
             StyleTrackSound.IsDrumKit(i, s.Msb),
             true))
-            .Concat(r.Controls.Where(c => c.Controller == 129 && !sequence.SavedProgramOverride
+            .Concat(r.Controls.Where(c => c.Controller == StyleTrackControl.ProgramChange && !sequence.SavedProgramOverride
                 && (uint)c.Track < (uint)r.Sounds.Count)
                 .Select(c =>
                 {
@@ -229,7 +229,7 @@ public sealed class StyleWavRenderer(SoundResolver resolver)
             // frame. At one frame the order is setup, then note-offs (0), controllers (1) and
             // note-ons (2), so a note ending exactly where the next starts is released before the
             // new one sounds.
-            events.Add(new OfflineEvent((int)Math.Round(start * frame), -1, () =>
+            events.Add(new OfflineEvent((int)Math.Round(start * framesPerTick), -1, () =>
             {
                 for (int part = 0; part < r.Sounds.Count && part < 8; part++)
                 {
@@ -241,7 +241,7 @@ public sealed class StyleWavRenderer(SoundResolver resolver)
                     synth.Control(part, 64, 0);
                     synth.Control(part, 1, 0);
                     synth.Control(part, 11, sound.Expression);
-                    synth.Control(part, 128, 8192);
+                    synth.Control(part, StyleTrackControl.PitchBend, 8192);
                     synth.Control(part, 10, sequence.NativeSettings?.Tracks.ElementAtOrDefault(part)?.Pan ?? 64);
                 }
             }));
@@ -256,8 +256,8 @@ public sealed class StyleWavRenderer(SoundResolver resolver)
                     ? note.Key
                     : StyleChord.Retune(note.Key, minor ? 7 : 0, root,
                         sequence.NativeSettings?.Ntt?.ElementAtOrDefault(note.Track) ?? 8);
-                int on = (int)Math.Round((offsetTicks + note.Tick) * frame);
-                int end = (int)Math.Round((offsetTicks + Math.Min(r.Length - 1, note.Tick + note.Length)) * frame);
+                int on = (int)Math.Round((offsetTicks + note.Tick) * framesPerTick);
+                int end = (int)Math.Round((offsetTicks + Math.Min(r.Length - 1, note.Tick + note.Length)) * framesPerTick);
                 events.Add(new OfflineEvent(on, 2, () =>
                 {
                     // The sound is looked up in active when the note plays, not when it is
@@ -284,9 +284,9 @@ public sealed class StyleWavRenderer(SoundResolver resolver)
             foreach (var c in r.Controls)
             {
                 if (muted.Contains(c.Track)) continue;
-                events.Add(new OfflineEvent((int)Math.Round((offsetTicks + c.Tick) * frame), 1, () =>
+                events.Add(new OfflineEvent((int)Math.Round((offsetTicks + c.Tick) * framesPerTick), 1, () =>
                 {
-                    if (c.Controller == 129)
+                    if (c.Controller == StyleTrackControl.ProgramChange)
                     {
                         if (!sequence.SavedProgramOverride && (uint)c.Track < (uint)r.Sounds.Count)
                         {
@@ -306,7 +306,7 @@ public sealed class StyleWavRenderer(SoundResolver resolver)
             }
             offsetTicks += r.Length;
         }
-        int frames = checked((int)Math.Ceiling(offsetTicks * frame) + Rate * 3 / 2);
+        int frames = checked((int)Math.Ceiling(offsetTicks * framesPerTick) + Rate * 3 / 2);
         // The counters available and silent are filled by the note-on callbacks while
         // RenderTimeline runs. Tuple elements are evaluated left to right, so the Result is built
         // only after rendering and sees the final counts.
@@ -365,7 +365,7 @@ public sealed class StyleWavRenderer(SoundResolver resolver)
         // OrderBy and ThenBy are stable sorts, so events with equal frame and order keep the order
         // they were added in.
         events = events.OrderBy(e => e.Frame).ThenBy(e => e.Order).ToList();
-        var left = new float[frames];
+        var mono = new float[frames];
         var block = new float[128 * 2];
         int cursor = 0;
         int index = 0;
@@ -392,7 +392,7 @@ public sealed class StyleWavRenderer(SoundResolver resolver)
                     {
                         throw new InvalidDataException("Nonfinite offline synthesis.");
                     }
-                    left[cursor + i] = x;
+                    mono[cursor + i] = x;
                     peak = Math.Max(peak, Math.Abs(x));
                 }
                 cursor += count;
@@ -401,7 +401,7 @@ public sealed class StyleWavRenderer(SoundResolver resolver)
         synth.AllOff();
         synth.Render(block, block.Length / 2); // release tail
         double gain = peak > 0f ? 29162.63 / peak : 0d;
-        return left.Select(x => (short)Math.Clamp(Math.Round(x * gain), short.MinValue, short.MaxValue)).ToArray();
+        return mono.Select(x => (short)Math.Clamp(Math.Round(x * gain), short.MinValue, short.MaxValue)).ToArray();
     }
 
     public sealed record Result(int Elements, int Notes, int SetSampleNotes, int GmNotes, int Silent, double Seconds);
@@ -417,28 +417,28 @@ public sealed class StyleWavRenderer(SoundResolver resolver)
         if (src.Length == 0 || start >= mix.Length) return;
         // Step is source frames per output frame. For example, +12 semitones from a 22050 Hz
         // sample gives 2 × 0.5 = 1.0.
-        double step = Math.Pow(2, semitones / 12) * srcRate / 44100;
+        double step = Math.Pow(2, semitones / 12) * srcRate / Rate;
         // At 44100 Hz the attack lasts 176 frames (≈ 4 ms) and the release 5292 frames (120 ms).
         const int attack = 176, release = 5292;
         // A loop is used only when it is longer than 8 frames and lies inside the sample.
         bool looping = loopStart >= 0 && loopLength > 8 && loopStart + loopLength <= src.Length;
-        double n = 0;
+        double position = 0;
         for (int i = 0; start + i < mix.Length; i++)
         {
             if (i >= hold + release) break;
             if (looping && i < hold)
             {
-                while (n >= loopStart + loopLength) n -= loopLength; // n < loopEnd + step, so at most one wrap
+                while (position >= loopStart + loopLength) position -= loopLength; // position < loopEnd + step, so at most one wrap
             }
-            int k = (int)n;
+            int k = (int)position;
             if (k >= src.Length - 1) break; // no loop either: the sample ran out
-            double frac = n - k;
+            double frac = position - k;
             double s = src[k] + (src[k + 1] - src[k]) * frac;
             double env = i < attack ? i / (double)attack : 1.0;
             // After the hold, the envelope falls linearly to zero over the release.
             if (i >= hold) env *= 1 - (i - hold) / (double)release;
             mix[start + i] += (float)(s * env * gain);
-            n += step;
+            position += step;
         }
     }
 

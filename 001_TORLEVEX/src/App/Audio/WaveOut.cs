@@ -67,14 +67,14 @@ public sealed class WaveOut : IDisposable
             // below.
             Marshal.WriteIntPtr(size, IntPtr.Zero);
             var code = waveOutMessage(device, QueryEndpointIdSize, size, IntPtr.Zero);
-            var characters = Marshal.ReadIntPtr(size).ToInt64();
+            var byteCount = Marshal.ReadIntPtr(size).ToInt64();
             // The reported size must lie within 2-65536 before it is used as the allocation size.
-            if (code != 0 || characters is < 2 or > 65536)
+            if (code != 0 || byteCount is < 2 or > 65536)
                 throw new IOException(
                     $"Cannot identify output device {device} (code {code}). " +
                     "Select the sound device again in Settings.");
-            name = Marshal.AllocHGlobal((int)characters);
-            code = waveOutMessage(device, QueryEndpointId, name, (nint)characters);
+            name = Marshal.AllocHGlobal((int)byteCount);
+            code = waveOutMessage(device, QueryEndpointId, name, (nint)byteCount);
             if (code != 0) throw new IOException($"Cannot identify output device {device} (code {code}).");
             return Marshal.PtrToStringUni(name) ?? throw new IOException("The output device has no endpoint ID.");
         }

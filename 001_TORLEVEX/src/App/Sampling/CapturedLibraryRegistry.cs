@@ -83,7 +83,7 @@ public sealed class CapturedLibrary
 {
     private readonly string _root, _planHash;
     public SourceIdentity Source { get; }
-    private readonly Dictionary<string,(short[] Mono,short[] Right)> _cache = new();
+    private readonly Dictionary<string,(short[] Left,short[] Right)> _cache = new();
     private readonly Queue<string> _order = new();
     private long _bytes;
     private readonly Dictionary<string,SampleRegion[]> _presets;
@@ -114,11 +114,11 @@ public sealed class CapturedLibrary
         {
             // The counter is shared by all matches through the first match's root and low
             // velocity; with 3 matches the offsets cycle 0, 1, 2, 0.
-            string key2 = $"{msb}/{lsb}/{program}/{matches[0].Root}/{matches[0].LowVelocity}";
-            _roundRobin.TryGetValue(key2, out int offset);
-            var region = matches[offset % matches.Length]; _roundRobin[key2] = (offset + 1) % matches.Length;
+            string roundRobinKey = $"{msb}/{lsb}/{program}/{matches[0].Root}/{matches[0].LowVelocity}";
+            _roundRobin.TryGetValue(roundRobinKey, out int offset);
+            var region = matches[offset % matches.Length]; _roundRobin[roundRobinKey] = (offset + 1) % matches.Length;
             if (region.Silent) return true;
-            if (!_cache.TryGetValue(region.TakeId, out var mono))
+            if (!_cache.TryGetValue(region.TakeId, out var pcm))
             {
                 string file = CaptureSessionStore.ResolveFile(_root, region.File);
                 var inspected = PcmWave.Inspect(file);
@@ -127,7 +127,7 @@ public sealed class CapturedLibrary
                 if (inspected.Item1 != region.Format || inspected.Item2 < region.EndFrame || region.StartFrame < 0 || region.EndFrame <= region.StartFrame ||
                     region.EndFrame - region.StartFrame > 24_000_000L || CaptureSessionStore.Checksum(file) != region.Sha256) throw new InvalidDataException("Captured sample is invalid or changed. Review and republish the library.");
                 int n = checked((int)(region.EndFrame - region.StartFrame));
-                mono = (new short[n], new short[n]); long position = 0; int write = 0;
+                pcm = (new short[n], new short[n]); long position = 0; int write = 0;
                 foreach (float[] block in PcmWave.ReadBlocks(file))
                 {
                     // Blocks hold interleaved stereo floats, so a block of 2048 values is 1024
@@ -137,8 +137,8 @@ public sealed class CapturedLibrary
                         if (position >= region.StartFrame && position < region.EndFrame)
                         {
                             // 1.0f scales to 32768, which is clamped to 32767.
-                            mono.Mono[write] = (short)Math.Clamp((int)Math.Round(block[i * 2] * 32768f), short.MinValue, short.MaxValue);
-                            mono.Right[write++] = (short)Math.Clamp((int)Math.Round(block[i * 2 + 1] * 32768f), short.MinValue, short.MaxValue);
+                            pcm.Left[write] = (short)Math.Clamp((int)Math.Round(block[i * 2] * 32768f), short.MinValue, short.MaxValue);
+                            pcm.Right[write++] = (short)Math.Clamp((int)Math.Round(block[i * 2 + 1] * 32768f), short.MinValue, short.MaxValue);
                         }
                         position++;
                     }
@@ -151,19 +151,19 @@ public sealed class CapturedLibrary
                 // The crossfade is written into the buffer before caching, so reused takes are
                 // never blended twice.
                 if (region.LoopStart >= region.StartFrame && region.LoopEnd <= region.EndFrame && region.LoopEnd > region.LoopStart + 16)
-                    checked { StereoLoop.BlendEnd(mono.Mono, mono.Right, (int)(region.LoopStart - region.StartFrame), (int)(region.LoopEnd - region.StartFrame), region.Format.SampleRate); }
+                    checked { StereoLoop.BlendEnd(pcm.Left, pcm.Right, (int)(region.LoopStart - region.StartFrame), (int)(region.LoopEnd - region.StartFrame), region.Format.SampleRate); }
                 // Oldest takes are evicted first until the new take fits under 64 MiB.
-                while (_order.Count > 0 && _bytes + bytes > 64L * 1024 * 1024) { string oldest = _order.Dequeue(); _bytes -= _cache[oldest].Mono.Length * 4L; _cache.Remove(oldest); }
+                while (_order.Count > 0 && _bytes + bytes > 64L * 1024 * 1024) { string oldest = _order.Dequeue(); _bytes -= _cache[oldest].Left.Length * 4L; _cache.Remove(oldest); }
                 // A take above 64 MiB, such as one near the 24,000,000-frame cap, is played but
                 // never cached.
-                if (bytes <= 64L * 1024 * 1024) { _cache[region.TakeId] = mono; _order.Enqueue(region.TakeId); _bytes += bytes; }
+                if (bytes <= 64L * 1024 * 1024) { _cache[region.TakeId] = pcm; _order.Enqueue(region.TakeId); _bytes += bytes; }
             }
             int loop = region.LoopStart >= region.StartFrame && region.LoopEnd <= region.EndFrame && region.LoopEnd > region.LoopStart + 16 ? checked((int)(region.LoopStart - region.StartFrame)) : -1;
             int fade = loop < 0 ? 0 : StereoLoop.FadeFrames(loop, checked((int)(region.LoopEnd - region.StartFrame)), region.Format.SampleRate);
             // Decibels become a linear factor, so -6 dB gives about 0.501 before the velocity gain
             // is applied.
-            voice = new VoiceSource(mono.Mono, region.Format.SampleRate, region.Preset.OneShot ? 0 : key - region.Root, loop,
-                loop >= 0 ? checked((int)(region.LoopEnd - region.LoopStart)) - fade : 0, Math.Pow(10, CapturedPlaybackLevels.GainDb(_root, _planHash, region.Preset.Id) / 20.0) * VelocityGain.At(region.GainCurve, velocity), region.Preset.OneShot, true, mono.Right,
+            voice = new VoiceSource(pcm.Left, region.Format.SampleRate, region.Preset.OneShot ? 0 : key - region.Root, loop,
+                loop >= 0 ? checked((int)(region.LoopEnd - region.LoopStart)) - fade : 0, Math.Pow(10, CapturedPlaybackLevels.GainDb(_root, _planHash, region.Preset.Id) / 20.0) * VelocityGain.At(region.GainCurve, velocity), region.Preset.OneShot, true, pcm.Right,
                 CapturedDynamics: true, CapturedReleaseStart: region.ReleaseFrame >= region.StartFrame && region.ReleaseFrame < region.EndFrame ? checked((int)(region.ReleaseFrame - region.StartFrame)) : -1);
             // Playback loops from after the blended fade, and the loop length above already
             // excludes the fade frames.

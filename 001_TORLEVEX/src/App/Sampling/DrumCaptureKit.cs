@@ -37,11 +37,11 @@ public sealed class DrumCaptureKit
         // source and ambience selectors.
         if (rows.Any(e => e.GetProperty("sourceKind").GetString() != expected || e.GetProperty("velocity").GetInt32() != 127))
             throw new InvalidDataException("Mixed drum component identities.");
-        var data = rows.Select(e => new DrumSelector(e.GetProperty("romId").GetInt32(), e.GetProperty("kitSlotZeroBased").GetInt32(), e.GetProperty("midiKey").GetInt32())).ToArray();
+        var selectors = rows.Select(e => new DrumSelector(e.GetProperty("romId").GetInt32(), e.GetProperty("kitSlotZeroBased").GetInt32(), e.GetProperty("midiKey").GetInt32())).ToArray();
         // IDs must be exactly 0..1657, each once, and each selector's slot and key follow from its
         // ID. For example, ID 300 gives slot 2, key 44, and ID 1657 gives slot 12, key 121.
-        if (!data.Select(s => s.RomId).Order().SequenceEqual(Enumerable.Range(0, 1658)) ||
-            data.Any(s => s.Slot != s.RomId / 128 || s.Key != s.RomId % 128))
+        if (!selectors.Select(s => s.RomId).Order().SequenceEqual(Enumerable.Range(0, 1658)) ||
+            selectors.Any(s => s.Slot != s.RomId / 128 || s.Key != s.RomId % 128))
             throw new InvalidDataException("Drum ID/key mapping is incomplete or changed.");
         string bank = Path.Combine(folder, "DRUM-CANDIDATE.SET", "SOUND", "USERDK01.PCG");
         string hash = CaptureSessionStore.Checksum(bank);
@@ -51,11 +51,11 @@ public sealed class DrumCaptureKit
         // The bank must match both the manifest's hash and the fixed hash for this component, so
         // editing the manifest alone is not enough.
         if (hash != root.GetProperty("outputBankSha256").GetString() || hash != verified) throw new InvalidDataException("Drum selector bank differs from the verified Pa700 bank.");
-        var document2 = KorfDocument.Load(bank);
-        foreach (var group in data.GroupBy(s => s.Slot))
+        var bankDocument = KorfDocument.Load(bank);
+        foreach (var group in selectors.GroupBy(s => s.Slot))
         {
             // Single throws when a slot has no kind-4 item or more than one.
-            var item = document2.Items.Single(i => i.Kind == 4 && i.Slot == group.Key);
+            var item = bankDocument.Items.Single(i => i.Kind == 4 && i.Slot == group.Key);
             var bytes = item.Decode();
             if (!Pa700ProgramProfile.TryRead(item.BlockType, bytes, true, out var profile))
                 throw new InvalidDataException("Unknown drum selector structure.");
@@ -63,7 +63,7 @@ public sealed class DrumCaptureKit
                 if (profile.DrumLayers.Single(l => l.Key == selector.Key).SampleNumber != selector.RomId)
                     throw new InvalidDataException("Native drum source ID differs.");
         }
-        return new DrumCaptureKit { Folder = Path.GetFullPath(folder), Model = model, Component = component, ManifestHash = CaptureSessionStore.Checksum(manifest), BankFile = bank, Selectors = data };
+        return new DrumCaptureKit { Folder = Path.GetFullPath(folder), Model = model, Component = component, ManifestHash = CaptureSessionStore.Checksum(manifest), BankFile = bank, Selectors = selectors };
     }
 
     public string Export(string destination)

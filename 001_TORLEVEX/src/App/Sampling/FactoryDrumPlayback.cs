@@ -14,15 +14,15 @@ public sealed partial class FactoryDrumPlayback {
     /// </summary>
     public IReadOnlyList<VoiceSource> Voices(int msb,int lsb,int program,int key,int velocity){if((uint)key>127||velocity<1||velocity>127)return Array.Empty<VoiceSource>();Pa700ProgramProfile? kit;lock(_gate)kit=Kit(msb,lsb,program);if(kit==null)return Array.Empty<VoiceSource>();var list=new List<VoiceSource>();foreach(Pa700DrumLayerProfile l in kit.DrumLayers)if(l.Key==key&&velocity>=l.VelocityBottom&&velocity<=l.VelocityTop){
             if(l.DryLevel<=0&&l.Ambience<=0)continue;
-            Wave? Dry;Wave? a;
+            Wave? Dry;Wave? Ambience;
             lock(_gate){Dry=l.DryLevel>0?Load(l.SampleNumber,false):null;}
             double Velocity=velocity/127.0;int Pan=Math.Clamp(l.Pan,0,127),Effect=Math.Clamp(l.EffectSend,0,127),Attack=Math.Clamp(l.Attack,0,99);
             // Pitch is in semitones: transpose 2 with 50 cents gives 2.5.
             double Pitch=Math.Clamp(l.Transpose,-24,24)+Math.Clamp(l.TuneCents,-99,99)/100d;
             // Gain is level/32768 times velocity/127, so level 16384 at velocity 127 gives 0.5.
             if(Dry!=null)list.Add(new VoiceSource(Dry.Value.Left,Dry.Value.Rate,Pitch,-1,0,l.DryLevel/32768.0*Velocity,true,false,Dry.Value.Right,false,-1,null,false,1d,1d,Pan,l.ExclusiveGroup,Effect,l.Decay,Attack,l.SingleTrigger,false,false,0));
-            if(l.Ambience<=0)continue;lock(_gate)a=Load(l.SampleNumber,true);
-            if(a!=null)list.Add(new VoiceSource(a.Value.Left,a.Value.Rate,Pitch,-1,0,l.Ambience/32768.0*Velocity,true,false,a.Value.Right,false,-1,null,false,1d,1d,Pan,l.ExclusiveGroup,Effect,l.Decay,Attack,l.SingleTrigger,false,false,0));
+            if(l.Ambience<=0)continue;lock(_gate)Ambience=Load(l.SampleNumber,true);
+            if(Ambience!=null)list.Add(new VoiceSource(Ambience.Value.Left,Ambience.Value.Rate,Pitch,-1,0,l.Ambience/32768.0*Velocity,true,false,Ambience.Value.Right,false,-1,null,false,1d,1d,Pan,l.ExclusiveGroup,Effect,l.Decay,Attack,l.SingleTrigger,false,false,0));
         }return list;}
     /// <summary>
     /// Null results are cached too, so a missing or unreadable kit is not retried. Single throws

@@ -115,8 +115,8 @@ public sealed class FactoryOscillatorPlayback(FactoryRomLibrary library)
         static double Level(int x) => Math.Clamp(x / 99.0, 0, 1);
         // A zero time is instant. Any other time is four release taus, capped at 30 s.
         static double Time(int x) => x == 0 ? 0 : Math.Min(30, ReleaseTau(x) * 4);
-        var paraketMajor = selected.Parameters;
-        var amplitude = paraketMajor.AmpEnvelope;
+        var parameters = selected.Parameters;
+        var amplitude = parameters.AmpEnvelope;
         var releaseTau = ReleaseTau(amplitude.ReleaseTime);
         // Only release value 54 adds a 0.0249 s hold before the release.
         var releaseHoldSeconds = amplitude.ReleaseTime == 54 ? 0.0249 : 0;
@@ -127,26 +127,26 @@ public sealed class FactoryOscillatorPlayback(FactoryRomLibrary library)
 
         // A value of 66 uses a fixed frequency. Otherwise the value starts at about 35.3 Hz and
         // each step multiplies it by e^0.0677 ≈ 1.07.
-        var cutoff = paraketMajor.FilterACutoff == 66
+        var cutoff = parameters.FilterACutoff == 66
             ? 3126.932678942234
-            : Math.Exp(3.5626430894920342 + CutoffSlope * paraketMajor.FilterACutoff);
+            : Math.Exp(3.5626430894920342 + CutoffSlope * parameters.FilterACutoff);
         // Pan values outside 1..127, including 0, fall back to centre 64.
-        var pan = paraketMajor.PanRaw is >= 1 and <= 127 ? paraketMajor.PanRaw : 64;
+        var pan = parameters.PanRaw is >= 1 and <= 127 ? parameters.PanRaw : 64;
 
-        var filter = paraketMajor.FilterEnvelope;
+        var filter = parameters.FilterEnvelope;
         var flatLevel = filter.Start == 0 && filter.AttackLevel == 0 && filter.Break == 0 && filter.Sustain == 0 && filter.ReleaseLevel == 0;
-        var staticCutoff = paraketMajor.FilterACutoff == 0 &&
-                           paraketMajor.FilterEgIntensity == 0 &&
-                           paraketMajor.FilterEgVelocity == 0 &&
-                           !TrackingCanRaiseCutoff(paraketMajor, key);
+        var staticCutoff = parameters.FilterACutoff == 0 &&
+                           parameters.FilterEgIntensity == 0 &&
+                           parameters.FilterEgVelocity == 0 &&
+                           !TrackingCanRaiseCutoff(parameters, key);
 
         // The filter envelope applies only when it has intensity or velocity and the cutoff is
         // below 99.
-        var dynamicCutoff = (paraketMajor.FilterEgIntensity != 0 || paraketMajor.FilterEgVelocity != 0) &&
-                            paraketMajor.FilterACutoff < 99;
-        var velocityFraction = Math.Clamp(paraketMajor.ScaleVelocity(velocity), 0, 127) / 127.0;
+        var dynamicCutoff = (parameters.FilterEgIntensity != 0 || parameters.FilterEgVelocity != 0) &&
+                            parameters.FilterACutoff < 99;
+        var velocityFraction = Math.Clamp(parameters.ScaleVelocity(velocity), 0, 127) / 127.0;
         var egOctaves = dynamicCutoff
-            ? FilterEgOctaves(paraketMajor.FilterEgIntensity, paraketMajor.FilterEgVelocity, velocityFraction)
+            ? FilterEgOctaves(parameters.FilterEgIntensity, parameters.FilterEgVelocity, velocityFraction)
             : 0;
         var envelope = dynamicCutoff
             ? new OscillatorEnvelope(Level(filter.Start), Level(filter.AttackLevel), Level(filter.Break), Level(filter.Sustain),
@@ -155,14 +155,14 @@ public sealed class FactoryOscillatorPlayback(FactoryRomLibrary library)
             : null;
 
         // A cutoff of 99 or more always disables the filter, whatever the envelope.
-        var enabled = (flatLevel || staticCutoff || dynamicCutoff) && paraketMajor.FilterACutoff < 99;
+        var enabled = (flatLevel || staticCutoff || dynamicCutoff) && parameters.FilterACutoff < 99;
         // Bank 0 gets four times the gain. Left gain is 1 up to pan 64 and falls to 0 at 127,
         // while right gain rises from 0 at 0 to 1 at 64. Fine tune outside ±1200 cents becomes 0.
         return new(
             amplitudeEnvelope, enabled, Math.Clamp(cutoff, 10, 21_000), 0.5, envelope, egOctaves,
-            (selected.Bank == 0 ? 4 : 1) * VelocityGain(paraketMajor.AmpVelocityIntensity, paraketMajor.ScaleVelocity(velocity)),
+            (selected.Bank == 0 ? 4 : 1) * VelocityGain(parameters.AmpVelocityIntensity, parameters.ScaleVelocity(velocity)),
             pan <= 64 ? 1 : (127 - pan) / 63.0, pan >= 64 ? 1 : pan / 64.0,
-            2, (double)(paraketMajor.FineTuneCents is >= -1_200 and <= 1_200 ? paraketMajor.FineTuneCents : 0), 0, 1);
+            2, parameters.FineTuneCents is >= -1_200 and <= 1_200 ? parameters.FineTuneCents : 0, 0, 1);
     }
 
     /// <summary>

@@ -89,9 +89,9 @@ public sealed class Pa700MixedSourcePilot
         var item=document.Items.Single(i=>i.Slot==primary.PcmSlot);
         if (KorgPcmDecoder.IsEncrypted(item)) throw new InvalidDataException("Controlled RAM PCM is protected.");
         var decoded=item.Decode();
-        (double a,double b)=KorgPcmDecoder.IsCompressed(decoded)
+        (double c1,double c2)=KorgPcmDecoder.IsCompressed(decoded)
             ? KorgPcmDecoder.Coefficients(primary.Raw) : (0,0);
-        Pa5xPcm pcm=KorgPcmDecoder.Decode(decoded,a,b,zonePitch);
+        Pa5xPcm pcm=KorgPcmDecoder.Decode(decoded,c1,c2,zonePitch);
         if (!SamplePreview.LooksPlayable(pcm) || pcm.Right is not null)
             throw new InvalidDataException("Invalid controlled mono RAM audio.");
         return new VoiceSource(pcm.Left,pcm.Rate,60-zonePitch,pcm.Loops ? pcm.LoopStart : -1,

@@ -94,22 +94,22 @@ internal sealed class Pa700DrumLibrary
                 }
                 _kits[kit] = parsed = (imported, profile);
             }
-            var (b, p) = parsed;
-            var selectedLayer = p.DrumLayers.FirstOrDefault(l => l.Key == key &&
+            var (kitData, kitProfile) = parsed;
+            var selectedLayer = kitProfile.DrumLayers.FirstOrDefault(l => l.Key == key &&
                 velocity >= l.VelocityBottom && velocity <= l.VelocityTop);
             if (selectedLayer is null) return Array.Empty<VoiceSource>();
             // The first record byte selects the source: 0 is factory ROM and 1 is user RAM. Any
             // other value, RAM without userRam, or ROM sample 1658 plays nothing.
-            int source = b[selectedLayer.RecordOffset];
+            int source = kitData[selectedLayer.RecordOffset];
             if ((source != 0 && source != 1) || (source == 1 && userRam is null) ||
                 (source == 0 && selectedLayer.SampleNumber == 1658)) return Array.Empty<VoiceSource>();
-            var record = b.AsSpan(selectedLayer.RecordOffset, p.DrumRecordBytes);
+            var record = kitData.AsSpan(selectedLayer.RecordOffset, kitProfile.DrumRecordBytes);
             // Each key has a 20-byte block from offset 512. Key 127 occupies bytes 3052..3071, so
             // decoded data shorter than 3072 bytes makes this slice throw.
-            var layer = b.AsSpan(512 + key * 20, 20);
+            var keyRow = kitData.AsSpan(512 + key * 20, 20);
             // 32767 maps to 1.0 and 65535 to about 2.0. The value multiplies the level.
-            double pitch = BinaryPrimitives.ReadUInt16BigEndian(layer[2..]) / 32767d;
-            int pan = layer[5];
+            double keyGain = BinaryPrimitives.ReadUInt16BigEndian(keyRow[2..]) / 32767d;
+            int pan = keyRow[5];
             double tune = selectedLayer.Transpose + selectedLayer.TuneCents / 100d;
             if (source == 1)
             {
@@ -119,7 +119,7 @@ internal sealed class Pa700DrumLibrary
                 // The RAM layer's level does not scale with velocity, and its pan is passed
                 // through rather than baked into the gains.
                 return [new VoiceSource(audio.Left, audio.SampleRate, tune, -1, 0,
-                    selectedLayer.DryLevel / 32768d * pitch, true, true, audio.Right, false, -1, null,
+                    selectedLayer.DryLevel / 32768d * keyGain, true, true, audio.Right, false, -1, null,
                     false, 1, 1, pan, selectedLayer.ExclusiveGroup, -1, 0, 0,
                     selectedLayer.SingleTrigger, false, false)];
             }
@@ -133,9 +133,9 @@ internal sealed class Pa700DrumLibrary
                     entry.HasDetectedSignal)
                 {
                     var pcm = Read(entry, amb);
-                    // For example, level 16384, pitch 1.0, velocity 127 and session gain 1 give
+                    // For example, level 16384, key gain 1.0, velocity 127 and session gain 1 give
                     // 0.5. Velocity 64 gives about 0.252.
-                    double gain = level / 32768d * pitch * velocity / 127d * entry.SessionGain;
+                    double gain = level / 32768d * keyGain * velocity / 127d * entry.SessionGain;
                     // At centre 64 both gains are 1. Pan 0 gives left 1, right 0, and pan 96 gives
                     // left 31/63 ≈ 0.49, right 1. Because pan is applied here, 64 is passed as the
                     // pan.

@@ -59,9 +59,9 @@ public static class PackedSelectorPreflight
             // Ordering by velocity puts 126 first, so levels are reported as velocity 127 relative
             // to 126.
             var pair = receipts.Where(r => r.Take.Preset.Id == control).OrderBy(r => r.Take.Velocity).ToArray();
-            var equal = Compare(archive, pair[0], archive, pair[1]);
-            results.Add(equal);
-            if (!Equivalent(equal)) throw new IOException($"High/Low selector check failed for {pair[0].Take.Preset.Name}: level difference {Math.Max(Math.Abs(equal.LeftDb), Math.Abs(equal.RightDb)):0.00} dB, spectral similarity {equal.SpectrumSimilarity:0.000}. Main recording did not start.");
+            var comparison = Compare(archive, pair[0], archive, pair[1]);
+            results.Add(comparison);
+            if (!Equivalent(comparison)) throw new IOException($"High/Low selector check failed for {pair[0].Take.Preset.Name}: level difference {Math.Max(Math.Abs(comparison.LeftDb), Math.Abs(comparison.RightDb)):0.00} dB, spectral similarity {comparison.SpectrumSimilarity:0.000}. Main recording did not start.");
         }
         var a = receipts.Single(r => r.Take.Preset.Id == "selector-check-rom018" && r.Take.Velocity == 127);
         var b = receipts.Single(r => r.Take.Preset.Id == "selector-check-rom020" && r.Take.Velocity == 127);
@@ -120,8 +120,8 @@ public static class PackedSelectorPreflight
             else
             {
                 // Without a reference, the stored catalog take at note 65 for this ROM id is used.
-                var old18 = expected.Catalog.Find(id)?.Takes.SingleOrDefault(t => t.Note == 65) ?? throw new IOException($"No matching stored reference for recording-level comparison. Existing recordings are preserved; a fresh-level capture plan is required.");
-                oldArchive = old18.Archive; oldReceipt = CaptureReceiptReader.ReadVerified(oldArchive, old18.ReceiptFile);
+                var oldTake = expected.Catalog.Find(id)?.Takes.SingleOrDefault(t => t.Note == 65) ?? throw new IOException($"No matching stored reference for recording-level comparison. Existing recordings are preserved; a fresh-level capture plan is required.");
+                oldArchive = oldTake.Archive; oldReceipt = CaptureReceiptReader.ReadVerified(oldArchive, oldTake.ReceiptFile);
             }
             var current = CaptureReceiptReader.ReadVerified(archive, take.Id + ".json");
             if (!Equivalent(Compare(oldArchive, oldReceipt, archive, current)))

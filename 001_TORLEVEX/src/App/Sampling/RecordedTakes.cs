@@ -16,10 +16,10 @@ public sealed class RecordedRomCatalog
         if (document.Version != 1 || document.Model != nameof(PascalModel.Pa700) || document.Edition != nameof(PSeriesEdition.Standard) || document.Sources.Select(s => s.RomId).Distinct().Count() != document.Sources.Length) throw new InvalidDataException("Invalid recorded ROM catalog identity.");
         foreach (var source in document.Sources)
         {
-            int[] values = source.Takes.Select(t => t.Note).ToArray();
+            int[] notes = source.Takes.Select(t => t.Note).ToArray();
             // Notes are unique per source and within 0–127, and none may also be unresolved. A
             // complete source needs at least one take. ReceiptFile must be a bare file name.
-            if (source.RomId is < 0 or > 818 || values.Distinct().Count() != values.Length ||
+            if (source.RomId is < 0 or > 818 || notes.Distinct().Count() != notes.Length ||
                 source.UnresolvedNotes.Any(n => n is < 0 or > 127) ||
                 source.Complete && (source.Takes.Length == 0 || source.UnresolvedNotes.Length != 0) ||
                 source.Takes.Any(t => t.Note is < 0 or > 127 || source.UnresolvedNotes.Contains(t.Note) || t.Sha256.Length != 64 || !t.Sha256.All(Uri.IsHexDigit) || Path.GetFileName(t.ReceiptFile) != t.ReceiptFile)) throw new InvalidDataException("Invalid recorded ROM source mapping.");

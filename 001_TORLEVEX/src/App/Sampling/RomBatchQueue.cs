@@ -121,13 +121,13 @@ public sealed record RomBatchQueue(int Version, string Batch, RomLibrarySize Siz
                 if (stopped?.Invoke() == true)
                     throw new OperationCanceledException("Planning paused; existing queue preserved.");
                 var request = RomRevisionStore.Read(revisions[i]);
-                bool sources = true;
+                bool sourcesValid = true;
                 foreach (var reused in request.Reused)
                 {
                     try { RomLibraryReuse.Verify(request, reused, Path.Combine(kit, batch)); }
-                    catch (Exception ex) when (ex is IOException or InvalidDataException or JsonException or UnauthorizedAccessException) { sources = false; break; }
+                    catch (Exception ex) when (ex is IOException or InvalidDataException or JsonException or UnauthorizedAccessException) { sourcesValid = false; break; }
                 }
-                if (!sources)
+                if (!sourcesValid)
                 {
                     // The base library and archives are opened lazily and at most once, only if
                     // some revision needs re-preparing.
@@ -167,8 +167,8 @@ public sealed record RomBatchQueue(int Version, string Batch, RomLibrarySize Siz
             if (stopped?.Invoke() == true)
                 throw new OperationCanceledException("Planning paused; progress saved.");
             var profile = Profile(preset.Name, size);
-            int root = int.Parse(preset.Id[22..], System.Globalization.CultureInfo.InvariantCulture);
-            revisionPaths.Add(RomRevisionStore.Prepare(kit, batch, root, profile.Family,
+            int romId = int.Parse(preset.Id[22..], System.Globalization.CultureInfo.InvariantCulture);
+            revisionPaths.Add(RomRevisionStore.Prepare(kit, batch, romId, profile.Family,
                 profile.FirstRoot, profile.LastRoot, profile.MaximumGapHalfSteps,
                 size != RomLibrarySize.Eco, baseSnapshot, archivesToReuse));
             // The checkpoint is rewritten after every preset, so a pause or crash loses at most

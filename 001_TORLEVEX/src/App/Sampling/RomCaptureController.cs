@@ -31,9 +31,9 @@ public sealed class RomCaptureController
     {
         if(IsBusy) throw new InvalidOperationException("This recording control is already busy.");
         RomRevisionStore.Read(revision);
-        using var batchP=JsonDocument.Parse(File.ReadAllText(Path.Combine(kit,batch,"batch.json")));
+        using var batchDocument=JsonDocument.Parse(File.ReadAllText(Path.Combine(kit,batch,"batch.json")));
         // A missing or different SelectorMode counts as a normal batch.
-        bool highLow=batchP.RootElement.TryGetProperty("SelectorMode",out var mode)&&mode.GetString()=="high-low-v1";
+        bool highLow=batchDocument.RootElement.TryGetProperty("SelectorMode",out var mode)&&mode.GetString()=="high-low-v1";
         // A high-low-v1 batch may run up to 168 hours; any other batch is capped at 7.5. NaN,
         // infinity and zero or less are rejected.
         if(!double.IsFinite(maximumHours)||maximumHours<=0||maximumHours>(highLow?168:7.5)) throw new ArgumentOutOfRangeException(nameof(maximumHours));
@@ -45,7 +45,7 @@ public sealed class RomCaptureController
     {
         // Held for the whole run with FileShare.None, so a second capture in any process fails
         // with IOException while this one owns the input.
-        using var roomLock=new FileStream(Path.Combine(Path.GetTempPath(),"TORLEVEX-ROM-input.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);
+        using var inputLock=new FileStream(Path.Combine(Path.GetTempPath(),"TORLEVEX-ROM-input.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);
         if(AnyArchiveActive(kit)) throw new IOException("A recording already owns a capture archive. Use its Stop control first.");
         var run=Path.Combine(kit,"app-run-"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(run);
         // A level check writes inside its own run folder. A refinement writes to "captures" beside
@@ -151,27 +151,27 @@ public sealed class RomCaptureController
         if(File.Exists(requestPath))
         {var savedRequest=JsonSerializer.Deserialize<DrumCaptureRequest>(CaptureSessionStore.ReadSharedText(requestPath),SamplerJson.Options);if(savedRequest==null||SamplerJson.Hash(savedRequest)!=SamplerJson.Hash(request))throw new InvalidDataException("Saved drum request changed. It was preserved.");}
         else CaptureSessionStore.AtomicJson(requestPath,request);
-        var ids=Path.Combine(archive,"missing-ids.json");
+        var missingIdsFile=Path.Combine(archive,"missing-ids.json");
         // Written once per session. Later runs must match it in the same order.
-        if(!File.Exists(ids))CaptureSessionStore.AtomicJson(ids,request.Missing);
-        var saved=JsonSerializer.Deserialize<int[]>(CaptureSessionStore.ReadSharedText(ids),SamplerJson.Options);
+        if(!File.Exists(missingIdsFile))CaptureSessionStore.AtomicJson(missingIdsFile,request.Missing);
+        var saved=JsonSerializer.Deserialize<int[]>(CaptureSessionStore.ReadSharedText(missingIdsFile),SamplerJson.Options);
         if(saved==null||!saved.AsSpan().SequenceEqual(request.Missing)) throw new InvalidDataException("Saved drum selection changed.");
         var run=Path.Combine(archive,"runs",Guid.NewGuid().ToString("N"));Directory.CreateDirectory(run);
         StopFile=Path.Combine(run,"STOP.request");CurrentArchive=archive;bool owns=false;
         // The recorder takes a 1-based channel while the request and plan hold 0-based ones, so 0
         // is sent as 1.
-        string[] daw(string mode)=>[mode,kit.Folder,archive,request.MidiName,"--audio-device="+request.AudioIdentity,"--channel="+(request.MidiChannel+1),"--loaded-bank-confirmed","--stop-file="+StopFile];
+        string[] RecorderArguments(string mode)=>[mode,kit.Folder,archive,request.MidiName,"--audio-device="+request.AudioIdentity,"--channel="+(request.MidiChannel+1),"--loaded-bank-confirmed","--stop-file="+StopFile];
         try
         {
-            if(await ExecuteAsync(executable,daw("prepare"),run,"prepare")!=0) throw new IOException("Drum setup validation failed. See "+run);
+            if(await ExecuteAsync(executable,RecorderArguments("prepare"),run,"prepare")!=0) throw new IOException("Drum setup validation failed. See "+run);
             // Stopping after prepare returns before ownership is taken.
             if(StopRequested) return;
             ownership(true);owns=true;
-            if(await ExecuteAsync(executable,daw("check"),run,"levels")!=0) throw new IOException("Drum level check failed. Recordings retained; see "+run);
+            if(await ExecuteAsync(executable,RecorderArguments("check"),run,"levels")!=0) throw new IOException("Drum level check failed. Recordings retained; see "+run);
             if(StopRequested) return;
             // The checksum lets the recorder confirm the id list it reads is the one validated
             // here.
-            var recordArgs=daw("record").Concat(["--only-roms-file="+ids,"--only-roms-sha256="+CaptureSessionStore.Checksum(ids)]);
+            var recordArgs=RecorderArguments("record").Concat(["--only-roms-file="+missingIdsFile,"--only-roms-sha256="+CaptureSessionStore.Checksum(missingIdsFile)]);
             var code=await ExecuteAsync(executable,recordArgs,run,"recording");
             // This is written even when stopped, so the outcome of each run stays recorded.
             CaptureSessionStore.AtomicJson(Path.Combine(run,"finished.json"),new{ExitCode=code,Stopped=StopRequested,Ended=DateTimeOffset.UtcNow});
@@ -247,10 +247,10 @@ public static class RomCaptureWorkspace
 {
     public static string Open(string bundled)
     {
-        var reviewHash=CaptureSessionStore.Checksum(Path.Combine(bundled,"Batch01","batch.json"));
+        var batchHash=CaptureSessionStore.Checksum(Path.Combine(bundled,"Batch01","batch.json"));
         // The workspace is keyed by the first 16 characters of the batch.json checksum, so a
         // changed bundled batch opens a new folder.
-        var root=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),"Korg Set Manager","ROM Sessions","Pa700-"+reviewHash[..16]);
+        var root=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),"Korg Set Manager","ROM Sessions","Pa700-"+batchHash[..16]);
         Directory.CreateDirectory(root);
         // Held while copying, so two setups cannot populate the same workspace at once.
         using var setup=new FileStream(Path.Combine(root,"setup.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);

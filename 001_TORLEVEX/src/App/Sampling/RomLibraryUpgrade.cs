@@ -39,7 +39,7 @@ public static class RomLibraryUpgrade
         new RecordedRomCatalog(document);
         string baseDir = Path.GetDirectoryName(SelectionFile)!;
         Directory.CreateDirectory(baseDir);
-        using FileStream q = new(Path.Combine(baseDir, "upgrade.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+        using FileStream upgradeLock = new(Path.Combine(baseDir, "upgrade.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         // The installed hash is read only after the exclusive lock is open, so a second Commit
         // cannot pass this check against the same previous library while this one runs.
         string? actual = InstalledManifestPath();
