@@ -183,7 +183,8 @@ public sealed class Smf
                 }
                 if (s == 0xF0 || s == 0xF7)
                 {
-                    p += VarLen(m, ref p);
+                    int slen = VarLen(m, ref p);
+                    p += slen;
                     continue;
                 }
                 if (s < 0x80)
