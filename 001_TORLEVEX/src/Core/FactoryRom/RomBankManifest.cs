@@ -1,81 +1,172 @@
 namespace TORLEVEX.Core.FactoryRom;
 
-/// <summary>The sample chosen for one note: the sound it belongs to, the recorded sample (null
-/// for a key the kit leaves silent), the pitch shift in semitones and the level correction.</summary>
-public sealed record RomHit(RomSound Sound, RomSample Sample, double Semitones, double Gain);
+using System.Text.Json;
+using System.Text.Json.Serialization;
 
-public sealed class RomBankIndex
+/// <summary>One note of a ROM sample, once its level and loop are known.</summary>
+public sealed record RomSample(
+    int Key, int Velocity, string File, double Peak,
+    int LoopStart = -1, int LoopEnd = -1);
+
+/// <summary>One ROM sound and what was captured from it so far.</summary>
+public sealed class RomSound
 {
-    readonly bool _user;
-    readonly Dictionary<(int, int, int), RomSound> _sounds = new();
+    public int Msb { get; set; }
+    public int Lsb { get; set; }
+    public int Program { get; set; }
+    public string Name { get; set; } = "";
 
-    public RomBankIndex(RomBankManifest manifest, bool userSounds = false)
+    /// <summary>True for drum banks.</summary>
+    public bool Drum { get; set; }
+
+    public List<RomSample> Samples { get; set; } = [];
+
+    /// <summary>Notes the instrument answered with silence, so a rerun does not retry them.</summary>
+    public List<int> SilentKeys { get; set; } = [];
+}
+
+/// <summary>
+/// Everything harvested from one captured ROM bank: a folder of WAVs plus this
+/// file, a record of what has been captured for each sound so far.
+/// </summary>
+public sealed class RomBankManifest
+{
+    public const string FileName = "manifest.json";
+    public int Format { get; set; } = 1;
+    public string Model { get; set; } = "PA800";
+    public bool Dry { get; set; } = true;
+    public string Recorded { get; set; } = "";
+    public List<RomSound> Sounds { get; set; } = [];
+
+    /// <summary>
+    /// A linear search that returns the first sound matching all three address parts.
+    /// </summary>
+    public RomSound? Get(int msb, int lsb, int program)
+        => Sounds.FirstOrDefault(s => s.Msb == msb && s.Lsb == lsb && s.Program == program);
+
+    public RomSound GetOrAdd(RomTarget t)
     {
-        _user = userSounds;
-        Manifest = manifest;
-        // Kits sharing a name map to one key, and a later sound with the same key replaces the
-        // earlier one.
-        foreach (var sound in manifest.Sounds)
-            _sounds[Key(sound.Drum, sound.Msb, sound.Lsb, sound.Program)] = sound;
-    }
-
-    public RomBankManifest Manifest { get; }
-
-    public int SoundCount => _sounds.Count;
-
-    public int SampleCount => Manifest.Sounds.Sum(s => s.Samples.Count);
-
-    /// <summary>Relative level of a velocity, 1..127 mapped to (v/127)^1.5.</summary>
-    public static double Curve(int velocity)
-    {
-        double v = Math.Clamp(velocity, 1, 127) / 127d;
-        return Math.Sqrt(v) * v;
-    }
-
-    public bool Contains(bool drum, int msb, int lsb, int program)
-    {
-        if (lsb < 64 || _user)
+        var sound = Get(t.Msb, t.Lsb, t.Program);
+        if (sound is not null)
         {
-            if (_sounds.TryGetValue(Key(drum, msb, lsb, program), out var sound))
-                return sound.Samples.Count > 0;
+            return sound;
         }
-        return false;
+        // Name and drum flag come from the target only when the sound is first created.
+        sound = new RomSound { Msb = t.Msb, Lsb = t.Lsb, Program = t.Program, Name = t.Name, Drum = t.Drum };
+        Sounds.Add(sound);
+        return sound;
     }
 
-    static (int, int, int) Key(bool drum, int msb, int lsb, int program)
+    public bool Has(RomTarget t, int key, int velocity)
     {
-        if (!drum && msb != 120)
-            return (msb, lsb, program);
-        return (120, lsb, lsb < 64 ? RomHarvestPlan.CanonicalKit(program) : program);
+        var sound = Get(t.Msb, t.Lsb, t.Program);
+        // A silent key counts as done at any velocity. A sample must match both key and velocity.
+        return sound is not null
+            && (sound.SilentKeys.Contains(key)
+                || sound.Samples.Any(x => x.Key == key && x.Velocity == velocity));
     }
 
-    public RomHit Find(bool drum, int msb, int lsb, int program, int key, int velocity)
+    /// <summary>The WAV path for one note, relative to the bank folder.</summary>
+    public static string SamplePath(int msb, int lsb, int program, int key, int velocity)
+        => $"{msb:D3}-{lsb:D3}-{program:D3}/k{key:D3}_v{velocity:D3}.wav";
+
+    static readonly System.Text.RegularExpressions.Regex AddressFolder =
+        new(@"^(\d{3})-(\d{3})-(\d{3})$");
+    static readonly System.Text.RegularExpressions.Regex NoteFile =
+        new(@"^k(\d{3})_v(\d{3})\.wav$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+
+    /// <summary>
+    /// Writes into a manifest every note the recorder laid on disk after the
+    /// manifest's own last save: a recording can outlive a manifest that failed
+    /// to flush, and those notes are already done even though nothing names
+    /// them.
+    /// </summary>
+    public int AdoptUnlistedRecordings(string folder)
     {
-        // Bank LSB 64 and up holds user sounds, which only an index built for them will serve.
-        if (lsb >= 64 && !_user)
-            return null;
-        bool isKit = drum || msb == 120;
-        if (!_sounds.TryGetValue(Key(drum, msb, lsb, program), out var sound) || sound.Samples.Count == 0)
-            return null;
-        var candidates = isKit ? sound.Samples.Where(s => s.Key == key).ToList() : sound.Samples;
-        if (candidates.Count == 0)
+        if (!System.IO.Directory.Exists(folder))
         {
-            // A kit key with no sample yields a hit only when it is listed as silent, and that hit
-            // has no sample and zero gain.
-            if (!isKit || !sound.SilentKeys.Contains(key))
-                return null;
-            return new RomHit(sound, null, 0d, 0d);
+            return 0;
         }
-        // This takes the nearest velocity layer, and a tie goes to the louder one: with layers 60
-        // and 115, velocity 88 picks 115 and 87 picks 60.
-        int layer = candidates.Select(s => s.Velocity).Distinct()
-            .OrderBy(v => Math.Abs(v - velocity)).ThenByDescending(v => v).First();
-        var sample = candidates.Where(s => s.Velocity == layer)
-            .OrderBy(s => Math.Abs(s.Key - key)).ThenBy(s => s.Key).First();
-        // A soft layer is boosted toward full level, capped at 4: layer 60 gives about 3.08 and
-        // layer 115 about 1.16.
-        double gain = Math.Min(4d, 1d / Curve(layer));
-        // Kit samples are matched at the exact key, so they are never shifted.
-        return new RomHit(sound, sample, isKit ? 0 : key - sample.Key, gain);
+        int adopted = 0;
+        foreach (var dir in System.IO.Directory.GetDirectories(folder))
+        {
+            var m = AddressFolder.Match(System.IO.Path.GetFileName(dir));
+            if (!m.Success)
+            {
+                continue;
+            }
+            int msb = int.Parse(m.Groups[1].Value), lsb = int.Parse(m.Groups[2].Value),
+                prog = int.Parse(m.Groups[3].Value);
+            // The pattern already rules out negatives; values above 127 cannot be MIDI addresses.
+            if (msb > 127 || lsb > 127 || prog > 127)
+            {
+                continue;
+            }
+            var sound = Get(msb, lsb, prog);
+            var known = sound?.Samples.Select(s => s.File).ToHashSet(StringComparer.OrdinalIgnoreCase)
+                ?? new HashSet<string>();
+            foreach (var file in System.IO.Directory.GetFiles(dir, "*.wav")
+                .OrderBy(f => f, StringComparer.OrdinalIgnoreCase))
+            {
+                var n = NoteFile.Match(System.IO.Path.GetFileName(file));
+                if (!n.Success)
+                {
+                    continue;
+                }
+                int key = int.Parse(n.Groups[1].Value), vel = int.Parse(n.Groups[2].Value);
+                // Key 0 is allowed, but velocity 0 is not a note.
+                if (key > 127 || vel is < 1 or > 127)
+                {
+                    continue;
+                }
+                // Rebuilt from the parsed numbers, so a file named "K060_V100.WAV" is stored under
+                // the lowercase path.
+                var rel = SamplePath(msb, lsb, prog, key, vel);
+                if (known.Contains(rel))
+                {
+                    continue;
+                }
+                if (sound is null)
+                {
+                    // Created only once an unlisted note turns up. It has no name, and bank 120 is
+                    // taken as drums.
+                    sound = new RomSound { Msb = msb, Lsb = lsb, Program = prog, Drum = msb == 120 };
+                    Sounds.Add(sound);
+                }
+                // Adopted notes carry a peak of 0 and no loop, since the WAV is not read.
+                sound.Samples.Add(new RomSample(key, vel, rel, 0));
+                adopted++;
+            }
+        }
+        return adopted;
+    }
+
+    public void Save(string folder)
+    {
+        System.IO.Directory.CreateDirectory(folder);
+        var path = System.IO.Path.Combine(folder, FileName);
+        var temp = path + ".tmp";
+        // Writing to a temporary file and then moving it means an interrupted save leaves the
+        // previous manifest whole.
+        System.IO.File.WriteAllText(temp, JsonSerializer.Serialize(this, RomHarvestPlan.Json));
+        System.IO.File.Move(temp, path, overwrite: true);
+    }
+
+    public static RomBankManifest? TryLoad(string folder)
+    {
+        var path = System.IO.Path.Combine(folder, FileName);
+        if (!System.IO.File.Exists(path))
+        {
+            return null;
+        }
+        try
+        {
+            return JsonSerializer.Deserialize<RomBankManifest>(
+                System.IO.File.ReadAllText(path), RomHarvestPlan.Json);
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
     }
 }
