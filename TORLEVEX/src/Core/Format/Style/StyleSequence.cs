@@ -215,7 +215,7 @@ public sealed class StyleSequence
             int sz = b[off + 4] << 24 | b[off + 5] << 16 | b[off + 6] << 8 | b[off + 7];
             // Headers are a big-endian four-byte tag and four-byte size; a negative size or one
             // running past the end stops the walk silently, keeping the chunks before it.
-            if (sz < 0 || off + 8 + sz > end) yield break;
+            if (sz < 0 || sz > end - off - 8) yield break;
             yield return (tag, b[(off + 8)..(off + 8 + sz)]);
             off += 8 + sz;
         }
