@@ -156,7 +156,7 @@ public static class SetLayoutRules
         // all data blocks ahead of all settings blocks.
         int dataStart = doc.Items.FindLastIndex(i => i.Kind == KorfKind.Style);
         int settingsStart = doc.Items.FindIndex(i => i.Kind == KorfKind.StyleHeader);
-        if (dataStart >= 0 && settingsStart >= 0 && dataStart < settingsStart && doc.Items.Count >= 2)
+        if (dataStart >= 0 && settingsStart >= 0 && dataStart < settingsStart)
         {
             doc.Items.Insert(dataStart + 1, data02);
             doc.Items.Add(settings07);
