@@ -1,6 +1,7 @@
 using TORLEVEX.Core.Catalog;
 using TORLEVEX.Core.Editing;
 using TORLEVEX.Core.Format.Korf;
+using TORLEVEX.Core.Format.Pa5x;
 using TORLEVEX.Engine;
 using TORLEVEX.Engine.Licensing;
 using Xunit;
@@ -99,6 +100,20 @@ public class EditJobTests
         var written = StyleDelete.Stage(p5).CommitLicensed(s.NewFolder());
         Assert.True(written.Success, string.Join("; ", written.Issues));
         Assert.Empty(StyleDelete.VerifySolmerex(p5, written.OutputRoot));
+
+        // A Pa5X sound that alone plays a multisample: its zone and sample row go with it.
+        string c5 = s.Solmerex("C.SOLMEREX");
+        byte[] id = [0, 0, 0, 0, 0, 0, 0, 7], sample = new byte[Pa5xKmp.SampleSize], zone = new byte[Pa5xKmp.ZoneSize], multi = new byte[Pa5xKmp.MultiSize];
+        (multi[Pa5xKmp.MultiCountAt], multi[Pa5xKmp.MultiIdAt + 7]) = (1, 7);
+        s.Bank(Path.Combine("C.SOLMEREX", Pcg), KorfIndexFormat.Tlv, 9, ("Solo", KorfKind.Sound, 0, [.. id, .. id]));
+        s.Bank(Path.Combine("C.SOLMEREX", "MULTISMP", "RAM.KMP"), KorfIndexFormat.Tlv, 0,
+            ("RAM", 0, 0, [1, 3, 0, 0, 0, 1, 0, 0, 0, 0, 0, 0, 0, 1, 0, 0, 0, 1, .. sample, .. zone, .. multi]));
+        s.Clip(Path.Combine("C.SOLMEREX", styles, "01 Pop.stg"), 121, 64, 0);
+        var p6 = StyleDelete.Plan(SetCategory.Style, c5, styles, [0], withSounds: true);
+        Assert.Equal((1, 1), (p6.Multisamples, p6.Samples));
+        var emptied = StyleDelete.Stage(p6).CommitLicensed(s.NewFolder());
+        Assert.True(emptied.Success, string.Join("; ", emptied.Issues));
+        Assert.Empty(Pa5xKmp.Load(Path.Combine(emptied.OutputRoot, "MULTISMP", "RAM.KMP")).Samples);
     }
 
     [Fact]

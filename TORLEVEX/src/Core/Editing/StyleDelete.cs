@@ -374,7 +374,7 @@ public static partial class StyleDelete
 
         // 3) PCM: silinen sample'lar kendi bankalarından çıkarılır; boşalan
         //    banka dosyası silinir.
-        foreach (IGrouping<int, byte[]> g in dropped.GroupBy(r => r[115]))
+        foreach (IGrouping<int, byte[]> g in dropped.GroupBy(r => (int)r[115]))
         {
             string rel = Path.Combine("PCM", $"RAM{g.Key + 1:D2}.PCM");
             string src = Path.Combine(plan.Root, rel);

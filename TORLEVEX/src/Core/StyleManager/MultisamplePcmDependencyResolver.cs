@@ -112,7 +112,7 @@ public static class MultisamplePcmDependencyResolver
                     // The name recorded as missing falls back from the KSF file name, to the
                     // sample identifier, to a fixed placeholder.
                     string missName = ov.TargetKsfFileName ?? ov.SampleIdentifier ?? "UNKNOWN.KSF";
-                    var unv = ov with { IsResourceFound = false, UnresolvedReason = ReasonMissingKsfResource };
+                    var unv = ov with { IsResourceFound = false, Evidence = DependencyEvidenceStatus.Observed, UnresolvedReason = ReasonMissingKsfResource };
                     allKmpStructuralRels.Add(unv);
                     unvKmpRels.Add(unv);
                     missKsfs.Add(missName);
@@ -189,7 +189,7 @@ public static class MultisamplePcmDependencyResolver
                 else
                 {
                     string missName = ov.TargetPcmFileName ?? "UNKNOWN.PCM";
-                    var unv = ov with { IsPcmFileFound = pcmFound, UnresolvedReason = pcmFound ? "Невалиден размер на waveform данни." : ReasonMissingPcmResource };
+                    var unv = ov with { IsPcmFileFound = pcmFound, Evidence = DependencyEvidenceStatus.Observed, UnresolvedReason = pcmFound ? "Невалиден размер на waveform данни." : ReasonMissingPcmResource };
                     allPcmWaveRels.Add(unv);
                     unvPcmWaveRels.Add(unv);
                     if (!pcmFound)

@@ -163,6 +163,7 @@ public static class RemapEngine
         // The start offset is picked from the payload length: the length minus a base must be a
         // multiple of 20. Unmatched lengths keep 2671.
         if (drumKitDecoded.Length >= 5231 && (drumKitDecoded.Length - 5231) % 20 == 0) startOffset = 2671;
+        else if (drumKitDecoded.Length >= 5226 && (drumKitDecoded.Length - 5226) % 20 == 0) startOffset = 2666;
         else if (drumKitDecoded.Length >= 3726 && (drumKitDecoded.Length - 3726) % 20 == 0) startOffset = 1166;
         else if (drumKitDecoded.Length >= 4202 && (drumKitDecoded.Length - 4202) % 20 == 0) startOffset = 1642;
 

@@ -20,16 +20,16 @@ public static class PcgDrumKitLayout
         layers = Array.Empty<DrumKitLayer>();
 
         int tableStart = -1;
-        // The header lengths are tried in this order, and the first one that fits wins. A span
-        // that fits several lengths is read with the earliest one.
+        // The header lengths are tried in this order, and the first one that fits wins. Every
+        // span that fits 2666 also fits 1166 (1500 bytes are 75 records), so 2666 goes first.
         if (Fits(decoded.Length, 2671))
             tableStart = 2671;
+        else if (Fits(decoded.Length, 2666))
+            tableStart = 2666;
         else if (Fits(decoded.Length, 1166))
             tableStart = 1166;
         else if (Fits(decoded.Length, 1642))
             tableStart = 1642;
-        else if (Fits(decoded.Length, 2666))
-            tableStart = 2666;
 
         if (tableStart < 0 || tableStart > decoded.Length)
             return false;
